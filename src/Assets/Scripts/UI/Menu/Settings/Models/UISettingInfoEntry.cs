@@ -1,0 +1,8 @@
+public class UISettingInfoEntry : UISettingEntry
+{
+    public override bool IsSelectableEntry => false;
+
+    protected override void ApplyDefinition(UISettingDefinition definition, UISettingBinding binding)
+    {
+    }
+}

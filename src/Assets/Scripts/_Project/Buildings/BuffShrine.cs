@@ -1,0 +1,195 @@
+using System.Linq;
+using MoreMountains.Feedbacks;
+using TorreTo.Audio;
+using Unity.Netcode;
+using UnityEngine;
+
+[DisallowMultipleComponent]
+[RequireComponent(typeof(NetworkObject))]
+public partial class BuffShrine : MatchNetworkObject, IMiniMapEntry
+
+{
+    private readonly NetworkVariable<bool> _isActivated =
+        new(false, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
+
+    private readonly NetworkVariable<PlayerTeam> _activatedTeam =
+        new(PlayerTeam.Neutral, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
+
+    [SerializeField] private MMF_Player activateFeedback;
+    [SerializeField] private PlayerTeam defaultTeam;
+    
+    [SerializeField] private FmodSoundEventPlayer soundPlayer;
+    [SerializeField] private FmodSoundEventPlayer soundPlayerLoop;
+    
+    [Header("Auto Link")]
+    [SerializeField] private PlayerInteractable linkedInteractable;
+    [SerializeField] private Color iconColor = Color.white;
+    [SerializeField] private float iconSize = 8;
+    private bool _subscribed;
+
+    private void Awake()
+    {
+        if (activateFeedback == null)
+        {
+            activateFeedback = GetComponentsInChildren<MMF_Player>(true)
+                .FirstOrDefault(p => p.name == "Feel_Activate_VFX");
+        }
+    }
+
+    protected override void OnMatchStarted()
+    {
+        base.OnMatchStarted();
+
+        activateFeedback.Initialization();
+        soundPlayer = GetComponent<FmodSoundEventPlayer>();
+
+        _isActivated.OnValueChanged += OnActivatedChanged;
+        ApplyActivationState(_isActivated.Value, _activatedTeam.Value);
+        PushToMinimap(transform.position, iconColor, iconSize);
+        SubscribeToInteractable();
+    }
+
+    public override void OnNetworkDespawn()
+    {
+        base.OnNetworkDespawn();
+        _isActivated.OnValueChanged -= OnActivatedChanged;
+        UnsubscribeFromInteractable();
+        
+        if (soundPlayer == null)
+        {
+            soundPlayer = GetComponent<FmodSoundEventPlayer>();
+        }
+        
+        soundPlayer?.StopManual();
+        soundPlayerLoop?.StopManual();
+        RemoveIcon();
+    }
+
+    private void SubscribeToInteractable()
+    {
+        if (linkedInteractable == null)
+        {
+            linkedInteractable = GetComponent<PlayerInteractable>()
+                                 ?? GetComponentInChildren<PlayerInteractable>(true)
+                                 ?? GetComponentInParent<PlayerInteractable>();
+        }
+
+        if (linkedInteractable != null && !_subscribed)
+        {
+            linkedInteractable.onHoldStartTeam.AddListener(OnHoldStartTeam);
+            linkedInteractable.onHoldEndTeam.AddListener(OnHoldEndTeam);
+            linkedInteractable.onHoldCanceledTeam.AddListener(OnHoldCanceledTeam);
+            _subscribed = true;
+        }
+    }
+
+    private void UnsubscribeFromInteractable()
+    {
+        if (linkedInteractable != null && _subscribed)
+        {
+            linkedInteractable.onHoldStartTeam.RemoveListener(OnHoldStartTeam);
+            linkedInteractable.onHoldEndTeam.RemoveListener(OnHoldEndTeam);
+            linkedInteractable.onHoldCanceledTeam.RemoveListener(OnHoldCanceledTeam);
+            _subscribed = false;
+        }
+    }
+
+    public void OnHoldStartTeam(PlayerTeam team)
+    {
+        if (IsServer)
+        {
+            PlayHoldSoundClientRpc();
+        }
+        else
+        {
+            RequestStartHoldSoundRpc(team);
+        }
+    }
+
+    public void OnHoldEndTeam(PlayerTeam team)
+    {
+    }
+
+    public void OnHoldCanceledTeam(PlayerTeam team)
+    {
+        if (IsServer)
+        {
+            StopHoldSoundClientRpc();
+        }
+        else
+        {
+            RequestStopHoldSoundRpc(team);
+        }
+    }
+
+    private void OnActivatedChanged(bool previous, bool current)
+    {
+    }
+
+    private void ApplyActivationState(bool activated, PlayerTeam team)
+    {
+        if (!activated)
+        {
+            return;
+        }
+
+        PopUpsManager.I?.SuppressGoldPopup(0.5f);
+
+        if (activateFeedback != null)
+        {
+            activateFeedback.PlayFeedbacks();
+        }
+
+        soundPlayerLoop.PlayManagedManual();
+        
+        RemoveIcon();
+    }
+
+    [Rpc(SendTo.Everyone)]
+    private void PlayHoldSoundClientRpc(RpcParams rpcParams = default)
+    {
+        if (soundPlayer == null)
+        {
+            soundPlayer = GetComponent<FmodSoundEventPlayer>();
+        }
+
+        soundPlayer?.PlayManagedManual();
+    }
+
+    [Rpc(SendTo.Everyone)]
+    private void StopHoldSoundClientRpc(RpcParams rpcParams = default)
+    {
+        if (soundPlayer == null)
+        {
+            soundPlayer = GetComponent<FmodSoundEventPlayer>();
+        }
+        
+        soundPlayer?.StopManual();
+        soundPlayerLoop?.StopManual();
+    }
+
+    public void PushToMinimap(Vector3 worldPosition, Color iconColor, float size)
+    {
+        MinimapController.I.AddStaticIcon(this, worldPosition, iconColor, size);
+    }
+
+    public void RemoveIcon()
+    {
+        MinimapController.I.RemoveStaticIcon(this);
+    }
+
+    public void ActivateShrineInt(int team)
+    {
+        RequestActivateRpc((PlayerTeam)team);
+    }
+
+    public void ActivateShrine(PlayerTeam team)
+    {
+        if (!IsServer)
+        {
+            return;
+        }
+
+        RequestActivateRpc(team);
+    }
+}

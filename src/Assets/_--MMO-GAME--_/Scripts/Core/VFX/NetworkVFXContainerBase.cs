@@ -1,0 +1,6 @@
+using Unity.Netcode;
+using UnityEngine;
+
+public abstract class NetworkVFXContainerBase : MonoBehaviour
+{
+}

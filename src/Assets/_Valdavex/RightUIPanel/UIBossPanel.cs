@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class UIBossPanel : MonoBehaviour
+{
+    void Start()
+    {
+        
+    }
+
+    void Update()
+    {
+        
+    }
+}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Pool;
 
 /// <summary>
 /// Центральный сервер-авторитетный сервис баффов.
@@ -225,7 +226,7 @@ public class BuffService : NetworkBehaviour, IService
         var vfx = target.VFXModule;
         if (vfx == null) return;
         
-        if (buff.vfxOnApply == VFXType.None) return;
+        if (buff.vfxOnApply == HeroViewInternalVFXContainer.HeroVFXType.None) return;
         vfx.ServerPlayHeroVFXForEveryone(buff.vfxOnApply, lifetime: buff.durationSeconds);
     }
 

@@ -30,7 +30,7 @@ public static class LeaderboardStatsUploader
     public static int[] BuildDetails(PlayerStatisticsManager stats)
     {
         var gameData = PlayerGameDataManager.I;
-        int team = ResolveHeroIndex(gameData != null ? gameData.localPlayerTeam : PlayerTeam.Alpha);
+        int team = ResolveHeroIndex(gameData != null ? gameData.localPlayerTeam : PlayerTeam.Player1);
         int kills = stats.GetLocalPlayerKills();
         int upgrades = 0;
         foreach (var itemStat in stats.GetLocalPlayerItemLevelStats())

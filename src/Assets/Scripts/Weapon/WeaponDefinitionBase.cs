@@ -4,7 +4,7 @@ using Unity.Netcode;
 using UnityEngine;
 
 [RequireComponent(typeof(WeaponStatsModule))]
-public abstract partial class WeaponDefinitionBase : NetworkBehaviour, IDamageSource, IWeaponFireContext
+public abstract partial class WeaponDefinitionBase : NetworkBehaviour, IDamageSource, IWeaponFireContext, IUnitModule
 {
     [SerializeField] protected WeaponStats weaponStats;
 

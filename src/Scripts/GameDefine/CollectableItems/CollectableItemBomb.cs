@@ -98,7 +98,7 @@ public class CollectableItemBomb : CollectibleItemBase, IDamageSource
 
     private bool IsValidBombTarget(Unit unit)
     {
-        if (unit == null || unit.IsDead || unit.Team != PlayerTeam.Team1)
+        if (unit == null || unit.IsDead || unit.Team != PlayerTeam.Neutral)
         {
             return false;
         }

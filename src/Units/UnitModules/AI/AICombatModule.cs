@@ -32,7 +32,7 @@ public class AICombatModule : BaseAICombatModule
         DayNightController d = DayNightController.I;
         if (d == null) return false;
 
-        if (d.CurrentState != DayNightController.State.Day) return false;
+        if (d.CurrentState != GameCicleState.Day) return false;
         if (_owner.Team == PlayerTeam.Neutral) return false;
 
         if (other.isBuilding) return true;

@@ -80,7 +80,7 @@ public partial class SurvivalNotificationService: NetworkBehaviour
         var dayNight = DayNightController.I;
         if (dayNight == null || dayNight.IsEndlessNight) return;
 
-        if (dayNight.CurrentState != DayNightController.State.Day) return;
+        if (dayNight.CurrentState != GameCicleState.Day) return;
         if (dayNight.DayNumber < dayNight.EndlessNightNumber) return;
 
         float elapsed = now - dayNight.SegmentStartTime;

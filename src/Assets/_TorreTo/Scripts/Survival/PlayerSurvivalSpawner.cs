@@ -570,7 +570,7 @@ public class PlayerSurvivalSpawner : NetworkBehaviour
                 continue;
             }
 
-            if (playerData.team < PlayerTeam.Blue || playerData.team > PlayerTeam.Gold)
+            if (playerData.team < PlayerTeam.Player1 || playerData.team > PlayerTeam.Player4)
             {
                 continue;
             }

@@ -63,7 +63,7 @@ public partial class PlayerInteractable : MatchNetworkObject, IInteractable, IPr
     // ---- Player/Team for display ----
     public PlayerInteract playerInteract { get; set; }
 
-    public PlayerTeam team { get; private set; } = PlayerTeam.Red;
+    public PlayerTeam team { get; private set; } = PlayerTeam.None;
 
     public int teamInt => (int)team;
 

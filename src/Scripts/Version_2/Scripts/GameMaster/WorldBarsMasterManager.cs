@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.InputSystem;
+using UnityEngine.Pool;
 
 [DefaultExecutionOrder(50)]
 public class WorldBarsMasterManager : MonoBehaviour, IService

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Pool;
 using TorreTo;
 
 [DisallowMultipleComponent]

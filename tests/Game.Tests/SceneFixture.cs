@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using GameHost;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Game.Tests
+{
+    /// <summary>Each test starts from a fresh engine with host/'s scenes registered and its own save folder.</summary>
+    public abstract class SceneTest : IDisposable
+    {
+        protected SceneTest()
+        {
+            Engine.Reset();
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+            Scenes.RegisterAll();
+        }
+
+        protected static void Load(string scene)
+        {
+            Engine.LoadNow(scene);
+            Engine.Step();
+        }
+
+        public void Dispose() => Engine.Reset();
+    }
+}

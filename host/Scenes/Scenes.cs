@@ -6,10 +6,14 @@ namespace GameHost
     public static class Scenes
     {
         public const string Lobby = "Lobby";
+        public const string Mornfall = "Mornfall";
 
+        /// <summary>Makes the game's assets and registers every scene's builder.</summary>
         public static void RegisterAll()
         {
+            GameAssets.Create();
             Engine.RegisterScene(Lobby, LobbyScene.Build);
+            Engine.RegisterScene(Mornfall, MornfallScene.Build);
         }
     }
 }

@@ -1,4 +1,5 @@
 using GameHost;
+using Unity.Netcode;
 using Xunit;
 
 namespace Game.Tests
@@ -9,7 +10,11 @@ namespace Game.Tests
         public void LobbySceneServicesResolveThroughTheLocator()
         {
             Load(Scenes.Lobby);
-            Assert.NotNull(ServiceLocator.I);
+
+            ConfigManager config = ServiceLocator.I.GetService<ConfigManager>();
+            Assert.Same(config, ConfigManager.I);
+            Assert.False(config.IsInDemoMode);
+            Assert.NotNull(NetworkManager.Singleton);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using InteractableObjects;
 using UnityEngine;
 using UnityEngine.Rendering;
 

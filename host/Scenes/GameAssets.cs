@@ -17,6 +17,11 @@ namespace GameHost
             return Current;
         }
 
+        /// <summary>Adds an area's string tables (host/Data/Localization/{area}.json, shipped beside the program).</summary>
+        public static void LoadStrings(string area) =>
+            UnityEngine.Localization.Settings.LocalizationSettings.LoadTables(System.IO.File.ReadAllText(
+                System.IO.Path.Combine(System.AppContext.BaseDirectory, "Data", "Localization", area + ".json")));
+
         /// <summary>A template outside every scene, as a prefab asset is.</summary>
         public static UnityEngine.GameObject Prefab(string name) => Engine.CreatePrefab(name);
     }

@@ -280,7 +280,7 @@ public class PlayerSquadCommander : NetworkBehaviour
     private void RequestSetFollowServerRpc(ServerRpcParams rpcParams = default)
     {
         if (squad == null) return;
-        squad.SetFollow(transform, formationCenterOffset, convertCurrentMembersToFollowers: true);
+        squad.SetFollow(transform, formationCenterOffset, refresh: true);
     }
 
     [ServerRpc]
@@ -447,7 +447,7 @@ public class PlayerSquadCommander : NetworkBehaviour
 
         if (anyAdded)
         {
-            squad.SetFollow(transform, formationCenterOffset, convertCurrentMembersToFollowers: true);
+            squad.SetFollow(transform, formationCenterOffset, refresh: true);
         }
         else
         {

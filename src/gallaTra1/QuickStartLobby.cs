@@ -207,7 +207,7 @@ public class QuickStartLobby : MonoBehaviour, IService
 
         int idx = LocalFactionPrefs.LoadIndex();
         int skin = LocalFactionPrefs.LoadSkinIndex();
-        LocalFactionPrefs.TryGetValidatedSelection(out idx, out skin, autoPersist: true);
+        LocalFactionPrefs.TryGetValidatedSelection(out idx, out skin, persistIfCorrected: true);
 
         transportSelector.ApplyAsHost(nm, factionIndex: idx);
 
@@ -231,7 +231,7 @@ public class QuickStartLobby : MonoBehaviour, IService
             return;
         }
 
-        if (!transportSelector.ApplyAsClient(nm, steamId: hostSteamId, ipAddress: hostIpInput))
+        if (!transportSelector.ApplyAsClient(nm, hostSteamId: hostSteamId, hostIp: hostIpInput))
         {
             return;
         }
@@ -318,7 +318,7 @@ public class QuickStartLobby : MonoBehaviour, IService
         {
             factionIndex = LocalFactionPrefs.LoadIndex();
             skinIndex    = LocalFactionPrefs.LoadSkinIndex();
-            LocalFactionPrefs.TryGetValidatedSelection(out factionIndex, out skinIndex, autoPersist: true);
+            LocalFactionPrefs.TryGetValidatedSelection(out factionIndex, out skinIndex, persistIfCorrected: true);
         }
 
         var manager = NetworkManager.Singleton;

@@ -58,7 +58,7 @@ public static class SteamClientIdMapper
         }
 
         int skinIndex = LocalFactionPrefs.LoadSkinIndex();
-        LocalFactionPrefs.TryGetValidatedSelection(out factionIndex, out skinIndex, autoPersist: true);
+        LocalFactionPrefs.TryGetValidatedSelection(out factionIndex, out skinIndex, persistIfCorrected: true);
 
         byte[] data = new byte[16];
         BitConverter.GetBytes(steamId).CopyTo(data, 0);

@@ -33,7 +33,7 @@ namespace UnityEngine.Localization.Settings
         public List<Locale> Locales { get; } = new List<Locale>();
     }
 
-    // Stand-in control: LoadTables(json) with {"locales":["en",{"code":"ru","name":"Russian"}],"tables":{"Table":{"en":{"Key":"Text {0}"}}}}.
+    // Stand-in control: LoadTables(json) adds the locales and entries of {"locales":["en",{"code":"ru","name":"Russian"}],"tables":{"Table":{"en":{"Key":"Text {0}"}}}}.
     // Cleared on Engine.Reset like the core's resources. The first locale is the project locale: the initial selection and the fallback for entries missing in the selected one.
     public sealed class LocalizationSettings
     {
@@ -64,20 +64,22 @@ namespace UnityEngine.Localization.Settings
 
         public static void LoadTables(string json)
         {
-            Clear();
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
             if (root.TryGetProperty("locales", out var locs))
                 foreach (var l in locs.EnumerateArray())
-                    available.Locales.Add(l.ValueKind == JsonValueKind.String ? new Locale(l.GetString(), null)
-                        : new Locale(l.GetProperty("code").GetString(), l.TryGetProperty("name", out var n) ? n.GetString() : null));
+                {
+                    string code = l.ValueKind == JsonValueKind.String ? l.GetString() : l.GetProperty("code").GetString();
+                    if (available.Locales.Exists(x => x.Identifier.Code == code)) continue;
+                    available.Locales.Add(new Locale(code, l.ValueKind == JsonValueKind.Object && l.TryGetProperty("name", out var n) ? n.GetString() : null));
+                }
             if (root.TryGetProperty("tables", out var tabs))
                 foreach (var t in tabs.EnumerateObject())
                 {
-                    var byLocale = tables[t.Name] = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+                    if (!tables.TryGetValue(t.Name, out var byLocale)) byLocale = tables[t.Name] = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
                     foreach (var l in t.Value.EnumerateObject())
                     {
-                        var entries = byLocale[l.Name] = new Dictionary<string, string>();
+                        if (!byLocale.TryGetValue(l.Name, out var entries)) entries = byLocale[l.Name] = new Dictionary<string, string>();
                         foreach (var e in l.Value.EnumerateObject()) entries[e.Name] = e.Value.GetString();
                     }
                 }

@@ -29,8 +29,13 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
+        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
+        [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [SerializeField] private string m_Text = "";
-        public string text { get => m_Text; set => m_Text = value ?? ""; }
+        [field: SerializeField] public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        [field: SerializeField] public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public string text { get => m_Text; set { string v = value ?? ""; if (v == m_Text) return; m_Text = v; onValueChanged.Invoke(v); } }
+        public void SetTextWithoutNotify(string input) => m_Text = input ?? "";
     }
 
     public class TMP_Dropdown : Selectable

@@ -173,7 +173,7 @@ public class DroneAuraZone : NetworkBehaviour
     {
         if (!IsServer) return;
         if (unit == null) return;
-        BuffService.I.RemoveBuffs(unit, source: this);
+        BuffService.I.RemoveBuffs(unit, sourceFilter: this);
     }
 
     private void DespawnSelf()

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Unity.Collections;
 using UnityEngine;
 using TorreTo;
-using SteamTools.Game;
+using static SteamTools.Game;
 
 public static class LeaderboardStatsUploader
 {

@@ -171,6 +171,17 @@ public partial class PlayerGameDataManager : NetworkBehaviour, IService
         RegisterPlayerUnitRPC(team, unitRefObj);
     }
 
+    [Rpc(SendTo.Everyone)]
+    public void RegisterPlayerUnitRPC(PlayerTeam team, NetworkObjectReference unitRef)
+    {
+        Unit unit = null;
+        if (unitRef.TryGet(out NetworkObject unitObject))
+        {
+            unit = unitObject.GetComponent<Unit>();
+        }
+        ApplyRegisterPlayerUnit(team, unit);
+    }
+
     private void ApplyRegisterPlayerUnit(PlayerTeam team, Unit unit)
     {
         if (unit == null)
@@ -202,9 +213,9 @@ public partial class PlayerGameDataManager : NetworkBehaviour, IService
         if (unit.isPlayerCharacter)
         {
             Transform playerRespawnPoint = I.GetPlayerRespawnPoint(team);
-            if (GetComponent<KinematicCharacterMotor>())
+            if (unit.GetComponent<KinematicCharacterMotor>())
             {
-                GetComponent<KinematicCharacterMotor>().SetPosition(playerRespawnPoint.position, true);
+                unit.GetComponent<KinematicCharacterMotor>().SetPosition(playerRespawnPoint.position, true);
             }
         }
     }
@@ -263,6 +274,12 @@ public partial class PlayerGameDataManager : NetworkBehaviour, IService
         {
             ApplyUnregisterPlayerUnit(targetTeam);
         }
+    }
+
+    [Rpc(SendTo.Everyone)]
+    public void UnregisterPlayerUnitRpc(PlayerTeam team)
+    {
+        ApplyUnregisterPlayerUnit(team);
     }
 
     private void ApplyUnregisterPlayerUnit(PlayerTeam team)
@@ -339,6 +356,12 @@ public partial class PlayerGameDataManager : NetworkBehaviour, IService
         }
 
         SetPlayerSteamNameRpc(team, steamName);
+    }
+
+    [Rpc(SendTo.Everyone)]
+    public void SetPlayerSteamNameRpc(PlayerTeam team, string steamName)
+    {
+        ApplySetPlayerSteamName(team, steamName);
     }
 
     private void ApplySetPlayerSteamName(PlayerTeam team, string steamName)
@@ -420,6 +443,12 @@ public partial class PlayerGameDataManager : NetworkBehaviour, IService
         AddExperienceRPC(team, amount);
     }
 
+    [Rpc(SendTo.Everyone)]
+    public void AddExperienceRPC(PlayerTeam team, int amount)
+    {
+        ApplyAddExperience(team, amount);
+    }
+
     public void AddLevel(PlayerTeam team, int levels = 1)
     {
         if(levels <= 0)
@@ -436,6 +465,12 @@ public partial class PlayerGameDataManager : NetworkBehaviour, IService
 
 
         AddLevelRPC(team, levels);
+    }
+
+    [Rpc(SendTo.Everyone)]
+    public void AddLevelRPC(PlayerTeam team, int levels)
+    {
+        ApplyAddLevel(team, levels);
     }
 
     private void ApplyAddLevel(PlayerTeam team, int levels)

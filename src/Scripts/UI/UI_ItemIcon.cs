@@ -1,4 +1,3 @@
-using SiegeOfSundown.Units;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -32,6 +31,7 @@ public class UIItemIcon : MonoBehaviour
             switch (itemBuffPreset.rarity)
             {
                 case TeamUnitBuffPreset.Rarity.Common:
+                case TeamUnitBuffPreset.Rarity.Uncommon:
                     backgroundImage.color = commonBackgroundColor;
                     break;
                 case TeamUnitBuffPreset.Rarity.Rare:

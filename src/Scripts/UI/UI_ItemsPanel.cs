@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SiegeOfSundown.Units;
 using UnityEngine;
 
 public class UIItemsPanel : MonoBehaviour

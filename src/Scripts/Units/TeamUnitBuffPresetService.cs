@@ -381,6 +381,93 @@ public partial class TeamUnitBuffPresetService : MatchNetworkObject, IService
         RaiseTeamBuffsChanged(PlayerTeam.Player4);
     }
 
+    // Убирает из ожидающих выборов команды один пресет, который пришёл в синхронизируемый список
+    private void CleanOnePendingOnAdd(PlayerTeam team, NetworkListEvent<FixedString64Bytes> change)
+    {
+        if (change.Type != NetworkListEvent<FixedString64Bytes>.EventType.Add) return;
+        if (!_pendingChoices.TryGetValue(team, out var pending)) return;
+
+        string id = change.Value.ToString();
+        for (int i = 0; i < pending.Count; i++)
+        {
+            var p = pending[i];
+            if (p != null && p.SystemId == id)
+            {
+                pending.RemoveAt(i);
+                return;
+            }
+        }
+    }
+
+    // Сервер: новый пресет в списке команды применяется ко всем её подходящим юнитам
+    private void HandleServerListChangeApply(PlayerTeam team, NetworkListEvent<FixedString64Bytes> change)
+    {
+        if (change.Type != NetworkListEvent<FixedString64Bytes>.EventType.Add) return;
+
+        var preset = FindPresetById(change.Value.ToString());
+        if (preset == null) return;
+
+        var rarities = GetRarityList(team);
+        var weaponMods = GetWeaponModsList(team);
+        int i = change.Index;
+        var r = (TeamUnitBuffPreset.Rarity)(i >= 0 && i < rarities.Count ? rarities[i] : 0);
+        string encodedMods = (i >= 0 && i < weaponMods.Count) ? weaponMods[i].ToString() : "";
+        ServerApplyPresetToExistingUnits(team, preset, r, encodedMods);
+    }
+
+    // Квестовые события локальной команды: уровень оружия, уровень буста, собранный артефакт
+    private void NotifyQuestEventOnPresetAdded(PlayerTeam team, NetworkListEvent<FixedString64Bytes> change)
+    {
+        if (change.Type != NetworkListEvent<FixedString64Bytes>.EventType.Add) return;
+        if (PlayerGameDataManager.I == null || team != PlayerGameDataManager.I.localPlayerTeam) return;
+
+        var preset = FindPresetById(change.Value.ToString());
+        if (preset == null || preset.isShrineModifier) return;
+
+        if (preset is ItemBuffPreset)
+        {
+            QuestEventBus.RaiseArtifactCollected(preset.SystemId);
+            return;
+        }
+
+        var selected = GetTeamSelectedBuffs(team);
+        if (preset is TeamUnitWeaponUnlockPreset unlock)
+            QuestEventBus.RaiseWeaponLevelReached(unlock.weaponToUnlock, CountWeaponStacks(selected, unlock.weaponToUnlock));
+        else if (preset is TeamUnitWeaponStatLevelPreset stat)
+            QuestEventBus.RaiseWeaponLevelReached(stat.weaponType, CountWeaponStacks(selected, stat.weaponType));
+
+        if (string.IsNullOrEmpty(preset.SystemId)) return;
+        int level = 0;
+        for (int i = 0; i < selected.Count; i++)
+        {
+            if (selected[i] != null && selected[i].SystemId == preset.SystemId) level++;
+        }
+        QuestEventBus.RaiseBoostLevelReached(preset.SystemId, level);
+    }
+
+    // ==============================================================
+    // 4b. СЕРВЕРНЫЕ RPC
+    // ==============================================================
+    // Бонусные слоты команды: биты 0-1 — оружие, биты 2-3 — пассивки
+    [ServerRpc(RequireOwnership = false)]
+    public void RegisterBonusFlagsServerRpc(PlayerTeam team, byte weaponSlotCount, byte boostSlotCount)
+    {
+        GetBonusFlags(team).Value = (byte)((weaponSlotCount & 0x3) | ((boostSlotCount & 0x3) << 2));
+    }
+
+    // Добавляет пресет в списки команды; рарность и модификаторы оружия ложатся под тем же индексом до id,
+    // чтобы слушатели списка id читали их уже на месте
+    [ServerRpc(RequireOwnership = false)]
+    public void ApplyPresetForTeamServerRpc(PlayerTeam team, string presetId, TeamUnitBuffPreset.Rarity rarity, string encodedWeaponMods)
+    {
+        var preset = FindPresetById(presetId);
+        if (preset == null) return;
+
+        GetRarityList(team).Add((int)rarity);
+        GetWeaponModsList(team).Add(new FixedString64Bytes(encodedWeaponMods ?? string.Empty));
+        GetList(team).Add(new FixedString64Bytes(preset.SystemId));
+    }
+
     // ==============================================================
     // 5. ОБРАБОТКА EVENT'А СОЗДАНИЯ ЮНИТА И КОРУТИНА ОЖИДАНИЯ
     // ==============================================================
@@ -637,6 +724,9 @@ public partial class TeamUnitBuffPresetService : MatchNetworkObject, IService
             if (bd == null || bd.addSecondChances <= 0) continue;
 
             // Removes the item so the second chance is consumed permanently.
+            if (i < rarities.Count) rarities.RemoveAt(i);
+            var weaponMods = GetWeaponModsList(team);
+            if (i < weaponMods.Count) weaponMods.RemoveAt(i);
             list.RemoveAt(i);
             return bd.addSecondChances;
         }
@@ -654,6 +744,10 @@ public partial class TeamUnitBuffPresetService : MatchNetworkObject, IService
             var preset = FindPresetById(id);
             if (preset == null || preset != teamUnitBuffPreset) continue;
 
+            var rarities = GetRarityList(team);
+            if (i < rarities.Count) rarities.RemoveAt(i);
+            var weaponMods = GetWeaponModsList(team);
+            if (i < weaponMods.Count) weaponMods.RemoveAt(i);
             list.RemoveAt(i);
             break;
         }

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Animations;
 
 /// <summary>
 /// Расширенный контроллер анимаций для игрока.

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using TorreTo;
 using Unity.Mathematics;
 using Unity.Netcode;
@@ -181,7 +182,7 @@ public partial class PlayerBuilding : MatchNetworkObject, IUnitModule
         // Initial level upgrade
         if (LevelModule != null)
         {
-            LevelModule.UpgradeLevel(initial: true);
+            LevelModule.UpgradeLevel(increaseBaseLevel: false);
         }
 
         // Request buff selection for the registered team
@@ -213,6 +214,96 @@ public partial class PlayerBuilding : MatchNetworkObject, IUnitModule
         }
 
         RequestPaidBuildingUpgradeServerRpc(team);
+    }
+
+    /// <summary>
+    /// Server: level-up requested by the team (paid at the building's interactable, or a builder upgrade
+    /// with useBaseValue). A builder upgrade on a building waiting at a unique level opens that level's
+    /// unique buffs; otherwise the building gains a level (a paid one also raises the team base level
+    /// and cost) and the team gets another buff pick.
+    /// </summary>
+    [ServerRpc(RequireOwnership = false)]
+    public void RequestPaidBuildingUpgradeServerRpc(PlayerTeam team, bool useBaseValue = false)
+    {
+        if (LevelModule == null)
+        {
+            return;
+        }
+
+        if (useBaseValue && LevelModule.IsUniqueLevelNeedUpgrade())
+        {
+            if (LevelModule.UpgradeUniqueLevel())
+            {
+                EnqueueBuildingBuffSelectionClientRpc(team, houseType.Value, LevelModule.Level);
+            }
+            return;
+        }
+
+        if (!LevelModule.UpgradeLevel(increaseBaseLevel: !useBaseValue))
+        {
+            return;
+        }
+
+        EnqueueBuildingBuffSelectionClientRpc(team, houseType.Value, -1);
+    }
+
+    /// <summary>
+    /// The team's client queues a buff pick from this building: the unique buffs of buildingUniqueLevel
+    /// when it is a unique level, otherwise random presets of the house's BuildingDefinition.
+    /// </summary>
+    [ClientRpc]
+    private void EnqueueBuildingBuffSelectionClientRpc(PlayerTeam team, HouseType type, int buildingUniqueLevel)
+    {
+        if (PlayerGameDataManager.I == null || team != PlayerGameDataManager.I.localPlayerTeam)
+        {
+            return;
+        }
+
+        HouseStatsEntry entry = Database.I != null ? Database.I.HouseStatsDatabase?.GetStats(type) : null;
+        if (entry == null)
+        {
+            return;
+        }
+
+        if (buildingUniqueLevel > 0)
+        {
+            HouseStatsEntry.PresetsByLevel unique = entry.uniqueBuffPresetsByLevels.Find(v => v.Level == buildingUniqueLevel);
+            if (unique != null && unique.Presets.Count > 0)
+            {
+                UIManager.I.randBuffSelectionPanel.EnqueueBuildingSelection(team, unique.Presets, unique.Presets.Count, type, buildingUniqueLevel);
+            }
+            return;
+        }
+
+        int buffsCount = entry.buildingDefinition != null ? entry.buildingDefinition.BuffsPerActivation : 0;
+        EnqueueBuildingBuffSelection(team, type, buffsCount, MinRarity.Value, buildingUniqueLevel);
+    }
+
+    /// <summary>
+    /// The team's client queues a pick of buffsCount random presets of the house's BuildingDefinition
+    /// of at least minRarity.
+    /// </summary>
+    [ClientRpc]
+    public void EnqueueBuildingBuffClientRpc(PlayerTeam team, HouseType type, int buffsCount, TeamUnitBuffPreset.Rarity minRarity)
+    {
+        EnqueueBuildingBuffSelection(team, type, buffsCount, minRarity, 0);
+    }
+
+    private void EnqueueBuildingBuffSelection(PlayerTeam team, HouseType type, int buffsCount, TeamUnitBuffPreset.Rarity minRarity, int buildingUniqueLevel)
+    {
+        if (PlayerGameDataManager.I == null || team != PlayerGameDataManager.I.localPlayerTeam)
+        {
+            return;
+        }
+
+        BuildingDefinition definition = Database.I != null ? Database.I.HouseStatsDatabase?.GetStats(type)?.buildingDefinition : null;
+        if (definition == null || !definition.HasAnyBuffs || buffsCount <= 0)
+        {
+            return;
+        }
+
+        System.Func<IReadOnlyList<TeamUnitBuffPreset>> generator = () => definition.GetRandomBuffPresets(team, buffsCount, minRarity);
+        UIManager.I.randBuffSelectionPanel.EnqueueBuildingSelection(team, generator(), buffsCount, type, buildingUniqueLevel, generator);
     }
 
     private static PlayerTeam ResolveTeamFromClientId(ulong clientId)

@@ -54,6 +54,23 @@ public partial class CursedBell : MatchNetworkObject, IMiniMapEntry
         RequestActivateRpc((PlayerTeam)team);
     }
 
+    // Server: the bell rings once, for every peer.
+    [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
+    private void RequestActivateRpc(PlayerTeam team)
+    {
+        if (activated.Value)
+        {
+            return;
+        }
+
+        activated.Value = true;
+
+        if (interactable != null)
+        {
+            interactable.SetEnabled(false);
+        }
+    }
+
     private void OnActivatedChanged(bool previous, bool current)
     {
         if (current && !previous)

@@ -81,6 +81,30 @@ public partial class GreedShrine : MatchNetworkObject, IMiniMapEntry
         soundPlayer.PlayManualWithEvent(TorreTo.Audio.SoundEvent.GreedShrineFail);
     }
 
+    // Server: each paid use either grants a free chest (at the first, then the second chest point)
+    // or fails (even odds); either way the next use costs a third more.
+    [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
+    private void RequestActivateRpc(PlayerTeam team)
+    {
+        if (_remainingChestGrants.Value <= 0)
+        {
+            return;
+        }
+
+        if (Random.value < 0.5f)
+        {
+            Transform chestPoint = _remainingChestGrants.Value > 1 ? chestSpawnPosition1 : chestSpawnPosition2;
+            GoldChestsManager.I.SpawnChestAt(chestPoint.position, chestPoint.rotation, BuffChest.ChestType.Free);
+            _remainingChestGrants.Value--;
+        }
+        else
+        {
+            _failCount.Value++;
+        }
+
+        IncreaseCost();
+    }
+
     public void ActivateShrine(PlayerTeam team)
     {
         if (!IsServer)

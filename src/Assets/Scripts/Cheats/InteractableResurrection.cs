@@ -35,11 +35,18 @@ public class InteractableResurrection : MatchNetworkObject
         if (_owner)
         {
             PlayerRespawnManager.I.CancelRespawn(_owner);
-            _owner.ServerSendRespawnTimer(0f);
+            _owner.ServerSendRespawnTimer(0f, visible: false);
             _owner.ResurrectPlayerUnitRPC();
         }
 
         _isActivated.Value = true;
+    }
+
+    // The totem belongs to the dead hero of ownerTeam (set by ResurrectionModule on spawn).
+    [Rpc(SendTo.Everyone)]
+    public void SetOwnerTeamClientRpc(PlayerTeam ownerTeam)
+    {
+        _owner = PlayerGameDataManager.I.GetTeamHeroUnit(ownerTeam);
     }
 
     public void OnValueChanged(bool previousValue, bool newValue)

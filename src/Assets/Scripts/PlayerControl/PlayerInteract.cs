@@ -307,7 +307,7 @@ public class PlayerInteract : NetworkBehaviour, IUnitModule
 
             float dist = Vector3.Distance(comp.transform.position, _transform.position);
 
-            if (playerInteractable != null && playerInteractable.Mode == PlayerInteractable.InteractionMode.SimpleHold)
+            if (playerInteractable != null && playerInteractable.Mode == PlayerInteractable.InteractionMode.HoldInRange)
             {
                 simpleHoldAll.Add(playerInteractable);
                 if (dist < nearestSimpleHoldDist)
@@ -507,7 +507,7 @@ public class PlayerInteract : NetworkBehaviour, IUnitModule
         {
             switch (simpleHold.Mode)
             {
-                case PlayerInteractable.InteractionMode.SimpleHold:
+                case PlayerInteractable.InteractionMode.HoldInRange:
                     {
                         if (_simpleHoldTarget != simpleHold)
                         {

@@ -98,7 +98,7 @@ public class UILevelQuestPanel : MonoBehaviour
 
 	private void HandleQuestStepChanged(LevelQuestManager.QuestStep oldStep, LevelQuestManager.QuestStep newStep)
 	{
-		if (newStep == LevelQuestManager.QuestStep.WatchNikola && oldStep != LevelQuestManager.QuestStep.WatchNikola)
+		if (newStep == LevelQuestManager.QuestStep.FindBossLair && oldStep != LevelQuestManager.QuestStep.FindBossLair)
 		{
 			if (_transitionRoutine != null)
 			{

@@ -182,13 +182,13 @@ public class WeaponAuraDefinition : WeaponDefinitionBase
         proj.transform.localPosition = localAuraOffset;
 
         proj.LaunchAura(
-            weapon: this,
-            source: _owner,
-            size: weaponStatsModule.Size,
-            lifetime: lifetime,
-            damage: weaponStatsModule.Damage,
-            isDamageAuthority: IsDamageAuthority,
-            cooldown: weaponStatsModule.Cooldown
+            source: this,
+            ownerUnit: _owner,
+            radius: weaponStatsModule.Size,
+            duration: lifetime,
+            damagePerTick: weaponStatsModule.Damage,
+            applyDamage: IsDamageAuthority,
+            weaponCooldown: weaponStatsModule.Cooldown
         );
 
         if (isInfiniteAura)

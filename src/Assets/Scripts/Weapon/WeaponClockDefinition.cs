@@ -122,16 +122,16 @@ public class WeaponClockDefinition : WeaponDefinitionBase
         clock.transform.SetParent(null, false);
 
         clock.LaunchClock(
-            weapon: this,
-            source: _owner,
+            source: this,
+            owner: _owner,
             size: weaponStatsModule.Size,
             duration: GetClockDuration(),
-            damage: weaponStatsModule.Damage,
-            isDamageAuthority: IsDamageAuthority,
-            cooldown: weaponStatsModule.Cooldown,
+            damagePerTick: weaponStatsModule.Damage,
+            applyDamage: IsDamageAuthority,
+            rotationCooldown: weaponStatsModule.Cooldown,
             followTarget: FollowTarget,
-            viewRoot: _controller != null ? _controller.MeshRoot : null,
-            localOffset: localSpawnOffset
+            meshRootForTilt: _controller != null ? _controller.MeshRoot : null,
+            followOffset: localSpawnOffset
         );
 
         _clientClockInstance = clock;

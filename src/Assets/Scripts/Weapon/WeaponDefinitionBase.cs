@@ -639,4 +639,23 @@ public abstract partial class WeaponDefinitionBase : NetworkBehaviour, IDamageSo
         else
             RequestPredictedDamageServerRpc(target.NetId, result);
     }
+
+    // Server: apply the hit a client predicted (it ran CalculateDamage); the sender's own popup is not repeated.
+    [Rpc(SendTo.Server)]
+    private void RequestPredictedDamageServerRpc(ulong netId, HitResult result, RpcParams rpcParams = default)
+    {
+        var target = Helper.ResolveDamageableById(netId) as SimpleDamageable;
+        if (target == null) return;
+
+        target.ApplyPredictedDamage(result, this, rpcParams.Receive.SenderClientId);
+    }
+
+    [Rpc(SendTo.Server)]
+    private void RequestPredictedDamageWithSourceServerRpc(ulong netId, HitResult result, string sourceName, RpcParams rpcParams = default)
+    {
+        var target = Helper.ResolveDamageableById(netId) as SimpleDamageable;
+        if (target == null) return;
+
+        target.ApplyPredictedDamage(result, new DamageSourceProxy(sourceName, _owner, Team), rpcParams.Receive.SenderClientId);
+    }
 }

@@ -1,4 +1,3 @@
-using TorreTo.Manager;
 using UnityEngine;
 using UnityEngine.UI;
 

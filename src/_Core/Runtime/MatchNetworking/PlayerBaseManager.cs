@@ -89,6 +89,7 @@ public class PlayerBaseManager : MatchNetworkObject, IService
             wallsEnabled.Value = InitialBaseLevel >= buildWallsOnLevel;
             canHideBaseTerritoryAfterGeneration.Value = false;
             PlayerGameDataManager.I.OnPlayerUnitRegistered += OnPlayerUnitRegistered;
+            baseLevel.OnValueChanged += HandleAutoTowerAutoBuild;
         }
 
         activePlayerCount.OnValueChanged += OnActivePlayerCountChanged;
@@ -133,6 +134,7 @@ public class PlayerBaseManager : MatchNetworkObject, IService
         if (IsServer)
         {
             PlayerGameDataManager.I.OnPlayerUnitRegistered -= OnPlayerUnitRegistered;
+            baseLevel.OnValueChanged -= HandleAutoTowerAutoBuild;
         }
     }
 

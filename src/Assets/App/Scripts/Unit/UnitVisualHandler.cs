@@ -145,7 +145,7 @@ public class UnitVisualHandler : NetworkBehaviour
         if (unit == null) { TrySpawnVisual(); yield break; }
 
         float timeout = 1.5f;
-        while (timeout > 0f && unit.Team == Tag.none)
+        while (timeout > 0f && unit.Team == PlayerTeam.Neutral)
         {
             timeout -= Time.deltaTime;
             yield return null;

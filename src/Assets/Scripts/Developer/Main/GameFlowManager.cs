@@ -251,7 +251,7 @@ public class GameFlowManager : NetworkBehaviour, IService
 
         // Звук конца матча
         SoundEventService.I.Play(
-            victoryByCondition ? SoundEvent.RoundWon : SoundEvent.RoundLost);
+            victoryByCondition ? SoundEvent.MatchVictory : SoundEvent.MatchDefeat);
 
         //  Фиксируем логическую паузу.
         GameManager.I.Pause();

@@ -124,6 +124,7 @@ public partial class BuffShrine : MatchNetworkObject, IMiniMapEntry
 
     private void OnActivatedChanged(bool previous, bool current)
     {
+        ApplyActivationState(current, _activatedTeam.Value);
     }
 
     private void ApplyActivationState(bool activated, PlayerTeam team)
@@ -166,6 +167,31 @@ public partial class BuffShrine : MatchNetworkObject, IMiniMapEntry
         
         soundPlayer?.StopManual();
         soundPlayerLoop?.StopManual();
+    }
+
+    [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
+    private void RequestStartHoldSoundRpc(PlayerTeam team)
+    {
+        PlayHoldSoundClientRpc();
+    }
+
+    [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
+    private void RequestStopHoldSoundRpc(PlayerTeam team)
+    {
+        StopHoldSoundClientRpc();
+    }
+
+    // Server: the shrine is activated once, by team.
+    [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
+    private void RequestActivateRpc(PlayerTeam team)
+    {
+        if (_isActivated.Value)
+        {
+            return;
+        }
+
+        _activatedTeam.Value = team;
+        _isActivated.Value = true;
     }
 
     public void PushToMinimap(Vector3 worldPosition, Color iconColor, float size)

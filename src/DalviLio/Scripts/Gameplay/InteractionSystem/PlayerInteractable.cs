@@ -353,6 +353,16 @@ public partial class PlayerInteractable : MatchNetworkObject, IInteractable, IPr
         Unlock(interactor, true);
     }
 
+    // ---- Server: spends the cost of the team and raises onInteractTeam ----
+    [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
+    private void RequestInteractRpc(PlayerTeam interactTeam)
+    {
+        if (cost > 0 && !TrySpendCurrency(interactTeam, cost))
+            return;
+
+        onInteractTeam?.Invoke(interactTeam);
+    }
+
     public void ManualDisable(PlayerInteract interactor)
     {
         _enabled = false;
@@ -471,7 +481,7 @@ public partial class PlayerInteractable : MatchNetworkObject, IInteractable, IPr
         return true;
     }
 
-    public void Unlock(PlayerInteract interactor, bool isSuccess)
+    public void Unlock(PlayerInteract interactor, bool isSuccess = false)
     {
         if (_isLocked && _lockOwner == interactor)
         {

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using SiegeOfSundown.UI;
-using SiegeOfSundown.Units;
 using TorreTo;
 using UnityEngine;
 using UnityEngine.UI;

@@ -624,7 +624,7 @@ public class GameStatsPanel : MonoBehaviour
             var slot = slots[slotIndex];
             if (slot != null)
             {
-                slot.Setup(null, 0);
+                slot.Setup((Sprite)null, 0);
             }
 
             slotIndex++;
@@ -643,7 +643,7 @@ public class GameStatsPanel : MonoBehaviour
             var slot = slots[i];
             if (slot != null)
             {
-                slot.Setup(null, 0);
+                slot.Setup((Sprite)null, 0);
             }
         }
     }

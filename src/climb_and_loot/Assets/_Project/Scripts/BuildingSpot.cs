@@ -164,7 +164,7 @@ public partial class BuildingSpot : MatchNetworkObject
             // Только сервер должен писать NetworkVariable<Cost> — авторитативный writer.
             // Клиенты получают обновления через network sync.
             if (IsServer)
-                _interactable.SetCost(pbm.GetCurrentUpgradeCost(team.Value));
+                _interactable.SetCost(pbm.GetCurrentBaseUpgradeCost(team.Value));
         }
 
         // Спавн дома, когда layout и interactable уже готовы.
@@ -237,6 +237,37 @@ public partial class BuildingSpot : MatchNetworkObject
             return;
 
         InteractServerRpc(playerTeam);
+    }
+
+    // ---- Server: a player of playerTeam used the spot; its client opens the build panel ----
+    [ServerRpc(RequireOwnership = false)]
+    void InteractServerRpc(PlayerTeam playerTeam)
+    {
+        if (isBuilt.Value || _layoutInactive)
+            return;
+
+        ShowBuildingPanelClientRpc(playerTeam);
+    }
+
+    [ClientRpc]
+    void ShowBuildingPanelClientRpc(PlayerTeam playerTeam)
+    {
+        if (playerTeam != PlayerGameDataManager.I.localPlayerTeam)
+            return;
+
+        UIBuildingPanel.I.SetTarget(this);
+    }
+
+    [ServerRpc(RequireOwnership = false)]
+    void RequestBuildServerRpc(PlayerTeam playerTeam, HouseType houseType)
+    {
+        TrySpawnHouseServer(playerTeam, houseType);
+    }
+
+    [ServerRpc(RequireOwnership = false)]
+    void RequestSetTeamServerRpc(PlayerTeam newTeam)
+    {
+        team.Value = newTeam;
     }
 
     public void Build()

@@ -113,7 +113,7 @@ public abstract class CollectibleItemBase : NetworkBehaviour
     {
         return unit != null
                && unit.isPlayerCharacter
-               && unit.Team != ETeam.Invalid
+               && unit.Team != PlayerTeam.None
                && !unit.IsDead;
     }
 

@@ -55,7 +55,7 @@ public class BossLairFounder : MonoBehaviour
         {
             minimapIcon.enabled = false;
         }
-        else if (newStep == LevelQuestManager.QuestStep.Complete)
+        else if (newStep == LevelQuestManager.QuestStep.Completed)
         {
             minimapIcon.enabled = false;
         }

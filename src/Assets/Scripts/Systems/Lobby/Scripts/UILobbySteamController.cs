@@ -581,7 +581,7 @@ public class UILobbySteamController : MonoBehaviour, IService
 
         int factionIndex = LocalFactionPrefs.LoadIndex();
         int skinIndex    = LocalFactionPrefs.LoadSkinIndex();
-        LocalFactionPrefs.TryGetValidatedSelection(out factionIndex, out skinIndex, alignLobbyMemberData: true);
+        LocalFactionPrefs.TryGetValidatedSelection(out factionIndex, out skinIndex, persistIfCorrected: true);
         return factionIndex;
     }
 

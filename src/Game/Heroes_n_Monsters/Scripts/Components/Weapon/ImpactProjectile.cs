@@ -237,7 +237,7 @@ public class ImpactProjectile : WeaponProjectile
             return;
         WeaponAuraProjectile proj = GameObjectSpawner.I.SpawnObject(AuraProjectile.gameObject, auraPos, Quaternion.identity).GetComponent<WeaponAuraProjectile>();
         proj.transform.SetParent(transform, true);
-        proj.LaunchAura(sourceWeapon, _owner, _size, _effectDuration, _damage);
+        proj.LaunchAura(sourceWeapon, _owner, _size, _effectDuration, _damage, _applyDamage);
     }
     
     private void Impact(IDamageable damageable)

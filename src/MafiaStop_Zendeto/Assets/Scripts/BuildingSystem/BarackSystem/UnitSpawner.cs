@@ -68,8 +68,8 @@ public class UnitSpawner : NetworkBehaviour, IUnitModule, IProductionProgress
             if (IsServer)
             {
                 if (!_isTraining) return 0f;
-                float remaining = Mathf.Max(0f, _trainingFinishTime - GetSessionTime());
-                return Mathf.Clamp01(1f - remaining / Mathf.Max(0.0001f, trainingTime));
+                float remainingTime = Mathf.Max(0f, _trainingFinishTime - GetSessionTime());
+                return Mathf.Clamp01(1f - remainingTime / Mathf.Max(0.0001f, trainingTime));
             }
 
             if (!_isTrainingNV.Value) return 0f;
@@ -327,6 +327,10 @@ public class UnitSpawner : NetworkBehaviour, IUnitModule, IProductionProgress
                 if (assignToPlayerSquadInsteadOfRally)
                 {
                     AssignUnitToPlayerSquad(unit);
+                }
+                else if (sendToRallyPoint)
+                {
+                    SendUnitToRally(unit);
                 }
             }
         );

@@ -248,10 +248,10 @@ public class UnitWeaponDefinition : WeaponDefinitionBase
                 arcHeight,
                 duration,
                 onHit: hit => InvokeAttackPerformed(hit),
-                impactVFX: true,
-                projectileScale: weaponStatsModule.Size,
-                projectileRange: weaponStatsModule.Range,
-                gfxLifetime: effectDuration
+                applyDamage: true,
+                size: weaponStatsModule.Size,
+                range: weaponStatsModule.Range,
+                effectDuration: effectDuration
             );
         }
         else if (IsClient)
@@ -266,10 +266,10 @@ public class UnitWeaponDefinition : WeaponDefinitionBase
                 arcHeight,
                 duration,
                 onHit: null,
-                impactVFX: false,
-                projectileScale: weaponStatsModule.Size,
-                projectileRange: weaponStatsModule.Range,
-                gfxLifetime: effectDuration
+                applyDamage: false,
+                size: weaponStatsModule.Size,
+                range: weaponStatsModule.Range,
+                effectDuration: effectDuration
             );
         }
     }

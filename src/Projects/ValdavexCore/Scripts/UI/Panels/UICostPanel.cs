@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using Network;
 using Unity.Netcode;
 using Unity.Collections;
 using UnityEngine;

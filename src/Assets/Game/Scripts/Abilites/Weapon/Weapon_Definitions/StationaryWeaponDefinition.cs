@@ -119,7 +119,7 @@ public class StationaryWeaponDefinition : WeaponDefinitionBase
 				stationaryProjectilePrefab.gameObject,
 				spawnParentTransform.position,
 				spawnParentTransform.rotation,
-				autoSpawnOnNetworkOnServer: true
+				true
 			).GetComponent<WeaponProjectileDamageZone>();
 			projectile.transform.SetParent(spawnParentTransform, worldPositionStays: true);
 			projectile.transform.localPosition = Vector3.zero;
@@ -130,7 +130,7 @@ public class StationaryWeaponDefinition : WeaponDefinitionBase
 				stationaryProjectilePrefab.gameObject,
 				startPos,
 				Quaternion.identity,
-				autoSpawnOnNetworkOnServer: true
+				true
 			).GetComponent<WeaponProjectileDamageZone>();
 		}
 
@@ -156,7 +156,7 @@ public class StationaryWeaponDefinition : WeaponDefinitionBase
 				stationaryProjectilePrefab.gameObject,
 				spawnParentTransform.position,
 				spawnParentTransform.rotation,
-				autoSpawnOnNetworkOnServer: true
+				true
 			).GetComponent<WeaponProjectileDamageZone>();
 			projectile.transform.SetParent(spawnParentTransform, worldPositionStays: true);
 			projectile.transform.localPosition = Vector3.zero;
@@ -167,7 +167,7 @@ public class StationaryWeaponDefinition : WeaponDefinitionBase
 				stationaryProjectilePrefab.gameObject,
 				startPos,
 				Quaternion.identity,
-				autoSpawnOnNetworkOnServer: true
+				true
 			).GetComponent<WeaponProjectileDamageZone>();
 		}
 

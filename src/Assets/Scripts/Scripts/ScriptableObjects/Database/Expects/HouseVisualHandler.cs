@@ -134,7 +134,7 @@ public class HouseVisualHandler : NetworkBehaviour
 
         UpdateColliderFromVisual(visualTransform);
 
-        GameObject barracksSoldierPrefab = null;
+        Unit barracksSoldierPrefab = null;
         if (Database.I != null && Database.I.HousePrefabsDatabase != null)
         {
             var (projectilePrefab, projectileSpeed, burstInterval) = Database.I.HousePrefabsDatabase.GetProjectileSettings(houseType.Value, faction);

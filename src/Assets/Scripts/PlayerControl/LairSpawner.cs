@@ -1,0 +1,14 @@
+using Unity.Netcode;
+
+/// <summary>
+/// A lair the hero activates by holding its zone. When the hero leaves the zone, PlayerInteract cancels the
+/// hold locally (ILairSpawnProgress) and tells the server with EndHoldRPC, which cancels it there too.
+/// </summary>
+public class LairSpawner : NetworkBehaviour
+{
+    [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
+    public void EndHoldRPC()
+    {
+        (this as ILairSpawnProgress)?.CancelHold();
+    }
+}

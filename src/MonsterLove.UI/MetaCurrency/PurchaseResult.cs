@@ -1,0 +1,9 @@
+/// <summary>
+/// Outcome of MetaCurrencyService.CheckCanPurchase / RequestPurchase.
+/// </summary>
+public enum PurchaseResult
+{
+    Success,
+    NotEnoughCurrency,
+    AlreadyOwned
+}

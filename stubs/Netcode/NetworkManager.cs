@@ -149,6 +149,20 @@ namespace Unity.Netcode
             Engine.Call(() => OnClientDisconnectCallback?.Invoke(clientId));
         }
 
+        /// <summary>Stand-in control: a server RPC sent by an in-process client (whose own game code does not run here)
+        /// arrives at the server's instance: the named RPC method runs with the sender filled in its ServerRpcParams/RpcParams.</summary>
+        public void ReceiveServerRpc(ulong senderClientId, NetworkBehaviour target, string rpc, params object[] args)
+        {
+            System.Reflection.MethodInfo m = target.GetType().GetMethod(rpc, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            System.Reflection.ParameterInfo[] ps = m.GetParameters();
+            object[] values = new object[ps.Length];
+            for (int i = 0, a = 0; i < ps.Length; i++)
+                values[i] = ps[i].ParameterType == typeof(ServerRpcParams) ? new ServerRpcParams { Receive = { SenderClientId = senderClientId } }
+                    : ps[i].ParameterType == typeof(RpcParams) ? new RpcParams { Receive = { SenderClientId = senderClientId } }
+                    : a < args.Length ? args[a++] : ps[i].DefaultValue;
+            Engine.Call(() => m.Invoke(target, values));
+        }
+
         public void Shutdown()
         {
             if (!IsListening || shuttingDown) return;

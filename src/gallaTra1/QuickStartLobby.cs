@@ -307,14 +307,14 @@ public class QuickStartLobby : MonoBehaviour, IService
             return;
         }
 
-        int factionIndex;
-        int skinIndex;
+        int factionIndex = -1;
+        int skinIndex = -1;
         if (IsSteamMode)
         {
             factionIndex = SteamClientIdMapper.GetPendingFaction(clientId);
             skinIndex    = SteamClientIdMapper.GetPendingSkin(clientId);
         }
-        else
+        else if (clientId == NetworkManager.Singleton.LocalClientId)
         {
             factionIndex = LocalFactionPrefs.LoadIndex();
             skinIndex    = LocalFactionPrefs.LoadSkinIndex();

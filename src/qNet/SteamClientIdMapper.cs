@@ -52,13 +52,14 @@ public static class SteamClientIdMapper
 
         ulong steamId = SteamUser.GetSteamID().m_SteamID;
 
+        int savedFactionIndex = LocalFactionPrefs.LoadIndex();
+        int skinIndex = LocalFactionPrefs.LoadSkinIndex();
+        LocalFactionPrefs.TryGetValidatedSelection(out savedFactionIndex, out skinIndex, persistIfCorrected: true);
+
         if (factionIndex < 0)
         {
-            factionIndex = LocalFactionPrefs.LoadIndex();
+            factionIndex = savedFactionIndex;
         }
-
-        int skinIndex = LocalFactionPrefs.LoadSkinIndex();
-        LocalFactionPrefs.TryGetValidatedSelection(out factionIndex, out skinIndex, persistIfCorrected: true);
 
         byte[] data = new byte[16];
         BitConverter.GetBytes(steamId).CopyTo(data, 0);

@@ -90,9 +90,10 @@ namespace Unity.Netcode
                 ConnectionApprovalResponse response = Approve(ServerClientId, NetworkConfig.ConnectionData);
                 if (!response.Approved) Debug.LogWarning("[Netcode] You cannot decline the host connection. The connection was automatically approved.");
                 AddClient(ServerClientId, response);
-                Engine.Call(() => OnClientConnectedCallback?.Invoke(ServerClientId));
             }
             SpawnManager.SpawnSceneObjects(null);
+            // As in NGO, the host's own connection is announced after the in-scene objects have spawned.
+            if (client) Engine.Call(() => OnClientConnectedCallback?.Invoke(ServerClientId));
             return true;
         }
 

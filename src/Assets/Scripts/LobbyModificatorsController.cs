@@ -94,6 +94,9 @@ public class LobbyModificatorsController : MonoBehaviour
 
     public void InitializeAndGenerate()
     {
+        GenerateGrid();
+        _initialized = true;
+        UpdateVisualStateFromLobby();
     }
 
     /// <summary>

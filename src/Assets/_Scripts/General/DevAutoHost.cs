@@ -40,6 +40,12 @@ public class DevAutoHost : MonoBehaviour
     {
         Scene activeScene = SceneManager.GetActiveScene();
 
+        if (!ShouldRun())
+        {
+            Destroy(this);
+            return;
+        }
+
         // BOOT-РЕДИРЕКТ
         // Если мы не в главной сцене и это первый запуск -> загружаем главную сцену
         if (!bootRedirectDone && !string.IsNullOrWhiteSpace(mainMenuSceneName) && activeScene.name != mainMenuSceneName)

@@ -108,10 +108,10 @@ public class HeroInfoPanel : MonoBehaviour
             var stats = faction.heroPrefab.GetComponent<StatsModule>();
             if (stats != null)
             {
-                health = Mathf.RoundToInt(stats.MaxHealth);
-                damage = Mathf.RoundToInt(stats.Damage);
-                armor = Mathf.RoundToInt(stats.DamageReduction * 100);
-                speed = Mathf.RoundToInt(stats.MovementSpeed);
+                health = Mathf.RoundToInt(stats.GetStatBaseValue(StatType.Health));
+                damage = Mathf.RoundToInt(stats.GetStatBaseValue(StatType.OwnDamage));
+                armor = Mathf.RoundToInt(stats.GetStatBaseValue(StatType.DamageReduction) * 100);
+                speed = Mathf.RoundToInt(stats.GetStatBaseValue(StatType.MovementSpeed));
             }
         }
 

@@ -553,7 +553,7 @@ public class UILobbySteamController : MonoBehaviour, IService
                 var fd = FactionManager.I?.GetFactionByName(p.FactionId);
                 if (fd == null) continue;
                 int skinIdx = lfm.GetSkinIndex(p.ClientId);
-                var skins = fd.GetUnlockedSkins(LocalUnlockRepository.I);
+                var skins = fd.GetAllSkins();
                 string skinId = skinIdx >= 0 && skinIdx < skins.Count ? skins[skinIdx].skinId : null;
                 if (!string.IsNullOrEmpty(skinId)) p.SkinId = skinId;
             }

@@ -1,0 +1,154 @@
+using System.Collections.Generic;
+using Heathen.SteamworksIntegration;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.Localization;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+
+namespace GameHost
+{
+    // Lobby choices: factions and skins, the hand-off to the match, maps, hover panels and lobby modifiers.
+    public sealed partial class GameAssets
+    {
+        /// <summary>The second playable faction "ranger" (same hero template as "knight").</summary>
+        public FactionDefinition Ranger { get; private set; }
+        public MapDatabase Maps { get; private set; }
+        /// <summary>The lobby modifier grid's presets (ModificatorsDatabase, also TeamUnitBuffPresetService's regular pool).</summary>
+        public ModificatorsDatabase LobbyModificators { get; private set; }
+        /// <summary>LobbyHeroSelectionGrid.factionButtonTemplate.</summary>
+        public GameObject FactionButton { get; private set; }
+        public GameObject AbilityItem { get; private set; }
+        public GameObject ModificatorItem { get; private set; }
+
+        partial void CreateLobbyChoices()
+        {
+            LoadStrings("lobby-choices");
+
+            Ranger = Engine.CreateAsset<FactionDefinition>("Faction_ranger", f =>
+            {
+                f.factionId = "ranger";
+                f.heroPrefab = Hero;
+                f.SetField("heroVisualPrefab", HeroVisual);
+            });
+            Factions.factions.Add(Ranger);
+            foreach (FactionDefinition faction in Factions.factions)
+            {
+                string id = faction.factionId;
+                faction.icon = new Sprite { name = "Icon_" + id };
+                faction.SetField("heroName", new LocalizedString("Valdavex_lore", "faction_name_" + id))
+                    .SetField("heroDescription", new LocalizedString("Valdavex_lore", "faction_description_" + id));
+                faction.defaultSkin = Engine.CreateAsset<FactionSkinDefinition>("Skin_" + id, s => { s.skinId = id; s.defaultSkin = true; });
+                faction.alternateSkins.Add(Engine.CreateAsset<FactionSkinDefinition>("Skin_" + id + "_winter", s =>
+                {
+                    s.skinId = id + "_winter";
+                    s.heroVisualPrefab = HeroVisual;
+                }));
+            }
+            Faction.primaryAbility = Engine.CreateAsset<ConeSlashAbilityDefinition>("Ability_Cleave", a =>
+            {
+                a.displayName = "Cleave";
+                a.description = "Slashes everything in front of the hero.";
+                a.icon = new Sprite { name = "Icon_Cleave" };
+            });
+
+            MapData mornfall = Engine.CreateAsset<MapData>("Map_Mornfall", m => m.SetField("mapId", "Mornfall")
+                .SetField("mapName", "Mornfall").SetField("mapImage", new Sprite { name = "Map_Mornfall" }));
+            Maps = Engine.CreateAsset<MapDatabase>("MapDatabase", d => d.SetField("maps", new[] { mornfall }));
+
+            LobbyModificators = Engine.CreateAsset<ModificatorsDatabase>("ModificatorsDatabase", d =>
+            {
+                foreach (string name in new[] { "Sharpened Blades", "Iron Skin" })
+                    d.presets.Add(Engine.CreateAsset<TeamUnitBuffPreset>(name.Replace(" ", ""), p =>
+                    {
+                        p.displayName = name;
+                        p.icon = new Sprite { name = "Icon_" + name };
+                    }));
+            });
+
+            FactionButton = Prefab("FactionButton");
+            FactionButton.AddComponent<RectTransform>();
+            FactionButton.AddComponent<LobbyHeroItemUI>().SetField("selectableButton", FactionButton.AddComponent<Button>())
+                .SetField("iconImage", FactionButton.AddComponent<Image>())
+                .SetField("nameText", FactionButton.AddComponent<TextMeshProUGUI>())
+                .SetField("localSelectedMark", Engine.CreatePrefab("Local", FactionButton.transform))
+                .SetField("secondSelectedMark", Engine.CreatePrefab("Second", FactionButton.transform))
+                .SetField("thirdSelectedMark", Engine.CreatePrefab("Third", FactionButton.transform))
+                .SetField("fourthSelectedMark", Engine.CreatePrefab("Fourth", FactionButton.transform));
+            FactionButton.AddComponent<UIFactionHover>();
+
+            AbilityItem = Prefab("AbilityItem");
+            AbilityItem.AddComponent<HeroAbilityItem>().SetField("nameText", AbilityItem.AddComponent<TextMeshProUGUI>());
+
+            ModificatorItem = Prefab("ModificatorItem");
+            ModificatorItem.AddComponent<UILobbyModificator>().SetField("icon", ModificatorItem.AddComponent<Image>())
+                .SetField("label", ModificatorItem.AddComponent<TextMeshProUGUI>()).SetField("button", ModificatorItem.AddComponent<Button>());
+        }
+    }
+
+    public static partial class LobbyScene
+    {
+        static partial void BuildLobbyChoices(SceneContext ctx)
+        {
+            ctx.Find<Database>().SetField("mapDatabase", ctx.Assets.Maps);
+            GameObject factions = ctx.Place("FactionManager");
+            factions.AddComponent<NetworkObject>();
+            factions.AddComponent<FactionManager>().SetField("factionsAsset", ctx.Assets.Factions).SetField("_sessionData", ctx.Assets.SessionData);
+            ctx.Place<LobbySceneSelector>().SetField("selectedMapId", "Mornfall");
+
+            Transform lobbyUi = ctx.Find<UILobbyWindow>().transform;
+            Transform heroesPanel = lobbyUi.Find("HeroesPanel/Content");
+
+            // Faction grid, skin buttons and the hero panel shown on hover.
+            Transform grid = ctx.Place("FactionGrid", heroesPanel).transform;
+            grid.gameObject.AddComponent<LobbyHeroSelectionGrid>().SetField("factionButtonsContainer", grid)
+                .SetField("factionButtonTemplate", ctx.Assets.FactionButton.GetComponent<LobbyHeroItemUI>());
+            GameObject skins = ctx.Place("SkinSelector", heroesPanel);
+            skins.AddComponent<LobbySkinSelector>().SetField("previousSkinButton", MakeButton("PreviousSkin", skins.transform))
+                .SetField("nextSkinButton", MakeButton("NextSkin", skins.transform));
+            GameObject info = ctx.Place("HeroInfoPanel", heroesPanel);
+            info.SetActive(false);
+            info.AddComponent<HeroInfoPanel>().SetField("heroNameText", Text(info, "Name")).SetField("heroIconImage", info.AddComponent<Image>())
+                .SetField("descriptionText", Text(info, "Description")).SetField("hpText", Text(info, "HP"))
+                .SetField("damageText", Text(info, "Damage")).SetField("armorText", Text(info, "Armor")).SetField("speedText", Text(info, "Speed"))
+                .SetField("abilityItemPrefab", ctx.Assets.AbilityItem.GetComponent<HeroAbilityItem>())
+                .SetField("abilitiesContainer", ctx.Place("Abilities", info.transform).transform);
+
+            // Character models shown for the local member's faction, and faction icons on the ready-state slots.
+            GameObject models = ctx.Place("CharacterModels", heroesPanel);
+            var characterModels = new List<LobbyCharacterSelection.FactionCharacterModel>();
+            foreach (FactionDefinition faction in ctx.Assets.Factions.factions)
+                characterModels.Add(new LobbyCharacterSelection.FactionCharacterModel { faction = faction, characterModel = ctx.Place(faction.factionId, models.transform) });
+            models.AddComponent<LobbyCharacterSelection>().SetField("factionCharacterModels", characterModels)
+                .SetField("steamLobbyData", ctx.Find<UILobbySteamController>().steamLobbyData);
+            foreach (SteamUserData user in lobbyUi.GetComponentsInChildren<SteamUserData>(true))
+                user.gameObject.AddComponent<LobbyFactionIcon>().image = ctx.Place("FactionIcon", user.transform).AddComponent<Image>();
+
+            // Map selector.
+            GameObject map = ctx.Place("MapSelection", lobbyUi);
+            map.AddComponent<UIMapSelection>().SetField("currentMapImage", map.AddComponent<Image>()).SetField("currentMapName", Text(map, "MapName"))
+                .SetField("nextMapButton", MakeButton("NextMap", map.transform)).SetField("previousMapButton", MakeButton("PreviousMap", map.transform));
+
+            // Lobby modifiers: the services' lobby, the preset catalog, the grid with its counter and the info panel.
+            ctx.Place<LobbyManager>();
+            ctx.Place<TeamUnitBuffPresetService>().SetField("modificatorsDatabase", ctx.Assets.LobbyModificators);
+            Transform modsPanel = lobbyUi.Find("ModsPanel/Content");
+            GameObject modInfo = ctx.Place("ModificatorInfoPanel", modsPanel);
+            ModificatorInfoPanel modInfoPanel = modInfo.AddComponent<ModificatorInfoPanel>().SetField("_titleText", Text(modInfo, "Title"))
+                .SetField("_descriptionText", Text(modInfo, "Description"));
+            GameObject modGrid = ctx.Place("ModificatorsGrid", modsPanel);
+            modGrid.AddComponent<LobbyModificatorsController>().SetField("_gridContainer", modGrid.transform)
+                .SetField("_gridItemTemplate", ctx.Assets.ModificatorItem.GetComponent<UILobbyModificator>())
+                .SetField("_counterText", Text(modGrid, "Counter")).SetField("_database", ctx.Assets.LobbyModificators).SetField("_infoPanel", modInfoPanel);
+        }
+
+        private static TextMeshProUGUI Text(GameObject parent, string name) => new GameObject(name).AddTo(parent).AddComponent<TextMeshProUGUI>();
+
+        private static GameObject AddTo(this GameObject child, GameObject parent)
+        {
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+    }
+}

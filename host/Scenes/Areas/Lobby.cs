@@ -170,7 +170,7 @@ namespace GameHost
                 rows.Add(entry);
                 entries.Add(row.AddComponent<LobbySelectableEntry>().SetField("lobbySelectionEntry", entry));
             }
-            UILobbySelector selector2 = list.AddComponent<UILobbySelector>().SetField("lobbySelectionEntries", rows).SetField("steamLobbyJoin", join);
+            UILobbySelector selector2 = ctx.Place<UILobbySelector>("LobbySelector").SetField("lobbySelectionEntries", rows).SetField("steamLobbyJoin", join);
             list.AddComponent<UILobbySubWindow>().SetField("entries", entries);
             MakeButton("Join", list.transform).onClick.AddListener(selector2.RequestJoinCurrentLobby);
 

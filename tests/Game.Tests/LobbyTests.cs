@@ -1,0 +1,234 @@
+using System;
+using System.Linq;
+using GameHost;
+using Heathen.SteamworksIntegration;
+using Heathen.SteamworksIntegration.StandIn;
+using Netcode.Transports;
+using TMPro;
+using Unity.Cinemachine;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.Localization.Settings;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class LobbyTests : SceneTest
+    {
+        // The program's start: the game's static resets ([RuntimeInitializeOnLoadMethod]) run, as in Program.Main.
+        public LobbyTests() => Engine.Boot(typeof(ServiceLocator).Assembly);
+
+        internal static GameObject Obj(string name) => Resources.FindObjectsOfTypeAll<Transform>().First(t => t.name == name).gameObject;
+        internal static void Click(string button) => Obj(button).GetComponent<Button>().onClick.Invoke();
+        internal static byte[] Payload(ulong steamId, int faction, int skin) =>
+            BitConverter.GetBytes(steamId).Concat(BitConverter.GetBytes(faction)).Concat(BitConverter.GetBytes(skin)).ToArray();
+
+        /// <summary>Loads the Lobby, waits for the title gate and dismisses it with a key, as a player does.</summary>
+        internal static void PassTitle()
+        {
+            Load(Scenes.Lobby);
+            for (int i = 0; i < 10 && !UIAnyKeyPanel.I.IsWaitingForKey; i++) Engine.Step();
+            Keyboard.current.Press(Key.Space);
+            Engine.Step();
+            Keyboard.current.Release(Key.Space);
+            Engine.Step();
+        }
+
+        [Fact]
+        public void TitleGateWaitsForSteamAndFontsThenAKeyOpensTheGame()
+        {
+            Load(Scenes.Lobby);
+            Assert.False(Obj("PressAnyKey").activeSelf);
+            Engine.RunFrames(5);
+            Assert.True(UIAnyKeyPanel.I.IsWaitingForKey && Obj("PressAnyKey").activeSelf);
+
+            Keyboard.current.Press(Key.Space);
+            Engine.Step();
+            Assert.False(Obj("PressAnyKey").activeSelf);
+            Assert.True(Obj("PlayerCamera").activeSelf);
+            Assert.False(Obj("TitleCamera").activeSelf);
+            Assert.Equal(1f, Obj("MainGUI").GetComponent<CanvasGroup>().alpha);
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+            Engine.RunFrames(110);
+            Assert.True(Obj("TutorialWindow").activeSelf);
+            Assert.False(Obj("Logo").activeSelf);
+            Assert.Equal(0, PlayerPrefs.GetInt("FirstLaunch", 1));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void LanguageDropdownSelectsTheLocaleSavesItAndPutsItsCjkFontsFirst()
+        {
+            Load(Scenes.Lobby);
+            Engine.RunFrames(5);
+            TMP_Dropdown dropdown = Obj("LanguageDropdown").GetComponent<TMP_Dropdown>();
+            Assert.Equal("en", LocalizationSettings.SelectedLocale.Identifier.Code);
+
+            dropdown.value = 1;
+            Engine.Step();
+            Assert.Equal("ja", LocalizationSettings.SelectedLocale.Identifier.Code);
+            Assert.Equal("ja", PlayerPrefs.GetString("Lobby.LocalePrefix"));
+            Assert.Equal("NotoSansCJK-JP-Static", GameAssets.Current.UiFont.fallbackFontAssetTable[0].name);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void SavedLocaleIsSelectedAtStart()
+        {
+            PlayerPrefs.SetString("Lobby.LocalePrefix", "ja");
+            Load(Scenes.Lobby);
+            Engine.Step();
+            Assert.Equal("ja", LocalizationSettings.SelectedLocale.Identifier.Code);
+            Assert.Equal(1, Obj("LanguageDropdown").GetComponent<TMP_Dropdown>().value);
+        }
+
+        [Fact]
+        public void PlayerNameKeepsTwentyAllowedCharactersSavesAndSendsItToTheLobby()
+        {
+            Load(Scenes.Lobby);
+            LobbyManager.Instance.Authenticate("Player");
+            LobbyManager.Instance.CreateLobby("Room", 2, false, LobbyManager.GameMode.Coop);
+            TMP_InputField input = Obj("NameInput").GetComponent<TMP_InputField>();
+
+            input.text = "Sir Lancelot!_of_the_Lake";
+            input.onEndEdit.Invoke(input.text);
+            Assert.Equal("SirLancelot_of_the_L", input.text);
+            Assert.Equal("SirLancelot_of_the_L", PlayerPrefs.GetString("PlayerName_Runtime"));
+            Assert.Equal("SirLancelot_of_the_L", LobbyManager.Instance.GetJoinedLobby().Players[0].Data["PlayerName"].Value);
+        }
+
+        [Fact]
+        public void MenuOpensTheLobbyWindowFreesTheCursorSwitchesPanelsAndOpensTheStore()
+        {
+            PassTitle();
+            Click("Play");
+            Engine.Step();
+            Assert.True(Obj("LobbyWindow").activeSelf);
+            Assert.False(Obj("MainMenu").activeSelf);
+            Assert.True(PlayerInputModule.IsFullyBlocked);
+            Assert.Equal(CursorLockMode.None, Cursor.lockState);
+
+            Obj("ModsTab").GetComponent<LobbyWindowClick>().OnPointerDown(new PointerEventData(EventSystem.current));
+            Assert.True(Obj("ModsPanel").transform.Find("Content").gameObject.activeSelf);
+            Assert.False(Obj("HeroesPanel").transform.Find("Content").gameObject.activeSelf);
+
+            Click("StoreLink");
+            Assert.Equal("https://store.steampowered.com/app/480/", Application.lastOpenedURL);
+            Obj("LobbyWindow").SetActive(false);
+            Assert.False(PlayerInputModule.IsFullyBlocked);
+            Click("Quit");
+            Assert.True(Engine.QuitRequested);
+        }
+
+        [Fact]
+        public void SceneStartHostsOverSteamAndEveryConnectingClientGetsALobbyPlayerTeamAndNamePlate()
+        {
+            Load(Scenes.Lobby);
+            NetworkManager nm = NetworkManager.Singleton;
+            Assert.True(nm.IsHost);
+            Assert.IsType<SteamNetworkingSocketsTransport>(nm.NetworkConfig.NetworkTransport);
+
+            SteamStandIn.User(76561198000000002UL, "Guest");
+            ulong guest = nm.ConnectClient(Payload(76561198000000002UL, 1, 1));
+            Engine.Step();
+            LobbyPlayerFactionData data = LobbyFactionManager.I.PlayerFactions.First(p => p.ClientId == guest);
+            Assert.Equal((1, 1, "Guest"), (data.FactionIndex, data.SkinIndex, data.SteamName.ToString()));
+            Assert.Equal(PlayerTeam.Player2, PlayerTeamResolver.ResolveTeam(nm, guest));
+            Assert.Equal(Obj("LobbySpawnPoint2").transform.position, nm.SpawnManager.SpawnedObjects[data.NetworkObjectId].transform.position);
+            PlayerNamePanel plate = UnityEngine.Object.FindObjectsByType<PlayerNamePanel>(FindObjectsSortMode.None).Single();
+            Assert.Equal("Guest", plate.GetComponent<TextMeshProUGUI>().text);
+
+            nm.DisconnectClient(guest);
+            Engine.Step();
+            Assert.Single(LobbyFactionManager.I.PlayerFactions);
+            Assert.Empty(UnityEngine.Object.FindObjectsByType<PlayerNamePanel>(FindObjectsSortMode.None));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void CreatingASteamLobbyNamesItAndRestartsTheNetworkAsItsHost()
+        {
+            PassTitle();
+            Click("Play");
+            Obj("LobbyNameInput").GetComponent<TMP_InputField>().text = "Friday raid";
+            Click("Create");
+            Engine.RunFrames(3);
+
+            LobbyData lobby = UILobbySteamController.I.steamLobbyData.Data;
+            Assert.True(lobby.IsOwner);
+            Assert.Equal("Friday raid", lobby.Name);
+            NetworkManager nm = NetworkManager.Singleton;
+            Assert.True(nm.IsHost && nm.NetworkConfig.ConnectionApproval);
+            Assert.Single(LobbyFactionManager.I.PlayerFactions);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void JoiningAListedLobbyOrAnInviteRestartsTheNetworkAsClientOfItsOwner(bool byInvite)
+        {
+            Load(Scenes.Lobby);
+            UserData owner = SteamStandIn.User(76561198000000009UL, "Owner");
+            LobbyData lobby = SteamStandIn.CreateLobby(owner, 4);
+            if (byInvite)
+                SteamStandIn.Invite(owner, lobby);
+            else
+            {
+                LobbyData[] found = null;
+                Obj("LobbiesList").GetComponent<SteamLobbySearch>().onResults.AddListener(r => found = r);
+                Obj("LobbyWindow").SetActive(true);
+                Obj("LobbyRow1").GetComponent<SteamLobbyData>().Data = found.Single(); // as the lobby list display fills its rows
+                Obj("LobbiesList").GetComponent<UILobbySubWindow>().Activate();
+                Assert.True(Obj("LobbyRow1").transform.Find("Selected").gameObject.activeSelf);
+                Click("Join");
+            }
+            Engine.RunFrames(3);
+
+            NetworkManager nm = NetworkManager.Singleton;
+            Assert.Equal(lobby, UILobbySteamController.I.steamLobbyData.Data);
+            Assert.True(nm.IsClient && !nm.IsServer);
+            Assert.Equal(owner.SteamId, nm.GetComponent<SteamNetworkingSocketsTransport>().ConnectToSteamID);
+            Assert.Equal(SteamStandIn.LocalUser.SteamId, BitConverter.ToUInt64(nm.NetworkConfig.ConnectionData, 0));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void AllReadyStartsTheCountdownThenTheChosenMapLoadsWithTheSessionData()
+        {
+            PassTitle();
+            Click("Play");
+            Click("Create");
+            Engine.RunFrames(3);
+            LobbyData lobby = UILobbySteamController.I.steamLobbyData.Data;
+            Click("Ready");
+            Engine.Step();
+            Assert.True(Obj("Slot1").transform.Find("ReadyCheck").gameObject.activeSelf);
+            Assert.True(Obj("StartTimer").activeSelf);
+
+            for (int i = 0; i < 400 && SceneManager.GetActiveScene().name != Scenes.Mornfall; i++) Engine.Step();
+            Assert.Equal(Scenes.Mornfall, SceneManager.GetActiveScene().name);
+            LobbySessionData.PlayerEntry host = GameAssets.Current.SessionData.GetByClientId(0);
+            Assert.Equal((PlayerTeam.Player1, "knight", "knight", "Player"), (host.Team, host.FactionId, host.SkinId, host.SteamName));
+            Assert.False(lobby.IsValid);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void DevStartLoadsMornfallOnceEnoughClientsAreConnected()
+        {
+            Load(Scenes.Lobby);
+            UnityEngine.Object.FindAnyObjectByType<DevNetHostStartOnClientConnect>().enabledInPlayer = true;
+            NetworkManager.Singleton.ConnectClient();
+            Engine.RunFrames(3);
+
+            Assert.Equal(Scenes.Mornfall, SceneManager.GetActiveScene().name);
+            Assert.Equal(2, NetworkManager.Singleton.ConnectedClientsList.Count);
+        }
+    }
+}

@@ -140,7 +140,7 @@ namespace GameHost
             GameObject modGrid = ctx.Place("ModificatorsGrid", modsPanel);
             modGrid.AddComponent<LobbyModificatorsController>().SetField("_gridContainer", modGrid.transform)
                 .SetField("_gridItemTemplate", ctx.Assets.ModificatorItem.GetComponent<UILobbyModificator>())
-                .SetField("_counterText", Text(modGrid, "Counter")).SetField("_database", ctx.Assets.LobbyModificators).SetField("_infoPanel", modInfoPanel);
+                .SetField("_counterText", Text(modsPanel.gameObject, "Counter")).SetField("_database", ctx.Assets.LobbyModificators).SetField("_infoPanel", modInfoPanel);
         }
 
         private static TextMeshProUGUI Text(GameObject parent, string name) => new GameObject(name).AddTo(parent).AddComponent<TextMeshProUGUI>();

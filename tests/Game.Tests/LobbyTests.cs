@@ -165,6 +165,9 @@ namespace Game.Tests
             NetworkManager nm = NetworkManager.Singleton;
             Assert.True(nm.IsHost && nm.NetworkConfig.ConnectionApproval);
             Assert.Single(LobbyFactionManager.I.PlayerFactions);
+            Assert.Equal("knight", lobby.Me["Faction"]);
+            Assert.Equal("Icon_knight", Obj("Slot1").GetComponentInChildren<Image>().sprite.name);
+            Assert.True(Obj("CharacterModels").transform.Find("knight").gameObject.activeSelf);
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -33,14 +33,16 @@ public class HeroStatsToUnitModifier : CustomModifier
         var playerUnit = PlayerGameDataManager.I.GetTeamHeroUnit(targetUnit.Team);
 
         List<SyncStat> updateSyncStats = new List<SyncStat>();
+        // Свои модификаторы на каждый Apply: ассет общий для всех казарм и команд.
+        List<SyncStat> syncStats = SyncStats.ConvertAll(s => new SyncStat { StatType = s.StatType, Percent = s.Percent });
 
         while (true)
         {
             updateSyncStats.Clear();
 
-            for (int i = 0; i < SyncStats.Count; i++)
+            for (int i = 0; i < syncStats.Count; i++)
             {
-                var syncStat = SyncStats[i];
+                var syncStat = syncStats[i];
                 var isUpdated = TryUpdateStat(syncStat, playerUnit);
 
                 if (isUpdated)
@@ -58,9 +60,9 @@ public class HeroStatsToUnitModifier : CustomModifier
                     soldier.IsDead == true)
                     continue;
 
-                if (soldier.Stats.GetStat(SyncStats[0].StatType).IsContainsMoifier(SyncStats[0].NewStatModifier) == false)
+                if (soldier.Stats.GetStat(syncStats[0].StatType).IsContainsMoifier(syncStats[0].NewStatModifier) == false)
                 {
-                    UpdateUnitStats(soldier, SyncStats);
+                    UpdateUnitStats(soldier, syncStats);
                 }
                 else
                 {

@@ -12,7 +12,7 @@ public class RandomArtifactsModifier : CustomModifier
 
          for (int i = 0; i < Count; i++)
          {
-             playerBuildingComponent.EnqueueBuildingBuffClientRpc(targetUnit.Team, playerBuildingComponent.HouseType, 1, TeamUnitBuffPreset.Rarity.Legendary);
+             playerBuildingComponent.EnqueueBuildingBuffClientRpc(targetUnit.Team, playerBuildingComponent.HouseType, 1, MinRarity);
          }
     }
 

@@ -1,5 +1,11 @@
 using System.Linq;
+using GameHost;
+using KinematicCharacterController;
+using TorreTo;
+using Unity.Cinemachine;
 using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -7,16 +13,195 @@ namespace Game.Tests
 {
     public class MatchTests : SceneTest
     {
+        [Theory]
+        [InlineData(1, true)]
+        [InlineData(3, false)]
+        public void GameplayStartsOnceEveryClientIsReadyAndAllPlayersRegisterTheirHeroes(int clients, bool single)
+        {
+            MatchFixture.Host(clients);
+            MatchFixture.LoadMornfall();
+            Assert.Equal(single, GameFlowManager.I.GameplayStarted);
+
+            MatchFixture.ReportClientsReady();
+            Assert.True(GameFlowManager.I.GameplayStarted);
+            Assert.Equal(single, GameFlowManager.I.IsSinglePlayer);
+            Assert.True(SessionTimerService.I.IsRunning);
+            Assert.Equal(1, DayNightController.I.DayNumber);
+
+            MatchFixture.RunUntilRegistered();
+            Assert.True(GameFlowManager.I.AllPlayersRegistered);
+            Assert.Empty(Engine.Exceptions);
+        }
+
         [Fact]
-        public void EveryClientGetsItsOwnRegisteredHeroAtItsTeamPoint()
+        public void EveryClientGetsItsOwnHeroAtItsTeamPointAndLosesItOnDisconnect()
+        {
+            var heroes = MatchFixture.StartMatch(clients: 2);
+            NetworkManager nm = NetworkManager.Singleton;
+            nm.ConnectClient();
+            Engine.RunFrames(5);
+            heroes = MatchFixture.Heroes();
+
+            Assert.Equal(new ulong[] { 0, 1, 2 }, heroes.Select(h => h.OwnerClientId));
+            Assert.Equal(new[] { PlayerTeam.Player1, PlayerTeam.Player2, PlayerTeam.Player3 }, heroes.Select(h => h.Team));
+            Assert.Equal(PlayerGameDataManager.I.GetPlayerRespawnPoint(PlayerTeam.Player3).position, heroes[2].transform.position);
+            Assert.True(heroes.All(h => h.GetComponent<HeroVisualHandler>().HasVisual));
+
+            nm.DisconnectClient(1);
+            Engine.Step();
+            Assert.Null(PlayerGameDataManager.I.GetTeamHeroUnit(PlayerTeam.Player2));
+            Assert.True(heroes[1] == null);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void OnlyTheOwnersHeroGetsControlsAndTheCamera()
         {
             var heroes = MatchFixture.StartMatch(clients: 2);
 
+            Unit mine = heroes[0], theirs = heroes[1];
+            Assert.True(mine.GetComponent<KinematicPlayer>().enabled && mine.GetComponent<KinematicCharacterMotor>().enabled);
+            Assert.True(mine.PlayerInteract.enabled && mine.GetComponent<PlayerSquadCommander>().enabled);
+            Assert.False(theirs.GetComponent<KinematicPlayer>().enabled || theirs.GetComponent<KinematicCharacterMotor>().enabled);
+            Assert.False(theirs.PlayerInteract.enabled || theirs.GetComponent<PlayerSquadCommander>().enabled);
+            Assert.Same(mine.transform, Object.FindAnyObjectByType<CinemachineCamera>().Follow);
+            Assert.Same(mine.ViewModule.GetComponent<Animator>(), mine.GetComponent<OwnerNetworkAnimator>().Animator);
+        }
+
+        [Fact]
+        public void TheSessionClockCountsSecondsAndMinutesFromTheMatchStart()
+        {
+            int minutes = 0, seconds = 0;
+            System.Action<int> onMinute = m => minutes = m;
+            System.Action<float> onSecond = s => seconds++;
+            SessionTimerService.OnMinuteElapsed += onMinute;
+            QuestEventBus.OnSessionTimeElapsed += onSecond;
+            try
+            {
+                MatchFixture.StartMatch();
+                SessionTimerService clock = SessionTimerService.I;
+                Engine.RunFrames(3050);
+
+                Assert.InRange(clock.ElapsedTime, 60f, 62f);
+                Assert.Equal(1, minutes);
+                Assert.InRange(seconds, 60, 62);
+
+                clock.StopTimer();
+                float stopped = clock.ElapsedTime;
+                Engine.RunFrames(100);
+                Assert.Equal(stopped, clock.ElapsedTime);
+
+                clock.RestartTimer();
+                Engine.RunFrames(50);
+                Assert.InRange(clock.ElapsedTime, 0.9f, 1.1f);
+            }
+            finally
+            {
+                SessionTimerService.OnMinuteElapsed -= onMinute;
+                QuestEventBus.OnSessionTimeElapsed -= onSecond;
+            }
+        }
+    
+
+        public enum Ending { KeepDestroyed, AllHeroesDead, TorchInDemo }
+
+        [Theory]
+        [InlineData(Ending.KeepDestroyed, false)]
+        [InlineData(Ending.AllHeroesDead, false)]
+        [InlineData(Ending.TorchInDemo, true)]
+        public void TheMatchEndsForEveryoneWithVictoryOrDefeat(Ending ending, bool victory)
+        {
+            var heroes = MatchFixture.StartMatch(clients: 2);
+            bool? shown = null, mapCleared = null;
+            System.Action<bool> onShown = v => shown = v;
+            GameFlowManager.OnGameOverScreenShown += onShown;
+            QuestEventBus.OnMapCleared += _ => mapCleared = true;
+
+            if (ending == Ending.KeepDestroyed)
+            {
+                GameObject keep = Object.Instantiate(GameAssets.Current.Mob);
+                keep.GetComponent<Unit>().SetField("keyBuilding", true);
+                keep.GetComponent<NetworkObject>().Spawn();
+                keep.GetComponent<Unit>().Damageable.TakeDirectDamage(1e6f, null, true);
+            }
+            else if (ending == Ending.AllHeroesDead)
+            {
+                heroes[0].Damageable.TakeDirectDamage(1e6f, null, true);
+                Assert.Null(shown);
+                heroes[1].Damageable.TakeDirectDamage(1e6f, null, true);
+            }
+            else
+            {
+                GameAssets.Current.DemoConfig.isDemoMode = true;
+                BossModule.OnFinalBossDefeated?.Invoke(null);
+                Object.FindAnyObjectByType<Svetoch>().OnInteraction(PlayerTeam.Player1);
+            }
+            GameFlowManager.OnGameOverScreenShown -= onShown;
+
+            Assert.Equal(victory, shown);
+            Assert.Equal(victory ? true : null, mapCleared);
+            Assert.True(GameFlowManager.I.GameOverExecuted);
+            Assert.Equal(0f, Time.timeScale);
+            Assert.False(SessionTimerService.I.IsRunning);
+            UIGameOverScreen screen = UIManager.I.gameOverScreen;
+            Assert.True(screen.gameObject.activeSelf);
+            Assert.Equal(victory, screen.transform.Find("MainPanel/Victory").gameObject.activeSelf);
             Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void EscapePausesTheSinglePlayerMatchAndTheMenuLeadsToTheLobby()
+        {
+            MatchFixture.StartMatch();
+            UIEscapeMenu menu = UIEscapeMenu.I;
+
+            Keyboard.current.Press(Key.Escape);
+            Engine.Step();
+            Assert.True(menu.IsOpen);
+            Assert.Equal(0f, Time.timeScale);
+            Assert.False(SessionTimerService.I.IsRunning);
+
+            Keyboard.current.Release(Key.Escape);
+            Engine.RunFrames(10);
+            menu.transform.Find("MainPanel/Settings").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.True(menu.transform.Find("SettingsPanel").gameObject.activeSelf);
+
+            Keyboard.current.Press(Key.Escape);
+            Engine.Step();
+            Assert.False(menu.IsOpen);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.True(SessionTimerService.I.IsRunning);
+
+            menu.ToMainMenu();
+            Engine.RunFrames(3);
+            Assert.Equal(Scenes.Lobby, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.False(NetworkManager.Singleton.IsListening);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void WhenAllPlayersVoteForARematchTheMapReloads()
+        {
+            var heroes = MatchFixture.StartMatch(clients: 2);
+            heroes.ForEach(h => h.Damageable.TakeDirectDamage(1e6f, null, true));
+            Transform widget = UIManager.I.gameOverScreen.transform.Find("MainPanel/RepeatMatchVote");
+            GameFlowManager oldFlow = GameFlowManager.I;
+
+            widget.Find("RepeatMatchButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.Equal("1/2", widget.Find("Votes").GetComponent<TMPro.TMP_Text>().text);
+
+            NetworkManager.Singleton.ReceiveServerRpc(1, oldFlow, "VoteRematchServerRpc");
+            Assert.Equal("Starting…", widget.Find("Votes").GetComponent<TMPro.TMP_Text>().text);
+            Engine.RunFrames(3);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.NotSame(oldFlow, GameFlowManager.I);
+
+            MatchFixture.ReportClientsReady();
+            MatchFixture.RunUntilRegistered();
             Assert.True(GameFlowManager.I.AllPlayersRegistered);
-            Assert.Equal(new ulong[] { 0, 1 }, heroes.Select(h => h.OwnerClientId));
-            Assert.Equal(new[] { PlayerTeam.Player1, PlayerTeam.Player2 }, heroes.Select(h => h.Team));
-            Assert.Equal(PlayerGameDataManager.I.GetPlayerRespawnPoint(PlayerTeam.Player2).position, heroes[1].transform.position);
+            Assert.False(GameFlowManager.I.GameOverExecuted);
+            Assert.Equal(2, MatchFixture.Heroes().Count(h => !h.IsDead));
+            Assert.Empty(Engine.Exceptions);
         }
     }
 }

@@ -11,7 +11,8 @@ namespace GameHost
         public DemoConfig DemoConfig { get; private set; }
         /// <summary>Unit prefabs by type and faction (Database.UnitsPrefabsDatabase).</summary>
         public UnitsDatabase Units { get; private set; }
-        /// <summary>A plain mob template: NetworkObject, Unit (Neutral), stats, damageable, collider. Areas add their modules.</summary>
+        /// <summary>A plain ranged mob template: NetworkObject, CapsuleCollider, StatsModule, SimpleDamageable, NavMeshAgent +
+        /// NavMeshAgentMovement, RangedAttackModule (projectile "Arrow"), Unit "Mob" (team Neutral).</summary>
         public GameObject Mob { get; private set; }
         /// <summary>The hero template (FactionDefinition.heroPrefab): NetworkObject, Unit (player character), stats, damageable,
         /// KCC motor + FreeLookKinematicController, UnitVFXModule, PlayerInteract (child "Interact"), HeroVisualHandler,
@@ -36,6 +37,9 @@ namespace GameHost
             Mob.AddComponent<CapsuleCollider>();
             Mob.AddComponent<StatsModule>();
             Mob.AddComponent<SimpleDamageable>();
+            Mob.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            Mob.AddComponent<NavMeshAgentMovement>();
+            Mob.AddComponent<RangedAttackModule>().SetField("projectileVisualPrefab", Prefab("Arrow"));
             Mob.AddComponent<Unit>().SetField("unitName", "Mob");
 
             HeroVisual = Prefab("HeroVisual");

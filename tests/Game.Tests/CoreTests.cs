@@ -76,6 +76,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ScheduledSpawnsAreSpreadOverFramesFiftyAtMost()
+        {
+            MatchFixture.StartMatch();
+            GameObject plain = GameHost.GameAssets.Prefab("Spark");
+            int spawned = 0;
+            for (int i = 0; i < 60; i++) GameObjectPool.I.ScheduleSpawn(plain, Vector3.zero, Quaternion.identity, _ => spawned++);
+
+            Engine.Step();
+            Assert.Equal(50, spawned);
+            Engine.Step();
+            Assert.Equal(60, spawned);
+        }
+
+        [Fact]
         public void GameManagerPausesTheGameAndItsSoundsAndQuitsTheSession()
         {
             MatchFixture.StartMatch();

@@ -18,7 +18,7 @@ namespace Game.Tests
             Engine.LoadNow(Scenes.Lobby);
             Engine.Step();
             NetworkManager nm = NetworkManager.Singleton;
-            nm.StartHost();
+            if (!nm.IsListening) nm.StartHost();
             for (int i = 1; i < clients; i++) nm.ConnectClient();
             Engine.Step();
             return nm;

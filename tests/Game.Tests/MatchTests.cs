@@ -55,6 +55,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AHeroWithoutAVisualIsRegisteredAfterTenSeconds()
+        {
+            GameAssets.Current.Faction.SetField("heroVisualPrefab", null);
+            MatchFixture.Host();
+            MatchFixture.LoadMornfall();
+
+            Engine.RunFrames(480);
+            Assert.Null(PlayerGameDataManager.I.GetTeamHeroUnit(PlayerTeam.Player1));
+            Engine.RunFrames(40);
+            Assert.NotNull(PlayerGameDataManager.I.GetTeamHeroUnit(PlayerTeam.Player1));
+            Assert.True(GameFlowManager.I.AllPlayersRegistered);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void OnlyTheOwnersHeroGetsControlsAndTheCamera()
         {
             var heroes = MatchFixture.StartMatch(clients: 2);
@@ -103,12 +118,13 @@ namespace Game.Tests
         }
     
 
-        public enum Ending { KeepDestroyed, AllHeroesDead, TorchInDemo }
+        public enum Ending { KeepDestroyed, AllHeroesDead, TorchInDemo, TorchOnLastStage }
 
         [Theory]
         [InlineData(Ending.KeepDestroyed, false)]
         [InlineData(Ending.AllHeroesDead, false)]
         [InlineData(Ending.TorchInDemo, true)]
+        [InlineData(Ending.TorchOnLastStage, true)]
         public void TheMatchEndsForEveryoneWithVictoryOrDefeat(Ending ending, bool victory)
         {
             var heroes = MatchFixture.StartMatch(clients: 2);
@@ -132,7 +148,8 @@ namespace Game.Tests
             }
             else
             {
-                GameAssets.Current.DemoConfig.isDemoMode = true;
+                if (ending == Ending.TorchInDemo) GameAssets.Current.DemoConfig.isDemoMode = true;
+                else GameStageManager.I.SetField("stageCount", 1);
                 BossModule.OnFinalBossDefeated?.Invoke(null);
                 Object.FindAnyObjectByType<Svetoch>().OnInteraction(PlayerTeam.Player1);
             }
@@ -149,17 +166,19 @@ namespace Game.Tests
             Assert.Empty(Engine.Exceptions);
         }
 
-        [Fact]
-        public void EscapePausesTheSinglePlayerMatchAndTheMenuLeadsToTheLobby()
+        [Theory]
+        [InlineData(1, true)]
+        [InlineData(2, false)]
+        public void EscapePausesOnlyASinglePlayerMatchAndTheMenuLeadsToTheLobby(int clients, bool pauses)
         {
-            MatchFixture.StartMatch();
+            MatchFixture.StartMatch(clients);
             UIEscapeMenu menu = UIEscapeMenu.I;
 
             Keyboard.current.Press(Key.Escape);
             Engine.Step();
             Assert.True(menu.IsOpen);
-            Assert.Equal(0f, Time.timeScale);
-            Assert.False(SessionTimerService.I.IsRunning);
+            Assert.Equal(pauses ? 0f : 1f, Time.timeScale);
+            Assert.NotEqual(pauses, SessionTimerService.I.IsRunning);
 
             Keyboard.current.Release(Key.Escape);
             Engine.RunFrames(10);
@@ -202,6 +221,28 @@ namespace Game.Tests
             Assert.False(GameFlowManager.I.GameOverExecuted);
             Assert.Equal(2, MatchFixture.Heroes().Count(h => !h.IsDead));
             Assert.Empty(Engine.Exceptions);
+        }
+    
+
+        [Fact]
+        public void APlayerLeavingDuringTheVoteLowersTheVotesNeeded()
+        {
+            var heroes = MatchFixture.StartMatch(clients: 3);
+            heroes.ForEach(h => h.Damageable.TakeDirectDamage(1e6f, null, true));
+            int voted = 0, required = 0;
+            System.Action<int, int> onVote = (v, r) => { voted = v; required = r; };
+            GameFlowManager.OnRematchVoteChanged += onVote;
+            GameFlowManager flow = GameFlowManager.I;
+
+            NetworkManager.Singleton.ReceiveServerRpc(1, flow, "VoteRematchServerRpc");
+            NetworkManager.Singleton.ReceiveServerRpc(1, flow, "VoteRematchServerRpc");
+            Assert.Equal((1, 3), (voted, required));
+            NetworkManager.Singleton.ReceiveServerRpc(2, flow, "VoteRematchServerRpc");
+            NetworkManager.Singleton.DisconnectClient(2);
+            GameFlowManager.OnRematchVoteChanged -= onVote;
+            Assert.Equal((1, 2), (voted, required));
+            Engine.Step();
+            Assert.Same(flow, GameFlowManager.I);
         }
     }
 }

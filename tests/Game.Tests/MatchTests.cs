@@ -194,7 +194,7 @@ namespace Game.Tests
             menu.ToMainMenu();
             Engine.RunFrames(3);
             Assert.Equal(Scenes.Lobby, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-            Assert.False(NetworkManager.Singleton.IsListening);
+            Assert.True(NetworkManager.Singleton.IsHost); // the match session ended; the Lobby's QuickStartLobby hosts anew (solo)
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -95,7 +95,12 @@ namespace GameHost
             FmodMusicPlayer introMusic = ctx.Place<FmodMusicPlayer>("IntroMusic");
             FmodMusicPlayer mainMusic = ctx.Place<FmodMusicPlayer>("MainMusic");
             mainMusic.SetField("playOnEnable", false);
-            introMusic.Ambience = mainMusic.Ambience = TorreTo.Audio.SoundEvent.None;
+            foreach (FmodMusicPlayer music in new[] { introMusic, mainMusic })
+            {
+                music.Ambience = SoundEvent.None;
+                music.CharacterPlaylists = new List<FmodMusicPlayer.CharacterPlaylist>();
+                music.DefaultPlaylist = new List<SoundEvent>();
+            }
             GameObject anyKey = ctx.Place("AnyKeyPanel");
             GameObject tutorial = ctx.Place("TutorialWindow");
             tutorial.SetActive(false);

@@ -115,7 +115,7 @@ public class CheatsManager : MonoBehaviour
         }
         if (GUILayout.Button("1000 Exp"))
         {
-            PlayerGameDataManager.I.AddExperience(unit.Team, 100);
+            PlayerGameDataManager.I.AddExperience(unit.Team, 1000);
         }
         if (GUILayout.Button("10 towers"))
         {

@@ -112,6 +112,12 @@ namespace Heathen.SteamworksIntegration.UI
         LeaderboardEntry Entry { get; set; }
     }
 
+    /// <summary>A row of a leaderboard display holding its entry.</summary>
+    public class LeaderboardEntryUIRecord : MonoBehaviour, ILeaderboardEntryDisplay
+    {
+        public LeaderboardEntry Entry { get; set; }
+    }
+
     /// <summary>Shows entries of the SteamLeaderboardData on the same object: one active copy of template per entry under collection.</summary>
     public class SteamLeaderboardDisplay : MonoBehaviour
     {

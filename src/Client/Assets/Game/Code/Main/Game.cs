@@ -62,12 +62,26 @@ namespace SteamTools
 
         static void HandleInitialised()
         {
-            int boardCount = 2;
+            int boardCount = 3;
             int returnedBoards = 0;
             LeaderboardData.Get("Feet Traveled", (result, ioError) =>
             {
                 if (!ioError)
                     Leaderboards.Feet_Traveled = result;
+
+                if (++returnedBoards >= boardCount)
+                {
+                    var boards = Leaderboards.GetMap();
+                    var actions = new System.Collections.Generic.Dictionary<string, InputActionSetData>();
+                    var inputActions = new System.Collections.Generic.Dictionary<string, InputActionData>();
+                    Interface.RaiseOnReady(boards, actions, inputActions);
+                }
+            });
+
+            LeaderboardData.Get("Friends", (result, ioError) =>
+            {
+                if (!ioError)
+                    Leaderboards.Friends = result;
 
                 if (++returnedBoards >= boardCount)
                 {

@@ -24,7 +24,7 @@ namespace Game.Tests
         {
             Load(Scenes.Lobby);
             Engine.Step();
-            Click("SettingsButton");
+            Click("Settings");
             Engine.Step();
             return Find<UISettingsScreen>("SettingsWindow");
         }
@@ -78,7 +78,7 @@ namespace Game.Tests
                 Engine.RunFrames(60);
                 Assert.Equal(0.09f, Bus("bus:/Music"), 2);
 
-                Click("SettingsButton");
+                Click("Settings");
                 Click("Defaults");
                 Assert.Equal(45, GameSettingsManager.I.MusicVolumePercent);
                 Assert.Empty(Engine.Exceptions);

@@ -20,6 +20,11 @@ namespace GameHost
 
         partial void CreateRecords()
         {
+            // The hero's display name, as the faction asset holds it.
+            if (SettingsScene.Get<UnityEngine.Localization.LocalizedString>(Faction, "heroName") == null)
+                Faction.SetField("heroName", new UnityEngine.Localization.LocalizedString("Valdavex_lore", "hero_name_knight"));
+            LoadStrings("records");
+
             GameObject row = Prefab("StatRow");
             StatRow = row.AddComponent<StatDebugEntryText>()
                 .SetField("statText", Child<TextMeshProUGUI>(row, "Name")).SetField("valueText", Child<TextMeshProUGUI>(row, "Value"))

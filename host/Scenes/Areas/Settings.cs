@@ -77,14 +77,17 @@ namespace GameHost
     /// <summary>The settings objects both scenes hold.</summary>
     static class SettingsScene
     {
-        public static void Build(SceneContext ctx, Transform screenParent, GameObject screenRoot)
+        public static void Services(SceneContext ctx)
         {
             GameSettingsManager settings = ctx.Services.AddComponent<GameSettingsManager>();
             PlayerInputModule input = ctx.Find<PlayerInputModule>();
             if (input != null) settings.SetField("playerInputModule", input);
             if (ctx.Find<InputSchemeService>() == null) ctx.Services.AddComponent<InputSchemeService>();
-            if (ctx.Find<EventSystem>() == null) ctx.Place<EventSystem>("EventSystem");
+        }
 
+        // The screen, its tabs and buttons on screenRoot; hints under screenParent; the camera's input axes.
+        public static void Screen(SceneContext ctx, Transform screenParent, GameObject screenRoot)
+        {
             UISettingsScreen screen = screenRoot.AddComponent<UISettingsScreen>();
             Transform content = ctx.Place("Content", screenRoot.transform).AddComponent<RectTransform>();
             ScrollRect scroll = ctx.Place("Scroll", screenRoot.transform).AddComponent<ScrollRect>();
@@ -147,21 +150,26 @@ namespace GameHost
                 input.interact = InputActionReference.Create(controls.FindAction("Player/Interact"));
             }
 
+            SettingsScene.Services(ctx);
+            if (ctx.Find<EventSystem>() == null) ctx.Place<EventSystem>("EventSystem");
             Canvas canvas = ctx.Find<Canvas>() ?? ctx.Place<Canvas>("UI");
             GameObject window = ctx.Place("SettingsWindow", canvas.transform);
             window.SetActive(false);
-            SettingsScene.Build(ctx, canvas.transform, window);
+            SettingsScene.Screen(ctx, canvas.transform, window);
 
             // The main menu's Settings button opens the window (its persistent listener in the scene file).
             Button open = SettingsScene.Get<Button>(ctx.Find<MainMenuManager>(), "settingsButton");
-            if (open == null) open = ctx.Place("SettingsButton", canvas.transform).AddComponent<Button>();
+            if (open == null) open = ctx.Place("Settings", canvas.transform).AddComponent<Button>();
             open.onClick.AddListener(() => window.SetActive(true));
         }
     }
 
     public static partial class MornfallScene
     {
-        static partial void BuildSettings(SceneContext ctx)
+        static partial void BuildSettings(SceneContext ctx) => SettingsScene.Services(ctx);
+
+        // The escape menu's settings panel holds the screen; run after the match UI is placed (from BuildHud).
+        static void BuildSettingsScreen(SceneContext ctx)
         {
             Canvas canvas = ctx.Find<Canvas>() ?? ctx.Place<Canvas>("UI");
             GameObject panel = SettingsScene.Get<GameObject>(ctx.Find<UIEscapeMenu>(), "settingsPanel");
@@ -170,7 +178,7 @@ namespace GameHost
                 panel = ctx.Place("SettingsPanel", canvas.transform);
                 panel.SetActive(false);
             }
-            SettingsScene.Build(ctx, canvas.transform, panel);
+            SettingsScene.Screen(ctx, canvas.transform, panel);
         }
     }
 }

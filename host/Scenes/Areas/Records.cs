@@ -93,6 +93,8 @@ namespace GameHost
         {
             RecordsScene.DemoTracker(ctx);
             ctx.Place<NetworkObject>("PlayerStatisticsManager").gameObject.AddComponent<PlayerStatisticsManager>();
+            // A kill pays its gold first (the loot area's counter, when that area has not placed it).
+            if (ctx.Find<PlayerCoinCounter>() == null) ctx.Place<NetworkObject>("PlayerCoinCounter").gameObject.AddComponent<PlayerCoinCounter>();
 
             // End-of-run statistics on the game-over screen (shown under its main panel).
             Transform ui = (ctx.Find<UIGameOverScreen>() as Component)?.transform ?? ctx.Place("GameOverScreen").transform;

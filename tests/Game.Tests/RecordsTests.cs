@@ -1,0 +1,123 @@
+using System.Linq;
+using GameHost;
+using Heathen.SteamworksIntegration;
+using Heathen.SteamworksIntegration.StandIn;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class RecordsTests : SceneTest
+    {
+        // A hit from the hero's weapon.
+        sealed class Hit : IDamageSource
+        {
+            public Unit SourceUnit { get; set; }
+            public string SourceName => "Sword";
+            public PlayerTeam Team => SourceUnit.Team;
+            public void PlayAttackSound() { }
+            public void PlayHitSound(Vector3? position = null) { }
+        }
+
+        static Unit SpawnMob()
+        {
+            GameObject go = Object.Instantiate(GameAssets.Current.Mob);
+            go.GetComponent<NetworkObject>().Spawn();
+            return go.GetComponent<Unit>();
+        }
+
+        static T Find<T>(string name) where T : Component =>
+            Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(c => c.name == name);
+
+        static LeaderboardEntry LocalEntry(string board)
+        {
+            LeaderboardEntry found = null;
+            LeaderboardData.Get(board, (b, _) => b.GetUserEntry(8, (e, _) => found = e));
+            return found;
+        }
+
+        // Single player: the hero kills a mob with its sword, then dies and the match ends.
+        static Unit KillAMobThenLose()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            SpawnMob().Damageable.TakeDamage(1e6f, new Hit { SourceUnit = hero });
+            hero.Damageable.TakeDirectDamage(1e6f, null, true);
+            Engine.Step();
+            return hero;
+        }
+
+        [Fact]
+        public void KillsAndDamageAreCountedAndTheScoreIsUploadedAtGameOver()
+        {
+            int reported = 0;
+            System.Action<PlayerTeam, int, int> onKills = (team, kills, _) => reported = kills;
+            PlayerStatisticsManager.KillsChanged += onKills;
+            try { KillAMobThenLose(); }
+            finally { PlayerStatisticsManager.KillsChanged -= onKills; }
+
+            PlayerStatisticsManager stats = PlayerStatisticsManager.I;
+            Assert.Equal((1, 1), (stats.GetKills(PlayerTeam.Player1), reported));
+            Assert.True(stats.GetDamageBySource(PlayerTeam.Player1, "Sword") > 0f);
+            Assert.True(GameFlowManager.I.GameOverExecuted);
+            Assert.Equal(1, LocalEntry("Solo").Score);
+            Assert.Equal(1, LocalEntry("Friends").Score);
+            Assert.Null(LocalEntry("Feet Traveled"));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TheEndOfRunPanelShowsHeroKillsAndDamagePerSource()
+        {
+            KillAMobThenLose();
+
+            Transform panel = Object.FindAnyObjectByType<GameStatsPanel>().transform;
+            Assert.Equal("Knight", panel.Find("HeroName").GetComponent<TMP_Text>().text);
+            Assert.Equal("1", panel.Find("Kills").GetComponent<TMP_Text>().text);
+            Transform row = panel.Find("Rows").GetChild(0);
+            Assert.Equal("Sword", row.Find("Name").GetComponent<TMP_Text>().text);
+            Assert.True(row.Find("Dps").gameObject.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TheLobbyLeaderboardShowsTheTopTenAndTheLocalRank()
+        {
+            SteamStandIn.UploadScore("Solo", SteamStandIn.User(7, "Ann"), 90);
+            SteamStandIn.UploadScore("Solo", SteamStandIn.LocalUser, 40);
+            SteamStandIn.UploadScore("Feet Traveled", SteamStandIn.User(8, "Bob"), 12);
+
+            Load(Scenes.Lobby);
+            Engine.RunFrames(60);
+
+            Assert.Equal(2, Find<Transform>("Solo").Find("Entries").childCount);
+            Assert.Equal(1, Find<Transform>("Duo").Find("Entries").childCount);
+            Transform local = Find<Transform>("LocalUserScore");
+            Assert.Equal(("2", "40"), (local.Find("Rank").GetComponent<TMP_Text>().text, local.Find("Score").GetComponent<TMP_Text>().text));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void InDemoModeBossKillsAreCountedAndKeptAndFullVersionObjectsHidden()
+        {
+            GameAssets.Current.DemoConfig.isDemoMode = true;
+            PlayerPrefs.SetInt("Demo_BossKillCount", 1);
+            Load(Scenes.Lobby);
+            Assert.True(ConfigManager.I.IsInDemoMode);
+            Assert.False(Find<Transform>("FullVersionOnly").gameObject.activeSelf);
+            Assert.True(Find<Transform>("DemoOnly").gameObject.activeSelf);
+            int count = 0, goal = 0;
+            DemoBossKillTracker.I.OnCountChanged += (c, g) => (count, goal) = (c, g);
+
+            QuestEventBus.RaiseMobKilled("Boss_Troll", true, "knight", null, 90f);
+            QuestEventBus.RaiseMobKilled("Mob_Wolf", false, "knight", null);
+
+            Assert.Equal((2, 3), (count, goal));
+            Assert.Equal(2, PlayerPrefs.GetInt("Demo_BossKillCount"));
+            DemoBossKillTracker.I.ResetCount();
+            Assert.Equal(0, PlayerPrefs.GetInt("Demo_BossKillCount"));
+        }
+    }
+}

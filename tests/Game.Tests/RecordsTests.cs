@@ -13,7 +13,7 @@ namespace Game.Tests
     public class RecordsTests : SceneTest
     {
         // A hit from the hero's weapon.
-        sealed class Hit : IDamageSource
+        internal sealed class Hit : IDamageSource
         {
             public Unit SourceUnit { get; set; }
             public string SourceName => "Sword";
@@ -22,7 +22,7 @@ namespace Game.Tests
             public void PlayHitSound(Vector3? position = null) { }
         }
 
-        static Unit SpawnMob()
+        internal static Unit SpawnMob()
         {
             GameObject go = Object.Instantiate(GameAssets.Current.Mob);
             go.GetComponent<NetworkObject>().Spawn();

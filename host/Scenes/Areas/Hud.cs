@@ -1,10 +1,23 @@
+using System.Collections.Generic;
 using TMPro;
+using TorreTo.Audio;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace GameHost
 {
     // HUD area: UI hub, local HUD, teammates, stats, UI pieces, sound and music, VFX, unit visuals.
+    public sealed partial class GameAssets
+    {
+        partial void CreateHud()
+        {
+            // The match's music and ambience in the sound database.
+            List<SoundEventDatabase.Entry> sounds = SettingsScene.Get<List<SoundEventDatabase.Entry>>(Sounds, "entries");
+            sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.MatchMusic, fmodEventPath = "event:/Music/Match" });
+            sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.Ambience, fmodEventPath = "event:/Ambience/Mornfall" });
+        }
+    }
+
     public static partial class MornfallScene
     {
         static TextMeshProUGUI Text(SceneContext ctx, string name, Transform parent) => ctx.Place(name, parent).AddComponent<TextMeshProUGUI>();
@@ -24,6 +37,15 @@ namespace GameHost
                 .SetField("fillImage", ctx.Place("XpFill", hud).AddComponent<Image>())
                 .SetField("levelText", Text(ctx, "Level", hud)).SetField("experienceText", Text(ctx, "XpToNext", hud));
             ctx.Place("KillCounter", hud).AddComponent<UILocalKillCounter>().SetField("killCounterText", Text(ctx, "Kills", hud));
+
+            // Match music after a short delay, and the ambience; muffled near the muffler (e.g. a shrine).
+            FmodMusicPlayer music = ctx.Place<FmodMusicPlayer>("MatchMusic");
+            music.CharacterPlaylists = new List<FmodMusicPlayer.CharacterPlaylist>();
+            music.DefaultPlaylist = new List<SoundEvent> { SoundEvent.MatchMusic };
+            music.SetField("delaySeconds", 1f);
+            MusicMuffler muffler = ctx.Place<MusicMuffler>("MusicMuffler");
+            muffler.Radius = 5f;
+            muffler.transform.position = new Vector3(0f, 0f, 20f);
 
             // The local hero's stats panel: a row per stat.
             GameObject stats = ctx.Place("StatsPanel", mainGui.transform);

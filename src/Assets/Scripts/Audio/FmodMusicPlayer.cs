@@ -75,7 +75,7 @@ namespace TorreTo.Audio
 
         private void Update()
         {
-            if(!_isMusicEnabled) return;
+            if(!_isMusicEnabled || delayedPlayRoutine != null) return;
             
             if (!instance.isValid())
             {
@@ -201,6 +201,7 @@ namespace TorreTo.Audio
         private IEnumerator PlayDelayed()
         {
             yield return new WaitForSeconds(delaySeconds);
+            delayedPlayRoutine = null;
             StartInstance();
         }
 

@@ -17,6 +17,9 @@ public class MusicMuffler : MonoBehaviour
     private void Update()
     {
         if (_playerUnit == null)
+            _playerUnit = PlayerGameDataManager.I.GetLocalPlayerUnit();
+
+        if (_playerUnit == null)
         {
             // если игрока нет, убедимся, что музыка не заглушена
             if (_isMuffled)

@@ -1,0 +1,59 @@
+using System.Linq;
+using FMOD.Studio;
+using FMODUnity;
+using TMPro;
+using TorreTo.Audio;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class HudTests : SceneTest
+    {
+        static string Text(string name) =>
+            Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).First(t => t.name == name && t.transform.parent.name == "PlayerHud").text;
+
+        [Fact]
+        public void TheLocalHudShowsHealthGoldExperienceKillsAndStats()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            RecordsTests.SpawnMob().Damageable.TakeDamage(1e6f, new RecordsTests.Hit { SourceUnit = hero });
+            hero.Damageable.TakeDirectDamage(10f, null);
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, 1);
+            Engine.Step();
+
+            Assert.Equal(Mathf.CeilToInt(hero.Damageable.CurrentHealth).ToString(), Text("Hp"));
+            Assert.True(hero.Damageable.CurrentHealth < hero.Damageable.MaxHealth);
+            Assert.Equal(Mathf.FloorToInt(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1)).ToString(), Text("Coins"));
+            Assert.Equal("1", Text("Kills"));
+            Assert.Equal(PlayerGameDataManager.I.GetPlayerLevel(PlayerTeam.Player1).ToString(), Text("Level"));
+            Assert.Equal(27, GameObject.Find("StatsPanel").transform.Find("Rows").childCount);
+            Assert.Empty(Engine.Exceptions);
+        }
+    
+        static PLAYBACK_STATE Music(out EventInstance instance)
+        {
+            instance = (EventInstance)typeof(FmodMusicPlayer).GetField("instance", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Object.FindAnyObjectByType<FmodMusicPlayer>());
+            instance.getPlaybackState(out PLAYBACK_STATE state);
+            return state;
+        }
+
+        [Fact]
+        public void MatchMusicStartsAfterItsDelayAndIsMuffledNearAMuffler()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            Engine.RunFrames(60);
+            Assert.Equal(PLAYBACK_STATE.PLAYING, Music(out EventInstance first));
+            Engine.RunFrames(10);
+            Assert.Equal(PLAYBACK_STATE.PLAYING, Music(out EventInstance same));
+            Assert.Equal(first, same);
+
+            hero.GetComponent<KinematicCharacterController.KinematicCharacterMotor>().SetPosition(new Vector3(0f, 0f, 19f));
+            Engine.RunFrames(60);
+            RuntimeManager.GetBus("bus:/Music").getVolume(out float volume);
+            Assert.Equal(0.09f, volume, 2);
+            Assert.Empty(Engine.Exceptions);
+        }
+    }
+}

@@ -2,7 +2,9 @@ using System.Linq;
 using FMOD.Studio;
 using FMODUnity;
 using TMPro;
+using TorreTo;
 using TorreTo.Audio;
+using UnityEngine.InputSystem;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -53,6 +55,29 @@ namespace Game.Tests
             Engine.RunFrames(60);
             RuntimeManager.GetBus("bus:/Music").getVolume(out float volume);
             Assert.Equal(0.09f, volume, 2);
+            Assert.Empty(Engine.Exceptions);
+        }
+    
+        [Fact]
+        public void HomeTogglesTheMainGuiRightMouseTheCursorAndPausesAreCounted()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            CanvasGroup gui = GameObject.Find("MainGUI").GetComponent<CanvasGroup>();
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+
+            Keyboard.current.Press(Key.Home);
+            Mouse.current.rightButton.Press();
+            Engine.Step();
+            Assert.Equal(0f, gui.alpha);
+            Assert.Equal(CursorLockMode.None, Cursor.lockState);
+
+            UIManager.I.RequestSingleplayerPause();
+            UIManager.I.RequestSingleplayerPause();
+            UIManager.I.ReleaseSingleplayerPause();
+            Assert.Equal((0f, false), (Time.timeScale, SessionTimerService.I.IsRunning));
+            UIManager.I.ReleaseSingleplayerPause();
+            Assert.Equal((1f, true), (Time.timeScale, SessionTimerService.I.IsRunning));
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
             Assert.Empty(Engine.Exceptions);
         }
     }

@@ -80,5 +80,27 @@ namespace Game.Tests
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
             Assert.Empty(Engine.Exceptions);
         }
+    
+        [Fact]
+        public void AUnitWithALevelAddedDuringTheMatchGetsARomanLabelThatF1Hides()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            GameObject template = GameHost.GameAssets.Current.Mob;
+            template.SetActive(false);
+            GameObject tower = Object.Instantiate(template, new Vector3(0f, 0f, 8f), Quaternion.identity);
+            template.SetActive(true);
+            tower.AddComponent<LevelModule>();
+            tower.SetActive(true);
+            tower.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+            Engine.RunFrames(60);
+
+            TMP_Text label = WorldBarsMasterManager.I.sharedCanvas.GetComponentsInChildren<TMP_Text>(true).Single(t => t.name.StartsWith("LevelLabel"));
+            Assert.Equal("I", label.text);
+
+            Keyboard.current.Press(Key.F1);
+            Engine.Step();
+            Assert.False(label.gameObject.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

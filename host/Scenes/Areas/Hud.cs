@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using TMPro;
 using TorreTo.Audio;
 using UnityEngine;
+using UnityEngine.StandIn;
 using UnityEngine.UI;
 
 namespace GameHost
@@ -9,8 +10,17 @@ namespace GameHost
     // HUD area: UI hub, local HUD, teammates, stats, UI pieces, sound and music, VFX, unit visuals.
     public sealed partial class GameAssets
     {
+        /// <summary>WorldBarsMasterManager.levelLabelPrefab and its visual config.</summary>
+        public TextMeshProUGUI LevelLabel { get; private set; }
+        public WorldBarsVisualConfig WorldBarsConfig { get; private set; }
+
         partial void CreateHud()
         {
+            GameObject label = Prefab("LevelLabel");
+            label.AddComponent<RectTransform>();
+            LevelLabel = label.AddComponent<TextMeshProUGUI>();
+            WorldBarsConfig = Engine.CreateAsset<WorldBarsVisualConfig>("WorldBarsVisualConfig");
+
             // The match's music and ambience in the sound database.
             List<SoundEventDatabase.Entry> sounds = SettingsScene.Get<List<SoundEventDatabase.Entry>>(Sounds, "entries");
             sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.MatchMusic, fmodEventPath = "event:/Music/Match" });
@@ -25,6 +35,11 @@ namespace GameHost
         static partial void BuildHud(SceneContext ctx)
         {
             BuildSettingsScreen(ctx);
+
+            // Roman level labels over every LevelModule (the manager is placed with the match UI).
+            WorldBarsMasterManager bars = ctx.Find<WorldBarsMasterManager>() ?? ctx.Services.AddComponent<WorldBarsMasterManager>();
+            bars.levelLabelPrefab = ctx.Assets.LevelLabel;
+            bars.visualConfig = ctx.Assets.WorldBarsConfig;
 
             // The local player's HUD under the main GUI (the UI manager's root, toggled with Home).
             GameObject mainGui = SettingsScene.Get<GameObject>(ctx.Find<UIManager>(), "mainGUIRoot") ?? ctx.Place("MainGUI");

@@ -91,6 +91,7 @@ public class WorldBarsMasterManager : MonoBehaviour, IService
         if (_rescanTimer >= rescanInterval)
         {
             _rescanTimer = 0f;
+            ScanAllTypes();
         }
     }
     // --- Переключение HUD по F1 ---

@@ -119,5 +119,22 @@ namespace Game.Tests
             DemoBossKillTracker.I.ResetCount();
             Assert.Equal(0, PlayerPrefs.GetInt("Demo_BossKillCount"));
         }
+    
+        [Fact]
+        public void ACaptureSavesTheTerrainCamerasRenderAsAPng()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            string data = Application.dataPath;
+            Application.dataPath = System.IO.Path.Combine(Application.persistentDataPath, "Data");
+            try
+            {
+                Object.FindAnyObjectByType<TerrainSnapshotCamera>().Capture();
+                Engine.RunFrames(2);
+                string png = System.IO.Directory.GetFiles(System.IO.Path.Combine(Application.dataPath, "Screenshots")).Single();
+                Assert.StartsWith("terrain_snapshot_", System.IO.Path.GetFileName(png));
+                Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, System.IO.File.ReadAllBytes(png).Take(4));
+            }
+            finally { Application.dataPath = data; }
+        }
     }
 }

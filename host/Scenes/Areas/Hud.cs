@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using TMPro;
+using TorreTo.Audio;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+
+namespace GameHost
+{
+    // HUD area: UI hub, local HUD, teammates, stats, UI pieces, sound and music, VFX, unit visuals.
+    public sealed partial class GameAssets
+    {
+        /// <summary>WorldBarsMasterManager.levelLabelPrefab and its visual config.</summary>
+        public TextMeshProUGUI LevelLabel { get; private set; }
+        public WorldBarsVisualConfig WorldBarsConfig { get; private set; }
+
+        partial void CreateHud()
+        {
+            GameObject label = Prefab("LevelLabel");
+            label.AddComponent<RectTransform>();
+            LevelLabel = label.AddComponent<TextMeshProUGUI>();
+            WorldBarsConfig = Engine.CreateAsset<WorldBarsVisualConfig>("WorldBarsVisualConfig");
+
+            // The match's music and ambience in the sound database.
+            List<SoundEventDatabase.Entry> sounds = SettingsScene.Get<List<SoundEventDatabase.Entry>>(Sounds, "entries");
+            sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.MatchMusic, fmodEventPath = "event:/Music/Match" });
+            sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.Ambience, fmodEventPath = "event:/Ambience/Mornfall" });
+        }
+    }
+
+    public static partial class MornfallScene
+    {
+        static TextMeshProUGUI Text(SceneContext ctx, string name, Transform parent) => ctx.Place(name, parent).AddComponent<TextMeshProUGUI>();
+
+        static partial void BuildHud(SceneContext ctx)
+        {
+            BuildSettingsScreen(ctx);
+
+            // Roman level labels over every LevelModule (the manager is placed with the match UI).
+            WorldBarsMasterManager bars = ctx.Find<WorldBarsMasterManager>() ?? ctx.Services.AddComponent<WorldBarsMasterManager>();
+            bars.levelLabelPrefab = ctx.Assets.LevelLabel;
+            bars.visualConfig = ctx.Assets.WorldBarsConfig;
+
+            // The local player's HUD under the main GUI (the UI manager's root, toggled with Home).
+            GameObject mainGui = SettingsScene.Get<GameObject>(ctx.Find<UIManager>(), "mainGUIRoot") ?? ctx.Place("MainGUI");
+            Transform hud = ctx.Place("PlayerHud", mainGui.transform).transform;
+            ctx.Place("PlayersPanel", hud).AddComponent<UIPlayersPanel>()
+                .SetField("hpFill", ctx.Place("HpFill", hud).AddComponent<Image>()).SetField("barrierFill", ctx.Place("BarrierFill", hud).AddComponent<Image>())
+                .SetField("hpText", Text(ctx, "Hp", hud)).SetField("barrierText", Text(ctx, "Barrier", hud))
+                .SetField("coinCountText", Text(ctx, "Coins", hud));
+            ctx.Place("Experience", hud).AddComponent<UIPlayerExperiencePanel>()
+                .SetField("fillImage", ctx.Place("XpFill", hud).AddComponent<Image>())
+                .SetField("levelText", Text(ctx, "Level", hud)).SetField("experienceText", Text(ctx, "XpToNext", hud));
+            ctx.Place("KillCounter", hud).AddComponent<UILocalKillCounter>().SetField("killCounterText", Text(ctx, "Kills", hud));
+
+            // Match music after a short delay, and the ambience; muffled near the muffler (e.g. a shrine).
+            FmodMusicPlayer music = ctx.Place<FmodMusicPlayer>("MatchMusic");
+            music.CharacterPlaylists = new List<FmodMusicPlayer.CharacterPlaylist>();
+            music.DefaultPlaylist = new List<SoundEvent> { SoundEvent.MatchMusic };
+            music.SetField("delaySeconds", 1f);
+            MusicMuffler muffler = ctx.Place<MusicMuffler>("MusicMuffler");
+            muffler.Radius = 5f;
+            muffler.transform.position = new Vector3(0f, 0f, 20f);
+
+            // The local hero's stats panel: a row per stat.
+            GameObject stats = ctx.Place("StatsPanel", mainGui.transform);
+            stats.AddComponent<StatsPanel>().SetField("statEntryPrefab", ctx.Assets.StatRow)
+                .SetField("statsContainer", ctx.Place("Rows", stats.transform).transform);
+        }
+    }
+}

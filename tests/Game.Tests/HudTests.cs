@@ -1,0 +1,106 @@
+using System.Linq;
+using FMOD.Studio;
+using FMODUnity;
+using TMPro;
+using TorreTo;
+using TorreTo.Audio;
+using UnityEngine.InputSystem;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class HudTests : SceneTest
+    {
+        static string Text(string name) =>
+            Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).First(t => t.name == name && t.transform.parent.name == "PlayerHud").text;
+
+        [Fact]
+        public void TheLocalHudShowsHealthGoldExperienceKillsAndStats()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            RecordsTests.SpawnMob().Damageable.TakeDamage(1e6f, new RecordsTests.Hit { SourceUnit = hero });
+            hero.Damageable.TakeDirectDamage(10f, null);
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, 1);
+            Engine.Step();
+
+            Assert.Equal(Mathf.CeilToInt(hero.Damageable.CurrentHealth).ToString(), Text("Hp"));
+            Assert.True(hero.Damageable.CurrentHealth < hero.Damageable.MaxHealth);
+            Assert.Equal(Mathf.FloorToInt(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1)).ToString(), Text("Coins"));
+            Assert.Equal("1", Text("Kills"));
+            Assert.Equal(PlayerGameDataManager.I.GetPlayerLevel(PlayerTeam.Player1).ToString(), Text("Level"));
+            Assert.Equal(27, GameObject.Find("StatsPanel").transform.Find("Rows").childCount);
+            Assert.Empty(Engine.Exceptions);
+        }
+    
+        static PLAYBACK_STATE Music(out EventInstance instance)
+        {
+            instance = (EventInstance)typeof(FmodMusicPlayer).GetField("instance", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Object.FindAnyObjectByType<FmodMusicPlayer>());
+            instance.getPlaybackState(out PLAYBACK_STATE state);
+            return state;
+        }
+
+        [Fact]
+        public void MatchMusicStartsAfterItsDelayAndIsMuffledNearAMuffler()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            Engine.RunFrames(60);
+            Assert.Equal(PLAYBACK_STATE.PLAYING, Music(out EventInstance first));
+            Engine.RunFrames(10);
+            Assert.Equal(PLAYBACK_STATE.PLAYING, Music(out EventInstance same));
+            Assert.Equal(first, same);
+
+            hero.GetComponent<KinematicCharacterController.KinematicCharacterMotor>().SetPosition(new Vector3(0f, 0f, 19f));
+            Engine.RunFrames(60);
+            RuntimeManager.GetBus("bus:/Music").getVolume(out float volume);
+            Assert.Equal(0.09f, volume, 2);
+            Assert.Empty(Engine.Exceptions);
+        }
+    
+        [Fact]
+        public void HomeTogglesTheMainGuiRightMouseTheCursorAndPausesAreCounted()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            CanvasGroup gui = GameObject.Find("MainGUI").GetComponent<CanvasGroup>();
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+
+            Keyboard.current.Press(Key.Home);
+            Mouse.current.rightButton.Press();
+            Engine.Step();
+            Assert.Equal(0f, gui.alpha);
+            Assert.Equal(CursorLockMode.None, Cursor.lockState);
+
+            UIManager.I.RequestSingleplayerPause();
+            UIManager.I.RequestSingleplayerPause();
+            UIManager.I.ReleaseSingleplayerPause();
+            Assert.Equal((0f, false), (Time.timeScale, SessionTimerService.I.IsRunning));
+            UIManager.I.ReleaseSingleplayerPause();
+            Assert.Equal((1f, true), (Time.timeScale, SessionTimerService.I.IsRunning));
+            Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+            Assert.Empty(Engine.Exceptions);
+        }
+    
+        [Fact]
+        public void AUnitWithALevelAddedDuringTheMatchGetsARomanLabelThatF1Hides()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            GameObject template = GameHost.GameAssets.Current.Mob;
+            template.SetActive(false);
+            GameObject tower = Object.Instantiate(template, new Vector3(0f, 0f, 8f), Quaternion.identity);
+            template.SetActive(true);
+            tower.AddComponent<LevelModule>();
+            tower.SetActive(true);
+            tower.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+            Engine.RunFrames(60);
+
+            TMP_Text label = WorldBarsMasterManager.I.sharedCanvas.GetComponentsInChildren<TMP_Text>(true).Single(t => t.name.StartsWith("LevelLabel"));
+            Assert.Equal("I", label.text);
+
+            Keyboard.current.Press(Key.F1);
+            Engine.Step();
+            Assert.False(label.gameObject.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
+    }
+}

@@ -10,7 +10,9 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-data");
+        private static string dataFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-data");
+        /// <summary>The save folder; it exists, as Unity's does.</summary>
+        public static string persistentDataPath { get => System.IO.Directory.CreateDirectory(dataFolder).FullName; set => dataFolder = value; }
         public static string dataPath { get; set; } = AppContext.BaseDirectory;
         public static bool isEditor => false;
         public static bool isPlaying => true;

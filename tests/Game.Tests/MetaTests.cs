@@ -61,6 +61,8 @@ namespace Game.Tests
         {
             Start(Scenes.Lobby);
             MetaCurrencyService.I.Grant(300);
+            Click("OpenShop");
+            Engine.Step();
             Click("Buy");
             Assert.Equal(1, LocalBonusRepository.I.GetLevel("Bonus_CurrencyMultiplier"));
             Assert.Equal(200, MetaCurrencyService.I.GetBalance());
@@ -127,8 +129,9 @@ namespace Game.Tests
             Start(Scenes.Lobby);
             ShardService.I.GrantContentShards("ember", 2);
             ShardService.I.GrantUniversalShards(3);
+            Click("OpenCollection");
             Entry("ember").OnClick();
-            Assert.Equal(("Ember Knight", "2/5"), (Text("EntryName"), Text("EntryShardsText")));
+            Assert.Equal(("Ashbringer", "2/5"), (Text("EntryName"), Text("EntryShardsText")));
 
             Click("Unlock");
             Assert.Equal("3", Text("ConfirmAmount"));

@@ -128,7 +128,7 @@ namespace GameHost
             ctx.Place("ShardsDisplay", ui.transform).AddComponent<UIUniversalShardsDisplay>()
                 .SetField("_amountText", MetaParts.Ui<TextMeshProUGUI>(ctx, "UniversalShardsText", ui.transform));
 
-            Transform shop = ctx.Place("ShopMenu", ui.transform).transform;
+            Transform shop = MetaParts.Window(ctx, "ShopMenu", "OpenShop", ui.transform);
             shop.gameObject.AddComponent<UIShopGrid>().SetFields(("bonusEntryPrefab", a.ShopBonusEntry),
                 ("bonusEntryContainer", ctx.Place("Entries", shop).transform), ("database", a.BonusDatabase),
                 ("selectedBonusName", Ui<TextMeshProUGUI>(shop, "SelectedName")), ("selectedBonusDesc", Ui<TextMeshProUGUI>(shop, "SelectedDesc")),
@@ -139,7 +139,7 @@ namespace GameHost
             Ui<Button>(dev.transform, "UnlockAll").onClick.AddListener(dev.DevUnlockAllContent);
             Ui<Button>(dev.transform, "ResetProgression").onClick.AddListener(dev.DevResetMetaProgression);
 
-            Transform screen = ctx.Place("CollectionScreen", ui.transform).transform;
+            Transform screen = MetaParts.Window(ctx, "CollectionScreen", "OpenCollection", ui.transform);
             UIUnlockableGrid grid = screen.gameObject.AddComponent<UIUnlockableGrid>();
             Ui<Button>(screen, "TabFactions").onClick.AddListener(grid.ShowFactions);
             Ui<Button>(screen, "TabArtifacts").onClick.AddListener(grid.ShowItems);
@@ -205,6 +205,15 @@ namespace GameHost
         public static Database Database(SceneContext ctx) => ctx.Find<Database>() ?? ctx.Services.AddComponent<Database>();
 
         public static T Ui<T>(SceneContext ctx, string name, Transform parent) where T : Component => ctx.Place(name, parent).AddComponent<T>();
+
+        /// <summary>A lobby window, closed until its button on the lobby menu opens it.</summary>
+        public static Transform Window(SceneContext ctx, string name, string openButton, Transform menu)
+        {
+            GameObject window = ctx.Place(name);
+            Ui<Button>(ctx, openButton, menu).onClick.AddListener(() => window.SetActive(true));
+            window.SetActive(false);
+            return window.transform;
+        }
 
         /// <summary>Sets several serialized fields, as the scene or prefab file holds them.</summary>
         public static T SetFields<T>(this T target, params (string field, object value)[] fields) where T : class

@@ -27,7 +27,7 @@ public class KillWithHeroTotalQuestCondition : QuestConditionBase
         if( localizedDescription == null ) {
             return;
         }
-        string heroName = heroDefinition != null ? GetLocalizedLoreOrFallback( heroDefinition.HeroName, heroDefinition.factionId ) : "?";
+        string heroName = heroDefinition != null ? GetLocalizedLoreOrFallback( $"faction_name_{heroDefinition.factionId}", heroDefinition.HeroName ) : "?";
         localizedDescription["hero"] = new StringVariable { Value = heroName };
         localizedDescription["count"] = new IntVariable { Value = killCount };
         localizedDescription["perRun"] = new BoolVariable { Value = perRun };

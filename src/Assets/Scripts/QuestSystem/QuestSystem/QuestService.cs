@@ -250,7 +250,7 @@ public class QuestService : MonoBehaviour, IService
         _sessionElapsed = totalElapsedSeconds;
 
         int flooredSeconds = Mathf.FloorToInt(totalElapsedSeconds);
-        foreach (QuestDefinition def in _surviveQuests)
+        foreach (QuestDefinition def in _surviveQuests.ToArray())
         {
             if (!QuestProgressRepository.IsCompleted(def))
                 SetProgressAndNotify(def, flooredSeconds);

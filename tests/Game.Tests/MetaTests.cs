@@ -3,6 +3,7 @@ using System.Linq;
 using GameHost;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
@@ -12,10 +13,11 @@ namespace Game.Tests
     /// <summary>A meta area test: the program starts anew (statics reset) on each Start, over the same saves.</summary>
     public abstract class MetaTest : SceneTest
     {
-        protected static void Start(string scene)
+        protected static void Start(string scene, bool demo = false)
         {
             Engine.Reset();
             Scenes.RegisterAll();
+            GameAssets.Current.DemoConfig.isDemoMode = demo;
             Engine.Boot(typeof(ServiceLocator).Assembly);
             Load(scene);
         }
@@ -155,6 +157,31 @@ namespace Game.Tests
             Assert.Equal("Amulet of Cinders", Text("EntryName"));
             Assert.True(Named<Transform>("NeedQuest").gameObject.activeSelf);
             Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void HeroBuysTheForgeAtItsSpotAndTheLobbyShowsItFromTheSave()
+        {
+            Start(Scenes.Lobby);
+            Assert.Equal((false, true, false), Forge());
+            XpChestTests.HostHeroAt(new Vector3(4f, 0f, 0.8f));
+            XpChestTests.Press(Key.E);
+            Assert.False(LocalUnlockRepository.I.IsUnlocked("lobby.building.forge"));
+
+            MetaCurrencyService.I.Grant(150);
+            XpChestTests.Press(Key.E);
+            Assert.Equal((true, false, true), Forge());
+            Assert.Equal(50, MetaCurrencyService.I.GetBalance());
+            Assert.False(Named<PlayerInteractable>("ForgeUnlockSpot").isEnabled || Named<BoxCollider>("ForgeUnlockSpot").enabled);
+
+            Start(Scenes.Lobby);
+            Engine.Step();
+            Assert.Equal((true, false, true), Forge());
+            Assert.False(Named<PlayerInteractable>("ForgeUnlockSpot").isEnabled);
+            Assert.Empty(Engine.Exceptions);
+
+            static (bool, bool, bool) Forge() => (Named<Transform>("Forge").gameObject.activeSelf, Named<Transform>("ForgeScaffold").gameObject.activeSelf,
+                Named<Button>("ForgeMenuButton").interactable);
         }
 
         private static UIUnlockableEntry Entry(string id) =>

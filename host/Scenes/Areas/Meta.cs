@@ -168,6 +168,7 @@ namespace GameHost
             GameObject spot = ctx.Place("ForgeUnlockSpot");
             spot.transform.position = new Vector3(4f, 0f, 0f);
             spot.AddComponent<BoxCollider>().isTrigger = true;
+            spot.AddComponent<Rigidbody>().isKinematic = true;
             PlayerInteractable interactable = MetaParts.WithEvents(spot.AddComponent<PlayerInteractable>()).SetFields(
                 ("mode", PlayerInteractable.InteractionMode.PressToInteract), ("invokeMode", PlayerInteractable.InteractionInvokeMode.LocalOnly));
             interactable.CurrencyType = PlayerInteractable.CurrencyTypes.MetaCurrency;

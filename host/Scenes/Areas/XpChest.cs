@@ -13,7 +13,6 @@ namespace GameHost
     {
         public ChestConfig ChestConfig { get; private set; }
         public ChestRewardPoolRegistry ChestRewardPools { get; private set; }
-        public FactionsAsset DemoFactions { get; private set; }
         public UIXPChestRewardEntry ChestRewardEntry { get; private set; }
         public XPChestInteractionPanel XpChestPanel { get; private set; }
 
@@ -45,7 +44,7 @@ namespace GameHost
 #pragma warning restore CS0618
             }));
             EmberFaction.ExcludeInDemo = true;
-            DemoFactions = Engine.CreateAsset<FactionsAsset>("FactionsAsset", f => { f.factions.Add(EmberFaction); f.demoFactionToUnlock = EmberFaction; });
+            Factions.demoFactionToUnlock = EmberFaction; // the faction the demo chest unlocks
 
             ChestRewardEntry = Prefab("UIXPChestRewardEntry").AddComponent<UIXPChestRewardEntry>();
             ChestRewardEntry.SetFields(("itemNameText", Part<TextMeshProUGUI>(ChestRewardEntry, "Name")), ("itemAmountText", Part<TextMeshProUGUI>(ChestRewardEntry, "ItemAmount")),
@@ -82,7 +81,7 @@ namespace GameHost
             if (ctx.Find<InputSchemeService>() == null) ctx.Place<InputSchemeService>();
             if (ctx.Find<Camera>() == null) ctx.Place<Camera>("Main Camera").gameObject.tag = "MainCamera";
             Database db = MetaParts.Database(ctx);
-            if (db.FactionsDatabase == null) db.SetField("factionsAsset", a.DemoFactions);
+            if (db.FactionsDatabase == null) db.SetField("factionsAsset", a.Factions);
 
             Transform screen = ctx.Place("ChestRewardsScreen").transform;
             screen.gameObject.AddComponent<UIXPChestRewardsScreen>().SetFields(("chestLevelText", Ui<TextMeshProUGUI>(screen, "ChestLevel")),
@@ -96,6 +95,7 @@ namespace GameHost
             chest.transform.position = new Vector3(-4f, 0f, 0f);
             chest.AddComponent<DemoExcludeObject>();
             chest.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
+            chest.AddComponent<Rigidbody>().isKinematic = true;
             MetaParts.WithEvents(chest.AddComponent<XpChest>()).SetField("_contentRegistry", a.ContentRegistry);
 
             // The demo build's chest, in place of the XP chest: opened once after the demo's boss kills.
@@ -104,6 +104,7 @@ namespace GameHost
             demo.transform.position = new Vector3(-4f, 0f, 0f);
             demo.AddComponent<DemoExcludeObject>().SetField("disableInFullMode", true);
             demo.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
+            demo.AddComponent<Rigidbody>().isKinematic = true;
             Transform panel = ctx.Place("DemoChestPanel", demo.transform).transform;
             panel.gameObject.AddComponent<DemoXPInteractionPanel>().SetFields(("boccCount", Ui<TextMeshProUGUI>(panel, "DemoKills")),
                 ("fillImage", Ui<Image>(panel, "DemoKillsFill")), ("taskGO", ctx.Place("DemoTask", panel)), ("completedGO", ctx.Place("DemoCompleted", panel)));

@@ -32,6 +32,8 @@ public class DemoXpChest : MonoBehaviour, IChestInteractable
 
     public static event Action OnOpened;
 
+    private bool _wasAvailable;
+
     #region IChestInteractable
 
     public PlayerInteract playerInteract { get; set; }
@@ -64,6 +66,7 @@ public class DemoXpChest : MonoBehaviour, IChestInteractable
     private void OnEnable()
     {
         DemoBossKillTracker.I.OnCountChanged += HandleCountChanged;
+        _wasAvailable = IsAvailable;
         RefreshVisuals();
     }
 
@@ -126,14 +129,15 @@ public class DemoXpChest : MonoBehaviour, IChestInteractable
 
     private void HandleCountChanged(int current, int goal)
     {
-        bool wasAvailable = IsAvailable;
+        bool wasAvailable = _wasAvailable;
+        _wasAvailable = IsAvailable;
         RefreshVisuals();
         panel?.Refresh();
-        if (wasAvailable)
+        if (!wasAvailable && _wasAvailable)
         {
             onBecameAvailable?.Invoke();
         }
-        else
+        else if (wasAvailable && !_wasAvailable)
         {
             onBecameLocked?.Invoke();
         }

@@ -184,6 +184,53 @@ namespace Game.Tests
                 Named<Button>("ForgeMenuButton").interactable);
         }
 
+        [Fact]
+        public void CoinGrantsPayMobBatchesAndMinutesOnceAndLeaveBossesOutOfTheDifficulty()
+        {
+            Start(Scenes.Mornfall);
+            MetaCurrencyGrantService.I.DifficultyModifier = 2f;
+            for (int i = 0; i < 25; i++) QuestEventBus.RaiseMobKilled("Ghoul", false, "ember", null);
+            QuestEventBus.RaiseMobKilled("Lich", true, "ember", null);
+            foreach (float seconds in new[] { 59f, 61f, 119f }) QuestEventBus.RaiseSessionTimeElapsed(seconds);
+            Assert.Equal(40 + 20 + 10, MetaCurrencyService.I.GetBalance());
+
+            QuestEventBus.RaiseSessionEnded();
+            for (int i = 0; i < 5; i++) QuestEventBus.RaiseMobKilled("Ghoul", false, "ember", null);
+            QuestEventBus.RaiseSessionTimeElapsed(61f);
+            Assert.Equal(70 + 5, MetaCurrencyService.I.GetBalance());
+        }
+
+        [Theory]
+        [InlineData(0, 99, BonusPurchaseResult.NotEnoughCurrency, 0)]
+        [InlineData(1, 200, BonusPurchaseResult.Success, 2)]
+        [InlineData(2, 1000, BonusPurchaseResult.AlreadyMaxLevel, 2)]
+        public void BonusPurchaseNeedsTheNextLevelsCostAndAFreeLevel(int level, int coins, BonusPurchaseResult expected, int levelAfter)
+        {
+            Start(Scenes.Lobby);
+            LocalBonusRepository.I.SetLevel("Bonus_CurrencyMultiplier", level);
+            MetaCurrencyService.I.Grant(coins);
+            BonusPurchaseResult result = BonusPurchaseResult.AlreadyMaxLevel;
+            BonusService.I.RequestPurchaseNextLevel(BonusDatabaseOf("Bonus_CurrencyMultiplier"), r => result = r);
+            Assert.Equal((expected, levelAfter), (result, LocalBonusRepository.I.GetLevel("Bonus_CurrencyMultiplier")));
+        }
+
+        [Theory]
+        [InlineData("artifact_amulet", false, 9, UnlockResult.ContentLocked)]
+        [InlineData("artifact_amulet", true, 3, UnlockResult.NotEnoughShards)]
+        [InlineData("artifact_amulet", true, 4, UnlockResult.Success)]
+        [InlineData("ember", false, 5, UnlockResult.Success)]
+        public void UnlockNeedsAccessWhenRequiredAndEnoughOwnOrUniversalShards(string id, bool access, int shards, UnlockResult expected)
+        {
+            Start(Scenes.Lobby);
+            if (access) ShardService.I.GrantAccess(id);
+            ShardService.I.GrantContentShards(id, 1);
+            ShardService.I.GrantUniversalShards(shards - 1);
+            UnlockResult result = UnlockResult.ContentLocked;
+            ShardService.I.RequestUnlock(Condition(id), r => result = r);
+            Assert.Equal((expected, expected == UnlockResult.Success), (result, ShardService.I.IsUnlocked(id)));
+            if (expected == UnlockResult.Success) Assert.Equal(UnlockResult.AlreadyUnlocked, ShardService.I.CheckCanUnlock(Condition(id)));
+        }
+
         private static UIUnlockableEntry Entry(string id) =>
             Object.FindObjectsByType<UIUnlockableEntry>(FindObjectsSortMode.None).First(e => e.Data?.ContentId == id);
 

@@ -133,6 +133,7 @@ public partial class BuffShrine : MatchNetworkObject, IMiniMapEntry
         {
             return;
         }
+        if (team == PlayerGameDataManager.I.localPlayerTeam) QuestEventBus.RaiseShrineActivated();
 
         PopUpsManager.I?.SuppressGoldPopup(0.5f);
 

@@ -122,6 +122,7 @@ public partial class BuffChest : MatchNetworkObject, IMiniMapEntry
     private void ApplyActivationState(bool activated, PlayerTeam team)
     {
         if (!activated) return;
+        if (team == PlayerGameDataManager.I.localPlayerTeam) QuestEventBus.RaiseChestOpened(gameObject.scene.name);
 
         if (currentFeedback != null)
         {

@@ -68,7 +68,8 @@ namespace GameHost
                 ("maxOutObject", Ui<Image>("MaxOut").gameObject), ("selectedHighlight", Ui<Image>("Selected").gameObject),
                 ("currentLevel", Ui<TextMeshProUGUI>("Level")), ("currentLevelFill", Ui<Image>("LevelFill")), ("selectableButton", Ui<Button>("Button")));
             UnlockableEntry = Prefab("UIUnlockableEntry").AddComponent<UIUnlockableEntry>();
-            UnlockableHeroEntry = Prefab("UIUnlockableHeroEntry").AddComponent<UIUnlockableHeroEntry>().SetFields(("skinMark", Ui<Image>("SkinMark").gameObject));
+            UnlockableHeroEntry = Prefab("UIUnlockableHeroEntry").AddComponent<UIUnlockableHeroEntry>();
+            UnlockableHeroEntry.SetField("skinMark", Prefab("SkinMark", UnlockableHeroEntry.transform));
             foreach (UIUnlockableEntry entry in new[] { UnlockableEntry, UnlockableHeroEntry })
             {
                 entry.SetFields(("_nameText", Part<TextMeshProUGUI>("Name")), ("_iconImage", Part<Image>("Icon")), ("_button", Part<Button>("Button")),

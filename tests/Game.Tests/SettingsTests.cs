@@ -16,7 +16,8 @@ namespace Game.Tests
     {
         static float Bus(string path) { RuntimeManager.GetBus(path).getVolume(out float v); return v; }
         static T Find<T>(string name) where T : Component =>
-            Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(c => c.name == name);
+            Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(c => c.name == name)
+                .OrderBy(c => c.GetComponentInParent<UISettingsScreen>(true) == null).First();
         static void Click(string name) => Find<Button>(name).OnPointerClick(new PointerEventData(EventSystem.current));
         static UISettingEntry Row(string id) => Object.FindObjectsByType<UISettingEntry>(FindObjectsSortMode.None).Single(e => e.Id == id);
 

@@ -129,9 +129,9 @@ public class CheatsManager : MonoBehaviour
         if (GUILayout.Button("10 Reroll/Skip/Ban"))
         {
             var	randBuffSelectionPanel = UIManager.I.randBuffSelectionPanel;
-            randBuffSelectionPanel.AddRerollClientRpc();
-            randBuffSelectionPanel.AddSkipClientRpc();
-            randBuffSelectionPanel.AddBanClientRpc();
+            randBuffSelectionPanel.AddRerollClientRpc(unit.Team, 10);
+            randBuffSelectionPanel.AddSkipClientRpc(unit.Team, 10);
+            randBuffSelectionPanel.AddBanClientRpc(unit.Team, 10);
         }
 
         GUILayout.EndHorizontal();

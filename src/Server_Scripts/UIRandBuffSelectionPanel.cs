@@ -822,33 +822,36 @@ public class UIRandBuffSelectionPanel : MatchNetworkObject
     #region RPC
 
     [Rpc(SendTo.ClientsAndHost, RequireOwnership = false)]
-    public void AddRerollClientRpc()
+    public void AddRerollClientRpc(PlayerTeam team, int amount)
     {
         if (TutorialManager.I != null && TutorialManager.I.isActive) return;
 
-        var team = PlayerGameDataManager.I.GetLocalPlayerTeam();
-        int extra = ConfigManager.I.IsInDemoMode ? 0 : LocalBonusRepository.I.GetLevel("Bonus_Reroll");
-        FreeUpdate(team, true, pendingSelections + 1 + extra);
+        if (team != PlayerGameDataManager.I.GetLocalPlayerTeam()) return;
+        if (_rerollsRemaining < 0) InitRerolls();
+        _rerollsRemaining += amount;
+        RefreshActionButtons();
     }
 
     [Rpc(SendTo.ClientsAndHost, RequireOwnership = false)]
-    public void AddSkipClientRpc()
+    public void AddSkipClientRpc(PlayerTeam team, int amount)
     {
         if (TutorialManager.I != null && TutorialManager.I.isActive) return;
 
-        var team = PlayerGameDataManager.I.GetLocalPlayerTeam();
-        int extra = ConfigManager.I.IsInDemoMode ? 0 : LocalBonusRepository.I.GetLevel("Bonus_Skip");
-        FreeUpdate(team, true, pendingSelections + 1 + extra);
+        if (team != PlayerGameDataManager.I.GetLocalPlayerTeam()) return;
+        if (_skipsRemaining < 0) InitSkips();
+        _skipsRemaining += amount;
+        RefreshActionButtons();
     }
 
     [Rpc(SendTo.ClientsAndHost, RequireOwnership = false)]
-    public void AddBanClientRpc()
+    public void AddBanClientRpc(PlayerTeam team, int amount)
     {
         if (TutorialManager.I != null && TutorialManager.I.isActive) return;
 
-        var team = PlayerGameDataManager.I.GetLocalPlayerTeam();
-        int extra = LocalBonusRepository.I.GetLevel("Bonus_Ban");
-        FreeUpdate(team, true, pendingSelections + 1 + extra);
+        if (team != PlayerGameDataManager.I.GetLocalPlayerTeam()) return;
+        if (_bansRemaining < 0) InitBans();
+        _bansRemaining += amount;
+        RefreshActionButtons();
     }
 
     #endregion

@@ -59,6 +59,7 @@ public class ConeSlashAbilityDefinition : AbilityDefinition, IDirectionalAbility
             Vector3 dir = (c.transform.position - origin);
             dir.y = 0f;
             if (dir.sqrMagnitude < 0.0001f) dir = forward;
+            dmg.TakeDamage(damage, null);
             hitCount++;
         }
 

@@ -110,6 +110,7 @@ public class DashBleedAbilityDefinition : AbilityDefinition, IAbilityDynamicCool
 
         _lastCastHitAny = victims.Count > 0;
         // Рывок выполняется в TryServerCast через transform.SetPositionAndRotation
+        owner.Movement?.Teleport(desired);
 
         return true;
     }

@@ -11,6 +11,7 @@ public class DeployDroneAuraAbilityDefinition : AbilityDefinition
     [Header("Zone Settings")]
     [Tooltip("Длительность существования зоны (сек)")]
     public float zoneDuration = 10f;
+    public float allyDamagePercent = 0.2f, allyMovePercent = 0.2f, enemySlowPercent = 0.3f;
 
     public override bool ServerExecute(Unit owner)
     {
@@ -45,6 +46,7 @@ public class DeployDroneAuraAbilityDefinition : AbilityDefinition
                     no.Despawn(); // Clean up the spawned object if it doesn't have the required component
                     return;
                 }
+                no.GetComponent<DroneAuraZone>()?.ServerInit(owner.Team, 3f, zoneDuration, allyDamagePercent, allyMovePercent, enemySlowPercent, false, true);
             }, 
             true, 
             (no) =>

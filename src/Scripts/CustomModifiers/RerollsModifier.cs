@@ -8,9 +8,9 @@ public class RerollsModifier : CustomModifier
     public override void Apply(Unit targetUnit, float rarityMultiplier)
     {
         var panel = UIManager.I.randBuffSelectionPanel;
-        panel.AddRerollClientRpc();
-        panel.AddSkipClientRpc();
-        panel.AddBanClientRpc();
+        panel.AddRerollClientRpc(targetUnit.Team, Bonus);
+        panel.AddSkipClientRpc(targetUnit.Team, Bonus);
+        panel.AddBanClientRpc(targetUnit.Team, Bonus);
     }
 
     public override string ValueText(float rarityMultiplier)

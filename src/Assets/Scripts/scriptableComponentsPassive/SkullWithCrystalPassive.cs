@@ -45,15 +45,10 @@ public class SkullWithCrystalPassive : PassiveAbilityDefinition, IDamageSource
     
     public override PassiveAbilityRuntime CreateRuntime(Unit owner, AbilityModule abilityModule)
     {
-        return null;
-    }
-
-    public override void CreateRuntimeClient(Unit owner, AbilityModule abilityModule)
-    {
         _sourceName = "SkullWithCrystal";
         _sourceUnit = owner;
         _team = owner.Team;
-        new Runtime(owner, abilityModule, this);
+        return new Runtime(owner, abilityModule, this);
     }
 
     private sealed class Runtime : PassiveAbilityRuntime

@@ -70,6 +70,7 @@ public class AbilitiesManager : MatchNetworkObject, IService
         if (team != PlayerGameDataManager.I.localPlayerTeam) return;
 
         var newList = list.ToList();
+        if (newList.Count < _lastTeamBuffs.Count) _lastTeamBuffs.RemoveRange(newList.Count, _lastTeamBuffs.Count - newList.Count);
         var unit = PlayerGameDataManager.I.GetLocalPlayerUnit();
 
         if (unit)

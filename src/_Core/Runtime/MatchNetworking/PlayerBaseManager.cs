@@ -247,6 +247,7 @@ public class PlayerBaseManager : MatchNetworkObject, IService
 
             // register tower spots only from the active layout
             RegisterAllTowerSpots();
+            StartCoroutine(BuildInitialTowersCoroutine());
         }
     }
 

@@ -30,6 +30,7 @@ public class ArrogancePassive : PassiveAbilityDefinition
                 var attack = owner.Attack;
                 if (attack != null)
                     attack.AttackPerformed += OnAttackPerformed;
+                owner.Damageable?.AddIncomingDamageListener(this);
             }
         }
 

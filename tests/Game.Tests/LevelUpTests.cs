@@ -1,34 +1,192 @@
+using System.Collections.Generic;
 using System.Linq;
 using GameHost;
+using TorreTo;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Game.Tests
 {
     public class LevelUpTests : SceneTest
     {
-        readonly ITestOutputHelper output;
-        public LevelUpTests(ITestOutputHelper o) { output = o; }
+        static TeamUnitBuffPresetService Presets => TeamUnitBuffPresetService.I;
+        static List<string> Ids(PlayerTeam team) => Presets.GetTeamSelectedBuffs(team).Select(p => p.SystemId).ToList();
+        static UIRandBuffSelectionButton[] Cards() => Object.FindObjectsByType<UIRandBuffSelectionButton>(FindObjectsSortMode.InstanceID);
+
+        internal static void Press(Key key, int frames = 1)
+        {
+            Keyboard.current.Press(key);
+            Engine.Step();
+            Keyboard.current.Release(key);
+            Engine.RunFrames(frames);
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void ExperienceRaisesTheTeamsLevelAtSevenTimesTheLevel(int clients)
+        {
+            MatchFixture.StartMatch(clients);
+            PlayerTeam team = clients == 1 ? PlayerTeam.Player1 : PlayerTeam.Player2;
+            var levels = new List<int>();
+            PlayerGameDataManager data = PlayerGameDataManager.I;
+            data.OnLevelUp += (t, level) => { if (t == team) levels.Add(level); };
+
+            data.AddExperience(team, 7 + 14 + 5);
+            data.AddLevel(team);
+
+            Assert.Equal(new[] { 2, 3, 4 }, levels);
+            Assert.Equal(4, data.GetPlayerLevel(team));
+            Assert.Equal(5f, data.GetPlayerExperience(team));
+            Assert.Equal(1, data.GetPlayerLevel(clients == 1 ? PlayerTeam.Player2 : PlayerTeam.Player1));
+        }
 
         [Fact]
-        public void Explore()
+        public void APresetIsSyncedAndAppliedToTheTeamsHeroesAlsoWhenTheyJoinLater()
         {
             var heroes = MatchFixture.StartMatch(clients: 1);
-            foreach (var e in Engine.Exceptions) output.WriteLine(e.ToString());
-            var svc = TeamUnitBuffPresetService.I;
-            output.WriteLine(string.Join(",", svc.GetTeamSelectedBuffs(PlayerTeam.Player1).Select(p => p.SystemId)));
+            var changes = new List<PlayerTeam>();
+            System.Action<PlayerTeam, IReadOnlyList<TeamUnitBuffPreset>> onChange = (t, _) => changes.Add(t);
+            TeamUnitBuffPresetService.OnTeamBuffsChanged += onChange;
+            try
+            {
+                Assert.Equal(new[] { "Unlock_Sword" }, Ids(PlayerTeam.Player1)); // the faction's starting weapon
+                float health = heroes[0].Stats.MaxHealth;
+
+                Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Buff_Health", TeamUnitBuffPreset.Rarity.Rare, "");
+                Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player2, "Buff_Health", TeamUnitBuffPreset.Rarity.Legendary, "");
+                Assert.Equal(health + 14f, heroes[0].Stats.MaxHealth, 3); // 10 × Rare 1.4
+                Assert.Equal(TeamUnitBuffPreset.Rarity.Rare, Presets.GetTeamSelectedBuffsSnapshot(PlayerTeam.Player1)[1].rarity);
+                Assert.Equal(new[] { PlayerTeam.Player1, PlayerTeam.Player2 }, changes);
+
+                Unity.Netcode.NetworkManager.Singleton.ConnectClient();
+                Engine.RunFrames(5);
+                Assert.Equal(health + 20f, PlayerGameDataManager.I.GetTeamHeroUnit(PlayerTeam.Player2).Stats.MaxHealth, 3);
+                Assert.Empty(Engine.Exceptions);
+            }
+            finally { TeamUnitBuffPresetService.OnTeamBuffsChanged -= onChange; }
+        }
+
+        [Fact]
+        public void CardsLeaveOutBannedPresetsAndWeaponsTheTeamAlreadyHas()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            Presets.AddSessionBan("Buff_Health");
+            Presets.AddSessionBan("Buff_Speed");
+
+            for (int i = 0; i < 10; i++)
+            {
+                var cards = Presets.GenerateRandomPresetsForTeam(PlayerTeam.Player1, 3).Select(s => s.preset.SystemId).ToList();
+                Assert.InRange(cards.Count, 2, 3);
+                Assert.Subset(new HashSet<string> { "Buff_Armor", "Buff_Luck", "WeaponStats_Sword" }, cards.ToHashSet());
+            }
+            Assert.False(Presets.IsBuffCanBeApplied(PlayerTeam.Player1, GameAssets.Current.StartingWeapon));
+            Assert.True(Presets.IsBuffCanBeApplied(PlayerTeam.Player2, GameAssets.Current.StartingWeapon));
+        }
+
+        [Fact]
+        public void RemovingAPresetKeepsTheLaterRaritiesInStep()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Buff_Armor", TeamUnitBuffPreset.Rarity.Epic, "");
+            Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Buff_Luck", TeamUnitBuffPreset.Rarity.Legendary, "");
+
+            Presets.RemoveBuff(PlayerTeam.Player1, GameAssets.Current.StartingWeapon);
+
+            var snapshot = Presets.GetTeamSelectedBuffsSnapshot(PlayerTeam.Player1);
+            Assert.Equal(new[] { "Buff_Armor", "Buff_Luck" }, snapshot.Select(s => s.preset.SystemId));
+            Assert.Equal(new[] { TeamUnitBuffPreset.Rarity.Epic, TeamUnitBuffPreset.Rarity.Legendary }, snapshot.Select(s => s.rarity));
+        }
+
+        [Fact]
+        public void ALevelUpShowsThreeCardsAndKeyOnePicksTheFirst()
+        {
+            MatchFixture.StartMatch(clients: 1);
             PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, 7);
-            Engine.RunFrames(60);
-            output.WriteLine("level " + PlayerGameDataManager.I.GetPlayerLevel(PlayerTeam.Player1) + " active " + UIRandBuffSelectionPanel.IsBuffPanelActive);
-            var cards = Object.FindObjectsByType<UIRandBuffSelectionButton>(FindObjectsSortMode.None);
-            output.WriteLine("cards " + string.Join(",", cards.Select(c => c.preset.SystemId + ":" + c.selectedRarity)));
-            Keyboard.current.Press(Key.Digit1); Engine.Step(); Keyboard.current.Release(Key.Digit1);
-            Engine.RunFrames(60);
-            output.WriteLine(string.Join(",", svc.GetTeamSelectedBuffs(PlayerTeam.Player1).Select(p => p.SystemId)));
-            foreach (var e in Engine.Exceptions) output.WriteLine(e.ToString());
+            Engine.RunFrames(40);
+
+            var cards = Cards();
+            Assert.True(UIRandBuffSelectionPanel.IsBuffPanelActive);
+            Assert.Equal(3, cards.Length);
+            Assert.Equal(0f, Time.timeScale); // single player: paused while choosing
+            Assert.Contains(cards, c => c.GetComponentsInChildren<UIRanBuffCardDescription>().Any()); // current → projected values
+
+            string first = cards[0].preset.SystemId;
+            Press(Key.Digit1, 30);
+
+            Assert.Contains(first, Ids(PlayerTeam.Player1));
+            Assert.False(UIRandBuffSelectionPanel.IsBuffPanelActive);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void BonusRpcsOfTheLocalTeamAddRerollsSkipsAndBansThatTabAndKeysFourAndFiveSpend()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            UIRandBuffSelectionPanel panel = UIManager.I.randBuffSelectionPanel;
+            GameObject reroll = panel.transform.Find("Reroll").gameObject, skip = panel.transform.Find("Skip").gameObject, ban = panel.transform.Find("Ban").gameObject;
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, 7 + 14 + 21);
+            Engine.RunFrames(40);
+            Assert.False(reroll.activeSelf || skip.activeSelf || ban.activeSelf); // no bonus levels bought
+
+            panel.AddRerollClientRpc(PlayerTeam.Player2, 5); // another team's bonus
+            panel.AddRerollClientRpc(PlayerTeam.Player1, 1);
+            panel.AddSkipClientRpc(PlayerTeam.Player1, 1);
+            panel.AddBanClientRpc(PlayerTeam.Player1, 1);
+            Assert.True(reroll.activeSelf && skip.activeSelf && ban.activeSelf);
+
+            Press(Key.Tab);
+            Assert.False(reroll.activeSelf);
+            Assert.Equal(3, Cards().Length);
+
+            Press(Key.Digit4, 30); // skip this level's cards
+            Assert.Equal(new[] { "Unlock_Sword" }, Ids(PlayerTeam.Player1));
+            Assert.Equal(3, Cards().Length);
+
+            Press(Key.Digit5); // ban mode, then the first card is banned for the session instead of taken
+            string banned = Cards()[0].preset.SystemId;
+            Press(Key.Digit1, 30);
+            Assert.True(Presets.IsSessionBanned(banned));
+            Assert.Equal(new[] { "Unlock_Sword" }, Ids(PlayerTeam.Player1));
+            Assert.False(ban.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void AChestOfTheLocalTeamSpinsAnUnlockedItemAndAppliesItWhileTheClockWaits()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            BuffChest.ChestActivated(PlayerTeam.Player2);
+            Assert.False(RandomItemPanel.IsSpinnerActive);
+
+            BuffChest.ChestActivated(PlayerTeam.Player1);
+            Assert.True(RandomItemPanel.IsSpinnerActive);
+            Assert.False(SessionTimerService.I.IsRunning);
+            Assert.Equal(0f, Time.timeScale);
+            Engine.RunFrames(250);
+
+            Assert.False(RandomItemPanel.IsSpinnerActive);
+            Assert.True(SessionTimerService.I.IsRunning);
+            Assert.Single(Presets.GetTeamSelectedBuffs(PlayerTeam.Player1).OfType<ItemBuffPreset>());
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TheItemsHudShowsEachItemOnceWithItsCountAndRarityColour()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            foreach (string id in new[] { "Item_Uncommon", "Item_Legendary", "Item_Uncommon" })
+                Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, id, TeamUnitBuffPreset.Rarity.Common, "");
+            Engine.Step();
+
+            var icons = Object.FindAnyObjectByType<UIItemsPanel>().GetComponentsInChildren<UIItemIcon>();
+            Assert.Equal(2, icons.Length);
+            Assert.Equal("x2", icons[0].GetComponentsInChildren<TMPro.TextMeshProUGUI>()[0].text);
+            Assert.Equal(Color.gray, icons[0].transform.Find("Background").GetComponent<UnityEngine.UI.Image>().color);
+            Assert.Equal(Color.yellow, icons[1].transform.Find("Background").GetComponent<UnityEngine.UI.Image>().color);
         }
     }
 }

@@ -139,6 +139,13 @@ namespace GameHost
             GameAssets a = ctx.Assets;
             ctx.Find<Database>().SetField("houseStatsDatabase", a.HouseStats).SetField("housePrefabsDatabase", a.Houses);
             LevelUpParts.Borrow(ctx, "Loot", () => ctx.Place<NetworkObject>("PlayerCoinCounter").gameObject.AddComponent<PlayerCoinCounter>());
+            LevelUpParts.Borrow(ctx, "Meta", () => ctx.Services.AddComponent<MetaCurrencyService>());
+            LevelUpParts.Borrow(ctx, "Combat", () =>
+            {
+                PopUpsManager popups = ctx.Services.AddComponent<PopUpsManager>();
+                foreach (string popup in new[] { "currencyNumber", "levelUpText" }) popups.SetField(popup, GameAssets.Prefab(popup).AddComponent<DamageNumbersPro.DamageNumber>());
+                return popups;
+            });
             LevelUpParts.Borrow(ctx, "Hud", () =>
             {
                 Transform hud = ctx.Place("PlayerHud", ctx.Find<Canvas>().transform).transform;

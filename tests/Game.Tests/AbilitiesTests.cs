@@ -1,35 +1,154 @@
+using System.Collections.Generic;
 using System.Linq;
 using GameHost;
+using TorreTo;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Game.Tests
 {
     public class AbilitiesTests : SceneTest
     {
-        readonly ITestOutputHelper output;
-        public AbilitiesTests(ITestOutputHelper o) { output = o; }
+        static Unit Mob(Vector3 position)
+        {
+            GameObject mob = Object.Instantiate(GameAssets.Current.Mob, position, Quaternion.identity);
+            mob.GetComponent<NetworkObject>().Spawn();
+            return mob.GetComponent<Unit>();
+        }
+
+        static List<Unit> StartWith(AbilityDefinition primary)
+        {
+            GameAssets.Current.Faction.primaryAbility = primary;
+            return MatchFixture.StartMatch(clients: 1);
+        }
 
         [Fact]
-        public void Explore()
+        public void EveryTeamGetsItsFactionsAbilityWhichAutocastsADroneAndStartsItsCooldownOnTheHud()
         {
-            var heroes = MatchFixture.StartMatch(clients: 1);
-            Engine.RunFrames(3);
-            var drone = Object.FindAnyObjectByType<SeekingAuraObject>();
-            output.WriteLine("drone " + (drone != null) + " at " + drone?.transform.position + " hero " + heroes[0].transform.position);
-            output.WriteLine("cd " + AbilitiesManager.I.GetCooldownFraction(PlayerTeam.Player1, GameAssets.Current.DroneAbility));
-            var panel = Object.FindAnyObjectByType<UIAbilitiesPanel>();
-            output.WriteLine("hud " + panel.GetComponentInChildren<UIAbility>().GetComponentsInChildren<UnityEngine.UI.Image>().Select(i => i.name + ":" + i.fillAmount + ":" + i.enabled).Aggregate((x, y) => x + " " + y));
-            var mob = Object.Instantiate(GameAssets.Current.Mob, drone.transform.position, Quaternion.identity);
-            mob.GetComponent<NetworkObject>().Spawn();
-            Engine.RunFrames(100);
-            output.WriteLine("mob hp " + mob.GetComponent<Unit>().Damageable.CurrentHealth + " / " + mob.GetComponent<Unit>().Damageable.MaxHealth);
-            PlayerGameDataManager.I.AddLevel(PlayerTeam.Player1, 1);
-            output.WriteLine("armor " + heroes[0].Stats.Armor);
-            foreach (var e in Engine.Exceptions) output.WriteLine(e.ToString());
+            var initialized = new List<PlayerTeam>();
+            var used = new List<PlayerTeam>();
+            System.Action<PlayerTeam> onInit = initialized.Add;
+            System.Action<PlayerTeam, AbilityDefinition> onUsed = (t, _) => used.Add(t);
+            AbilitiesManager.AbilitiesInitialized += onInit;
+            AbilitiesManager.AbilityUsed += onUsed;
+            try
+            {
+                var heroes = MatchFixture.StartMatch(clients: 2);
+                Engine.RunFrames(2);
+
+                AbilityDefinition drone = GameAssets.Current.DroneAbility;
+                Assert.Equal(new[] { PlayerTeam.Player1, PlayerTeam.Player2 }, initialized.OrderBy(t => t));
+                Assert.Equal(new[] { PlayerTeam.Player1, PlayerTeam.Player2 }, used.OrderBy(t => t));
+                Assert.All(heroes, h => Assert.Same(drone, AbilitiesManager.I.GetAbility(h, 0)));
+                Assert.Equal(2, Object.FindObjectsByType<SeekingAuraObject>(FindObjectsSortMode.None).Length);
+                Assert.False(AbilitiesManager.I.CanCast(heroes[0], 0));
+                Assert.InRange(AbilitiesManager.I.GetCooldownFraction(PlayerTeam.Player1, drone), 0.9f, 1f);
+                Assert.InRange(GameObject.Find("Cooldown").GetComponent<UnityEngine.UI.Image>().fillAmount, 0f, 0.1f);
+
+                Engine.RunFrames(800); // 16 s > the 15 s cooldown
+                Assert.True(AbilitiesManager.I.CanCast(heroes[0], 0));
+                Assert.Empty(Engine.Exceptions);
+            }
+            finally
+            {
+                AbilitiesManager.AbilitiesInitialized -= onInit;
+                AbilitiesManager.AbilityUsed -= onUsed;
+            }
+        }
+
+        [Fact]
+        public void ConeSlashDamagesEnemiesInTheBoxInFrontOnly()
+        {
+            var hero = StartWith(GameAssets.Current.ConeSlash)[0];
+            Unit front = Mob(hero.transform.position + hero.transform.forward * 2f), behind = Mob(hero.transform.position - hero.transform.forward * 2f);
+
+            hero.OrderCastAbility(0);
+
+            Assert.Equal(80f, front.Damageable.CurrentHealth);
+            Assert.Equal(100f, behind.Damageable.CurrentHealth);
+        }
+
+        [Theory]
+        [InlineData(true, 2f)]
+        [InlineData(false, 10f)]
+        public void DashBleedMovesTheHeroBleedsWhoItCrossesAndCoolsDownShortOnAHit(bool enemyOnPath, float cooldown)
+        {
+            var hero = StartWith(GameAssets.Current.DashBleed)[0];
+            Vector3 start = hero.transform.position;
+            Unit mob = Mob(start + hero.transform.forward * (enemyOnPath ? 3f : -3f));
+
+            hero.OrderCastAbility(0);
+            Engine.Step();
+
+            Assert.Equal(6f, Vector3.Distance(start, hero.transform.position), 2);
+            Assert.Equal(enemyOnPath, BuffService.I.GetActiveBuffs(mob).Any(b => b.Definition == GameAssets.Current.DashBleed.bleedBuff));
+            Assert.Equal(cooldown, GameAssets.Current.DashBleed.GetCooldownToApply());
+        }
+
+        [Fact]
+        public void ToggleBuffsSwapsTheHerosStanceOnEachCast()
+        {
+            var hero = StartWith(GameAssets.Current.ToggleBuffs)[0];
+            var toggle = GameAssets.Current.ToggleBuffs;
+            BuffDefinition Stance() => BuffService.I.GetActiveBuffs(hero).Select(b => b.Definition).Single(d => d == toggle.buffA || d == toggle.buffB);
+
+            hero.OrderCastAbility(0);
+            Assert.Same(toggle.buffA, Stance());
+            Engine.RunFrames(60);
+            hero.OrderCastAbility(0);
+            Assert.Same(toggle.buffB, Stance());
+        }
+
+        [Fact]
+        public void TheDroneDamagesEnemiesInsideSlowsThemBuffsAlliesAndLeavesInTime()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            Engine.Step();
+            SeekingAuraObject drone = Object.FindAnyObjectByType<SeekingAuraObject>();
+            Unit mob = Mob(drone.transform.position);
+            hero.GetComponent<FreeLookKinematicController>().Teleport(drone.transform.position + Vector3.right);
+            Engine.RunFrames(30);
+
+            Assert.InRange(mob.Damageable.CurrentHealth, 1f, 80f);
+            Assert.Contains(BuffService.I.GetActiveBuffs(mob), b => b.Definition.displayName == "Drone Enemy Slow");
+            Assert.Contains(BuffService.I.GetActiveBuffs(hero), b => b.Definition.displayName == "Drone Ally Aura");
+
+            mob.GetComponent<NetworkObject>().Despawn();
+            Engine.RunFrames(500); // the zone lasts 10 s
+            Assert.True(drone == null || !drone.IsSpawned);
+        }
+
+        [Fact]
+        public void TheFactionPassiveGrowsArmorWithLevelsAndAnArtifactsPassiveTurnsHitsIntoGold()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            Assert.Equal(10f, hero.Stats.Armor);
+            PlayerGameDataManager.I.AddLevel(PlayerTeam.Player1, 4); // level 5: +2 % armor per level
+            Assert.Equal(11f, hero.Stats.Armor, 3);
+
+            TeamUnitBuffPresetService.I.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Item_GoldenScale", TeamUnitBuffPreset.Rarity.Rare, "");
+            float coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
+            hero.Damageable.TakeDamage(50f, null);
+            Assert.InRange(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1), coins + 1f, coins + 5f); // 10 % of the damage left after armor
+        }
+
+        [Fact]
+        public void ArroganceStacksOnKillsAndLosesThemWhenTheHeroIsHit()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            float speed = hero.Stats.MovementSpeed;
+            PassiveAbilityRuntime arrogance = GameAssets.Current.Passives[nameof(ArrogancePassive)].CreateRuntime(hero, hero.Abilities);
+
+            arrogance.OnOwnerKilled(null);
+            arrogance.OnOwnerKilled(null);
+            Assert.Equal(2, arrogance.CurrentStacks);
+            Assert.Equal(speed * 1.2f, hero.Stats.MovementSpeed, 3);
+
+            hero.Damageable.TakeDamage(1f, null);
+            Assert.Equal(0, arrogance.CurrentStacks);
+            Assert.Equal(speed, hero.Stats.MovementSpeed, 3);
         }
     }
 }

@@ -31,6 +31,7 @@ namespace GameHost
             DashBleed = Engine.CreateAsset<DashBleedAbilityDefinition>("DashBleed", a =>
             {
                 a.displayName = "DashBleed";
+                a.obstacleMask = 0; // this map has no obstacle layer the dash stops at
                 a.bleedBuff = Engine.CreateAsset<BleedBuffDefinition>("Bleed", b => { b.durationSeconds = 3f; b.damagePerTick = 2f; });
                 a.hitVFX = Prefab("DashHitVFX");
             });
@@ -50,6 +51,7 @@ namespace GameHost
             ToggleBuffs = Engine.CreateAsset<ToggleBuffsAbilityDefinition>("ToggleBuffs", a =>
             {
                 a.displayName = "ToggleBuffs";
+                a.cooldownSeconds = 1f;
                 a.buffA = Engine.CreateAsset<BuffDefinition>("Stance_Attack", b => { b.durationSeconds = 0f; b.modifiers.Add(new StatModifierDefinition { stat = StatType.DamageModifier, type = StatModType.PercentAdd, value = 0.2f }); });
                 a.buffB = Engine.CreateAsset<BuffDefinition>("Stance_Defense", b => { b.durationSeconds = 0f; b.modifiers.Add(new StatModifierDefinition { stat = StatType.Armor, type = StatModType.Flat, value = 10f }); });
             });
@@ -67,6 +69,13 @@ namespace GameHost
             tornado.AddComponent<MMF_Player>();
             AbilityVfx.Add(new VFXSpawner.VFXEntry { type = VFXType.HelmaTornadoVFX, prefab = tornado, maxActiveCount = -1 });
             AbilityVfx.Add(new VFXSpawner.VFXEntry { type = VFXType.HelmaAbilityVFX, prefab = Prefab("HelmaAbilityVFX"), defaultLifeTime = 1f, maxActiveCount = -1 });
+
+            // An artifact whose passive turns damage taken into gold.
+            Items.presets.Add(HeroPreset<ItemBuffPreset>("Item_GoldenScale", RandBuffType.Passive, p =>
+            {
+                p.rarity = TeamUnitBuffPreset.Rarity.Rare;
+                p.passiveAbilities = new[] { Passives[nameof(DamageToGoldPassive)] };
+            }));
 
             // The knight's armor, which its passive (BerserkerPassive) raises by level.
             Hero.GetComponent<StatsModule>().SetField("baseArmor", 10f);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using GameHost;
 using Unity.Netcode;
@@ -5,44 +6,176 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Game.Tests
 {
     public class BaseTests : SceneTest
     {
-        readonly ITestOutputHelper output;
-        public BaseTests(ITestOutputHelper o) { output = o; }
+        static BuildingSpot Spot(PlayerTeam team, BuildingSize size) =>
+            Object.FindObjectsByType<BuildingSpot>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID).First(s => s.InitialTeam == team && s.BuildingSize == size && !s.LayoutInactive);
+        static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
+        static PlayerBuilding[] Buildings(HouseType type) => All<PlayerBuilding>().Where(b => b.HouseType == type).ToArray();
+
+        // The hero uses its large spot (paying the base cost) and picks the first card of the build panel.
+        static PlayerBuilding BuildBarracks(Unit hero)
+        {
+            PlayerCoinCounter.I.AddCoins(PlayerTeam.Player1, 100);
+            Spot(PlayerTeam.Player1, BuildingSize.Large_building).GetComponentInChildren<PlayerInteractable>().Interact(hero.PlayerInteract);
+            LevelUpTests.Press(Key.Digit1, 30);
+            return Buildings(HouseType.Barracks).Single();
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void TheMatchStartResolvesTheLayoutForThePlayerCountAndBuildsATowerPerTeam(int clients)
+        {
+            MatchFixture.StartMatch(clients);
+            Engine.RunFrames(3);
+            PlayerBaseManager bases = PlayerBaseManager.I;
+
+            Assert.Equal(clients, bases.ActivePlayerCount);
+            Assert.Equal(1, bases.BaseLevel);
+            Assert.Equal(10, bases.GetCurrentBaseUpgradeCost(PlayerTeam.Player1));
+            Assert.Equal(clients * 3, All<BuildingSpot>().Count(s => !s.LayoutInactive) + Buildings(HouseType.Tower).Length);
+            Assert.Equal(clients, Buildings(HouseType.Tower).Length);
+            Assert.Equal(Enumerable.Range(0, clients).Select(i => (PlayerTeam)((int)PlayerTeam.Player1 + i)), Buildings(HouseType.Tower).Select(t => t.Team).OrderBy(t => t));
+            Assert.All(Object.FindObjectsByType<BuildingSpot>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(s => s.LayoutInactive),
+                s => Assert.False(s.transform.Find("Placeholder").gameObject.activeSelf));
+            Assert.Empty(Engine.Exceptions);
+        }
 
         [Fact]
-        public void Explore()
+        public void BaseLevelUpsRaiseTheTeamsCostLessItsDiscountAddTowersAndAtLastWalls()
         {
-            var heroes = MatchFixture.StartMatch(clients: 1);
-            Engine.RunFrames(5);
-            var pbm = PlayerBaseManager.I;
-            output.WriteLine($"players {pbm.ActivePlayerCount} level {pbm.BaseLevel} cost {pbm.GetCurrentBaseUpgradeCost(PlayerTeam.Player1)} spots {pbm.GetBuildingSpots(PlayerTeam.Player1).Count}");
-            foreach (var s in Object.FindObjectsByType<BuildingSpot>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID))
-                output.WriteLine($"{s.name} built {s.IsBuilt} active {s.gameObject.activeInHierarchy} layoutInactive {s.LayoutInactive}");
-            output.WriteLine("towers " + Object.FindObjectsByType<LevelScaledBurstRangedAttackModule>(FindObjectsSortMode.None).Length);
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            PlayerBaseManager bases = PlayerBaseManager.I;
+            var costs = new List<int>();
+            bases.BaseUpgradeCostChanged += (team, cost) => costs.Add(cost);
+
+            bases.ServerIncreaseBaseLevel(PlayerTeam.Player1);
+            hero.Stats.AddStatModifier(StatType.BuildCostDiscount, new StatModifier(3f, StatModType.Flat));
+            Engine.RunFrames(2);
+            Assert.Equal(new[] { 20, 17 }, costs.Distinct());
+            Assert.Equal(17, Spot(PlayerTeam.Player1, BuildingSize.Large_building).Interactable.cost);
+
+            bases.ServerIncreaseBaseLevel(PlayerTeam.Player1); // every 2 levels a tower on a free tower spot
+            Engine.RunFrames(2);
+            Assert.Equal(2, Buildings(HouseType.Tower).Length);
+            Assert.False(bases.WallsEnabled);
+
+            bases.ServerIncreaseBaseLevel(PlayerTeam.Player1, 2); // no tower spot left: walls instead
+            Assert.Equal(5, bases.BaseLevel);
+            Assert.True(bases.WallsEnabled);
+            Assert.True(GameObject.Find("Walls").activeSelf);
+        }
+
+        [Fact]
+        public void TheHeroBuildsBarracksFromItsSpotsPanelWhichPausesTheSinglePlayerGame()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            BuildingSpot spot = Spot(PlayerTeam.Player1, BuildingSize.Large_building);
             PlayerCoinCounter.I.AddCoins(PlayerTeam.Player1, 100);
-            var spot = Object.FindObjectsByType<BuildingSpot>(FindObjectsSortMode.InstanceID).First(s => s.BuildingSize == BuildingSize.Large_building && s.InitialTeam == PlayerTeam.Player1);
-            output.WriteLine("spot cost " + spot.GetComponentInChildren<PlayerInteractable>().cost + " spawned " + spot.GetComponentInChildren<PlayerInteractable>().IsSpawned);
-            output.WriteLine("coins before " + PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1) + " enabled " + spot.GetComponentInChildren<PlayerInteractable>().isEnabled);
-            spot.GetComponentInChildren<PlayerInteractable>().Interact(heroes[0].PlayerInteract);
-            output.WriteLine("coins after " + PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
-            Engine.Step();
-            output.WriteLine($"panel {UIBuildingPanel.IsBuildingPanelActive} cards {Object.FindObjectsByType<UIBuildingButton>(FindObjectsSortMode.None).Length} coins {PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1)}");
-            Keyboard.current.Press(Key.Digit1); Engine.Step(); Keyboard.current.Release(Key.Digit1);
-            Engine.RunFrames(60);
-            var b = Object.FindObjectsByType<PlayerBuilding>(FindObjectsSortMode.None).Where(x => x.HouseType == HouseType.Barracks).ToList();
-            output.WriteLine($"barracks {b.Count} team {b.FirstOrDefault()?.Team} level {b.FirstOrDefault()?.LevelModule.Level} spot active {spot.gameObject.activeSelf} buffpanel {UIRandBuffSelectionPanel.IsBuffPanelActive}");
-            Keyboard.current.Press(Key.Digit1); Engine.Step(); Keyboard.current.Release(Key.Digit1);
-            Engine.RunFrames(60);
-            output.WriteLine($"buffpanel {UIRandBuffSelectionPanel.IsBuffPanelActive} timescale {Time.timeScale}");
-            float xp = PlayerGameDataManager.I.GetPlayerExperience(PlayerTeam.Player1); float coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
-            Engine.RunFrames(300);
-            output.WriteLine($"xp {xp}->{PlayerGameDataManager.I.GetPlayerExperience(PlayerTeam.Player1)} coins {coins}->{PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1)} soldiers {Object.FindObjectsByType<Unit>(FindObjectsSortMode.None).Count(u => u.UnitName == "Soldier")}");
-            foreach (var e in Engine.Exceptions) output.WriteLine(e.ToString());
+            float coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
+
+            spot.GetComponentInChildren<PlayerInteractable>().Interact(hero.PlayerInteract);
+            Assert.True(UIBuildingPanel.IsBuildingPanelActive);
+            Assert.Equal(coins - 10, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
+            Assert.Equal("Barracks", All<UIBuildingButton>().Single().GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            Assert.Equal(0f, Time.timeScale);
+
+            LevelUpTests.Press(Key.Digit1, 30);
+            PlayerBuilding barracks = Buildings(HouseType.Barracks).Single();
+            Assert.Equal(PlayerTeam.Player1, barracks.Team);
+            Assert.Equal(spot.transform.position, barracks.transform.position);
+            Assert.NotNull(barracks.transform.Find("BarracksVisual"));
+            Assert.True(spot.IsBuilt);
+            Assert.False(spot.gameObject.activeSelf);
+            Assert.True(PlayerBaseManager.I.HasBuilt(PlayerTeam.Player1, HouseType.Barracks));
+            Assert.Contains(barracks, PlayerBaseManager.I.GetPlayerBuildings(PlayerTeam.Player1));
+            Assert.False(UIBuildingPanel.IsBuildingPanelActive);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void ANewHouseLevelsUpOffersItsBuffsPaysIncomeAndLevelsAgainOnAPaidUpgrade()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            PlayerBuilding barracks = BuildBarracks(hero);
+            Engine.RunFrames(40);
+            Assert.Equal(2, barracks.LevelModule.Level);
+            var cards = All<UIRandBuffSelectionButton>().Select(c => c.preset.SystemId).ToArray();
+            Assert.Equal(new[] { "Building_Damage", "Building_Health" }, cards.OrderBy(c => c));
+            LevelUpTests.Press(Key.Digit1, 30);
+
+            float xp = PlayerGameDataManager.I.GetPlayerExperience(PlayerTeam.Player1), coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
+            Engine.RunFrames(151); // 3 s: 1 XP and 1 gold a second (60 a minute each)
+            Assert.Equal(xp + 3, PlayerGameDataManager.I.GetPlayerExperience(PlayerTeam.Player1));
+            Assert.Equal(coins + 3, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
+
+            barracks.TryRequestBuildingBuffSelection(PlayerTeam.Player1);
+            Engine.RunFrames(40);
+            Assert.Equal(3, barracks.LevelModule.Level);
+            Assert.Equal(2, PlayerBaseManager.I.BaseLevel);
+            Assert.Equal(2, All<UIRandBuffSelectionButton>().Length);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void BarracksTrainSoldiersOfItsTeamUpToItsLimitAndSendThemToTheHero()
+        {
+            var hero = MatchFixture.StartMatch(clients: 2)[0]; // no pause for the hero's level-ups from the house's income
+            BuildBarracks(hero);
+            Engine.RunFrames(40);
+            LevelUpTests.Press(Key.Digit1, 30); // the house's buff pick
+
+            Engine.RunFrames(15 * 50);
+            Unit[] soldiers = All<Unit>().Where(u => u.UnitName == "Soldier").ToArray();
+            Assert.Equal(2, soldiers.Length);
+            Assert.All(soldiers, s => Assert.Equal(PlayerTeam.Player1, s.Team));
+            Assert.All(soldiers, s => Assert.Equal(hero.transform.position, s.LastMoveDestination));
+        }
+
+        [Fact]
+        public void ATowerShootsBurstsAtEnemiesInRangeAndWhenItFallsItsSpotIsFreeAgain()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            Engine.RunFrames(3);
+            PlayerBuilding tower = Buildings(HouseType.Tower).Single();
+            GameObject mob = Object.Instantiate(GameAssets.Current.Mob, tower.transform.position + Vector3.forward * 5f, Quaternion.identity);
+            mob.GetComponent<NetworkObject>().Spawn();
+
+            var burst = tower.GetComponent<LevelScaledBurstRangedAttackModule>();
+            int hits = 0;
+            burst.AttackPerformed += _ => hits++;
+            burst.Attack(mob.GetComponent<Unit>().Damageable);
+            Engine.RunFrames(50);
+            Assert.Equal(tower.LevelModule.Level, hits);
+            Assert.Equal(100f - hits * 10f, mob.GetComponent<Unit>().Damageable.CurrentHealth);
+
+            BuildingSpot spot = tower.BuildingSpot;
+            tower.Owner.Damageable.TakeDirectDamage(100000f, null, true);
+            Engine.RunFrames(2);
+            Assert.False(spot.IsBuilt);
+            Assert.True(spot.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void FocusingASpotShowsItsCostInTheAffordabilityColourWithTheInteractKey()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            PlayerInteractable interactable = Spot(PlayerTeam.Player1, BuildingSize.Large_building).Interactable;
+
+            interactable.ShowCostPanelForLocal(true);
+            UICostPanel panel = All<UICostPanel>().Single();
+            TMPro.TextMeshProUGUI Text(string name) => panel.transform.Find(name).GetComponent<TMPro.TextMeshProUGUI>();
+            Assert.Equal("10", Text("Cost").text);
+            Assert.Equal("E", Text("Hotkey").text);
+            Assert.Equal(Color.white, Text("Cost").color); // the starting gold pays it
+
+            PlayerCoinCounter.I.SpendCoins(PlayerTeam.Player1, 5);
+            Assert.Equal(Color.red, Text("Cost").color);
+            Assert.Empty(Engine.Exceptions);
         }
     }
 }

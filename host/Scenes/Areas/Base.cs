@@ -78,12 +78,16 @@ namespace GameHost
 
             CostPanel = Prefab("CostPanel").AddComponent<UICostPanel>();
             CostPanel.gameObject.AddComponent<RectTransform>();
-            CostPanel.SetField("hotkeyText", LevelUpParts.Text(CostPanel.gameObject, "Hotkey")).SetField("costText", LevelUpParts.Text(CostPanel.gameObject, "Cost"))
+            UnityEngine.InputSystem.InputAction interact = InputActions.FindAction("Player/Interact")
+                ?? new UnityEngine.InputSystem.InputAction("Interact", UnityEngine.InputSystem.InputActionType.Button, "<Keyboard>/e");
+            CostPanel.SetField("interactionAction", UnityEngine.InputSystem.InputActionReference.Create(interact)).SetField("hotkeyText", LevelUpParts.Text(CostPanel.gameObject, "Hotkey")).SetField("costText", LevelUpParts.Text(CostPanel.gameObject, "Cost"))
                 .SetField("buildLocalizedText", LevelUpParts.Text(CostPanel.gameObject, "Build"))
                 .SetField("builderUpgradeLocalizedText", LevelUpParts.Text(CostPanel.gameObject, "BuilderUpgrade"))
                 .SetField("maxLevelLocalizedText", LevelUpParts.Text(CostPanel.gameObject, "MaxLevel"));
             foreach (string part in new[] { "costObject", "buildObject", "builderUpgradeObject", "maxLevelObject", "_goldIcon", "_towerIcon", "_metaCurrencyIcon" })
                 CostPanel.SetField(part, Engine.CreatePrefab(part, CostPanel.transform));
+
+            LoadStrings("base");
 
             ProductionPanel = Prefab("ProductionPanel").AddComponent<UIProductionPanel>();
             ProductionPanel.SetField("fillImage", Engine.CreatePrefab("Fill", ProductionPanel.transform).AddComponent<Image>())
@@ -153,6 +157,13 @@ namespace GameHost
                     .SetField("hpFill", ctx.Place("HpFill", hud).AddComponent<Image>()).SetField("barrierFill", ctx.Place("BarrierFill", hud).AddComponent<Image>())
                     .SetField("hpText", ctx.Place("Hp", hud).AddComponent<TextMeshProUGUI>()).SetField("barrierText", ctx.Place("Barrier", hud).AddComponent<TextMeshProUGUI>())
                     .SetField("coinCountText", ctx.Place("Coins", hud).AddComponent<TextMeshProUGUI>());
+            });
+            LevelUpParts.Borrow(ctx, "Settings", () => ctx.Services.AddComponent<InputSchemeService>());
+            LevelUpParts.Borrow(ctx, "HeroControl", () =>
+            {
+                Camera camera = ctx.Place<Camera>("Main Camera");
+                camera.tag = "MainCamera";
+                return camera;
             });
             // The A* graph that a house's navmesh cut updates.
             if (ctx.Find<AstarPath>() == null) ctx.Place<AstarPath>("A*");

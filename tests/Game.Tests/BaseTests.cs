@@ -12,7 +12,7 @@ namespace Game.Tests
     public class BaseTests : SceneTest
     {
         static BuildingSpot Spot(PlayerTeam team, BuildingSize size) =>
-            Object.FindObjectsByType<BuildingSpot>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID).First(s => s.InitialTeam == team && s.BuildingSize == size && !s.LayoutInactive);
+            Object.FindObjectsByType<BuildingSpot>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID).First(s => s.InitialTeam == team && s.BuildingSize == size && !s.LayoutInactive && !s.IsBuilt);
         static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
         static PlayerBuilding[] Buildings(HouseType type) => All<PlayerBuilding>().Where(b => b.HouseType == type).ToArray();
 
@@ -94,6 +94,10 @@ namespace Game.Tests
             Assert.True(PlayerBaseManager.I.HasBuilt(PlayerTeam.Player1, HouseType.Barracks));
             Assert.Contains(barracks, PlayerBaseManager.I.GetPlayerBuildings(PlayerTeam.Player1));
             Assert.False(UIBuildingPanel.IsBuildingPanelActive);
+
+            Spot(PlayerTeam.Player1, BuildingSize.Tower).Interactable.Interact(hero.PlayerInteract); // a tower spot builds at once
+            Engine.Step();
+            Assert.Equal(2, Buildings(HouseType.Tower).Length);
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -128,6 +132,11 @@ namespace Game.Tests
             BuildBarracks(hero);
             Engine.RunFrames(40);
             LevelUpTests.Press(Key.Digit1, 30); // the house's buff pick
+
+            UnitSpawner spawner = All<UnitSpawner>().Single();
+            UIProductionPanel production = UIManager.I.ShowProductionPanel(spawner);
+            Engine.RunFrames(100);
+            Assert.Equal(spawner.Progress01, production.transform.Find("Fill").GetComponent<UnityEngine.UI.Image>().fillAmount, 3);
 
             Engine.RunFrames(15 * 50);
             Unit[] soldiers = All<Unit>().Where(u => u.UnitName == "Soldier").ToArray();

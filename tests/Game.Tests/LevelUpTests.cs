@@ -113,6 +113,12 @@ namespace Game.Tests
             Assert.Equal(0f, Time.timeScale); // single player: paused while choosing
             Assert.Contains(cards, c => c.GetComponentsInChildren<UIRanBuffCardDescription>().Any()); // current → projected values
 
+            Gamepad pad = InputSystem.AddDevice<Gamepad>(); // a pad selects the first card, its bumpers walk through them
+            pad.rightShoulder.Press();
+            Engine.Step();
+            pad.rightShoulder.Release();
+            Assert.Same(cards[1].gameObject, UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
+
             string first = cards[0].preset.SystemId;
             Press(Key.Digit1, 30);
 

@@ -85,6 +85,9 @@ namespace Game.Tests
         public void AUnitWithALevelAddedDuringTheMatchGetsARomanLabelThatF1Hides()
         {
             Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            TMP_Text[] Labels() => WorldBarsMasterManager.I.sharedCanvas.GetComponentsInChildren<TMP_Text>(true).Where(t => t.name.StartsWith("LevelLabel")).ToArray();
+            Engine.RunFrames(60);
+            TMP_Text[] before = Labels();
             GameObject template = GameHost.GameAssets.Current.Mob;
             template.SetActive(false);
             GameObject tower = Object.Instantiate(template, new Vector3(0f, 0f, 8f), Quaternion.identity);
@@ -94,7 +97,7 @@ namespace Game.Tests
             tower.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
             Engine.RunFrames(60);
 
-            TMP_Text label = WorldBarsMasterManager.I.sharedCanvas.GetComponentsInChildren<TMP_Text>(true).Single(t => t.name.StartsWith("LevelLabel"));
+            TMP_Text label = Labels().Except(before).Single();
             Assert.Equal("I", label.text);
 
             Keyboard.current.Press(Key.F1);

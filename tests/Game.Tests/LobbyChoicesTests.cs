@@ -97,7 +97,7 @@ namespace Game.Tests
             Assert.Equal(("knight", "A sworn defender in heavy armour who holds the line.", "100", "4"),
                 (Text("Name"), Text("Description"), Text("HP"), Text("Speed")));
             Assert.Equal("Icon_knight", Obj("HeroInfoPanel").GetComponent<Image>().sprite.name);
-            Assert.Equal("Cleave", Obj("Abilities").GetComponentInChildren<HeroAbilityItem>().GetComponent<TextMeshProUGUI>().text);
+            Assert.Equal(GameAssets.Current.Faction.primaryAbility.displayName, Obj("Abilities").GetComponentInChildren<HeroAbilityItem>().GetComponent<TextMeshProUGUI>().text);
         }
 
         [Fact]

@@ -19,7 +19,8 @@ namespace Game.Tests
             Scenes.RegisterAll();
             GameAssets.Current.DemoConfig.isDemoMode = demo;
             Engine.Boot(typeof(ServiceLocator).Assembly);
-            Load(scene);
+            if (scene == Scenes.Mornfall) MatchFixture.StartMatch();
+            else Load(scene);
         }
 
         protected static T Named<T>(string name) where T : Component =>

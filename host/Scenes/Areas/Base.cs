@@ -147,7 +147,8 @@ namespace GameHost
             LevelUpParts.Borrow(ctx, "Combat", () =>
             {
                 PopUpsManager popups = ctx.Services.AddComponent<PopUpsManager>();
-                foreach (string popup in new[] { "currencyNumber", "levelUpText" }) popups.SetField(popup, GameAssets.Prefab(popup).AddComponent<DamageNumbersPro.DamageNumber>());
+                foreach (System.Reflection.FieldInfo popup in typeof(PopUpsManager).GetFields())
+                    if (popup.FieldType == typeof(DamageNumbersPro.DamageNumber)) popups.SetField(popup.Name, GameAssets.Prefab(popup.Name).AddComponent<DamageNumbersPro.DamageNumber>());
                 return popups;
             });
             LevelUpParts.Borrow(ctx, "Hud", () =>

@@ -46,13 +46,6 @@ namespace GameHost
                     s.heroVisualPrefab = HeroVisual;
                 }));
             }
-            Faction.primaryAbility = Engine.CreateAsset<ConeSlashAbilityDefinition>("Ability_Cleave", a =>
-            {
-                a.displayName = "Cleave";
-                a.description = "Slashes everything in front of the hero.";
-                a.icon = new Sprite { name = "Icon_Cleave" };
-            });
-
             MapData mornfall = Engine.CreateAsset<MapData>("Map_Mornfall", m => m.SetField("mapId", "Mornfall")
                 .SetField("mapName", "Mornfall").SetField("mapImage", new Sprite { name = "Map_Mornfall" }));
             Maps = Engine.CreateAsset<MapDatabase>("MapDatabase", d => d.SetField("maps", new[] { mornfall }));

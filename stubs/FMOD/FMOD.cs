@@ -1,5 +1,5 @@
 // Stand-in for FMOD for Unity (FMOD, FMOD.Studio, FMODUnity): no audio device; events and buses keep their state
-// (playback, parameters, volume, pause). Events play until stopped; one-shots are not kept.
+// (playback, parameters, volume, pause). Events play until stopped; one-shots are listed.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -99,7 +99,12 @@ namespace FMODUnity
     public static class RuntimeManager
     {
         private static readonly Dictionary<string, BusState> buses = new Dictionary<string, BusState>();
-        static RuntimeManager() { UnityEngine.StandIn.Engine.Resetting += buses.Clear; }
+        private static readonly List<EventState> instances = new List<EventState>();
+        static RuntimeManager() { UnityEngine.StandIn.Engine.Resetting += () => { buses.Clear(); instances.Clear(); PlayedOneShots.Clear(); }; }
+
+        // Stand-in control: the one-shot event paths played since the last reset, and whether an instance of a path is playing.
+        public static readonly List<string> PlayedOneShots = new List<string>();
+        public static bool IsPlaying(string path) => instances.Exists(e => e.path == path && e.state == PLAYBACK_STATE.PLAYING);
 
         // Any "bus:/..." path names a bus (there are no banks to look in).
         public static Bus GetBus(string path)
@@ -109,10 +114,15 @@ namespace FMODUnity
             return new Bus(s);
         }
 
-        public static EventInstance CreateInstance(string path) =>
-            string.IsNullOrEmpty(path) ? default : new EventInstance(new EventState { path = path });
+        public static EventInstance CreateInstance(string path)
+        {
+            if (string.IsNullOrEmpty(path)) return default;
+            EventState state = new EventState { path = path };
+            instances.Add(state);
+            return new EventInstance(state);
+        }
 
-        public static void PlayOneShot(string path, Vector3 position = default) { }
+        public static void PlayOneShot(string path, Vector3 position = default) => PlayedOneShots.Add(path);
         public static void PlayOneShotAttached(string path, GameObject gameObject) { }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Kinematic Character Controller's KinematicCharacterMotor and ICharacterController: each fixed step asks the controller for rotation and velocity, moves the transform, flat ground at PhysicsWorld.GroundHeight.
+// Stand-in for Kinematic Character Controller's KinematicCharacterMotor and ICharacterController: each fixed step asks the controller for rotation and velocity, moves the transform, flat ground at PhysicsWorld.GroundHeight (one-sided, as a terrain is: a character below it falls).
 using UnityEngine;
 using UnityEngine.StandIn;
 
@@ -61,8 +61,9 @@ namespace KinematicCharacterController
 
             Vector3 pos = transform.position;
             float ground = PhysicsWorld.GroundHeight;
+            bool underMap = pos.y < ground - 1e-3f;
             bool snap = GroundingStatus.IsStableOnGround && pos.y - ground <= 0.05f;
-            bool onGround = mustUngroundTime <= 0f && (pos.y <= ground + 1e-4f || snap);
+            bool onGround = !underMap && mustUngroundTime <= 0f && (pos.y <= ground + 1e-4f || snap);
             mustUngroundTime -= dt;
             if (onGround && pos.y != ground) transform.position = new Vector3(pos.x, ground, pos.z);
             GroundingStatus = new CharacterGroundingReport
@@ -81,7 +82,7 @@ namespace KinematicCharacterController
             baseVelocity = velocity;
 
             pos = transform.position + baseVelocity * dt;
-            if (pos.y < ground)
+            if (pos.y < ground && !underMap)
             {
                 pos.y = ground;
                 if (baseVelocity.y < 0f) baseVelocity.y = 0f;

@@ -107,7 +107,7 @@ public class AstarPath : MonoBehaviour
     private void Awake() => active = this;
     private void OnDestroy() { if (active == this) active = null; }
 
-    public Pathfinding.NNInfo GetNearest(Vector3 position, Pathfinding.NearestNodeConstraint constraint) => new Pathfinding.NNInfo { node = Pathfinding.GraphNode.Flat, position = position };
+    public Pathfinding.NNInfo GetNearest(Vector3 position, Pathfinding.NearestNodeConstraint constraint) => new Pathfinding.NNInfo { node = Pathfinding.GraphNode.Flat, position = new Vector3(position.x, PhysicsWorld.GroundHeight, position.z) };
     public void FlushGraphUpdates() { }
 }
 

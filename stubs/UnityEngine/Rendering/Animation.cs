@@ -1,4 +1,4 @@
-// Stand-in for Unity's animation API: Animator (parameters kept), legacy Animation (clips played over the frames), curves.
+// Stand-in for Unity's animation API: Animator (parameters kept, states entered by a bool), legacy Animation (clips played over the frames), curves.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,10 +13,24 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo { }
 
-    // No state machine runs: parameters are stored and read back; triggers stay set until reset.
+    // Parameters are stored and read back; triggers stay set until reset. The only states are those added with AddState.
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
+        private readonly List<(int parameter, StateMachineBehaviour[] behaviours)> states = new List<(int, StateMachineBehaviour[])>();
+        private int current = -1;
+
+        // Stand-in control (a state of the controller asset): entered while its bool parameter is true, its behaviours told on enter and exit.
+        public void AddState(string boolParameter, params StateMachineBehaviour[] behaviours) => states.Add((StringToHash(boolParameter), behaviours));
+
+        private void Transition(int id, bool on)
+        {
+            int index = states.FindIndex(x => x.parameter == id);
+            if (index < 0 || (index == current) == on) return;
+            if (current >= 0) foreach (StateMachineBehaviour b in states[current].behaviours) b.OnStateExit(this, default, 0);
+            current = on ? index : -1;
+            if (on) foreach (StateMachineBehaviour b in states[index].behaviours) b.OnStateEnter(this, default, 0);
+        }
         [field: SerializeField] public AnimatorCullingMode cullingMode { get; set; }
 
         public static int StringToHash(string name)
@@ -27,8 +41,8 @@ namespace UnityEngine
         }
 
         private T Get<T>(int id) => parameters.TryGetValue(id, out object v) && v is T t ? t : default;
-        public void SetBool(string name, bool value) => parameters[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => parameters[id] = value;
+        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
+        public void SetBool(int id, bool value) { parameters[id] = value; Transition(id, value); }
         public bool GetBool(string name) => Get<bool>(StringToHash(name));
         public bool GetBool(int id) => Get<bool>(id);
         public void SetFloat(string name, float value) => parameters[StringToHash(name)] = value;

@@ -1,0 +1,123 @@
+using System.Collections.Generic;
+using MoreMountains.Feedbacks;
+using TorreTo.Audio;
+using Unity.Netcode;
+using UnityEditor.Events;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
+namespace GameHost
+{
+    // Interact area: the hero's interaction with the world, the cursed bell, greed and buff shrines, respawn and the
+    // resurrection totem.
+    public sealed partial class GameAssets
+    {
+        /// <summary>ResurrectionModule.InteractableResurrectionPrefab: a totem a teammate presses Interact at.</summary>
+        public GameObject ResurrectionTotem { get; private set; }
+        /// <summary>The chest GoldChestsManager grants where the loot area has not placed its own manager.</summary>
+        public GameObject GrantedChest { get; private set; }
+
+        partial void CreateInteract()
+        {
+            // Altar/shrine holds last holdSeconds / AltarChargeSpeed.
+            Hero.GetComponent<StatsModule>().SetField("baseAltarChargeSpeed", 1);
+
+            ResurrectionTotem = Prefab("ResurrectionTotem");
+            ResurrectionTotem.AddComponent<NetworkObject>();
+            ResurrectionTotem.AddComponent<SphereCollider>().isTrigger = true;
+            ResurrectionTotem.GetComponent<SphereCollider>().radius = 2f;
+            PlayerInteractable totemInteractable = Interactable(ResurrectionTotem, PlayerInteractable.InteractionMode.PressToInteract);
+            InteractableResurrection totem = ResurrectionTotem.AddComponent<InteractableResurrection>();
+            UnityEventTools.AddVoidPersistentListener(totemInteractable.onInteractTeam, totem.OnInteractTeam);
+
+            ResurrectionModule resurrection = Hero.AddComponent<ResurrectionModule>();
+            resurrection.Owner = Hero.GetComponent<Unit>();
+            resurrection.InteractableResurrectionPrefab = ResurrectionTotem;
+
+            GrantedChest = Prefab("GrantedChest");
+            GrantedChest.AddComponent<NetworkObject>();
+
+            List<SoundEventDatabase.Entry> sounds = (List<SoundEventDatabase.Entry>)Sounds.Entries;
+            foreach (SoundEvent e in new[] { SoundEvent.DifficultyBell, SoundEvent.GreedShrineSuccess, SoundEvent.GreedShrineFail, SoundEvent.ShrineFill, SoundEvent.ShrineLoop })
+                sounds.Add(new SoundEventDatabase.Entry { eventType = e, fmodEventPath = "event:/World/" + e });
+
+            LoadStrings("interact");
+        }
+
+        /// <summary>A PlayerInteractable as the prefabs and scene set it up (its events ready for persistent calls).</summary>
+        internal static PlayerInteractable Interactable(GameObject go, PlayerInteractable.InteractionMode mode, float holdSeconds = 1f, bool oneShot = true)
+        {
+            PlayerInteractable interactable = go.AddComponent<PlayerInteractable>()
+                .SetField("mode", mode).SetField("holdSeconds", holdSeconds).SetField("oneShot", oneShot);
+            interactable.onInteractTeam = new UnityEvent<PlayerTeam>();
+            interactable.onInteractLocalTeam = new UnityEvent<PlayerTeam>();
+            interactable.onHoldStartTeam = new UnityEvent<PlayerTeam>();
+            interactable.onHoldEndTeam = new UnityEvent<PlayerTeam>();
+            interactable.onHoldCanceledTeam = new UnityEvent<PlayerTeam>();
+            return interactable;
+        }
+    }
+
+    public static partial class MornfallScene
+    {
+        static partial void BuildInteract(SceneContext ctx)
+        {
+            // Services the shrines use; the loot area places them where it is present.
+            if (ctx.Find<MinimapController>() == null)
+            {
+                MinimapController minimap = ctx.Place<MinimapController>("Minimap");
+                minimap.SetField("mapRect", ctx.Place("Map", minimap.transform).AddComponent<RectTransform>())
+                    .SetField("iconPrefab", GameAssets.Prefab("MinimapIcon").AddComponent<Image>());
+            }
+            if (ctx.Find<GoldChestsManager>() == null)
+                ctx.Place<NetworkObject>("GoldChestsManager").gameObject.AddComponent<GoldChestsManager>().SetField("buffChestPrefab", ctx.Assets.GrantedChest);
+
+            // The cursed bell: hold in range to ring it.
+            GameObject bell = Site(ctx, "CursedBell", new Vector3(20f, 0f, 20f), SoundEvent.DifficultyBell);
+            PlayerInteractable bellInteractable = GameAssets.Interactable(bell, PlayerInteractable.InteractionMode.HoldInRange, holdSeconds: 1f);
+            CursedBell cursedBell = bell.AddComponent<CursedBell>()
+                .SetField("activateFeedback", ctx.Place("RingFeedback", bell.transform).AddComponent<MMF_Player>())
+                .SetField("interactable", bellInteractable);
+            bellInteractable.onInteractTeam.AddListener(cursedBell.Activate);
+
+            // The greed shrine: pay gold (Interact key) for a chance at a free chest, twice.
+            GameObject greed = Site(ctx, "GreedShrine", new Vector3(-20f, 0f, 20f), SoundEvent.GreedShrineSuccess);
+            PlayerInteractable greedInteractable = GameAssets.Interactable(greed, PlayerInteractable.InteractionMode.PressToInteract, oneShot: false);
+            greedInteractable.initialCost = 30;
+            GreedShrine greedShrine = greed.AddComponent<GreedShrine>()
+                .SetField("activateFeedback", ctx.Place("DoneFeedback", greed.transform).AddComponent<MMF_Player>())
+                .SetField("interactable", greedInteractable);
+            greedShrine.SetField("chestSpawnPosition1", Point(ctx, greed.transform, new Vector3(-3f, 0f, 0f)))
+                .SetField("chestSpawnPosition2", Point(ctx, greed.transform, new Vector3(3f, 0f, 0f)));
+            greedInteractable.onInteractTeam.AddListener(greedShrine.ActivateShrine);
+
+            // The buff shrine: hold in range (hold sound while held), activated once.
+            GameObject buff = Site(ctx, "BuffShrine", new Vector3(20f, 0f, -20f), SoundEvent.ShrineFill);
+            PlayerInteractable buffInteractable = GameAssets.Interactable(buff, PlayerInteractable.InteractionMode.HoldInRange, holdSeconds: 2f);
+            ctx.Place("Feel_Activate_VFX", buff.transform).AddComponent<MMF_Player>();
+            FmodSoundEventPlayer loop = ctx.Place("LoopSound", buff.transform).AddComponent<FmodSoundEventPlayer>().SetField("soundEvent", SoundEvent.ShrineLoop);
+            BuffShrine buffShrine = buff.AddComponent<BuffShrine>().SetField("soundPlayerLoop", loop);
+            buffInteractable.onInteractTeam.AddListener(buffShrine.ActivateShrine);
+        }
+
+        // A networked site with its interaction zone and sound.
+        static GameObject Site(SceneContext ctx, string name, Vector3 position, SoundEvent sound)
+        {
+            GameObject go = ctx.Place(name);
+            go.transform.position = position;
+            go.AddComponent<NetworkObject>();
+            go.AddComponent<SphereCollider>().isTrigger = true;
+            go.GetComponent<SphereCollider>().radius = 2.5f;
+            go.AddComponent<FmodSoundEventPlayer>().SetField("soundEvent", sound);
+            return go;
+        }
+
+        static Transform Point(SceneContext ctx, Transform parent, Vector3 localPosition)
+        {
+            Transform point = ctx.Place("ChestPoint", parent).transform;
+            point.localPosition = localPosition;
+            return point;
+        }
+    }
+}

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using KinematicCharacterController;
 using Pathfinding;
 using TorreTo.Audio;
@@ -16,6 +17,8 @@ namespace GameHost
     {
         /// <summary>The player's Jump action (Space / gamepad south), referenced by the hero's PlayerInputModule.</summary>
         public InputAction JumpAction { get; private set; }
+        /// <summary>VFXSpawner's HeroLanding effect.</summary>
+        public GameObject LandingVfx { get; private set; }
 
         partial void CreateHeroControl()
         {
@@ -35,6 +38,7 @@ namespace GameHost
             JumpAction.AddBinding("<Gamepad>/buttonSouth");
             Hero.GetComponent<PlayerInputModule>().jump = InputActionReference.Create(JumpAction);
 
+            LandingVfx = Prefab("HeroLandingVFX");
             ((List<SoundEventDatabase.Entry>)Sounds.Entries).Add(new SoundEventDatabase.Entry { eventType = SoundEvent.Jumppad, fmodEventPath = "event:/World/Jumppad" });
         }
     }
@@ -48,6 +52,7 @@ namespace GameHost
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
             ctx.Place<AstarPath>("AStar");
+            AddVfx(ctx, VFXType.HeroLanding, ctx.Assets.LandingVfx, 1f);
 
             // The main camera behind the heroes (what the Cinemachine brain shows) and the overlay camera following it.
             Camera main = ctx.Place<Camera>("Main Camera");
@@ -76,6 +81,14 @@ namespace GameHost
                 .SetField("fmodSoundEventPlayer", spring.GetComponent<FmodSoundEventPlayer>());
 
             BuildTopDownUnits(ctx);
+        }
+
+        /// <summary>An entry of the scene's VFXSpawner (its serialized list).</summary>
+        internal static void AddVfx(SceneContext ctx, VFXType type, GameObject prefab, float lifeTime)
+        {
+            VFXSpawner spawner = ctx.Find<VFXSpawner>();
+            var entries = (List<VFXSpawner.VFXEntry>)typeof(VFXSpawner).GetField("vfxEntries", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(spawner);
+            entries.Add(new VFXSpawner.VFXEntry { type = type, prefab = prefab, defaultLifeTime = lifeTime });
         }
 
         static GameObject LaunchObject(SceneContext ctx, string name, Vector3 position)

@@ -15,8 +15,10 @@ namespace GameHost
     {
         /// <summary>ResurrectionModule.InteractableResurrectionPrefab: a totem a teammate presses Interact at.</summary>
         public GameObject ResurrectionTotem { get; private set; }
-        /// <summary>The chest GoldChestsManager grants where the loot area has not placed its own manager.</summary>
+        /// <summary>TEMPORARY (see BuildInteract): the chest GoldChestsManager grants until the loot area's BuffChest is merged.</summary>
         public GameObject GrantedChest { get; private set; }
+        /// <summary>VFXSpawner's Resurrection effect (the totem going away).</summary>
+        public GameObject ResurrectionVfx { get; private set; }
 
         partial void CreateInteract()
         {
@@ -35,6 +37,7 @@ namespace GameHost
             resurrection.Owner = Hero.GetComponent<Unit>();
             resurrection.InteractableResurrectionPrefab = ResurrectionTotem;
 
+            ResurrectionVfx = Prefab("ResurrectionVFX");
             GrantedChest = Prefab("GrantedChest");
             GrantedChest.AddComponent<NetworkObject>();
 
@@ -63,15 +66,21 @@ namespace GameHost
     {
         static partial void BuildInteract(SceneContext ctx)
         {
-            // Services the shrines use; the loot area places them where it is present.
-            if (ctx.Find<MinimapController>() == null)
+            AddVfx(ctx, VFXType.Resurrection, ctx.Assets.ResurrectionVfx, 1f);
+
+            // TEMPORARY until the loot area (wt/enemies Loot.cs) is merged, which places these with its chest, and the hud's
+            // players panel: the minimap, team gold and the chest manager the shrines use. Delete this block on that merge.
+            if (ctx.Find<PlayerCoinCounter>() == null)
             {
                 MinimapController minimap = ctx.Place<MinimapController>("Minimap");
                 minimap.SetField("mapRect", ctx.Place("Map", minimap.transform).AddComponent<RectTransform>())
                     .SetField("iconPrefab", GameAssets.Prefab("MinimapIcon").AddComponent<Image>());
-            }
-            if (ctx.Find<GoldChestsManager>() == null)
+                ctx.Place<NetworkObject>("PlayerCoinCounter").gameObject.AddComponent<PlayerCoinCounter>();
                 ctx.Place<NetworkObject>("GoldChestsManager").gameObject.AddComponent<GoldChestsManager>().SetField("buffChestPrefab", ctx.Assets.GrantedChest);
+                if (ctx.Find<UIPlayersPanel>() == null)
+                    ctx.Place("PlayersPanel").AddComponent<UIPlayersPanel>().SetField("coinCountText", ctx.Place("Coins").AddComponent<TMPro.TextMeshProUGUI>())
+                        .SetField("hpText", ctx.Place("Hp").AddComponent<TMPro.TextMeshProUGUI>());
+            }
 
             // The cursed bell: hold in range to ring it.
             GameObject bell = Site(ctx, "CursedBell", new Vector3(20f, 0f, 20f), SoundEvent.DifficultyBell);

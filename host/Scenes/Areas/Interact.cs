@@ -86,7 +86,7 @@ namespace GameHost
             GameObject bell = Site(ctx, "CursedBell", new Vector3(20f, 0f, 20f), SoundEvent.DifficultyBell);
             PlayerInteractable bellInteractable = GameAssets.Interactable(bell, PlayerInteractable.InteractionMode.HoldInRange, holdSeconds: 1f);
             CursedBell cursedBell = bell.AddComponent<CursedBell>()
-                .SetField("activateFeedback", ctx.Place("RingFeedback", bell.transform).AddComponent<MMF_Player>())
+                .SetField("activateFeedback", Feedback(ctx, "RingFeedback", bell.transform))
                 .SetField("interactable", bellInteractable);
             bellInteractable.onInteractTeam.AddListener(cursedBell.Activate);
 
@@ -95,16 +95,16 @@ namespace GameHost
             PlayerInteractable greedInteractable = GameAssets.Interactable(greed, PlayerInteractable.InteractionMode.PressToInteract, oneShot: false);
             greedInteractable.initialCost = 30;
             GreedShrine greedShrine = greed.AddComponent<GreedShrine>()
-                .SetField("activateFeedback", ctx.Place("DoneFeedback", greed.transform).AddComponent<MMF_Player>())
+                .SetField("activateFeedback", Feedback(ctx, "DoneFeedback", greed.transform))
                 .SetField("interactable", greedInteractable);
             greedShrine.SetField("chestSpawnPosition1", Point(ctx, greed.transform, new Vector3(-3f, 0f, 0f)))
                 .SetField("chestSpawnPosition2", Point(ctx, greed.transform, new Vector3(3f, 0f, 0f)));
             greedInteractable.onInteractTeam.AddListener(greedShrine.ActivateShrine);
 
-            // The buff shrine: hold in range (hold sound while held), activated once.
-            GameObject buff = Site(ctx, "BuffShrine", new Vector3(20f, 0f, -20f), SoundEvent.ShrineFill);
+            // The buff shrine beside the bell: hold in range (hold sound while held), activated once.
+            GameObject buff = Site(ctx, "BuffShrine", new Vector3(24f, 0f, 20f), SoundEvent.ShrineFill);
             PlayerInteractable buffInteractable = GameAssets.Interactable(buff, PlayerInteractable.InteractionMode.HoldInRange, holdSeconds: 2f);
-            ctx.Place("Feel_Activate_VFX", buff.transform).AddComponent<MMF_Player>();
+            Feedback(ctx, "Feel_Activate_VFX", buff.transform);
             FmodSoundEventPlayer loop = ctx.Place("LoopSound", buff.transform).AddComponent<FmodSoundEventPlayer>().SetField("soundEvent", SoundEvent.ShrineLoop);
             BuffShrine buffShrine = buff.AddComponent<BuffShrine>().SetField("soundPlayerLoop", loop);
             buffInteractable.onInteractTeam.AddListener(buffShrine.ActivateShrine);
@@ -120,6 +120,13 @@ namespace GameHost
             go.GetComponent<SphereCollider>().radius = 2.5f;
             go.AddComponent<FmodSoundEventPlayer>().SetField("soundEvent", sound);
             return go;
+        }
+
+        static MMF_Player Feedback(SceneContext ctx, string name, Transform parent)
+        {
+            MMF_Player feedback = ctx.Place(name, parent).AddComponent<MMF_Player>();
+            feedback.TotalDuration = 1f;
+            return feedback;
         }
 
         static Transform Point(SceneContext ctx, Transform parent, Vector3 localPosition)

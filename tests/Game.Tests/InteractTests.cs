@@ -39,6 +39,7 @@ namespace Game.Tests
             MoveTo(hero, new Vector3(21.5f, 0f, 20f));
             Engine.RunFrames(26);
             Assert.Same(bell, hero.PlayerInteract.CurrentInteractable);
+            Assert.True(bell.GetComponent<ObjectHighlighter>().IsHighlighted);
             Assert.Equal(0.5f, bell.holdProgress01, 2);
             Assert.Equal(0.25f, shrine.holdProgress01, 2);
             Engine.RunFrames(27);

@@ -5,6 +5,7 @@ using Unity.Netcode;
 using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.StandIn;
 using UnityEngine.UI;
 
 namespace GameHost
@@ -22,6 +23,8 @@ namespace GameHost
 
         partial void CreateInteract()
         {
+            PhysicsWorld.SetLayerName(12, "Outline");
+
             // Altar/shrine holds last holdSeconds / AltarChargeSpeed.
             Hero.GetComponent<StatsModule>().SetField("baseAltarChargeSpeed", 1);
 
@@ -110,7 +113,7 @@ namespace GameHost
             buffInteractable.onInteractTeam.AddListener(buffShrine.ActivateShrine);
         }
 
-        // A networked site with its interaction zone and sound.
+        // A networked site with its interaction zone, sound and outlined visual.
         static GameObject Site(SceneContext ctx, string name, Vector3 position, SoundEvent sound)
         {
             GameObject go = ctx.Place(name);
@@ -119,6 +122,8 @@ namespace GameHost
             go.AddComponent<SphereCollider>().isTrigger = true;
             go.GetComponent<SphereCollider>().radius = 2.5f;
             go.AddComponent<FmodSoundEventPlayer>().SetField("soundEvent", sound);
+            go.AddComponent<ObjectHighlighter>();
+            ctx.Place("Visual", go.transform).AddComponent<MeshRenderer>();
             return go;
         }
 

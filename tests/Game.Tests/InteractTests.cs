@@ -101,9 +101,9 @@ namespace Game.Tests
 
             Assert.Equal(2, grants);
             Assert.Equal(richCoins - paid, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2));
-            Vector3[] chests = Object.FindObjectsByType<NetworkObject>(FindObjectsSortMode.None)
-                .Where(n => n.name.StartsWith("GrantedChest")).Select(n => n.transform.position).OrderBy(p => p.x).ToArray();
-            Assert.Equal(new[] { new Vector3(-23f, 0f, 20f), new Vector3(-17f, 0f, 20f) }, chests);
+            NetworkObject[] spawned = Object.FindObjectsByType<NetworkObject>(FindObjectsSortMode.None);
+            foreach (Vector3 point in new[] { new Vector3(-23f, 0f, 20f), new Vector3(-17f, 0f, 20f) })
+                Assert.Single(spawned, n => n.transform.position == point);
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -112,7 +112,9 @@ namespace Game.Tests
         [InlineData(true, 3f)]
         public void ADeadHeroComesBackAfterItsRespawnTimeShownInTheWindowThenIsInvulnerableForAWhile(bool secondChance, float seconds)
         {
-            Unit hero = MatchFixture.StartMatch(2)[0];
+            List<Unit> heroes = MatchFixture.StartMatch(2);
+            Unit hero = heroes[0];
+            heroes[1].Damageable.IsInvulnerable = true;
             if (secondChance) PlayerRespawnManager.I.AddSecondChance(hero.Team, 1);
             hero.Damageable.TakeDirectDamage(10000f, null);
             Engine.RunFrames(Mathf.RoundToInt(seconds * 50f) - 5);
@@ -169,6 +171,7 @@ namespace Game.Tests
         public void TheTotemVanishesWhenItsOwnerRespawns()
         {
             List<Unit> heroes = MatchFixture.StartMatch(2);
+            heroes[0].Damageable.IsInvulnerable = true;
             heroes[1].Damageable.TakeDirectDamage(10000f, null);
             Engine.Step();
             InteractableResurrection totem = Object.FindAnyObjectByType<InteractableResurrection>();

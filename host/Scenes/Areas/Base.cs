@@ -14,7 +14,7 @@ namespace GameHost
         public GameObject Barracks { get; private set; }
         /// <summary>Tower: bursts of Level projectiles at enemies in range (LevelScaledBurstRangedAttackModule), AutoTower frees its spot on death.</summary>
         public GameObject Tower { get; private set; }
-        /// <summary>The knight's barracks soldier (HousesDatabase faction entry).</summary>
+        /// <summary>The knight's barracks soldier (HousesDatabase faction entry): movement, AI combat, team set by its barracks.</summary>
         public GameObject Soldier { get; private set; }
         public HousesStatsDatabase HouseStats { get; private set; }
         public HousesDatabase Houses { get; private set; }
@@ -29,8 +29,11 @@ namespace GameHost
             Soldier.AddComponent<CapsuleCollider>();
             Soldier.AddComponent<StatsModule>();
             Soldier.AddComponent<SimpleDamageable>();
-            Soldier.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            Soldier.AddComponent<UnityEngine.AI.NavMeshAgent>().radius = 0.5f;
             Soldier.AddComponent<NavMeshAgentMovement>();
+            Engine.CreatePrefab("Vision", Soldier.transform).AddComponent<UnitVisionModule>().detectRadius = 15f;
+            Soldier.AddComponent<AICombatModule>();
+            Soldier.AddComponent<AICombatStrategyController>();
             Soldier.AddComponent<Unit>().SetField("unitName", "Soldier");
 
             Barracks = Building("Barracks", HouseType.Barracks);

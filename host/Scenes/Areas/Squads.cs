@@ -8,8 +8,6 @@ namespace GameHost
     // Squads area: the hero's squad (PlayerSquadCommander + SquadController) and the barracks that fills it.
     public sealed partial class GameAssets
     {
-        /// <summary>A trained soldier: movement, AI combat, team set by its barracks.</summary>
-        public GameObject Soldier { get; private set; }
         /// <summary>A barracks whose UnitSpawner sends each soldier into its team hero's squad.</summary>
         public GameObject SquadBarracks { get; private set; }
 
@@ -17,18 +15,6 @@ namespace GameHost
         {
             Hero.AddComponent<SquadController>();
             Hero.GetComponent<PlayerSquadCommander>().groundMask = LayerMask.GetMask("Terrain");
-
-            Soldier = Prefab("Soldier");
-            Soldier.AddComponent<NetworkObject>();
-            Soldier.AddComponent<CapsuleCollider>();
-            Soldier.AddComponent<StatsModule>();
-            Soldier.AddComponent<SimpleDamageable>();
-            Soldier.AddComponent<NavMeshAgent>().radius = 0.5f;
-            Soldier.AddComponent<NavMeshAgentMovement>();
-            Engine.CreatePrefab("Vision", Soldier.transform).AddComponent<UnitVisionModule>().detectRadius = 15f;
-            Soldier.AddComponent<AICombatModule>();
-            Soldier.AddComponent<AICombatStrategyController>();
-            Soldier.AddComponent<Unit>().SetField("unitName", "Soldier");
 
             SquadBarracks = Prefab("SquadBarracks");
             SquadBarracks.AddComponent<NetworkObject>();

@@ -136,7 +136,7 @@ public class WeaponDefinition : WeaponDefinitionBase
         
         if (target != null && (Object)target != null && target.IsAlive)
         {
-            _cachedCastPoint = DamageableAimPoint.Get(target) + hitOffset;
+            _cachedCastPoint = DamageableAimPoint.Get(target);
             _hasCachedCastPoint = true;
         }
         else

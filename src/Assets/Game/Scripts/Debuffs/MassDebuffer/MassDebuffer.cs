@@ -130,6 +130,9 @@ public class MassDebuffer : NetworkBehaviour
 			if (unit.Damageable == null || !unit.Damageable.IsAlive)
 				continue;
 
+			if (unit.Team == _owner.Team || (excludeHeroes && unit.isPlayerCharacter) || (skipBuildings && unit.isBuilding))
+				continue;
+
 			if (_tracked.Contains(unit))
 				continue;
 

@@ -52,7 +52,7 @@ public class MobStatsModule : NetworkBehaviour, IStatsModule, IUnitModule
     [SerializeField] float baseRepairSpeed = 30f;      // скорость починки мобов (BaseRepairSpeed)
 
     // унифицированное хранилище параметров
-    private readonly UnitStat[] _statArray = new UnitStat[35];
+    private readonly UnitStat[] _statArray = new UnitStat[StatCount];
     private static readonly int StatCount = Enum.GetValues(typeof(StatType)).Length;
 
     // кэшированные значения (каждый раз при изменении модификаторов)
@@ -316,7 +316,7 @@ public class MobStatsModule : NetworkBehaviour, IStatsModule, IUnitModule
     /// </summary>
     public UnitStat GetStat(StatType statType)
     {
-        return _statArray[(int)statType];
+        return _statArray[(int)statType] ??= new UnitStat(statType, 0f);
     }
 
     /// <summary>

@@ -95,7 +95,6 @@ public class ImpactProjectile : WeaponProjectile
         _applyDamage = applyDamage;
         _t = 0f;
         _impacted = false;
-        _forceFixedEnd = false;
         _remainingRicochets = Mathf.Max(0, maxRicochets);
         _hitTargets.Clear();
         affectedUnits.Clear();

@@ -76,7 +76,7 @@ public class UnitWeaponDefinition : WeaponDefinitionBase
         if (secondaryMuzzle != null && primaryMuzzle != null)
         {
             selectedMuzzle = (_nextMuzzleIndex == 0) ? primaryMuzzle : secondaryMuzzle;
-            _nextMuzzleIndex = 1 - _nextMuzzleIndex;
+            if (nextPosition) _nextMuzzleIndex = 1 - _nextMuzzleIndex;
         }
         else if (primaryMuzzle != null)
         {

@@ -1,6 +1,8 @@
-// Stand-in for Unity.Entities (World and managed systems, no ECS simulation) and UnityEngine.Scripting.Preserve.
+// Stand-in for Unity.Entities (World and managed systems updated once per frame, entities with managed component objects) and UnityEngine.Scripting.Preserve.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Unity.Collections;
 
 namespace Unity.Entities
 {
@@ -29,6 +31,14 @@ namespace Unity.Entities
             return e;
         }
         public bool Exists(Entity entity) => entities.ContainsKey(entity);
+        public bool HasComponent<T>(Entity entity) => entities.TryGetValue(entity, out List<object> list) && list.Exists(c => c is T);
+        public NativeArray<Entity> GetAllEntities(Allocator allocator = Allocator.Temp)
+        {
+            var all = new NativeArray<Entity>(entities.Count, allocator);
+            int i = 0;
+            foreach (Entity e in entities.Keys) all[i++] = e;
+            return all;
+        }
         public void AddComponentObject(Entity entity, object componentData)
         {
             if (!entities.TryGetValue(entity, out List<object> list)) throw new ArgumentException("The entity does not exist.");
@@ -47,31 +57,70 @@ namespace Unity.Entities
     public abstract class ComponentSystemBase
     {
         public World World { get; internal set; }
+        public EntityManager EntityManager => World.EntityManager;
+        public bool Enabled { get; set; } = true;
+        public abstract void Update();
     }
-    public abstract class SystemBase : ComponentSystemBase { }
+    public abstract class SystemBase : ComponentSystemBase
+    {
+        public override void Update() { if (Enabled) OnUpdate(); }
+        protected abstract void OnUpdate();
+    }
 
     public abstract class ComponentSystemGroup : SystemBase
     {
         private sealed class SimpleRate : IRateManager { public float Timestep { get; set; } }
         public IRateManager RateManager { get; set; } = new SimpleRate();
+        protected override void OnUpdate() { }
     }
 
-    // The host may create a world and its systems; src only looks them up.
+    // The default world runs its systems once per frame, before the behaviours' Update.
     public class World
     {
         private readonly List<ComponentSystemBase> systems = new List<ComponentSystemBase>();
-        public static World DefaultGameObjectInjectionWorld { get; set; }
-        static World() { UnityEngine.StandIn.Engine.Resetting += () => DefaultGameObjectInjectionWorld = null; }
+        private static World defaultWorld;
+        // Made on first use, as Unity's bootstrap makes it at startup.
+        public static World DefaultGameObjectInjectionWorld
+        {
+            get => defaultWorld ?? DefaultWorldInitialization.Initialize("Default World");
+            set => defaultWorld = value;
+        }
+        static World()
+        {
+            UnityEngine.StandIn.Engine.Resetting += () => defaultWorld = null;
+            UnityEngine.StandIn.Engine.FrameStarted += () => defaultWorld?.Update();
+        }
+        public void Update() { foreach (ComponentSystemBase s in systems.ToArray()) s.Update(); }
         public string Name { get; }
         public EntityManager EntityManager { get; } = new EntityManager();
         public World(string name) { Name = name; }
 
+        internal void AddSystem(ComponentSystemBase system) => systems.Add(system);
         public T GetExistingSystemManaged<T>() where T : ComponentSystemBase => (T)systems.Find(s => s is T);
         public T GetOrCreateSystemManaged<T>() where T : ComponentSystemBase, new()
         {
             T s = GetExistingSystemManaged<T>();
             if (s == null) systems.Add(s = new T { World = this });
             return s;
+        }
+    }
+
+    // Makes the default world with every concrete system of the loaded assemblies, as Unity's bootstrap does.
+    public static class DefaultWorldInitialization
+    {
+        public static World Initialize(string defaultWorldName, bool editorWorld = false)
+        {
+            var world = new World(defaultWorldName);
+            string stubs = typeof(SystemBase).Assembly.GetName().Name;
+            foreach (Type t in AppDomain.CurrentDomain.GetAssemblies()
+                         .Where(a => a == typeof(SystemBase).Assembly || a.GetReferencedAssemblies().Any(n => n.Name == stubs))
+                         .SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(SystemBase)) && !t.IsAbstract))
+            {
+                var system = (ComponentSystemBase)Activator.CreateInstance(t);
+                system.World = world;
+                world.AddSystem(system);
+            }
+            return World.DefaultGameObjectInjectionWorld = world;
         }
     }
 }

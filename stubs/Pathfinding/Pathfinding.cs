@@ -1,4 +1,4 @@
-// Stand-in for the A* Pathfinding Project (Pathfinding, Pathfinding.RVO, Pathfinding.ECS): a flat walkable world; FollowerEntity walks straight to its destination each frame.
+// Stand-in for the A* Pathfinding Project (Pathfinding, Pathfinding.RVO, Pathfinding.ECS): a flat walkable world; FollowerEntity walks straight to its destination each frame; its entity carries the FollowerEntity as a component object.
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -40,11 +40,11 @@ namespace Pathfinding
         // Only clearing (null) is supported: the agent stops until a new destination is set.
         public void SetPath(Path path) { hasPath = false; velocity = Vector3.zero; }
 
-        // The entity counts while the component is enabled; the default world is made on demand, as Unity's bootstrap would.
+        // The entity counts while the component is enabled.
         private void OnEnable()
         {
-            World w = World.DefaultGameObjectInjectionWorld ??= new World("Default World");
-            if (w != world || !w.EntityManager.Exists(entity)) { world = w; entity = w.EntityManager.CreateEntity(); }
+            World w = World.DefaultGameObjectInjectionWorld;
+            if (w != world || !w.EntityManager.Exists(entity)) { world = w; entity = w.EntityManager.CreateEntity(); w.EntityManager.AddComponentObject(entity, this); }
         }
 
         private void Update()

@@ -67,8 +67,43 @@ public class FinalWaveSpawner : MonoBehaviour
         TickSpawnLogic();
     }
 
+    // During the endless night: every spawn interval, units of the stage's pool (the final-wave pool) up to the
+    // max alive count, on a ring around the player base between min and max distance from its collider's edge.
     private void TickSpawnLogic()
     {
+        if (Time.timeScale <= 0f || _spawnService == null || settings == null || _sessionTimerService == null || _networkObjectPool == null)
+            return;
+        if (DayNightController.I == null || !DayNightController.I.IsEndlessNight)
+            return;
 
+        _aliveUnits.RemoveAll(u => u == null || u.IsDead);
+        if (_sessionTimerService.ElapsedTime < _nextSpawnTime)
+            return;
+        _nextSpawnTime = _sessionTimerService.ElapsedTime + _spawnService.EvaluateInterval();
+
+        int count = Mathf.Min(_spawnService.EvaluateSpawnCount(), _spawnService.EvaluateMaxAlive() - _aliveUnits.Count);
+        for (int i = 0; i < count; i++)
+        {
+            Unit prefab = _spawnService.PickEnemyPrefab();
+            if (prefab == null)
+                return;
+
+            _networkObjectPool.ScheduleSpawn(prefab.gameObject, PickSpawnPosition(), Quaternion.identity, netObj =>
+            {
+                Unit unit = netObj != null ? netObj.GetComponent<Unit>() : null;
+                if (unit == null)
+                    return;
+                _aliveUnits.Add(unit);
+                OnFinalWaveEnemySpawned?.Invoke(unit);
+            });
+        }
+    }
+
+    private Vector3 PickSpawnPosition()
+    {
+        float baseRadius = playerBaseCollider != null ? playerBaseCollider.radius * playerBaseCollider.transform.lossyScale.x : 0f;
+        Vector2 direction = UnityEngine.Random.insideUnitCircle.normalized;
+        float distance = baseRadius + UnityEngine.Random.Range(minDistanceFromBase, maxDistanceFromBase);
+        return anchor.position + new Vector3(direction.x, 0f, direction.y) * distance;
     }
 }

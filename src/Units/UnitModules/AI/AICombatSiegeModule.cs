@@ -69,6 +69,7 @@ public class AICombatSiegeModule : BaseAICombatModule
         if (OwnerCanMove)
         {
             _owner.SetMoveTarget(target.Transform); // NavMeshAgent будет бежать к цели
+            if (_isInAttackRange && Attack.CanAttack) Attack.Attack(target);
         }
         else
         {

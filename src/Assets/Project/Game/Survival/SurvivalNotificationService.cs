@@ -20,6 +20,7 @@ public partial class SurvivalNotificationService: NetworkBehaviour
 
     private readonly System.Collections.Generic.HashSet<int> _notifiedBurstIndices = new System.Collections.Generic.HashSet<int>();
     private bool _lastWaveNotified;
+    private float _lastStageTime;
 
     public override void OnNetworkSpawn()
     {
@@ -59,6 +60,11 @@ public partial class SurvivalNotificationService: NetworkBehaviour
 
         var burstTimes = spawnService.Settings.burstStartTimesSeconds;
         if (burstTimes == null) return;
+
+        // Bursts run on stage time (SurvivalSpawnService.EvaluateSpawnCount); a new stage restarts that clock.
+        now = spawnService.StageElapsedTime;
+        if (now < _lastStageTime) _notifiedBurstIndices.Clear();
+        _lastStageTime = now;
 
         for (int i = 0; i < burstTimes.Count; i++)
         {

@@ -409,9 +409,8 @@ public class PlayerSurvivalSpawner : NetworkBehaviour
             return;
         }
 
-        if (TryFindSpawnPosition(out var spawnPos))
+        if (TryFindSpawnPosition(out var spawnPos) && SpawnUnit(bossPrefab, spawnPos))
         {
-            SpawnUnit(bossPrefab, spawnPos);
             s_globalLastBossSpawnedIndex = dueBossIndex;
             if (!isSinglePlayer)
             {
@@ -969,7 +968,7 @@ public class PlayerSurvivalSpawner : NetworkBehaviour
         }
     }
 
-    private void SpawnUnit(Unit prefab, Vector3 position)
+    private bool SpawnUnit(Unit prefab, Vector3 position)
     {
         // Безопасный fallback в случае десинхронизации или отсутствия Network-событий
         if (EffectiveGlobalCount >= settings.globalMaxAliveLimit)
@@ -981,13 +980,13 @@ public class PlayerSurvivalSpawner : NetworkBehaviour
             if (EffectiveGlobalCount >= settings.globalMaxAliveLimit)
             {
                 // Настоящий лимит достигнут.
-                return;
+                return false;
             }
         }
 
         if (prefab == null)
         {
-            return;
+            return false;
         }
 
         if (_networkObjectPool == null)
@@ -996,7 +995,7 @@ public class PlayerSurvivalSpawner : NetworkBehaviour
             {
                 Debug.LogWarning("[SurvivalSpawner] NetworkObjectPool is not available; skipping scheduled spawn.");
             }
-            return;
+            return false;
         }
 
         s_pendingSpawnCount++;
@@ -1067,6 +1066,7 @@ public class PlayerSurvivalSpawner : NetworkBehaviour
                     Debug.Log($"[SurvivalSpawner] Scheduled spawn of '{prefab.name}' at {position} done.");
                 }
             });
+        return true;
     }
 
     private void OnTriggerStay(Collider other)

@@ -92,6 +92,7 @@ public partial class BuffChest : MatchNetworkObject, IMiniMapEntry
 
     private void OnActivatedChanged(bool previous, bool current)
     {
+        ApplyActivationState(current, _activatedTeam.Value);
     }
 
     private void OnChestTypeChanged(ChestType previous, ChestType current)

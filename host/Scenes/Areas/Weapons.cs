@@ -1,0 +1,125 @@
+using TorreTo.Audio;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+namespace GameHost
+{
+    // Weapons area: the hero's weapon control with its view slots and one child weapon of each kind, their stats
+    // assets and projectile templates; a tower unit with a two-muzzle unit weapon; the on-hit explosion.
+    public sealed partial class GameAssets
+    {
+        /// <summary>The hero's weapons by kind: stats asset (WeaponStats.DisplayName is the weapon's type).</summary>
+        public WeaponStats BowStats { get; private set; }
+        public WeaponStats DaggerStats { get; private set; }
+        public WeaponStats AuraStats { get; private set; }
+        public WeaponStats FrostWalkStats { get; private set; }
+        public WeaponStats StonesStats { get; private set; }
+        public WeaponStats LightningStats { get; private set; }
+        public WeaponStats ClockStats { get; private set; }
+        public WeaponStats AnchorStats { get; private set; }
+        /// <summary>A tower (team set on spawn) carrying a UnitWeaponDefinition with two muzzles.</summary>
+        public GameObject Tower { get; private set; }
+        public OnHitExplosion Explosion { get; private set; }
+        /// <summary>A starting weapon unlock (FactionDefinition.startingWeaponUnlock of the hero's faction): the bow.</summary>
+        public TeamUnitWeaponUnlockPreset BowUnlock { get; private set; }
+
+        partial void CreateWeapons()
+        {
+            // Weapons find their targets in the unit grid; hits play the target's VFX.
+            if (Mob.GetComponent<SpatialEntity>() == null) Mob.AddComponent<SpatialEntity>();
+            if (Mob.GetComponent<UnitVFXModule>() == null) Mob.AddComponent<UnitVFXModule>();
+
+            WeaponControlModule control = Hero.AddComponent<WeaponControlModule>();
+            Transform slots = Engine.CreatePrefab("WeaponSlots", Hero.transform).transform;
+            Transform[] viewSlots = new Transform[4];
+            for (int i = 0; i < viewSlots.Length; i++)
+            {
+                viewSlots[i] = Engine.CreatePrefab("Slot" + i, slots).transform;
+                viewSlots[i].localPosition = new Vector3(i - 1.5f, 1.5f, -0.5f);
+            }
+            control.SetField("weaponViewSlots", viewSlots);
+
+            BowStats = Stats(WeaponType.Bow, s => { s.Range = 8f; s.Damage = 10f; s.Cooldown = 1f; s.ProjectileSpeed = 1f; s.Duration = 1f; });
+            GameObject bow = Weapon<WeaponDefinition>(BowStats);
+            bow.GetComponent<WeaponDefinition>().SetField("projectilePrefab", Projectile<ImpactProjectile>("Arrow"));
+            GameObject muzzle = Engine.CreatePrefab("Muzzle", bow.transform);
+            muzzle.transform.localPosition = new Vector3(0f, 1.2f, 0.5f);
+            bow.GetComponent<WeaponDefinition>().SetField("muzzle", muzzle.transform);
+            WeaponVFXModule vfx = bow.AddComponent<WeaponVFXModule>();
+            vfx.SetField("CastVFX", Engine.CreatePrefab("CastVFX", bow.transform).AddComponent<MoreMountains.Feedbacks.MMF_Player>());
+            vfx.SetField("ChargeVFX", Engine.CreatePrefab("ChargeVFX", bow.transform).AddComponent<MoreMountains.Feedbacks.MMF_Player>());
+
+            DaggerStats = Stats(WeaponType.Dagger, s => { s.Range = 8f; s.Damage = 12f; s.Cooldown = 1f; s.ProjectileSpeed = 1f; s.Duration = 1f; s.EnemyPiercing = 2f; });
+            Weapon<WeaponDefinitionDirectional>(DaggerStats).GetComponent<WeaponDefinitionDirectional>()
+                .SetField("projectilePrefab", Projectile<PiercingProjectile>("Dagger"));
+
+            AuraStats = Stats(WeaponType.Aura, s => { s.Range = 3f; s.Size = 3f; s.Damage = 5f; s.Cooldown = 0.5f; s.Duration = 0f; s.useSizeAsRange = true; });
+            Weapon<WeaponAuraDefinition>(AuraStats).GetComponent<WeaponAuraDefinition>()
+                .SetField("auraProjectilePrefab", Projectile<WeaponAuraProjectile>("AuraZone").SetField("snapToTerrain", false));
+
+            FrostWalkStats = Stats(WeaponType.FrostWalk, s => { s.Range = 4f; s.Size = 4f; s.Damage = 6f; s.Cooldown = 1f; s.Duration = 3f; s.useSizeAsRange = true; });
+            Weapon<GrowingAuraDefinition>(FrostWalkStats).GetComponent<GrowingAuraDefinition>()
+                .SetField("growingAuraPrefab", Projectile<GrowingAuraProjectile>("GrowingAura"));
+
+            StonesStats = Stats(WeaponType.Kameni, s => { s.Range = 3f; s.Damage = 7f; s.Cooldown = 1f; s.ProjectileCount = 2f; });
+            Weapon<OrbitWeaponDefinition>(StonesStats).GetComponent<OrbitWeaponDefinition>()
+                .SetField("orbitPrefab", Projectile<OrbitProjectile>("Stone"));
+
+            LightningStats = Stats(WeaponType.Lightning, s => { s.Range = 8f; s.Damage = 20f; s.Cooldown = 1f; s.Ricochets = 2f; });
+            GameObject lightningVfx = Prefab("ChainLightningVFX");
+            lightningVfx.AddComponent<UnityEngine.VFX.VisualEffect>();
+            Weapon<ChainLightningDefinition>(LightningStats).GetComponent<ChainLightningDefinition>().SetField("vfxPrefab", lightningVfx);
+
+            ClockStats = Stats(WeaponType.Clock, s => { s.Range = 3f; s.Size = 3f; s.Damage = 4f; s.Cooldown = 1f; s.Duration = 0f; });
+            WeaponClockProjectile clock = Projectile<WeaponClockProjectile>("ClockHands");
+            Transform dial = Engine.CreatePrefab("Dial", clock.transform).transform;
+            clock.SetField("vfxSizeRoot", dial)
+                .SetField("secondHandTransform", Engine.CreatePrefab("SecondHand", dial).transform)
+                .SetField("minuteHandTransform", Engine.CreatePrefab("MinuteHand", dial).transform);
+            Weapon<WeaponClockDefinition>(ClockStats).GetComponent<WeaponClockDefinition>().SetField("clockProjectilePrefab", clock);
+
+            AnchorStats = Stats(WeaponType.StormAnchor, s => { s.Range = 3f; s.Size = 3f; s.Damage = 8f; s.Cooldown = 2f; s.Duration = 1f; });
+            Weapon<StationaryWeaponDefinition>(AnchorStats).GetComponent<StationaryWeaponDefinition>()
+                .SetField("stationaryProjectilePrefab", Projectile<WeaponProjectileDamageZone>("AnchorZone"));
+
+            Tower = Prefab("Tower");
+            Tower.AddComponent<NetworkObject>();
+            Tower.AddComponent<CapsuleCollider>();
+            Tower.AddComponent<StatsModule>().SetField("baseAttackRange", 1f).SetField("cooldownModifier", 0f);
+            Tower.AddComponent<SimpleDamageable>();
+            Tower.AddComponent<UnitSoundPlayer>();
+            Tower.AddComponent<WeaponControlModule>();
+            Tower.AddComponent<Unit>().SetField("unitName", "Tower");
+            GameObject towerWeapon = Weapon<UnitWeaponDefinition>(Stats(WeaponType.Crossbow, s => { s.Range = 8f; s.Damage = 9f; s.Cooldown = 1f; s.ProjectileSpeed = 1f; s.Duration = 1f; }), Tower.transform);
+            UnitWeaponDefinition unitWeapon = towerWeapon.GetComponent<UnitWeaponDefinition>();
+            unitWeapon.SetField("projectilePrefab", Projectile<ImpactProjectile>("Bolt"));
+            for (int i = 0; i < 2; i++)
+            {
+                Transform m = Engine.CreatePrefab("Muzzle" + i, towerWeapon.transform).transform;
+                m.localPosition = new Vector3(i == 0 ? -0.5f : 0.5f, 2f, 0f);
+                unitWeapon.SetField(i == 0 ? "primaryMuzzle" : "secondaryMuzzle", m);
+            }
+
+            Explosion = Engine.CreateAsset<OnHitExplosion>("OnHitExplosion", e => { e.EffectName = "Explosion Hazzard"; e.ExplosionRadius = 5f; });
+            BowUnlock = Engine.CreateAsset<TeamUnitWeaponUnlockPreset>("Weapon_Bow", p => { p.SetField("systemId", "weapon_bow"); p.weaponToUnlock = WeaponType.Bow; });
+            Faction.startingWeaponUnlock = BowUnlock;
+        }
+
+        private static WeaponStats Stats(WeaponType type, System.Action<WeaponStats> fill) =>
+            Engine.CreateAsset<WeaponStats>("WeaponStats_" + type, s => { s.DisplayName = type; fill(s); });
+
+        private static T Projectile<T>(string name) where T : WeaponProjectile => Prefab(name).AddComponent<T>();
+
+        /// <summary>A child weapon of the hero (or another unit): its stats module, its definition with the stats asset and a view.</summary>
+        private GameObject Weapon<T>(WeaponStats stats, Transform unit = null) where T : WeaponDefinitionBase
+        {
+            GameObject weapon = Engine.CreatePrefab("Weapon_" + stats.DisplayName, unit ?? Hero.transform);
+            weapon.AddComponent<WeaponStatsModule>();
+            T definition = weapon.AddComponent<T>();
+            definition.SetField("weaponStats", stats);
+            definition.SetField("weaponView", Engine.CreatePrefab("View", weapon.transform));
+            return weapon;
+        }
+    }
+}

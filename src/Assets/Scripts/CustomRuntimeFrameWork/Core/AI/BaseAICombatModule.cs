@@ -47,7 +47,7 @@ public abstract class BaseAICombatModule : MonoBehaviour, IUnitModule
     {
         if (enabled == this.enabled) return;
         this.enabled = enabled;
-        OnStrategyEnabled();
+        if (enabled) OnStrategyEnabled();
     }
 
     protected virtual void OnStrategyEnabled() { }

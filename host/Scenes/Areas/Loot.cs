@@ -1,0 +1,109 @@
+using MoreMountains.Feedbacks;
+using SiegeOfSundown.Collectibles;
+using TorreTo.Audio;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+
+namespace GameHost
+{
+    // Loot area: kill coins and their pickup, team gold, collectables, bags and chests.
+    public sealed partial class GameAssets
+    {
+        /// <summary>The pooled coin (CoinDropService.coinPrefab): Coin, spinning visual.</summary>
+        public GameObject Coin { get; private set; }
+        /// <summary>GoldChestsManager.buffChestPrefab: a paid/free chest activated through its PlayerInteractable.</summary>
+        public GameObject BuffChest { get; private set; }
+        public BuffDefinition SwiftnessBuff { get; private set; }
+
+        partial void CreateLoot()
+        {
+            Coin = Prefab("Coin");
+            Coin.AddComponent<Coin>();
+            Prefab("Visual", Coin.transform).AddComponent<CoinFloatSpin>();
+
+            // Heroes pick up coins within their Magnet stat and collectables within reach (mobs carry a UnitDropModule).
+            Hero.AddComponent<CoinPickupModule>();
+            Hero.AddComponent<CollectablePickupModule>();
+
+            BuffChest = Prefab("BuffChest");
+            BuffChest.AddComponent<NetworkObject>();
+            BuffChest.AddComponent<SphereCollider>().isTrigger = true;
+            BuffChest.AddComponent<FmodSoundEventPlayer>();
+            PlayerInteractable chestInteractable = BuffChest.AddComponent<PlayerInteractable>();
+            BuffChest chest = BuffChest.AddComponent<BuffChest>();
+            chest.SetField("PaidChestVisuals", Prefab("Paid", BuffChest.transform))
+                .SetField("FreeChestVisuals", Prefab("Free", BuffChest.transform))
+                .SetField("activateFeedbackPaid", Prefab("OpenPaid", BuffChest.transform).AddComponent<MMF_Player>())
+                .SetField("activateFeedbackFree", Prefab("OpenFree", BuffChest.transform).AddComponent<MMF_Player>());
+            chestInteractable.onInteractTeam = new UnityEvent<PlayerTeam>();
+            chestInteractable.onInteractTeam.AddListener(chest.Activate);
+
+            SwiftnessBuff = Engine.CreateAsset<BuffDefinition>("Buff_Swiftness", b =>
+            {
+                b.displayName = "Swiftness";
+                b.durationSeconds = 10f;
+                b.modifiers.Add(new StatModifierDefinition { stat = StatType.MovementSpeed, value = 0.5f, type = StatModType.PercentAdd });
+            });
+        }
+    }
+
+    public static partial class MornfallScene
+    {
+        static partial void BuildLoot(SceneContext ctx)
+        {
+            GameAssets assets = ctx.Assets;
+            ctx.Find<GameObjectSpawner>().SurfaceLayers = LayerMask.GetMask("Terrain");
+            ctx.Place<CoinDropService>().SetField("coinPrefab", assets.Coin);
+            ctx.Place<CoinSpatialManager>();
+            ctx.Place<CollectableSpatialManager>();
+            ctx.Place<NetworkObject>("PlayerCoinCounter").gameObject.AddComponent<PlayerCoinCounter>();
+            ctx.Place<NetworkObject>("GoldChestsManager").gameObject.AddComponent<GoldChestsManager>()
+                .SetField("buffChestPrefab", assets.BuffChest);
+
+            // The minimap the chests, bags and magnets put their icons on.
+            MinimapController minimap = ctx.Place<MinimapController>("Minimap");
+            RectTransform mapRect = ctx.Place("Map", minimap.transform).AddComponent<RectTransform>();
+            minimap.SetField("mapRect", mapRect).SetField("iconPrefab", GameAssets.Prefab("MinimapIcon").AddComponent<Image>());
+
+            // Collectables lying on the map, a bag and a chest.
+            Collectable<CollectableItemBomb>(ctx, "Bomb", new Vector3(20f, 0f, -20f));
+            Collectable<CollectableItemBuff>(ctx, "SwiftnessBuff", new Vector3(24f, 0f, -20f)).buffDefinition = assets.SwiftnessBuff;
+            Collectable<CollectableItemHP>(ctx, "HealthPotion", new Vector3(28f, 0f, -20f));
+            Collectable<CollectableItemMagnet>(ctx, "Magnet", new Vector3(32f, 0f, -20f));
+            Collectable<CollectableItemBuilderUpgrade>(ctx, "BuilderUpgrade", new Vector3(36f, 0f, -20f));
+
+            GameObject bag = ctx.Place("AnkhoBag");
+            bag.transform.position = new Vector3(-20f, 0f, -20f);
+            bag.AddComponent<NetworkObject>();
+            bag.AddComponent<FmodSoundEventPlayer>();
+            AnkhoBag ankhoBag = bag.AddComponent<AnkhoBag>();
+            ankhoBag.SetField("openFeedback", ctx.Place("OpenFeedback", bag.transform).AddComponent<MMF_Player>());
+            Interactable(ctx, bag.transform, team => ankhoBag.Interact());
+
+            GameObject chest = Object.Instantiate(assets.BuffChest, new Vector3(-24f, 0f, -20f), Quaternion.identity);
+            chest.name = "BuffChest";
+        }
+
+        private static T Collectable<T>(SceneContext ctx, string name, Vector3 position) where T : CollectibleItemBase
+        {
+            GameObject item = ctx.Place(name);
+            item.transform.position = position;
+            item.AddComponent<NetworkObject>();
+            return item.AddComponent<T>();
+        }
+
+        // A PlayerInteractable child whose interaction (raised on the server) runs the handler.
+        private static PlayerInteractable Interactable(SceneContext ctx, Transform parent, UnityAction<PlayerTeam> handler)
+        {
+            GameObject go = ctx.Place("Interactable", parent);
+            go.AddComponent<SphereCollider>().isTrigger = true;
+            PlayerInteractable interactable = go.AddComponent<PlayerInteractable>();
+            interactable.onInteractTeam = new UnityEvent<PlayerTeam>();
+            interactable.onInteractTeam.AddListener(handler);
+            return interactable;
+        }
+    }
+}

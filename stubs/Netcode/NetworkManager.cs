@@ -153,7 +153,9 @@ namespace Unity.Netcode
         /// arrives at the server's instance: the named RPC method runs with the sender filled in its ServerRpcParams/RpcParams.</summary>
         public void ReceiveServerRpc(ulong senderClientId, NetworkBehaviour target, string rpc, params object[] args)
         {
-            System.Reflection.MethodInfo m = target.GetType().GetMethod(rpc, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            System.Reflection.MethodInfo m = null;
+            for (Type t = target.GetType(); m == null && t != null; t = t.BaseType)
+                m = t.GetMethod(rpc, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
             System.Reflection.ParameterInfo[] ps = m.GetParameters();
             object[] values = new object[ps.Length];
             for (int i = 0, a = 0; i < ps.Length; i++)

@@ -1,3 +1,4 @@
+using MoreMountains.Feedbacks;
 using TorreTo.Audio;
 using Unity.Netcode;
 using UnityEngine;
@@ -11,6 +12,7 @@ namespace GameHost
     {
         /// <summary>The hero's weapons by kind: stats asset (WeaponStats.DisplayName is the weapon's type).</summary>
         public WeaponStats BowStats { get; private set; }
+        public WeaponStats SwordStats { get; private set; }
         public WeaponStats DaggerStats { get; private set; }
         public WeaponStats AuraStats { get; private set; }
         public WeaponStats FrostWalkStats { get; private set; }
@@ -21,7 +23,7 @@ namespace GameHost
         /// <summary>A tower (team set on spawn) carrying a UnitWeaponDefinition with two muzzles.</summary>
         public GameObject Tower { get; private set; }
         public OnHitExplosion Explosion { get; private set; }
-        /// <summary>A starting weapon unlock (FactionDefinition.startingWeaponUnlock of the hero's faction): the bow.</summary>
+        /// <summary>A weapon unlock preset for the hero: the bow.</summary>
         public TeamUnitWeaponUnlockPreset BowUnlock { get; private set; }
 
         partial void CreateWeapons()
@@ -46,9 +48,17 @@ namespace GameHost
             GameObject muzzle = Engine.CreatePrefab("Muzzle", bow.transform);
             muzzle.transform.localPosition = new Vector3(0f, 1.2f, 0.5f);
             bow.GetComponent<WeaponDefinition>().SetField("muzzle", muzzle.transform);
-            WeaponVFXModule vfx = bow.AddComponent<WeaponVFXModule>();
-            vfx.SetField("CastVFX", Engine.CreatePrefab("CastVFX", bow.transform).AddComponent<MoreMountains.Feedbacks.MMF_Player>());
-            vfx.SetField("ChargeVFX", Engine.CreatePrefab("ChargeVFX", bow.transform).AddComponent<MoreMountains.Feedbacks.MMF_Player>());
+            MuzzleVfx(bow);
+
+            // The faction's starting weapon (the level-up area's unlock preset names the sword): a melee slash with an attack animation.
+            SwordStats = Stats(WeaponType.Sword, s => { s.Range = 2.5f; s.Damage = 8f; s.Cooldown = 1f; s.ProjectileSpeed = 1f; s.Duration = 1f; });
+            GameObject sword = Weapon<WeaponDefinition>(SwordStats);
+            ImpactProjectile slash = Projectile<ImpactProjectile>("Slash");
+            slash.meleeProjectile = true;
+            sword.GetComponent<WeaponDefinition>().SetField("projectilePrefab", slash).SetField("attackAnimationDelay", 0.2f);
+            Animation swing = Engine.CreatePrefab("Swing", sword.transform).AddComponent<Animation>();
+            swing.AddClip(new AnimationClip { name = "Slash", length = 0.5f }, "Slash");
+            sword.AddComponent<WeaponAnimationController>();
 
             DaggerStats = Stats(WeaponType.Dagger, s => { s.Range = 8f; s.Damage = 12f; s.Cooldown = 1f; s.ProjectileSpeed = 1f; s.Duration = 1f; s.EnemyPiercing = 2f; });
             Weapon<WeaponDefinitionDirectional>(DaggerStats).GetComponent<WeaponDefinitionDirectional>()
@@ -66,7 +76,7 @@ namespace GameHost
             Weapon<OrbitWeaponDefinition>(StonesStats).GetComponent<OrbitWeaponDefinition>()
                 .SetField("orbitPrefab", Projectile<OrbitProjectile>("Stone"));
 
-            LightningStats = Stats(WeaponType.Lightning, s => { s.Range = 8f; s.Damage = 20f; s.Cooldown = 1f; s.Ricochets = 2f; });
+            LightningStats = Stats(WeaponType.Lightning, s => { s.Range = 8f; s.Damage = 20f; s.Cooldown = 1f; s.Ricochets = 3f; });
             GameObject lightningVfx = Prefab("ChainLightningVFX");
             lightningVfx.AddComponent<UnityEngine.VFX.VisualEffect>();
             Weapon<ChainLightningDefinition>(LightningStats).GetComponent<ChainLightningDefinition>().SetField("vfxPrefab", lightningVfx);
@@ -94,6 +104,7 @@ namespace GameHost
             GameObject towerWeapon = Weapon<UnitWeaponDefinition>(Stats(WeaponType.Crossbow, s => { s.Range = 8f; s.Damage = 9f; s.Cooldown = 1f; s.ProjectileSpeed = 1f; s.Duration = 1f; }), Tower.transform);
             UnitWeaponDefinition unitWeapon = towerWeapon.GetComponent<UnitWeaponDefinition>();
             unitWeapon.SetField("projectilePrefab", Projectile<ImpactProjectile>("Bolt"));
+            MuzzleVfx(towerWeapon);
             for (int i = 0; i < 2; i++)
             {
                 Transform m = Engine.CreatePrefab("Muzzle" + i, towerWeapon.transform).transform;
@@ -102,12 +113,27 @@ namespace GameHost
             }
 
             Explosion = Engine.CreateAsset<OnHitExplosion>("OnHitExplosion", e => { e.EffectName = "Explosion Hazzard"; e.ExplosionRadius = 5f; });
-            BowUnlock = Engine.CreateAsset<TeamUnitWeaponUnlockPreset>("Weapon_Bow", p => { p.SetField("systemId", "weapon_bow"); p.weaponToUnlock = WeaponType.Bow; });
-            Faction.startingWeaponUnlock = BowUnlock;
+            BowUnlock = Engine.CreateAsset<TeamUnitWeaponUnlockPreset>("Unlock_Bow", p =>
+            {
+                p.SetField("systemId", "Unlock_Bow").SetField("_prefabNames", new System.Collections.Generic.List<string> { Hero.name });
+                p.weaponToUnlock = WeaponType.Bow;
+            });
         }
 
         private static WeaponStats Stats(WeaponType type, System.Action<WeaponStats> fill) =>
             Engine.CreateAsset<WeaponStats>("WeaponStats_" + type, s => { s.DisplayName = type; fill(s); });
+
+        /// <summary>The weapon's charge and cast feedbacks (WeaponVFXModule), each lasting 0.3 s.</summary>
+        private static void MuzzleVfx(GameObject weapon)
+        {
+            WeaponVFXModule vfx = weapon.AddComponent<WeaponVFXModule>();
+            foreach (string player in new[] { "CastVFX", "ChargeVFX" })
+            {
+                MMF_Player feedback = Engine.CreatePrefab(player, weapon.transform).AddComponent<MMF_Player>();
+                feedback.TotalDuration = 0.3f;
+                vfx.SetField(player, feedback);
+            }
+        }
 
         private static T Projectile<T>(string name) where T : WeaponProjectile => Prefab(name).AddComponent<T>();
 

@@ -66,11 +66,12 @@ namespace Unity.Netcode
             else Destroy(gameObject);
         }
 
+        // As in NGO, the behaviours' OnNetworkDespawn runs while the object is still spawned and registered.
         private void DespawnInternal()
         {
+            foreach (NetworkBehaviour b in Behaviours()) Engine.Call(b.OnNetworkDespawn);
             IsSpawned = false;
             manager.SpawnManager?.Unregister(this);
-            foreach (NetworkBehaviour b in Behaviours()) Engine.Call(b.OnNetworkDespawn);
         }
 
         // Destroying a spawned object on the server despawns it, as in NGO.

@@ -9,12 +9,13 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>A match with the host's hero, its weapons all off, and enemies placed around it.</summary>
+    /// <summary>A match with the host's hero, its weapons all off and no survival waves, and enemies placed around it.</summary>
     internal static class Arena
     {
         public static (Unit hero, WeaponControlModule weapons) Start(int clients = 1)
         {
             Unit hero = MatchFixture.StartMatch(clients)[0];
+            foreach (PlayerSurvivalSpawner waves in Object.FindObjectsByType<PlayerSurvivalSpawner>(FindObjectsSortMode.None)) waves.enabled = false;
             WeaponControlModule weapons = hero.GetComponent<WeaponControlModule>();
             weapons.DisableAllWeapons();
             return (hero, weapons);

@@ -1,0 +1,181 @@
+using System.Collections.Generic;
+using System.Linq;
+using DamageNumbersPro;
+using GameHost;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class CombatTests : SceneTest
+    {
+        private static IDamageSource MobHit(Unit mob) => new DamageSourceProxy("Mob", mob, mob.Team);
+
+        [Fact]
+        public void KillingAMobGivesTheTeamGoldAndRaisesTheKillForStatsAndQuests()
+        {
+            var (hero, weapons) = Arena.Start();
+            Unit mob = Arena.Mob(new Vector3(0f, 0f, 4f), health: 20f);
+            var kills = new List<(Unit, Unit)>();
+            var quests = new List<MobKilledArgs>();
+            System.Action<Unit, Unit> onKill = (victim, killer) => kills.Add((victim, killer));
+            System.Action<MobKilledArgs> onQuest = quests.Add;
+            SimpleDamageable.UnitKilled += onKill;
+            QuestEventBus.OnMobKilled += onQuest;
+
+            weapons.EnableWeapon(WeaponType.Bow);
+            Engine.RunFrames(100);
+            SimpleDamageable.UnitKilled -= onKill;
+            QuestEventBus.OnMobKilled -= onQuest;
+
+            Assert.False(mob.Damageable.IsAlive);
+            Assert.Equal(new[] { (mob, hero) }, kills);
+            Assert.Equal(WeaponType.Bow, quests.Single().KillerWeapon);
+            Assert.Equal(PlayerCoinCounter.DefaultCoins + 1f, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Theory]
+        [InlineData(StatType.Armor, 100f, 0f, 6.8f)]
+        [InlineData(StatType.DamageReduction, 0.5f, 0f, 5f)]
+        [InlineData(StatType.Armor, 0f, 1f, 30f)]
+        public void AHitIsReducedByArmorAndDamageReductionAndMultipliedByACrit(StatType defence, float value, float critChance, float expected)
+        {
+            var (_, weapons) = Arena.Start();
+            Unit mob = Arena.Mob(new Vector3(0f, 0f, 4f));
+            mob.Stats.AddStatModifier(defence, new StatModifier(value, StatModType.Flat));
+            weapons.GetWeaponStatsModule(WeaponType.Bow).AddStatModifier(new WeaponStatModifier(WeaponStatType.CritChance, WeaponStatModifierMode.Flat, critChance));
+
+            weapons.EnableWeapon(WeaponType.Bow);
+            Engine.RunFrames(40);
+
+            Assert.Equal(expected, Arena.Lost(mob), 2);
+        }
+
+        [Fact]
+        public void ABarrierAbsorbsHitsFirstAndRechargesAfterADelay()
+        {
+            var (hero, _) = Arena.Start();
+            BarrierModule barrier = hero.GetComponent<BarrierModule>();
+            Unit mob = Arena.Mob(new Vector3(0f, 0f, 20f));
+            hero.Stats.AddStatModifier(StatType.Barrier, new StatModifier(20f, StatModType.Flat));
+            Assert.Equal(20f, barrier.CurrentBarrier);
+
+            hero.Damageable.TakeDamage(15f, MobHit(mob));
+            hero.Damageable.TakeDamage(15f, MobHit(mob));
+            Assert.Equal((0f, 0f), (barrier.CurrentBarrier, Arena.Lost(hero)));
+            hero.Damageable.TakeDamage(15f, MobHit(mob));
+            Assert.Equal(15f, Arena.Lost(hero));
+
+            Engine.RunFrames(140);
+            Assert.Equal(0f, barrier.CurrentBarrier);
+            Engine.RunFrames(40);
+            Assert.Equal(20f, barrier.CurrentBarrier);
+        }
+
+        [Theory]
+        [InlineData(false, 363f)]
+        [InlineData(true, 132f)]
+        public void StatModifiersApplyFlatThenPercentsInOrderAndBatchIntoOneRecalculation(bool mobStats, float expected)
+        {
+            var (hero, _) = Arena.Start();
+            IStatsModule stats = mobStats ? Arena.Mob(new Vector3(0f, 0f, 30f), 30f, GameAssets.Current.Grunt).Stats : hero.Stats;
+            int changes = 0;
+            stats.StatsChanged += () => changes++;
+            var mult = new StatModifier(0.1f, StatModType.PercentMult);
+
+            stats.BeginBatchModifiers();
+            foreach (var mod in new[] { new StatModifier(0.5f, StatModType.PercentAdd), mult, new StatModifier(0.2f, StatModType.IndependentMultiplicator),
+                         new StatModifier(10f, StatModType.Flat), new StatModifier(0.5f, StatModType.PercentAdd), new StatModifier(0.3f, StatModType.IndependentMultiplicator) })
+                stats.AddStatModifier(StatType.Health, mod);
+            Assert.Equal(0, changes);
+            stats.EndBatchModifiers();
+            Assert.Equal(expected, stats.MaxHealth, 3);
+            Assert.True(stats.RemoveStatModifier(StatType.Health, mult));
+            Assert.Equal(expected / 1.1f, stats.MaxHealth, 3);
+
+            stats.AddStatModifier(StatType.WeaponUpgradeChance, new StatModifier(1f, StatModType.Flat));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void BuffsStackUpToTheirLimitUntilTheyExpireAndBleedsTickDamage()
+        {
+            var (hero, _) = Arena.Start();
+            Unit mob = Arena.Mob(new Vector3(0f, 0f, 30f), 100f);
+            BuffDefinition guard = Engine.CreateAsset<BuffDefinition>("Guard", b =>
+            {
+                b.durationSeconds = 2f; b.stackable = true; b.maxStacks = 2;
+                b.modifiers.Add(new StatModifierDefinition { stat = StatType.Armor, type = StatModType.Flat, value = 10f });
+            });
+            BleedBuffDefinition bleed = Engine.CreateAsset<BleedBuffDefinition>("Bleed", b => { b.durationSeconds = 2f; b.damagePerTick = 0.05f; b.tickIntervalSeconds = 0.5f; b.damageAsPercentMaxHealth = true; });
+
+            for (int i = 0; i < 3; i++) BuffService.I.ApplyBuff(hero, guard);
+            BuffService.I.ApplyBuff(mob, bleed);
+            Assert.Equal(20f, hero.Stats.Armor);
+            Assert.Equal(2, BuffService.I.GetActiveBuffs(hero).Count);
+
+            Engine.RunFrames(110);
+            Assert.Equal(0f, hero.Stats.Armor);
+            Assert.Empty(BuffService.I.GetActiveBuffs(mob));
+            Assert.Equal(15f, Arena.Lost(mob), 3);
+        }
+
+        [Fact]
+        public void SurvivalEnemiesGetTheEnemyBuffScaledByDifficultyAndStageEachTimeTheySpawn()
+        {
+            MatchFixture.StartMatch(1)[0].Damageable.IsInvulnerable = true;
+            var spawned = new List<(float health, float armor)>();
+            System.Action<Unit> onSpawn = u => spawned.Add((u.Stats.MaxHealth, u.Stats.Armor));
+            PlayerSurvivalSpawner.OnSurvivalEnemySpawned += onSpawn;
+
+            for (int i = 0; i < 300 && spawned.Count == 0; i++) Engine.Step();
+            EnemyBuffService.I.IncreaseDifficulty(2f);
+            GameStageManager.I.TryAdvanceStage();
+            for (int i = 0; i < 1500 && spawned.Count == 1; i++) Engine.Step();
+            PlayerSurvivalSpawner.OnSurvivalEnemySpawned -= onSpawn;
+
+            Assert.Equal(new[] { (33f, 0f), (36f, 1f) }, spawned.Take(2));
+        }
+
+        [Fact]
+        public void ALevelledBuildingBuffsItsTeamsHeroPerLevelAndAHexerDebuffsOnlyItsEnemies()
+        {
+            var (hero, _) = Arena.Start();
+            GameObject banner = Object.Instantiate(GameAssets.Current.Banner, new Vector3(-20f, 0f, 0f), Quaternion.identity);
+            banner.GetComponent<NetworkObject>().Spawn();
+            banner.GetComponent<Unit>().SetTeam(PlayerTeam.Player1);
+            Engine.RunFrames(15);
+            Assert.Equal(10f, hero.Stats.Armor);
+            banner.GetComponent<LevelModule>().UpgradeLevel(false);
+            Assert.Equal(20f, hero.Stats.Armor);
+
+            Unit ally = Arena.Mob(new Vector3(2f, 0f, 0f));
+            Unit hexer = Arena.Mob(new Vector3(0f, 0f, 3f), template: GameAssets.Current.Hexer);
+            Engine.RunFrames(60);
+
+            Assert.Equal(15f, hero.Stats.Armor);
+            Assert.Empty(BuffService.I.GetActiveBuffs(ally));
+        }
+
+        [Fact]
+        public void HitsOnTheHostsSideShowDamageCritAndHeroDamagePopups()
+        {
+            var (hero, weapons) = Arena.Start();
+            Unit mob = Arena.Mob(new Vector3(0f, 0f, 4f));
+            weapons.GetWeaponStatsModule(WeaponType.Bow).AddStatModifier(new WeaponStatModifier(WeaponStatType.CritChance, WeaponStatModifierMode.Flat, 1f));
+
+            weapons.EnableWeapon(WeaponType.Bow);
+            Engine.RunFrames(40);
+            hero.Damageable.TakeDamage(7f, MobHit(mob));
+            Engine.Step();
+
+            var popups = Object.FindObjectsByType<DamageNumber>(FindObjectsSortMode.None).Select(d => (d.name, d.number)).ToList();
+            Assert.Contains(("Popup_damageNumber(Clone)", 30f), popups);
+            Assert.Contains(("Popup_critText(Clone)", 0f), popups);
+            Assert.Contains(("Popup_damageToHeroNumber(Clone)", 7f), popups);
+        }
+    }
+}

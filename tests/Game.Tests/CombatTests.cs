@@ -54,6 +54,29 @@ namespace Game.Tests
             Assert.Equal(expected, Arena.Lost(mob), 2);
         }
 
+        [Theory]
+        [InlineData(1, 0f)]
+        [InlineData(2, 100f)]
+        public void ABuildingIsHitUnlessAllHeroesOfACoopLiveDiesOnceAndIsRepairedAfter25Seconds(int clients, float healthAfterHits)
+        {
+            Arena.Start(clients);
+            GameObject go = Object.Instantiate(GameAssets.Current.Banner, new Vector3(-20f, 0f, 0f), Quaternion.identity);
+            go.GetComponent<NetworkObject>().Spawn();
+            Unit banner = go.GetComponent<Unit>(), mob = Arena.Mob(new Vector3(0f, 0f, 20f));
+            banner.SetTeam(PlayerTeam.Player1);
+            int deaths = 0;
+            banner.Damageable.Died += _ => deaths++;
+
+            for (int i = 0; i < 3; i++) banner.Damageable.TakeDamage(60f, MobHit(mob));
+            Assert.Equal(healthAfterHits, banner.Damageable.CurrentHealth);
+            Engine.RunFrames(1240);
+            Assert.Equal(healthAfterHits, banner.Damageable.CurrentHealth);
+            Engine.RunFrames(20);
+
+            Assert.Equal((clients == 1 ? 1 : 0, 100f), (deaths, banner.Damageable.CurrentHealth));
+            Assert.Empty(Engine.Exceptions);
+        }
+
         [Fact]
         public void ABarrierAbsorbsHitsFirstAndRechargesAfterADelay()
         {

@@ -662,22 +662,25 @@ public class BuildingDamageable
     private bool AreBothPlayerCharactersAlive()
     {
         List<Unit> allPlayerUnits = PlayerGameDataManager.I.GetAllPlayerUnits();
+        int aliveCount = 0;
 
         for (int i = 0; i < allPlayerUnits.Count; i++)
         {
             Unit unit = allPlayerUnits[i];
-            if (unit == null)
+            if (unit == null || !unit.isPlayerCharacter)
             {
                 continue;
             }
 
-            if (unit.isPlayerCharacter && !unit.IsDead)
+            if (unit.IsDead)
             {
-                return true;
+                return false;
             }
+
+            aliveCount++;
         }
 
-        return false;
+        return aliveCount >= 2;
     }
     #endregion
 

@@ -1,28 +1,195 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using GameHost;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
+using Object = UnityEngine.Object;
 
 namespace Game.Tests
 {
     public class EnemiesTests : SceneTest
     {
-        private readonly ITestOutputHelper output;
-        public EnemiesTests(ITestOutputHelper output) { this.output = output; }
+        // A started one-player match whose hero does not die (the waves would otherwise kill it before the checks).
+        internal static Unit StartShieldedMatch(int clients = 1)
+        {
+            List<Unit> heroes = MatchFixture.StartMatch(clients);
+            heroes.ForEach(h => h.Damageable.IsInvulnerable = true);
+            return heroes[0];
+        }
+
+        internal static List<Unit> Alive(string template) =>
+            Object.FindObjectsByType<Unit>(FindObjectsSortMode.InstanceID).Where(u => u.name == template + "(Clone)" && u.IsSpawned && !u.IsDead).ToList();
+
+        internal static void RunUntil(Func<bool> done, int maxFrames)
+        {
+            for (int i = 0; i < maxFrames && !done(); i++) Engine.Step();
+            Assert.True(done(), "condition not reached in " + maxFrames + " frames");
+        }
+
+        // Spawns a unit of a template as the spawners do (NetworkObjectPool), on the next frame.
+        internal static Unit Spawn(GameObject template, Vector3 position)
+        {
+            Unit spawned = null;
+            NetworkObjectPool.I.ScheduleSpawn(template, position, Quaternion.identity, n => spawned = n.GetComponent<Unit>());
+            Engine.Step();
+            return spawned;
+        }
 
         [Fact]
-        public void Scratch()
+        public void SurvivalSpawnerSendsTheFirstGroupAheadOfTheHeroAtTheHero()
         {
-            var heroes = MatchFixture.StartMatch(clients: 1);
-            foreach (var e in Engine.Exceptions.Take(5)) output.WriteLine(e.ToString());
-            var sw = System.Diagnostics.Stopwatch.StartNew(); heroes[0].Damageable.IsInvulnerable = true; for (int k = 0; k < 6; k++) { var sw2 = System.Diagnostics.Stopwatch.StartNew(); Engine.RunFrames(500); output.WriteLine($"chunk {k} ms={sw2.ElapsedMilliseconds} objs={Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Length} " + string.Join(",", Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).GroupBy(t => t.name).OrderByDescending(g => g.Count()).Take(4).Select(g => g.Key + ":" + g.Count()))); } output.WriteLine("ms=" + sw.ElapsedMilliseconds);
-            foreach (var e in Engine.Exceptions.GroupBy(x => x.StackTrace).Select(g => g.First()).Take(8)) output.WriteLine(e.ToString());
-            output.WriteLine("t=" + TorreTo.SessionTimerService.I.ElapsedTime + " running=" + TorreTo.SessionTimerService.I.IsRunning);
-            var units = Object.FindObjectsByType<Unit>(FindObjectsSortMode.None);
-            foreach (var u in units) output.WriteLine($"{u.name} {u.Team} {u.transform.position} dead={u.IsDead} hp={u.Damageable?.CurrentHealth}");
-            output.WriteLine("grid=" + UnitSpatialManager.I.SpatialGrid.ActiveCount + " alive=" + PlayerSurvivalSpawner.GlobalAliveCount);
+            Unit hero = StartShieldedMatch();
+            var spawned = new List<Unit>();
+            Action<Unit> onSpawned = spawned.Add;
+            PlayerSurvivalSpawner.OnSurvivalEnemySpawned += onSpawned;
+            try { RunUntil(() => spawned.Count == 2, 250); }
+            finally { PlayerSurvivalSpawner.OnSurvivalEnemySpawned -= onSpawned; }
+
+            Assert.Empty(Engine.Exceptions);
+            Assert.Equal(2, PlayerSurvivalSpawner.GlobalAliveCount);
+            foreach (Unit grunt in spawned)
+            {
+                Vector3 offset = grunt.transform.position - hero.transform.position;
+                Assert.Equal("Grunt(Clone)", grunt.name);
+                Assert.InRange(offset.magnitude, 11.9f, 20.1f);
+                Assert.True(Vector3.Dot(hero.transform.forward, offset.normalized) >= Mathf.Cos(45f * Mathf.Deg2Rad));
+                Assert.Equal(AICombatStrategyController.CombatStrategy.PlayerFocus, grunt.GetComponent<AICombatStrategyController>().Current);
+                Assert.Same(hero.Damageable, grunt.GetComponent<AICombatPlayerFocusModule>().CurrentTarget);
+            }
+        }
+
+        [Fact]
+        public void SpatialGridFindsTheNearestEnemyAndGathersEnemiesInRange()
+        {
+            Unit hero = StartShieldedMatch();
+            RunUntil(() => Alive("Grunt").Count >= 2 && Alive("Brute").Count >= 2, 300);
+
+            List<Unit> enemies = Alive("Grunt").Concat(Alive("Brute")).ToList();
+            float Distance(Unit u) => Vector3.Distance(u.transform.position, hero.transform.position);
+            var found = new List<IDamageable>();
+
+            Assert.Same(enemies.OrderBy(Distance).First().Damageable, SpatialGridQuery.FindNearestEnemy(hero.transform.position, 100f, hero.Team));
+            Assert.Equal(enemies.Count(u => Distance(u) <= 40f), SpatialGridQuery.GatherEnemiesNonAlloc(hero.transform.position, 40f, hero.Team, found));
+            Assert.Same(hero.Damageable, SpatialGridQuery.FindNearestEnemy(enemies[0].transform.position, 200f, PlayerTeam.Neutral));
+        }
+    
+        [Fact]
+        public void GruntTouchingTheHeroHitsItOnceAndKnocksItBack()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            Vector3 start = hero.transform.position;
+            Spawn(GameAssets.Current.Grunt, start + new Vector3(0f, 0f, 0.6f));
+            Engine.RunFrames(10);
+
+            Assert.Empty(Engine.Exceptions);
+            Assert.Equal(hero.Damageable.MaxHealth - 5f, hero.Damageable.CurrentHealth, 2);
+            Assert.True(hero.transform.position.z < start.z - 0.01f, "pushed away from the grunt");
+        }
+
+        [Fact]
+        public void ArcherShootsAnArrowThatHitsTheHeroOnArrival()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            Spawn(GameAssets.Current.Archer, hero.transform.position + new Vector3(0f, 0f, 6f));
+            RunUntil(() => Object.FindAnyObjectByType<ImpactProjectile>() != null, 30);
+            Assert.Equal(hero.Damageable.MaxHealth, hero.Damageable.CurrentHealth);
+
+            RunUntil(() => hero.Damageable.CurrentHealth < hero.Damageable.MaxHealth, 60);
+            Assert.Empty(Engine.Exceptions);
+            Assert.Equal(hero.Damageable.MaxHealth - 4f, hero.Damageable.CurrentHealth, 2);
+        }
+    
+        [Fact]
+        public void MobsOfEachMovementModuleChaseTheHeroAndTheServerStreamsTheirPositions()
+        {
+            Unit hero = StartShieldedMatch();
+            Vector3 at = hero.transform.position + new Vector3(0f, 0f, 10f);
+            Unit grunt = Spawn(GameAssets.Current.Grunt, at), archer = Spawn(GameAssets.Current.Archer, at + Vector3.right), brute = Spawn(GameAssets.Current.Brute, at - Vector3.right);
+            var streamed = new Dictionary<ulong, Vector3>();
+            NetworkManager.Singleton.CustomMessagingManager.RegisterNamedMessageHandler("MobSync_Corr", (sender, reader) =>
+            {
+                reader.ReadValueSafe(out int count);
+                for (int i = 0; i < count; i++) { reader.ReadValueSafe(out ulong id); reader.ReadValueSafe(out Vector3 pos); streamed[id] = pos; }
+            });
+            Engine.RunFrames(100);
+
+            Assert.Empty(Engine.Exceptions);
+            Assert.True(Vector3.Distance(grunt.transform.position, hero.transform.position) < 4f);
+            Assert.InRange(Vector3.Distance(archer.transform.position, hero.transform.position), 6f, 8.3f);
+            Assert.True(Vector3.Distance(brute.transform.position, hero.transform.position) < 7f);
+            Assert.True(streamed.ContainsKey(grunt.NetworkObjectId));
+            Assert.True(Vector3.Distance(streamed[grunt.NetworkObjectId], at) > 1f);
+        }
+
+        [Fact]
+        public void ConstantLairRefillsADeadBruteAndInteractedLairLeavesAChestWhenWiped()
+        {
+            Unit hero = StartShieldedMatch();
+            RunUntil(() => Alive("Brute").Count == 3, 200);
+            Alive("Brute")[0].Damageable.TakeDamage(1000f, null);
+            Engine.Step();
+            Assert.Equal(2, Alive("Brute").Count);
+            RunUntil(() => Alive("Brute").Count == 3, 60);
+
+            int cleared = 0;
+            Action onCleared = () => cleared++;
+            QuestEventBus.OnLairCleared += onCleared;
+            try
+            {
+                Object.FindAnyObjectByType<InteractableLairSpawner>().GetComponentInChildren<PlayerInteractable>().Interact(hero.PlayerInteract);
+                Engine.Step();
+                List<Unit> wave = Alive("Grunt").Where(g => g.transform.position.x > 30f).ToList();
+                Assert.Equal(4, wave.Count);
+                wave.ForEach(g => g.Damageable.TakeDamage(1000f, null));
+                Engine.Step();
+            }
+            finally { QuestEventBus.OnLairCleared -= onCleared; }
+
+            Assert.Empty(Engine.Exceptions);
+            Assert.Equal(1, cleared);
+            BuffChest chest = Object.FindObjectsByType<BuffChest>(FindObjectsSortMode.None).Single(c => c.transform.position.x > 30f);
+            Assert.Equal(0, chest.GetComponent<PlayerInteractable>().cost);
+        }
+    
+        [Fact]
+        public void ServerWarnsClientsOfTheLargeWaveAndTheMiniboss()
+        {
+            StartShieldedMatch();
+            var warnings = new List<(SurvivalNotificationService.NotificationType type, float at)>();
+            Action<SurvivalNotificationService.NotificationType> onWarning = t => warnings.Add((t, SurvivalSpawnService.I.StageElapsedTime));
+            SurvivalNotificationService.OnNotification += onWarning;
+            try { RunUntil(() => warnings.Count == 2, 1100); }
+            finally { SurvivalNotificationService.OnNotification -= onWarning; }
+
+            Assert.Equal(SurvivalNotificationService.NotificationType.LargeWave, warnings[0].type);
+            Assert.InRange(warnings[0].at, 9.85f, 10f);
+            Assert.Equal(SurvivalNotificationService.NotificationType.Miniboss, warnings[1].type);
+            Assert.Single(Alive("MiniBoss"));
+        }
+
+        [Fact]
+        public void LastDayEndsWithTheLastWaveWarningThenTheFinalWaveComesAtTheBase()
+        {
+            StartShieldedMatch();
+            DayNightController.I.dayDuration = DayNightController.I.nightDuration = 1f;
+            var warnings = new List<SurvivalNotificationService.NotificationType>();
+            var finalWave = new List<Unit>();
+            Action<SurvivalNotificationService.NotificationType> onWarning = warnings.Add;
+            Action<Unit> onFinalWave = finalWave.Add;
+            SurvivalNotificationService.OnNotification += onWarning;
+            FinalWaveSpawner.OnFinalWaveEnemySpawned += onFinalWave;
+            try { RunUntil(() => finalWave.Count > 0, 600); }
+            finally { SurvivalNotificationService.OnNotification -= onWarning; FinalWaveSpawner.OnFinalWaveEnemySpawned -= onFinalWave; }
+
+            Assert.Empty(Engine.Exceptions);
+            Assert.True(DayNightController.I.IsEndlessNight);
+            Assert.Equal(new[] { SurvivalNotificationService.NotificationType.LastWave }, warnings);
+            Vector3 basePosition = GameObject.Find("PlayerBase").transform.position;
+            Assert.All(finalWave, u => Assert.InRange(Vector3.Distance(u.transform.position, basePosition), 13f, 18f));
+            Assert.All(finalWave, u => Assert.Contains(u.name, new[] { "Brute(Clone)", "EliteGrunt(Clone)" }));
         }
     }
 }

@@ -38,6 +38,7 @@ namespace GameHost
             Arrow = Prefab("Arrow").AddComponent<ImpactProjectile>();
 
             Grunt = MobTemplate("Grunt", health: 30f, damage: 5f, speed: 3.5f, range: 1.5f);
+            Grunt.GetComponent<MobStatsModule>().SetField("knockbackModifier", 3f);
             Grunt.AddComponent<FollowerEntity>();
             Grunt.AddComponent<EntityMovement>();
             Grunt.AddComponent<CollisionDamageAttackModule>();
@@ -73,7 +74,8 @@ namespace GameHost
                 s.finalWavePool = final;
                 s.minSpawnRadius = 12f;
                 s.maxSpawnRadius = 20f;
-                s.burstStartTimesSeconds = new List<float> { 120f, 300f };
+                s.burstStartTimesSeconds = new List<float> { 10f, 90f };
+                s.burstMultiplier = 3f;
             });
 
             MobSync = Engine.CreateAsset<MobSyncSettings>("MobSyncSettings");

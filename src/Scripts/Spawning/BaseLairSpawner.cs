@@ -143,7 +143,7 @@ public abstract class BaseLairSpawner : MatchNetworkObject
     {
         for (int i = _spawnedUnits.Count - 1; i >= 0; i--)
         {
-            if (_spawnedUnits[i] == null)
+            if (_spawnedUnits[i] == null || _spawnedUnits[i].IsDead)   // pooled units are not destroyed when they die
                 _spawnedUnits.RemoveAt(i);
         }
     }

@@ -74,7 +74,7 @@ namespace Unity.Entities
         protected override void OnUpdate() { }
     }
 
-    // The default world runs its systems once per frame, before the behaviours' Update.
+    // The default world runs its systems once per frame, after the behaviours' Update (Unity's SimulationSystemGroup ends the Update phase).
     public class World
     {
         private readonly List<ComponentSystemBase> systems = new List<ComponentSystemBase>();
@@ -88,7 +88,7 @@ namespace Unity.Entities
         static World()
         {
             UnityEngine.StandIn.Engine.Resetting += () => defaultWorld = null;
-            UnityEngine.StandIn.Engine.FrameStarted += () => defaultWorld?.Update();
+            UnityEngine.StandIn.Engine.UpdateDone += () => defaultWorld?.Update();
         }
         public void Update() { foreach (ComponentSystemBase s in systems.ToArray()) s.Update(); }
         public string Name { get; }

@@ -1,4 +1,5 @@
-// Stand-in for the A* Pathfinding Project (Pathfinding, Pathfinding.RVO, Pathfinding.ECS): a flat walkable world; FollowerEntity walks straight to its destination each frame; its entity carries the FollowerEntity as a component object.
+// Stand-in for the A* Pathfinding Project (Pathfinding, Pathfinding.RVO, Pathfinding.ECS): a flat walkable world; FollowerEntity walks straight to its destination,
+// moved each frame by the AIMovementSystemGroup (its entity carries the FollowerEntity as a component object).
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -47,8 +48,10 @@ namespace Pathfinding
             if (w != world || !w.EntityManager.Exists(entity)) { world = w; entity = w.EntityManager.CreateEntity(); w.EntityManager.AddComponentObject(entity, this); }
         }
 
-        private void Update()
+        // One movement step, run by the AIMovementSystemGroup after the behaviours' Update (as A*'s ECS simulation runs).
+        internal void Simulate()
         {
+            if (!isActiveAndEnabled) return;
             float dt = Time.deltaTime, left = hasPath ? Vector3.Distance(transform.position, target) : 0f;
             if (!hasPath || isStopped || left < 1e-4f || dt <= 0f) { velocity = Vector3.zero; return; }
             Vector3 dir = (target - transform.position) / left;
@@ -119,5 +122,17 @@ namespace Pathfinding.RVO
 namespace Pathfinding.ECS
 {
     // The FollowerEntity movement group; its RateManager.Timestep is plain state (agents here move once per frame).
-    public class AIMovementSystemGroup : ComponentSystemGroup { }
+    public class AIMovementSystemGroup : ComponentSystemGroup
+    {
+        protected override void OnUpdate()
+        {
+            using Unity.Collections.NativeArray<Entity> entities = EntityManager.GetAllEntities();
+            for (int i = 0; i < entities.Length; i++)
+                if (EntityManager.HasComponent<FollowerEntity>(entities[i]))
+                {
+                    FollowerEntity follower = EntityManager.GetComponentObject<FollowerEntity>(entities[i]);
+                    if (follower != null) follower.Simulate();
+                }
+        }
+    }
 }

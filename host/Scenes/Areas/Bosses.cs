@@ -115,6 +115,10 @@ namespace GameHost
             ctx.Place<NetworkObject>("StageCoinCollector").gameObject.AddComponent<StageCoinCollector>();
             ctx.Place<NetworkObject>("LevelQuestManager").gameObject.AddComponent<LevelQuestManager>();
 
+            // TEMPORARY until the base area's PlayerBaseManager (Base.cs) is merged: the torch removes the teams' towers through it
+            // (and siege mobs look for buildings there). Delete this line on that merge.
+            ctx.Place<NetworkObject>("PlayerBaseManager").gameObject.AddComponent<PlayerBaseManager>();
+
             // The boss lair a hero has to find, its minimap icon shown while the boss is to be summoned.
             GameObject lair = ctx.Place("BossLair");
             lair.transform.position = new Vector3(0f, 0f, 60f);
@@ -125,12 +129,10 @@ namespace GameHost
             lairIcon.enabled = false;
             lair.AddComponent<BossLairFounder>().SetField("minimapIcon", lairIcon);
 
-            // The torch, lit once the final boss is down.
-            GameObject torch = ctx.Place("Svetoch");
-            torch.transform.position = new Vector3(0f, 0f, 30f);
-            torch.AddComponent<NetworkObject>();
-            Svetoch svetoch = torch.AddComponent<Svetoch>();
-            Interactable(ctx, torch.transform, svetoch.OnInteraction);
+            // The torch (placed by the match), lit once the final boss is down through its interactable.
+            Svetoch svetoch = ctx.Find<Svetoch>();
+            svetoch.transform.position = new Vector3(0f, 0f, 30f);
+            Interactable(ctx, svetoch.transform, svetoch.OnInteraction);
 
             // The right UI panel: the level quest and the boss HP bars.
             GameObject ui = ctx.Place("RightUIPanel");

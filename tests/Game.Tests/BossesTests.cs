@@ -53,5 +53,96 @@ namespace Game.Tests
             Assert.Empty(Engine.Exceptions);
             Assert.Equal(hero.Damageable.MaxHealth - 20f, hero.Damageable.CurrentHealth, 1);
         }
+    
+        static Unit KillSpawnedFinalBoss(Unit hero)
+        {
+            Unit boss = Spawn(GameAssets.Current.FinalBoss, hero.transform.position + new Vector3(0f, 0f, 30f));
+            boss.Damageable.TakeDamage(1e6f, null);
+            RunUntil(() => !boss.IsSpawned, 200);
+            return boss;
+        }
+
+        static void LightTheTorch(Unit hero) =>
+            Object.FindAnyObjectByType<Svetoch>().GetComponentInChildren<PlayerInteractable>().Interact(hero.PlayerInteract);
+
+        [Fact]
+        public void QuestChainFollowsTheLairTheBossTheTorchAndRestartsOnTheNextStage()
+        {
+            Unit hero = StartShieldedMatch();
+            TextMeshProUGUI quest = GameObject.Find("QuestText").GetComponent<TextMeshProUGUI>();
+            Transform minimap = GameObject.Find("Map").transform;
+            int icons = minimap.childCount;
+            Assert.Equal("Find the boss lair", quest.text);
+
+            hero.Movement.Teleport(GameObject.Find("BossLair").transform.position);
+            Engine.RunFrames(2);
+            Assert.Equal(LevelQuestManager.QuestStep.SummonBoss, LevelQuestManager.I.CurrentStep);
+            Assert.Equal(icons + 1, minimap.childCount);
+            Assert.Equal("Find the boss lair", quest.text);
+            Assert.True(GameObject.Find("Checkmark").activeSelf);
+            Engine.RunFrames(205);
+            Assert.Equal("Summon the boss", quest.text);
+
+            Unit boss = Spawn(GameAssets.Current.FinalBoss, hero.transform.position + new Vector3(0f, 0f, 30f));
+            Assert.Equal(LevelQuestManager.QuestStep.DefeatBoss, LevelQuestManager.I.CurrentStep);
+            Assert.Equal(icons, minimap.childCount);
+            boss.Damageable.TakeDamage(1e6f, null);
+            RunUntil(() => LevelQuestManager.I.CurrentStep == LevelQuestManager.QuestStep.ActivateSvetoch, 200);
+            Engine.RunFrames(205);
+            Assert.Equal("Light the torch", quest.text);
+
+            LightTheTorch(hero);
+            Assert.Equal(1, GameStageManager.I.CurrentStage);
+            Assert.Equal(LevelQuestManager.QuestStep.FindBossLair, LevelQuestManager.I.CurrentStep);
+            Assert.Equal("Find the boss lair", quest.text);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void LitTorchMovesTheTeamsToTheNextStage()
+        {
+            List<Unit> heroes = MatchFixture.StartMatch(clients: 2);
+            CoinDropService.I.SpawnLocalCoins(heroes[0].transform.position + new Vector3(10f, 0f, 0f), 5);
+            heroes[1].Damageable.TakeDamage(1e6f, null);
+            LightTheTorch(heroes[0]);
+            Assert.Equal(0, GameStageManager.I.CurrentStage);
+
+            KillSpawnedFinalBoss(heroes[0]);
+            LightTheTorch(heroes[0]);
+            Engine.RunFrames(60);
+
+            Assert.Equal(1, GameStageManager.I.CurrentStage);
+            Assert.False(GameObject.Find("Terrain_Stage1") != null);
+            Assert.True(GameObject.Find("Terrain_Stage2").activeInHierarchy);
+            Assert.False(heroes[1].IsDead);
+            Assert.Empty(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None));
+            Assert.Equal(0.75f, Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Single(l => l.name == "Sun").intensity, 3);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void BossBarsFollowTheBossesHealthWithTheirNames()
+        {
+            Unit hero = StartShieldedMatch();
+            Unit mini = Spawn(GameAssets.Current.MiniBoss, hero.transform.position + new Vector3(20f, 0f, 20f));
+            mini.Damageable.TakeDamage(150f, null);
+            Engine.Step();
+            UIBossHPBar single = Object.FindAnyObjectByType<UIBossHPPanel>().transform.Find("BossHPBar").GetComponent<UIBossHPBar>();
+            Assert.True(single.gameObject.activeSelf);
+            Assert.Equal("The Broodmother", single.transform.Find("Name").GetComponent<TextMeshProUGUI>().text);
+            Assert.Equal("450 / 600", single.transform.Find("HP").GetComponent<TextMeshProUGUI>().text);
+            Assert.Equal(0.75f, single.transform.Find("Fill").GetComponent<Image>().fillAmount, 2);
+
+            Unit final = Spawn(GameAssets.Current.FinalBoss, hero.transform.position + new Vector3(-20f, 0f, 20f));
+            Engine.Step();
+            Assert.False(single.gameObject.activeSelf);
+            Assert.Equal(new[] { "The Broodmother", "The Warlord" }, GameObject.Find("MultipleBosses").GetComponentsInChildren<UIBossHPBar>()
+                .Select(b => b.transform.Find("Name").GetComponent<TextMeshProUGUI>().text));
+
+            final.Damageable.TakeDamage(1e6f, null);
+            RunUntil(() => single.gameObject.activeSelf, 200);
+            Assert.False(GameObject.Find("MultipleBosses") != null);
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using MoreMountains.Feedbacks;
 using Pathfinding;
 using TMPro;
+using UnityEditor.Events;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Events;
@@ -132,7 +133,7 @@ namespace GameHost
             // The torch (placed by the match), lit once the final boss is down through its interactable.
             Svetoch svetoch = ctx.Find<Svetoch>();
             svetoch.transform.position = new Vector3(0f, 0f, 30f);
-            Interactable(ctx, svetoch.transform, svetoch.OnInteraction);
+            UnityEventTools.AddPersistentListener(Interactable(ctx, svetoch.transform), svetoch.OnInteraction);
 
             // The right UI panel: the level quest and the boss HP bars.
             GameObject ui = ctx.Place("RightUIPanel");

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using Pathfinding;
 using Unity.Netcode;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Events;
 using UnityEngine.StandIn;
 
 namespace GameHost
@@ -142,11 +142,7 @@ namespace GameHost
             constantLair.maxAlive = 3;
             InteractableLairSpawner interactableLair = Lair<InteractableLairSpawner>(ctx, "InteractableLair", new Vector3(40f, 0f, 40f), assets.Grunt);
             interactableLair.countToSpawn = 4;
-            GameObject lairAltar = ctx.Place("Altar", interactableLair.transform);
-            lairAltar.AddComponent<SphereCollider>().isTrigger = true;
-            PlayerInteractable altar = lairAltar.AddComponent<PlayerInteractable>();
-            altar.onInteractTeam = new UnityEvent<PlayerTeam>();
-            altar.onInteractTeam.AddListener(interactableLair.Interact);
+            UnityEventTools.AddPersistentListener<PlayerTeam>(Interactable(ctx, interactableLair.transform), interactableLair.Interact);
         }
 
         private static T Lair<T>(SceneContext ctx, string name, Vector3 position, GameObject unit) where T : BaseLairSpawner

@@ -2,6 +2,7 @@ using MoreMountains.Feedbacks;
 using SiegeOfSundown.Collectibles;
 using TorreTo.Audio;
 using Unity.Netcode;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.StandIn;
@@ -18,6 +19,21 @@ namespace GameHost
         public GameObject BuffChest { get; private set; }
         public BuffDefinition SwiftnessBuff { get; private set; }
 
+        // A chest as its prefab is authored: interactable (paid or free) whose interaction activates it, its two looks and feedbacks.
+        internal static GameObject ChestParts(GameObject go, System.Func<string, Transform, GameObject> child)
+        {
+            go.AddComponent<NetworkObject>();
+            go.AddComponent<SphereCollider>().isTrigger = true;
+            go.AddComponent<FmodSoundEventPlayer>();
+            PlayerInteractable interactable = go.AddComponent<PlayerInteractable>();
+            BuffChest chest = go.AddComponent<BuffChest>();
+            chest.SetField("PaidChestVisuals", child("Paid", go.transform)).SetField("FreeChestVisuals", child("Free", go.transform))
+                .SetField("activateFeedbackPaid", child("OpenPaid", go.transform).AddComponent<MMF_Player>())
+                .SetField("activateFeedbackFree", child("OpenFree", go.transform).AddComponent<MMF_Player>());
+            UnityEventTools.AddPersistentListener(interactable.onInteractTeam = new UnityEvent<PlayerTeam>(), chest.Activate);
+            return go;
+        }
+
         partial void CreateLoot()
         {
             Coin = Prefab("Coin");
@@ -27,19 +43,9 @@ namespace GameHost
             // Heroes pick up coins within their Magnet stat and collectables within reach (mobs carry a UnitDropModule).
             Hero.AddComponent<CoinPickupModule>();
             Hero.AddComponent<CollectablePickupModule>();
+            Hero.GetComponent<StatsModule>().SetField("baseMagnet", 3f);
 
-            BuffChest = Prefab("BuffChest");
-            BuffChest.AddComponent<NetworkObject>();
-            BuffChest.AddComponent<SphereCollider>().isTrigger = true;
-            BuffChest.AddComponent<FmodSoundEventPlayer>();
-            PlayerInteractable chestInteractable = BuffChest.AddComponent<PlayerInteractable>();
-            BuffChest chest = BuffChest.AddComponent<BuffChest>();
-            chest.SetField("PaidChestVisuals", Prefab("Paid", BuffChest.transform))
-                .SetField("FreeChestVisuals", Prefab("Free", BuffChest.transform))
-                .SetField("activateFeedbackPaid", Prefab("OpenPaid", BuffChest.transform).AddComponent<MMF_Player>())
-                .SetField("activateFeedbackFree", Prefab("OpenFree", BuffChest.transform).AddComponent<MMF_Player>());
-            chestInteractable.onInteractTeam = new UnityEvent<PlayerTeam>();
-            chestInteractable.onInteractTeam.AddListener(chest.Activate);
+            BuffChest = ChestParts(Prefab("BuffChest"), Prefab);
 
             SwiftnessBuff = Engine.CreateAsset<BuffDefinition>("Buff_Swiftness", b =>
             {
@@ -86,10 +92,15 @@ namespace GameHost
             bag.AddComponent<FmodSoundEventPlayer>();
             AnkhoBag ankhoBag = bag.AddComponent<AnkhoBag>();
             ankhoBag.SetField("openFeedback", ctx.Place("OpenFeedback", bag.transform).AddComponent<MMF_Player>());
-            Interactable(ctx, bag.transform, team => ankhoBag.Interact());
+            UnityEventTools.AddVoidPersistentListener(Interactable(ctx, bag.transform), ankhoBag.Interact);
 
-            GameObject chest = Object.Instantiate(assets.BuffChest, new Vector3(-24f, 0f, -20f), Quaternion.identity);
-            chest.name = "BuffChest";
+            GameObject chest = GameAssets.ChestParts(ctx.Place("BuffChest"), (name, parent) => ctx.Place(name, parent));
+            chest.transform.position = new Vector3(-24f, 0f, -20f);
+
+            // Coins in the players' base at dawn (the obsolete emitter is still in the scene).
+#pragma warning disable CS0618
+            ctx.Place<MorningCoinEmitter>().transform.position = new Vector3(6f, 0f, -10f);
+#pragma warning restore CS0618
         }
 
         private static T Collectable<T>(SceneContext ctx, string name, Vector3 position) where T : CollectibleItemBase
@@ -100,15 +111,12 @@ namespace GameHost
             return item.AddComponent<T>();
         }
 
-        // A PlayerInteractable child whose interaction (raised on the server) runs the handler.
-        private static PlayerInteractable Interactable(SceneContext ctx, Transform parent, UnityAction<PlayerTeam> handler)
+        // A PlayerInteractable child; its onInteractTeam (raised on the server) is wired by the caller.
+        private static UnityEvent<PlayerTeam> Interactable(SceneContext ctx, Transform parent)
         {
             GameObject go = ctx.Place("Interactable", parent);
             go.AddComponent<SphereCollider>().isTrigger = true;
-            PlayerInteractable interactable = go.AddComponent<PlayerInteractable>();
-            interactable.onInteractTeam = new UnityEvent<PlayerTeam>();
-            interactable.onInteractTeam.AddListener(handler);
-            return interactable;
+            return go.AddComponent<PlayerInteractable>().onInteractTeam = new UnityEvent<PlayerTeam>();
         }
     }
 }

@@ -1,6 +1,8 @@
-// Stand-in for UnityEngine.Events: UnityEvent with its generic forms (runtime listeners).
+// Stand-in for UnityEngine.Events: UnityEvent with its generic forms (runtime listeners, and persistent calls kept as serialized
+// target + method so that a clone calls its own components), and UnityEditor.Events.UnityEventTools that authors the persistent calls.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -17,7 +19,26 @@ namespace UnityEngine.Events
         protected void Remove(Delegate d) => listeners?.Remove(d);
         protected Delegate[] Current => listeners?.ToArray() ?? new Delegate[0];
         public void RemoveAllListeners() => listeners?.Clear();
-        public int GetPersistentEventCount() => 0;
+        public int GetPersistentEventCount() => persistentCalls.Count;
+
+        [Serializable]
+        internal class PersistentCall { public Object target; public string methodName; }
+        [SerializeField] internal List<PersistentCall> persistentCalls = new List<PersistentCall>();
+
+        // A persistent call runs the target's method of that name taking the event's arguments, or none.
+        protected void InvokePersistent(params object[] args)
+        {
+            foreach (PersistentCall call in persistentCalls.ToArray())
+            {
+                if (call.target == null) continue;
+                foreach (MethodInfo m in call.target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    if (m.Name != call.methodName) continue;
+                    int n = m.GetParameters().Length;
+                    if (n == args.Length || n == 0) { m.Invoke(call.target, n == 0 ? null : args); break; }
+                }
+            }
+        }
     }
 
     [Serializable]
@@ -32,7 +53,7 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
         public void RemoveListener(UnityAction<T0> call) => Remove(call);
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Current) a(arg0); }
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Current) a(arg0); InvokePersistent(arg0); }
     }
     [Serializable]
     public class UnityEvent<T0, T1> : UnityEventBase
@@ -47,5 +68,20 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
         public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2) { foreach (UnityAction<T0, T1, T2> a in Current) a(arg0, arg1, arg2); }
+    }
+}
+
+namespace UnityEditor.Events
+{
+    using UnityEngine.Events;
+
+    // What the inspector does when a listener is picked for an event of a scene or prefab.
+    public static class UnityEventTools
+    {
+        public static void AddPersistentListener<T0>(UnityEvent<T0> unityEvent, UnityAction<T0> call) => Add(unityEvent, call);
+        public static void AddVoidPersistentListener(UnityEventBase unityEvent, UnityAction call) => Add(unityEvent, call);
+
+        private static void Add(UnityEventBase unityEvent, Delegate call) =>
+            unityEvent.persistentCalls.Add(new UnityEventBase.PersistentCall { target = (UnityEngine.Object)call.Target, methodName = call.Method.Name });
     }
 }

@@ -83,6 +83,8 @@ namespace Game.Tests
             Engine.RunFrames(205);
             Assert.Equal("Summon the boss", quest.text);
 
+            Spawn(GameAssets.Current.MiniBoss, hero.transform.position + new Vector3(30f, 0f, 30f));
+            Assert.Equal(LevelQuestManager.QuestStep.SummonBoss, LevelQuestManager.I.CurrentStep);
             Unit boss = Spawn(GameAssets.Current.FinalBoss, hero.transform.position + new Vector3(0f, 0f, 30f));
             Assert.Equal(LevelQuestManager.QuestStep.DefeatBoss, LevelQuestManager.I.CurrentStep);
             Assert.Equal(icons, minimap.childCount);

@@ -139,7 +139,9 @@ namespace Game.Tests
             QuestEventBus.OnLairCleared += onCleared;
             try
             {
-                Object.FindAnyObjectByType<InteractableLairSpawner>().GetComponentInChildren<PlayerInteractable>().Interact(hero.PlayerInteract);
+                PlayerInteractable altar = Object.FindAnyObjectByType<InteractableLairSpawner>().GetComponentInChildren<PlayerInteractable>();
+                altar.Interact(hero.PlayerInteract);
+                altar.Interact(hero.PlayerInteract);
                 Engine.Step();
                 List<Unit> wave = Alive("Grunt").Where(g => g.transform.position.x > 30f).ToList();
                 Assert.Equal(4, wave.Count);
@@ -190,6 +192,34 @@ namespace Game.Tests
             Vector3 basePosition = GameObject.Find("PlayerBase").transform.position;
             Assert.All(finalWave, u => Assert.InRange(Vector3.Distance(u.transform.position, basePosition), 13f, 18f));
             Assert.All(finalWave, u => Assert.Contains(u.name, new[] { "Brute(Clone)", "EliteGrunt(Clone)" }));
+        }
+    
+        [Theory]
+        [InlineData(0, 0f, 2, 12)]
+        [InlineData(0, 9.99f, 2, 12)]
+        [InlineData(0, 10f, 6, 36)]
+        [InlineData(5, 0f, 5, 26)]
+        [InlineData(5, 39.99f, 15, 78)]
+        [InlineData(5, 40f, 5, 26)]
+        public void SpawnCountAndMaxAliveFollowTheDifficultyCurvesAndTheBursts(int step, float stageSeconds, int count, int maxAlive)
+        {
+            SurvivalSpawnSettings settings = GameAssets.Current.SpawnSettings;
+            Assert.Equal(count, settings.EvaluateSpawnCount(step, stageSeconds));
+            Assert.Equal(maxAlive, settings.EvaluateMaxAlive(step, stageSeconds));
+        }
+
+        [Fact]
+        public void ABossDueWhileTheGlobalCapIsFullIsNotSkipped()
+        {
+            GameAssets.Current.SpawnSettings.useGlobalAliveLimit = true;
+            GameAssets.Current.SpawnSettings.globalMaxAliveLimit = 0;
+            StartShieldedMatch();
+            RunUntil(() => SurvivalSpawnService.I.StageElapsedTime > 21f, 1100);
+            Assert.Empty(Alive("MiniBoss"));
+
+            SurvivalSpawnService.I.Settings.globalMaxAliveLimit = 200;
+            Engine.RunFrames(3);
+            Assert.Single(Alive("MiniBoss"));
         }
     }
 }

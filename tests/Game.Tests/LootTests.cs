@@ -171,5 +171,25 @@ namespace Game.Tests
             RunUntil(() => Coins().Length == 5, 110);
             Assert.All(Coins(), c => Assert.True(Vector3.Distance(c.transform.position, emitter) <= 1.2f));
         }
+    
+        [Theory]
+        [InlineData(5f, false)]
+        [InlineData(400f, true)]
+        public void APaidChestOpensOnlyForATeamThatPaysItsCost(float coins, bool opens)
+        {
+            List<Unit> heroes = MatchFixture.StartMatch(clients: 2);
+            heroes.ForEach(h => h.Damageable.IsInvulnerable = true);
+            if (coins > PlayerCoinCounter.DefaultCoins) PlayerCoinCounter.I.AddCoins(PlayerTeam.Player2, coins - PlayerCoinCounter.DefaultCoins);
+            else PlayerCoinCounter.I.SpendCoins(PlayerTeam.Player2, (int)(PlayerCoinCounter.DefaultCoins - coins));
+            GoldChestsManager.I.SpawnChestAt(new Vector3(10f, 0f, 10f), BuffChest.ChestType.Paid);
+            Engine.Step();
+            PlayerInteractable chest = Object.FindObjectsByType<BuffChest>(FindObjectsSortMode.None).Single(c => c.transform.position.z == 10f).GetComponent<PlayerInteractable>();
+
+            chest.Interact(heroes[1].PlayerInteract);
+            Engine.Step();
+            Assert.Equal(opens, GameObject.Find("Map").transform.childCount == 2);
+            Assert.Equal(opens ? coins - chest.cost : coins, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2));
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using Pathfinding;
 using Unity.Netcode;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Events;
 using UnityEngine.StandIn;
 
 namespace GameHost
@@ -38,6 +38,7 @@ namespace GameHost
             Arrow = Prefab("Arrow").AddComponent<ImpactProjectile>();
 
             Grunt = MobTemplate("Grunt", health: 30f, damage: 5f, speed: 3.5f, range: 1.5f);
+            Grunt.GetComponent<MobStatsModule>().SetField("knockbackModifier", 3f);
             Grunt.AddComponent<FollowerEntity>();
             Grunt.AddComponent<EntityMovement>();
             Grunt.AddComponent<CollisionDamageAttackModule>();
@@ -73,7 +74,8 @@ namespace GameHost
                 s.finalWavePool = final;
                 s.minSpawnRadius = 12f;
                 s.maxSpawnRadius = 20f;
-                s.burstStartTimesSeconds = new List<float> { 120f, 300f };
+                s.burstStartTimesSeconds = new List<float> { 10f, 90f };
+                s.burstMultiplier = 3f;
             });
 
             MobSync = Engine.CreateAsset<MobSyncSettings>("MobSyncSettings");
@@ -140,11 +142,7 @@ namespace GameHost
             constantLair.maxAlive = 3;
             InteractableLairSpawner interactableLair = Lair<InteractableLairSpawner>(ctx, "InteractableLair", new Vector3(40f, 0f, 40f), assets.Grunt);
             interactableLair.countToSpawn = 4;
-            GameObject lairAltar = ctx.Place("Altar", interactableLair.transform);
-            lairAltar.AddComponent<SphereCollider>().isTrigger = true;
-            PlayerInteractable altar = lairAltar.AddComponent<PlayerInteractable>();
-            altar.onInteractTeam = new UnityEvent<PlayerTeam>();
-            altar.onInteractTeam.AddListener(interactableLair.Interact);
+            UnityEventTools.AddPersistentListener<PlayerTeam>(Interactable(ctx, interactableLair.transform), interactableLair.Interact);
         }
 
         private static T Lair<T>(SceneContext ctx, string name, Vector3 position, GameObject unit) where T : BaseLairSpawner

@@ -125,6 +125,10 @@ namespace Game.Tests
         [InlineData(WeaponType.Lightning)]
         [InlineData(WeaponType.Clock)]
         [InlineData(WeaponType.StormAnchor)]
+        [InlineData(WeaponType.Tornado)]
+        [InlineData(WeaponType.Trident)]
+        [InlineData(WeaponType.DoubleSoul)]
+        [InlineData(WeaponType.HammerChaos)]
         public void EachWeaponKindHurtsAnEnemyInItsReachAndSparesOneOutOfIt(WeaponType kind)
         {
             var (_, weapons) = Arena.Start();
@@ -195,7 +199,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AnAttackPlaysTheMuzzleFeedbackAndTheSwingScaledToTheCooldown()
+        public void AnAttackPlaysTheMuzzleFeedbackTheSwingScaledToTheCooldownAndTheSoulsTether()
         {
             var (hero, weapons) = Arena.Start();
             Arena.Mob(new Vector3(0f, 0f, 2f));
@@ -206,12 +210,14 @@ namespace Game.Tests
 
             weapons.EnableWeapon(WeaponType.Bow);
             weapons.EnableWeapon(WeaponType.Sword);
+            weapons.EnableWeapon(WeaponType.DoubleSoul);
             Engine.RunFrames(10);
 
             Assert.True(cast.IsPlaying);
             Assert.Equal(bow.transform.Find("Muzzle").position, cast.transform.position);
             Assert.True(swing.IsPlaying("Slash"));
             Assert.Equal(2f, swing["Slash"].speed);
+            Assert.Equal(0f, Vector3.Distance(hero.transform.position + Vector3.up * 1.2f, Object.FindAnyObjectByType<DoubleSoulLink>().Point1.position), 2);
         }
     }
 }

@@ -93,6 +93,24 @@ namespace GameHost
             Weapon<StationaryWeaponDefinition>(AnchorStats).GetComponent<StationaryWeaponDefinition>()
                 .SetField("stationaryProjectilePrefab", Projectile<WeaponProjectileDamageZone>("AnchorZone"));
 
+            // Weapons that fire the other projectile kinds: a moving zone, a boomerang, a seeking soul tethered to the hero,
+            // lightning zones.
+            Weapon<WeaponDefinition>(Stats(WeaponType.Tornado, s => { s.Range = 8f; s.Size = 1.5f; s.Damage = 6f; s.Cooldown = 1f; s.ProjectileSpeed = 1f; s.Duration = 2f; }))
+                .GetComponent<WeaponDefinition>().SetField("projectilePrefab", Projectile<WeaponProjectileMovingZone>("Tornado"));
+            Weapon<WeaponDefinition>(Stats(WeaponType.Trident, s => { s.Range = 8f; s.Size = 1f; s.Damage = 9f; s.Cooldown = 1f; s.ProjectileSpeed = 1f; s.Duration = 1f; }))
+                .GetComponent<WeaponDefinition>().SetField("projectilePrefab", Projectile<WeaponProjectileBoomerang>("Trident"));
+            SeekingAuraProjectile soul = Projectile<SeekingAuraProjectile>("Soul");
+            GameObject tether = Engine.CreatePrefab("Tether", soul.transform);
+            DoubleSoulLink link = tether.AddComponent<DoubleSoulLink>();
+            link.SeekingAuraProjectile = soul;
+            link.Point1 = Engine.CreatePrefab("Point1", tether.transform).transform;
+            link.VisualEffect = tether.AddComponent<UnityEngine.VFX.VisualEffect>();
+            link.FmodSoundEventPlayer = tether.AddComponent<FmodSoundEventPlayer>();
+            Weapon<WeaponDefinition>(Stats(WeaponType.DoubleSoul, s => { s.Range = 8f; s.Size = 1.5f; s.Damage = 5f; s.Cooldown = 3f; s.ProjectileSpeed = 1f; s.Duration = 3f; }))
+                .GetComponent<WeaponDefinition>().SetField("projectilePrefab", soul);
+            Weapon<StationaryWeaponDefinition>(Stats(WeaponType.HammerChaos, s => { s.Range = 4f; s.Size = 4f; s.Damage = 8f; s.Cooldown = 1f; s.Duration = 0.5f; }))
+                .GetComponent<StationaryWeaponDefinition>().SetField("stationaryProjectilePrefab", Projectile<LightningZoneProjectile>("LightningZone").SetField("lightningVfxPrefab", lightningVfx));
+
             Tower = Prefab("Tower");
             Tower.AddComponent<NetworkObject>();
             Tower.AddComponent<CapsuleCollider>();

@@ -41,7 +41,7 @@ namespace Game.Tests
         [InlineData(ProjectileFireMode.Simultaneous, false, 20f)]
         [InlineData(ProjectileFireMode.FanSpread, false, 20f)]
         [InlineData(ProjectileFireMode.Burst, true, 10f)]
-        public void AnActiveWeaponFiresItsVolleyAtAnEnemyInRangeOncePerCooldown(ProjectileFireMode mode, bool multiTarget, float firstVolley)
+        public void AnActiveWeaponFiresItsVolleyAtAnEnemyInRangeOncePerCooldownReusingPooledProjectiles(ProjectileFireMode mode, bool multiTarget, float firstVolley)
         {
             var (hero, weapons) = Arena.Start();
             WeaponDefinitionBase bow = weapons.GetWeapon(WeaponType.Bow);
@@ -56,6 +56,7 @@ namespace Game.Tests
 
             Assert.Equal(2 * firstVolley, Arena.Lost(near));
             Assert.Equal(0f, Arena.Lost(far));
+            Assert.Equal(firstVolley / 10f, Object.FindObjectsByType<ImpactProjectile>(FindObjectsInactive.Include, FindObjectsSortMode.None).Count(p => p.name == "Arrow(Clone)"));
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -157,19 +157,23 @@ namespace Game.Tests
         }
     
         [Fact]
-        public void ServerWarnsClientsOfTheLargeWaveAndTheMiniboss()
+        public void ServerWarnsClientsOfTheLargeWaveAndOfEachBoss()
         {
-            StartShieldedMatch();
+            Unit hero = StartShieldedMatch();
             var warnings = new List<(SurvivalNotificationService.NotificationType type, float at)>();
             Action<SurvivalNotificationService.NotificationType> onWarning = t => warnings.Add((t, SurvivalSpawnService.I.StageElapsedTime));
             SurvivalNotificationService.OnNotification += onWarning;
-            try { RunUntil(() => warnings.Count == 2, 1100); }
+            try
+            {
+                RunUntil(() => warnings.Count == 1, 550);
+                Spawn(GameAssets.Current.MiniBoss, hero.transform.position + new Vector3(30f, 0f, 0f));
+                Spawn(GameAssets.Current.FinalBoss, hero.transform.position + new Vector3(-30f, 0f, 0f));
+            }
             finally { SurvivalNotificationService.OnNotification -= onWarning; }
 
-            Assert.Equal(SurvivalNotificationService.NotificationType.LargeWave, warnings[0].type);
             Assert.InRange(warnings[0].at, 9.85f, 10f);
-            Assert.Equal(SurvivalNotificationService.NotificationType.Miniboss, warnings[1].type);
-            Assert.Single(Alive("MiniBoss"));
+            Assert.Equal(new[] { SurvivalNotificationService.NotificationType.LargeWave, SurvivalNotificationService.NotificationType.Miniboss,
+                SurvivalNotificationService.NotificationType.FinalBoss }, warnings.Select(w => w.type));
         }
 
         [Fact]
@@ -192,6 +196,8 @@ namespace Game.Tests
             Vector3 basePosition = GameObject.Find("PlayerBase").transform.position;
             Assert.All(finalWave, u => Assert.InRange(Vector3.Distance(u.transform.position, basePosition), 13f, 18f));
             Assert.All(finalWave, u => Assert.Contains(u.name, new[] { "Brute(Clone)", "EliteGrunt(Clone)" }));
+            Vector3 lair = Object.FindAnyObjectByType<LairConstantWaveSpawner>().transform.position;
+            Assert.Equal(3 + 4, Alive("Brute").Count(b => Vector3.Distance(b.transform.position, lair) < 10f));   // one more each day up to day 5
         }
     
         [Theory]

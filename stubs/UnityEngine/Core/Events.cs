@@ -25,18 +25,15 @@ namespace UnityEngine.Events
         internal class PersistentCall { public Object target; public string methodName; }
         [SerializeField] internal List<PersistentCall> persistentCalls = new List<PersistentCall>();
 
-        // A persistent call runs the target's method of that name taking the event's arguments, or none.
+        // A persistent call runs the target's method of that name taking the event's arguments, else the one taking none.
         protected void InvokePersistent(params object[] args)
         {
             foreach (PersistentCall call in persistentCalls.ToArray())
             {
                 if (call.target == null) continue;
-                foreach (MethodInfo m in call.target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                {
-                    if (m.Name != call.methodName) continue;
-                    int n = m.GetParameters().Length;
-                    if (n == args.Length || n == 0) { m.Invoke(call.target, n == 0 ? null : args); break; }
-                }
+                MethodInfo[] named = Array.FindAll(call.target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic), m => m.Name == call.methodName);
+                MethodInfo method = Array.Find(named, m => m.GetParameters().Length == args.Length) ?? Array.Find(named, m => m.GetParameters().Length == 0);
+                method?.Invoke(call.target, method.GetParameters().Length == 0 ? null : args);
             }
         }
     }

@@ -13,11 +13,14 @@ namespace Game.Tests
     {
         private static IDamageSource MobHit(Unit mob) => new DamageSourceProxy("Mob", mob, mob.Team);
 
-        [Fact]
-        public void KillingAMobGivesTheTeamGoldAndRaisesTheKillForStatsAndQuests()
+        [Theory]
+        [InlineData(false, 1f)]
+        [InlineData(true, 10f)]
+        public void KillingAMobGivesTheTeamGoldByTierAndRaisesTheKillForStatsAndQuests(bool elite, float gold)
         {
             var (hero, weapons) = Arena.Start();
             Unit mob = Arena.Mob(new Vector3(0f, 0f, 4f), health: 20f);
+            mob.SetField("isElite", elite);
             var kills = new List<(Unit, Unit)>();
             var quests = new List<MobKilledArgs>();
             System.Action<Unit, Unit> onKill = (victim, killer) => kills.Add((victim, killer));
@@ -33,7 +36,7 @@ namespace Game.Tests
             Assert.False(mob.Damageable.IsAlive);
             Assert.Equal(new[] { (mob, hero) }, kills);
             Assert.Equal(WeaponType.Bow, quests.Single().KillerWeapon);
-            Assert.Equal(PlayerCoinCounter.DefaultCoins + 1f, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
+            Assert.Equal(PlayerCoinCounter.DefaultCoins + gold, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -78,9 +81,9 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ABarrierAbsorbsHitsFirstAndRechargesAfterADelay()
+        public void ABarrierAbsorbsHitsFirstRechargesAfterADelayAndIsEmptyUntilResurrection()
         {
-            var (hero, _) = Arena.Start();
+            var (hero, _) = Arena.Start(clients: 2);
             BarrierModule barrier = hero.GetComponent<BarrierModule>();
             Unit mob = Arena.Mob(new Vector3(0f, 0f, 20f));
             hero.Stats.AddStatModifier(StatType.Barrier, new StatModifier(20f, StatModType.Flat));
@@ -96,6 +99,12 @@ namespace Game.Tests
             Assert.Equal(0f, barrier.CurrentBarrier);
             Engine.RunFrames(40);
             Assert.Equal(20f, barrier.CurrentBarrier);
+
+            hero.Damageable.TakeDirectDamage(1000f, MobHit(mob));
+            Assert.Equal(0f, barrier.CurrentBarrier);
+            hero.ResurrectPlayerUnitRPC();
+            Assert.Equal(20f, barrier.CurrentBarrier);
+            Assert.Empty(Engine.Exceptions);
         }
 
         [Theory]

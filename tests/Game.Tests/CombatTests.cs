@@ -158,7 +158,7 @@ namespace Game.Tests
         [Fact]
         public void SurvivalEnemiesGetTheEnemyBuffScaledByDifficultyAndStageEachTimeTheySpawn()
         {
-            MatchFixture.StartMatch(1)[0].Damageable.IsInvulnerable = true;
+            MatchFixture.StartMatch(1, waves: true)[0].Damageable.IsInvulnerable = true;
             var spawned = new List<(float health, float armor)>();
             System.Action<Unit> onSpawn = u => spawned.Add((u.Stats.MaxHealth, u.Stats.Armor));
             PlayerSurvivalSpawner.OnSurvivalEnemySpawned += onSpawn;

@@ -12,10 +12,10 @@ namespace Game.Tests
 {
     public class EnemiesTests : SceneTest
     {
-        // A started one-player match whose hero does not die (the waves would otherwise kill it before the checks).
+        // A started one-player match with the survival waves, whose hero does not die (the waves would otherwise kill it before the checks).
         internal static Unit StartShieldedMatch(int clients = 1)
         {
-            List<Unit> heroes = MatchFixture.StartMatch(clients);
+            List<Unit> heroes = MatchFixture.StartMatch(clients, waves: true);
             heroes.ForEach(h => h.Damageable.IsInvulnerable = true);
             return heroes[0];
         }

@@ -12,9 +12,12 @@ namespace Game.Tests
     /// Use from a SceneTest (fresh engine, scenes registered).</summary>
     public static class MatchFixture
     {
-        /// <summary>Loads Lobby, starts the host and connects <paramref name="clients"/>-1 more clients.</summary>
-        public static NetworkManager Host(int clients = 1)
+        /// <summary>Loads Lobby, starts the host and connects <paramref name="clients"/>-1 more clients. The heroes' survival
+        /// spawner (PlayerSurvivalSpawner on the hero template) runs only with <paramref name="waves"/>: tests of other jobs
+        /// play without the waves.</summary>
+        public static NetworkManager Host(int clients = 1, bool waves = false)
         {
+            GameAssets.Current.Hero.GetComponentInChildren<PlayerSurvivalSpawner>(true).enabled = waves;
             Engine.LoadNow(Scenes.Lobby);
             Engine.Step();
             NetworkManager nm = NetworkManager.Singleton;
@@ -48,9 +51,9 @@ namespace Game.Tests
 
         /// <summary>The whole start: host + clients, Mornfall, every client ready, frames until every hero is registered.
         /// Returns the heroes in client order (the host's first).</summary>
-        public static List<Unit> StartMatch(int clients = 1)
+        public static List<Unit> StartMatch(int clients = 1, bool waves = false)
         {
-            Host(clients);
+            Host(clients, waves);
             LoadMornfall();
             ReportClientsReady();
             RunUntilRegistered();

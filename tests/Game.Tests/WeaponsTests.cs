@@ -15,7 +15,6 @@ namespace Game.Tests
         public static (Unit hero, WeaponControlModule weapons) Start(int clients = 1)
         {
             Unit hero = MatchFixture.StartMatch(clients)[0];
-            foreach (PlayerSurvivalSpawner waves in Object.FindObjectsByType<PlayerSurvivalSpawner>(FindObjectsSortMode.None)) waves.enabled = false;
             WeaponControlModule weapons = hero.GetComponent<WeaponControlModule>();
             weapons.DisableAllWeapons();
             return (hero, weapons);

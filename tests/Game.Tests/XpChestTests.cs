@@ -20,7 +20,9 @@ namespace Game.Tests
         {
             ServiceLocator.I.RegisterService(new GameObject("VFXSpawner").AddComponent<VFXSpawner>());
             NetworkManager.Singleton.StartHost();
-            Object.Instantiate(GameAssets.Current.Hero, spot, Quaternion.identity).GetComponent<NetworkObject>().SpawnWithOwnership(0);
+            GameObject hero = Object.Instantiate(GameAssets.Current.Hero, spot, Quaternion.identity);
+            Object.DestroyImmediate(hero.GetComponentInChildren<PlayerSurvivalSpawner>()); // the match's waves: no part of the lobby
+            hero.GetComponent<NetworkObject>().SpawnWithOwnership(0);
             Engine.RunFrames(3);
         }
 

@@ -116,10 +116,6 @@ namespace GameHost
             ctx.Place<NetworkObject>("StageCoinCollector").gameObject.AddComponent<StageCoinCollector>();
             ctx.Place<NetworkObject>("LevelQuestManager").gameObject.AddComponent<LevelQuestManager>();
 
-            // TEMPORARY until the base area's PlayerBaseManager (Base.cs) is merged: the torch removes the teams' towers through it
-            // (and siege mobs look for buildings there). Delete this line on that merge.
-            ctx.Place<NetworkObject>("PlayerBaseManager").gameObject.AddComponent<PlayerBaseManager>();
-
             // The boss lair a hero has to find, its minimap icon shown while the boss is to be summoned.
             GameObject lair = ctx.Place("BossLair");
             lair.transform.position = new Vector3(0f, 0f, 60f);

@@ -16,8 +16,6 @@ namespace GameHost
     {
         /// <summary>ResurrectionModule.InteractableResurrectionPrefab: a totem a teammate presses Interact at.</summary>
         public GameObject ResurrectionTotem { get; private set; }
-        /// <summary>TEMPORARY (see BuildInteract): the chest GoldChestsManager grants until the loot area's BuffChest is merged.</summary>
-        public GameObject GrantedChest { get; private set; }
         /// <summary>VFXSpawner's Resurrection effect (the totem going away).</summary>
         public GameObject ResurrectionVfx { get; private set; }
 
@@ -41,8 +39,6 @@ namespace GameHost
             resurrection.InteractableResurrectionPrefab = ResurrectionTotem;
 
             ResurrectionVfx = Prefab("ResurrectionVFX");
-            GrantedChest = Prefab("GrantedChest");
-            GrantedChest.AddComponent<NetworkObject>();
 
             List<SoundEventDatabase.Entry> sounds = (List<SoundEventDatabase.Entry>)Sounds.Entries;
             foreach (SoundEvent e in new[] { SoundEvent.DifficultyBell, SoundEvent.GreedShrineSuccess, SoundEvent.GreedShrineFail, SoundEvent.ShrineFill, SoundEvent.ShrineLoop })
@@ -70,20 +66,6 @@ namespace GameHost
         static partial void BuildInteract(SceneContext ctx)
         {
             AddVfx(ctx, VFXType.Resurrection, ctx.Assets.ResurrectionVfx, 1f);
-
-            // TEMPORARY until the loot area (wt/enemies Loot.cs) is merged, which places these with its chest, and the hud's
-            // players panel: the minimap, team gold and the chest manager the shrines use. Delete this block on that merge.
-            if (ctx.Find<PlayerCoinCounter>() == null)
-            {
-                MinimapController minimap = ctx.Place<MinimapController>("Minimap");
-                minimap.SetField("mapRect", ctx.Place("Map", minimap.transform).AddComponent<RectTransform>())
-                    .SetField("iconPrefab", GameAssets.Prefab("MinimapIcon").AddComponent<Image>());
-                ctx.Place<NetworkObject>("PlayerCoinCounter").gameObject.AddComponent<PlayerCoinCounter>();
-                ctx.Place<NetworkObject>("GoldChestsManager").gameObject.AddComponent<GoldChestsManager>().SetField("buffChestPrefab", ctx.Assets.GrantedChest);
-                if (ctx.Find<UIPlayersPanel>() == null)
-                    ctx.Place("PlayersPanel").AddComponent<UIPlayersPanel>().SetField("coinCountText", ctx.Place("Coins").AddComponent<TMPro.TextMeshProUGUI>())
-                        .SetField("hpText", ctx.Place("Hp").AddComponent<TMPro.TextMeshProUGUI>());
-            }
 
             // The cursed bell: hold in range to ring it.
             GameObject bell = Site(ctx, "CursedBell", new Vector3(20f, 0f, 20f), SoundEvent.DifficultyBell);

@@ -69,11 +69,6 @@ namespace GameHost
             ctx.Place<NetworkObject>("GoldChestsManager").gameObject.AddComponent<GoldChestsManager>()
                 .SetField("buffChestPrefab", assets.BuffChest);
 
-            // TEMPORARY until the hud area's players panel (wt/ui Hud.cs) is merged: PlayerCoinCounter shows the local
-            // team's gold through UIManager → UIPlayersPanel. Delete these lines on that merge.
-            ctx.Place("PlayersPanel").AddComponent<UIPlayersPanel>()
-                .SetField("coinCountText", ctx.Place("Coins").AddComponent<TMPro.TextMeshProUGUI>()).SetField("hpText", ctx.Place("Hp").AddComponent<TMPro.TextMeshProUGUI>());
-
             // The minimap the chests, bags and magnets put their icons on.
             MinimapController minimap = ctx.Place<MinimapController>("Minimap");
             RectTransform mapRect = ctx.Place("Map", minimap.transform).AddComponent<RectTransform>();

@@ -35,7 +35,7 @@ namespace Game.Tests
             AbilitiesManager.AbilityUsed += onUsed;
             try
             {
-                var heroes = MatchFixture.StartMatch(clients: 2);
+                var heroes = MatchFixture.StartMatch(clients: 2, drone: true);
                 Engine.RunFrames(2);
 
                 AbilityDefinition drone = GameAssets.Current.DroneAbility;
@@ -104,7 +104,7 @@ namespace Game.Tests
         [Fact]
         public void TheDroneDamagesEnemiesInsideSlowsThemBuffsAlliesAndLeavesInTime()
         {
-            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            var hero = MatchFixture.StartMatch(clients: 1, drone: true)[0];
             Engine.Step();
             SeekingAuraObject drone = Object.FindAnyObjectByType<SeekingAuraObject>();
             Unit mob = Mob(drone.transform.position);
@@ -124,6 +124,7 @@ namespace Game.Tests
         public void TheFactionPassiveGrowsArmorWithLevelsAndAnArtifactsPassiveTurnsHitsIntoGold()
         {
             var hero = MatchFixture.StartMatch(clients: 1)[0];
+            hero.Stats.AddStatModifier(StatType.Armor, new StatModifier(10f, StatModType.Flat)); // the knight's armor
             Assert.Equal(10f, hero.Stats.Armor);
             PlayerGameDataManager.I.AddLevel(PlayerTeam.Player1, 4); // level 5: +2 % armor per level
             Assert.Equal(11f, hero.Stats.Armor, 3);

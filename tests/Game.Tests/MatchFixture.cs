@@ -12,12 +12,14 @@ namespace Game.Tests
     /// Use from a SceneTest (fresh engine, scenes registered).</summary>
     public static class MatchFixture
     {
-        /// <summary>Loads Lobby, starts the host and connects <paramref name="clients"/>-1 more clients. The heroes' survival
-        /// spawner (PlayerSurvivalSpawner on the hero template) runs only with <paramref name="waves"/>: tests of other jobs
-        /// play without the waves.</summary>
-        public static NetworkManager Host(int clients = 1, bool waves = false)
+        /// <summary>Loads Lobby, starts the host and connects <paramref name="clients"/>-1 more clients. The match's own fighters
+        /// take part only when asked, so that tests of other jobs control their world: the heroes' survival spawner
+        /// (PlayerSurvivalSpawner on the hero template) with <paramref name="waves"/>, the knight's drone cast at the start
+        /// (DeployDroneAura's autocast) with <paramref name="drone"/>.</summary>
+        public static NetworkManager Host(int clients = 1, bool waves = false, bool drone = false)
         {
             GameAssets.Current.Hero.GetComponentInChildren<PlayerSurvivalSpawner>(true).enabled = waves;
+            GameAssets.Current.DroneAbility.autocastOnStart = drone;
             Engine.LoadNow(Scenes.Lobby);
             Engine.Step();
             NetworkManager nm = NetworkManager.Singleton;
@@ -51,9 +53,9 @@ namespace Game.Tests
 
         /// <summary>The whole start: host + clients, Mornfall, every client ready, frames until every hero is registered.
         /// Returns the heroes in client order (the host's first).</summary>
-        public static List<Unit> StartMatch(int clients = 1, bool waves = false)
+        public static List<Unit> StartMatch(int clients = 1, bool waves = false, bool drone = false)
         {
-            Host(clients, waves);
+            Host(clients, waves, drone);
             LoadMornfall();
             ReportClientsReady();
             RunUntilRegistered();

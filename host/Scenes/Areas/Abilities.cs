@@ -77,8 +77,6 @@ namespace GameHost
                 p.passiveAbilities = new[] { Passives[nameof(DamageToGoldPassive)] };
             }));
 
-            // The knight's armor, which its passive (BerserkerPassive) raises by level.
-            Hero.GetComponent<StatsModule>().SetField("baseArmor", 10f);
             Faction.primaryAbility = DroneAbility;
             Faction.passiveAbility = Passives[nameof(BerserkerPassive)];
         }

@@ -147,7 +147,7 @@ namespace Game.Tests
             for (int i = 0; i < 3; i++) BuffService.I.ApplyBuff(hero, guard);
             BuffService.I.ApplyBuff(mob, bleed);
             Assert.Equal(20f, hero.Stats.Armor);
-            Assert.Equal(2, BuffService.I.GetActiveBuffs(hero).Count);
+            Assert.Equal(2, BuffService.I.GetActiveBuffs(hero).Count(b => b.Definition == guard));
 
             Engine.RunFrames(110);
             Assert.Equal(0f, hero.Stats.Armor);

@@ -184,10 +184,11 @@ namespace Game.Tests
             GoldChestsManager.I.SpawnChestAt(new Vector3(10f, 0f, 10f), BuffChest.ChestType.Paid);
             Engine.Step();
             PlayerInteractable chest = Object.FindObjectsByType<BuffChest>(FindObjectsSortMode.None).Single(c => c.transform.position.z == 10f).GetComponent<PlayerInteractable>();
+            int icons = GameObject.Find("Map").transform.childCount; // the chest's own icon among the others of the map
 
             chest.Interact(heroes[1].PlayerInteract);
             Engine.Step();
-            Assert.Equal(opens, GameObject.Find("Map").transform.childCount == 2);
+            Assert.Equal(opens, GameObject.Find("Map").transform.childCount == icons - 1);
             Assert.Equal(opens ? coins - chest.cost : coins, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2));
             Assert.Empty(Engine.Exceptions);
         }

@@ -9,11 +9,13 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>A match with the host's hero, its weapons all off and no survival waves, and enemies placed around it.</summary>
+    /// <summary>A match with the host's hero, its weapons all off, no survival waves and the base's towers not shooting,
+    /// and enemies placed around it.</summary>
     internal static class Arena
     {
         public static (Unit hero, WeaponControlModule weapons) Start(int clients = 1)
         {
+            GameAssets.Current.Tower.GetComponent<LevelScaledBurstRangedAttackModule>().enabled = false;
             Unit hero = MatchFixture.StartMatch(clients)[0];
             WeaponControlModule weapons = hero.GetComponent<WeaponControlModule>();
             weapons.DisableAllWeapons();

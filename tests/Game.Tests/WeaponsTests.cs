@@ -147,7 +147,7 @@ namespace Game.Tests
         public void ATowersUnitWeaponAlternatesItsMuzzlesForShotAndMuzzleVfx()
         {
             Arena.Start();
-            GameObject tower = Object.Instantiate(GameAssets.Current.Tower, new Vector3(20f, 0f, -3f), Quaternion.identity);
+            GameObject tower = Object.Instantiate(GameAssets.Current.UnitTower, new Vector3(20f, 0f, -3f), Quaternion.identity);
             tower.GetComponent<NetworkObject>().Spawn();
             tower.GetComponent<Unit>().SetTeam(PlayerTeam.Player1);
             Unit mob = Arena.Mob(new Vector3(20f, 0f, 3f));

@@ -113,7 +113,7 @@ namespace GameHost
                     p.entries.Add(new SurvivalSpawningPool.EnemyChanceEntry { prefab = prefab.GetComponent<Unit>(), chancePercent = chance });
             });
 
-        private static GameObject Prefab(string name, Transform parent) => Engine.CreatePrefab(name, parent);
+        // Prefab(name, parent): the meta area's helper of this class.
     }
 
     public static partial class MornfallScene

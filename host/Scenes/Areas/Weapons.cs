@@ -21,7 +21,7 @@ namespace GameHost
         public WeaponStats ClockStats { get; private set; }
         public WeaponStats AnchorStats { get; private set; }
         /// <summary>A tower (team set on spawn) carrying a UnitWeaponDefinition with two muzzles.</summary>
-        public GameObject Tower { get; private set; }
+        public GameObject UnitTower { get; private set; }
         public OnHitExplosion Explosion { get; private set; }
         /// <summary>A weapon unlock preset for the hero: the bow.</summary>
         public TeamUnitWeaponUnlockPreset BowUnlock { get; private set; }
@@ -111,15 +111,15 @@ namespace GameHost
             Weapon<StationaryWeaponDefinition>(Stats(WeaponType.HammerChaos, s => { s.Range = 4f; s.Size = 4f; s.Damage = 8f; s.Cooldown = 1f; s.Duration = 0.5f; }))
                 .GetComponent<StationaryWeaponDefinition>().SetField("stationaryProjectilePrefab", Projectile<LightningZoneProjectile>("LightningZone").SetField("lightningVfxPrefab", lightningVfx));
 
-            Tower = Prefab("Tower");
-            Tower.AddComponent<NetworkObject>();
-            Tower.AddComponent<CapsuleCollider>();
-            Tower.AddComponent<StatsModule>().SetField("baseAttackRange", 1f).SetField("cooldownModifier", 0f);
-            Tower.AddComponent<SimpleDamageable>();
-            Tower.AddComponent<UnitSoundPlayer>();
-            Tower.AddComponent<WeaponControlModule>();
-            Tower.AddComponent<Unit>().SetField("unitName", "Tower");
-            GameObject towerWeapon = Weapon<UnitWeaponDefinition>(Stats(WeaponType.Crossbow, s => { s.Range = 8f; s.Damage = 9f; s.Cooldown = 1f; s.ProjectileSpeed = 1f; s.Duration = 1f; }), Tower.transform);
+            UnitTower = Prefab("UnitTower");
+            UnitTower.AddComponent<NetworkObject>();
+            UnitTower.AddComponent<CapsuleCollider>();
+            UnitTower.AddComponent<StatsModule>().SetField("baseAttackRange", 1f).SetField("cooldownModifier", 0f);
+            UnitTower.AddComponent<SimpleDamageable>();
+            UnitTower.AddComponent<UnitSoundPlayer>();
+            UnitTower.AddComponent<WeaponControlModule>();
+            UnitTower.AddComponent<Unit>().SetField("unitName", "Tower");
+            GameObject towerWeapon = Weapon<UnitWeaponDefinition>(Stats(WeaponType.Crossbow, s => { s.Range = 8f; s.Damage = 9f; s.Cooldown = 1f; s.ProjectileSpeed = 1f; s.Duration = 1f; }), UnitTower.transform);
             UnitWeaponDefinition unitWeapon = towerWeapon.GetComponent<UnitWeaponDefinition>();
             unitWeapon.SetField("projectilePrefab", Projectile<ImpactProjectile>("Bolt"));
             MuzzleVfx(towerWeapon);

@@ -7,6 +7,7 @@ namespace GameHost
     {
         public const string Lobby = "Lobby";
         public const string Mornfall = "Mornfall";
+        public const string RelayLobby = "UnityRelay lobby";
 
         /// <summary>Makes the game's assets and registers every scene's builder.</summary>
         public static void RegisterAll()
@@ -14,6 +15,7 @@ namespace GameHost
             GameAssets.Create();
             Engine.RegisterScene(Lobby, LobbyScene.Build);
             Engine.RegisterScene(Mornfall, MornfallScene.Build);
+            Engine.RegisterScene(RelayLobby, RelayLobbyScene.Build);
         }
     }
 }

@@ -233,5 +233,24 @@ namespace Game.Tests
             Assert.Equal(Scenes.Mornfall, SceneManager.GetActiveScene().name);
             Assert.Equal(2, NetworkManager.Singleton.ConnectedClientsList.Count);
         }
+
+        [Fact]
+        public void DevAutoHostOpensARelayLobbyAndHostsItAndTheEndOfTheGameReturnsToTheLobby()
+        {
+            Engine.LoadNow(Scenes.RelayLobby);
+            UnityEngine.Object.FindAnyObjectByType<DevAutoHost>().enabledInPlayer = true;
+            Engine.RunFrames(15);
+            Unity.Services.Lobbies.Models.Lobby lobby = LobbyManager.Instance.GetJoinedLobby();
+            Assert.True(NetworkManager.Singleton.IsHost && lobby.IsLocked);
+            Assert.NotEqual("0", lobby.Data["StartGame"].Value);
+            Assert.False(Obj("LobbyUI").activeSelf);
+
+            EmberRelay.I.EndGameAndReturnToLobby();
+            Engine.RunFrames(3);
+            Assert.False(NetworkManager.Singleton.IsListening);
+            Assert.Null(LobbyManager.Instance.GetJoinedLobby());
+            Assert.True(Obj("LobbyUI").activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

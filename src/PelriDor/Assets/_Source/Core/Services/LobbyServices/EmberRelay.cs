@@ -84,7 +84,7 @@ public class EmberRelay : MonoBehaviour, IService
         }
         if (reloadScene)
         {
-            StartCoroutine(ReloadSceneAndShowLobby());
+            NetworkManager.Singleton.StartCoroutine(ReloadSceneAndShowLobby());
             return;
         }
         ShowLobbyUI();
@@ -96,7 +96,7 @@ public class EmberRelay : MonoBehaviour, IService
         yield return null;
         SceneManager.LoadScene(SceneManager.GetActiveScene().buildIndex);
         yield return null;
-        ShowLobbyUI();
+        EmberRelay.I.ShowLobbyUI();
         LobbyManager.Instance?.RefreshLobbyList();
     }
 }

@@ -122,5 +122,38 @@ namespace Game.Tests
             Assert.Equal("Iron Skin", Obj("ModificatorInfoPanel").transform.Find("Title").GetComponent<TextMeshProUGUI>().text);
             Assert.Empty(Engine.Exceptions);
         }
+
+        [Fact]
+        public void CustomModifierCardsChangeDifficultyLevelsBonusesWeaponsAndTheBarracks()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            TeamUnitBuffPresetService presets = TeamUnitBuffPresetService.I;
+            void Pick(string card) => presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Card_" + card, TeamUnitBuffPreset.Rarity.Rare, "");
+            int difficulty = EnemyBuffService.I.TotalDifficultyModifier;
+            float damage = hero.WeaponControl.GetWeaponStatsModule(WeaponType.Sword).Damage;
+            Assert.Equal("Difficulty: +7", GameAssets.Current.ModifierCards[0].GetDescription(TeamUnitBuffPreset.Rarity.Rare)); // 5 × Rare 1.4
+
+            Pick("Difficulty");
+            Pick("HeroLevel");
+            Engine.RunFrames(40);
+            Assert.False(UIManager.I.randBuffSelectionPanel.transform.Find("Reroll").gameObject.activeSelf);
+            Pick("Rerolls");
+            Pick("SlotDamage");
+            Assert.Equal(difficulty + 7, EnemyBuffService.I.TotalDifficultyModifier);
+            Assert.Equal(3, PlayerGameDataManager.I.GetPlayerLevel(PlayerTeam.Player1));
+            Assert.True(UIManager.I.randBuffSelectionPanel.transform.Find("Reroll").gameObject.activeSelf);
+            Assert.Equal(damage + 5f, hero.WeaponControl.GetWeaponStatsModule(WeaponType.Sword).Damage, 3);
+            Pick("RemoveWeapon");
+            Assert.DoesNotContain(presets.GetTeamSelectedBuffs(PlayerTeam.Player1), p => p.SystemId == "Unlock_Sword");
+
+            GameObject barracks = Object.Instantiate(GameAssets.Current.Barracks);
+            barracks.GetComponent<NetworkObject>().Spawn();
+            barracks.GetComponent<Unit>().SetTeam(PlayerTeam.Player1);
+            foreach (string card in new[] { "MinRarity", "MaxUnits", "TrainingTime", "HeroStatsToUnits", "RandomArtifacts" }) Pick(card);
+            UnitSpawner spawner = barracks.GetComponent<UnitSpawner>();
+            Assert.Equal(TeamUnitBuffPreset.Rarity.Epic, barracks.GetComponent<PlayerBuilding>().MinRarity.Value);
+            Assert.Equal((3.4, 3.6), (System.Math.Round(spawner.soldiersPerBarracks, 3), System.Math.Round(spawner.trainingTime, 3)));
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

@@ -21,6 +21,8 @@ namespace GameHost
         public GameObject FactionButton { get; private set; }
         public GameObject AbilityItem { get; private set; }
         public GameObject ModificatorItem { get; private set; }
+        /// <summary>Cards carrying one CustomModifier each, for the hero ("Card_Difficulty", …) or the barracks ("Card_MaxUnits", …).</summary>
+        public List<TeamUnitBuffPreset> ModifierCards { get; } = new List<TeamUnitBuffPreset>();
 
         partial void CreateLobbyChoices()
         {
@@ -77,7 +79,38 @@ namespace GameHost
             ModificatorItem = Prefab("ModificatorItem");
             ModificatorItem.AddComponent<UILobbyModificator>().SetField("icon", ModificatorItem.AddComponent<Image>())
                 .SetField("label", ModificatorItem.AddComponent<TextMeshProUGUI>()).SetField("button", ModificatorItem.AddComponent<Button>());
+
+            ModifierCards.AddRange(new[]
+            {
+                Card("Difficulty", Hero.name, Modifier<DifficultyModifier>("difficulty", m => m.Difficulty = 5f)),
+                Card("HeroLevel", Hero.name, Modifier<HeroLevelModifier>("hero_levels", m => m.Levels = 2)),
+                Card("Rerolls", Hero.name, Modifier<RerollsModifier>("rerolls", m => m.Bonus = 1)),
+                Card("SlotDamage", Hero.name, Modifier<WeaponDamageSlotModifier>("slot_damage", m => { m.FlatDamage = 5f; m.TargetSlotType = WeaponDamageSlotModifier.TargetSlotTypes.First; })),
+                Card("RemoveWeapon", Hero.name, Modifier<RemoveWeaponModifier>("remove_weapon", m => { })),
+                Card("MinRarity", "Barracks", Modifier<BuildingMinRarityModifier>("min_rarity", m => m.MinRarity = TeamUnitBuffPreset.Rarity.Epic)),
+                Card("MaxUnits", "Barracks", Modifier<MaxUnitsModifier>("max_units", m => m.MaxCount = 1)),
+                Card("TrainingTime", "Barracks", Modifier<UnitsSpawnIntervalModifier>("training_time", m => m.AddSpawnIntervalPercent = -0.2f)),
+                Card("HeroStatsToUnits", "Barracks", Modifier<HeroStatsToUnitModifier>("hero_stats_to_units", m => m.SyncStats =
+                    new List<HeroStatsToUnitModifier.SyncStat> { new HeroStatsToUnitModifier.SyncStat { StatType = StatType.Health, Percent = 0.2f } })),
+                Card("RandomArtifacts", "Barracks", Modifier<RandomArtifactsModifier>("random_artifacts", m => { m.Count = 1; m.MinRarity = TeamUnitBuffPreset.Rarity.Rare; })),
+            });
         }
+
+        static T Modifier<T>(string key, System.Action<T> fill) where T : CustomModifier =>
+            Engine.CreateAsset<T>(typeof(T).Name, m => { m.LocalizationKey = "modifier_" + key; fill(m); });
+
+        TeamUnitBuffPreset Card(string id, string target, CustomModifier modifier) =>
+            Engine.CreateAsset<TeamUnitBuffPreset>("Card_" + id, p =>
+            {
+                p.SetField("systemId", "Card_" + id);
+                p.displayName = "Card_" + id;
+                p.buffType = target == Hero.name ? RandBuffType.Passive : RandBuffType.Building;
+                if (target == Hero.name) p.targetPrefabs.Add(Hero);
+                p.SetField("_prefabNames", new List<string> { target });
+                p.onHitEffects = new WeaponOnHitEffect[0];
+                p.passiveAbilities = new PassiveAbilityDefinition[0];
+                p.customModifiers.Add(modifier);
+            });
     }
 
     public static partial class LobbyScene
@@ -142,6 +175,16 @@ namespace GameHost
         {
             child.transform.SetParent(parent.transform, false);
             return child;
+        }
+    }
+
+    public static partial class MornfallScene
+    {
+        static partial void BuildLobbyChoices(SceneContext ctx)
+        {
+            // The custom-modifier cards are catalogued with the unique upgrades: found by id when picked, in no random pool.
+            foreach (TeamUnitBuffPreset card in ctx.Assets.ModifierCards)
+                if (!ctx.Assets.UniqueUpgrades.presets.Contains(card)) ctx.Assets.UniqueUpgrades.presets.Add(card);
         }
     }
 }

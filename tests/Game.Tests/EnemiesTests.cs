@@ -201,12 +201,12 @@ namespace Game.Tests
         }
     
         [Theory]
-        [InlineData(0, 0f, 2, 12)]
-        [InlineData(0, 9.99f, 2, 12)]
-        [InlineData(0, 10f, 6, 36)]
-        [InlineData(5, 0f, 5, 26)]
-        [InlineData(5, 39.99f, 15, 78)]
-        [InlineData(5, 40f, 5, 26)]
+        [InlineData(0, 0f, 2, 8)]
+        [InlineData(0, 9.99f, 2, 8)]
+        [InlineData(0, 10f, 4, 16)]
+        [InlineData(5, 0f, 5, 14)]
+        [InlineData(5, 39.99f, 10, 28)]
+        [InlineData(5, 40f, 5, 14)]
         public void SpawnCountAndMaxAliveFollowTheDifficultyCurvesAndTheBursts(int step, float stageSeconds, int count, int maxAlive)
         {
             SurvivalSpawnSettings settings = GameAssets.Current.SpawnSettings;

@@ -60,6 +60,7 @@ namespace Game.Tests
             GameAssets.Current.Faction.SetField("heroVisualPrefab", null);
             MatchFixture.Host();
             MatchFixture.LoadMornfall();
+            Object.FindAnyObjectByType<PlayerNetworkSetup>().GetComponent<Unit>().Damageable.IsInvulnerable = true;   // survives the waves
 
             Engine.RunFrames(480);
             Assert.Null(PlayerGameDataManager.I.GetTeamHeroUnit(PlayerTeam.Player1));
@@ -93,7 +94,7 @@ namespace Game.Tests
             QuestEventBus.OnSessionTimeElapsed += onSecond;
             try
             {
-                MatchFixture.StartMatch();
+                MatchFixture.StartMatch()[0].Damageable.IsInvulnerable = true;   // survives the waves
                 SessionTimerService clock = SessionTimerService.I;
                 Engine.RunFrames(3050);
 

@@ -74,8 +74,9 @@ namespace GameHost
                 s.finalWavePool = final;
                 s.minSpawnRadius = 12f;
                 s.maxSpawnRadius = 20f;
+                s.maxAliveByDifficulty = AnimationCurve.Linear(0f, 8f, 25f, 40f);
                 s.burstStartTimesSeconds = new List<float> { 10f, 90f };
-                s.burstMultiplier = 3f;
+                s.burstMultiplier = 2f;
             });
 
             MobSync = Engine.CreateAsset<MobSyncSettings>("MobSyncSettings");

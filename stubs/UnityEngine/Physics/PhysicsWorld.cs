@@ -37,15 +37,15 @@ namespace UnityEngine.StandIn
         internal static void ContactPass()
         {
             var cols = Object.FindObjectsByType<Collider>(FindObjectsSortMode.InstanceID).Where(c => c.Live)
-                .Select(c => (c, s: c.Shape)).OrderBy(x => x.s.min.x).ToArray();
+                .Select(c => (c, s: c.Shape, rb: c.attachedRigidbody, body: HasBody(c), dynamic: HasDynamicBody(c))).OrderBy(x => x.s.min.x).ToArray();
             var now = new Dictionary<(Collider, Collider), bool>();
             for (int i = 0; i < cols.Length; i++)
                 for (int j = i + 1; j < cols.Length && cols[j].s.min.x <= cols[i].s.max.x; j++)
                 {
                     Collider a = cols[i].c, b = cols[j].c;
-                    if (a.gameObject == b.gameObject || (a.attachedRigidbody != null && a.attachedRigidbody == b.attachedRigidbody)) continue;
+                    if (a.gameObject == b.gameObject || (cols[i].rb != null && cols[i].rb == cols[j].rb)) continue;
                     bool trigger = a.isTrigger || b.isTrigger;
-                    if (trigger ? !HasBody(a) && !HasBody(b) : !HasDynamicBody(a) && !HasDynamicBody(b)) continue;
+                    if (trigger ? !cols[i].body && !cols[j].body : !cols[i].dynamic && !cols[j].dynamic) continue;
                     if (!Geo.Overlap(cols[i].s, cols[j].s)) continue;
                     now[a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a)] = trigger;
                 }

@@ -60,7 +60,6 @@ namespace Game.Tests
             GameAssets.Current.Faction.SetField("heroVisualPrefab", null);
             MatchFixture.Host();
             MatchFixture.LoadMornfall();
-            Object.FindAnyObjectByType<PlayerNetworkSetup>().GetComponent<Unit>().Damageable.IsInvulnerable = true;   // survives the waves
 
             Engine.RunFrames(480);
             Assert.Null(PlayerGameDataManager.I.GetTeamHeroUnit(PlayerTeam.Player1));
@@ -94,7 +93,7 @@ namespace Game.Tests
             QuestEventBus.OnSessionTimeElapsed += onSecond;
             try
             {
-                MatchFixture.StartMatch()[0].Damageable.IsInvulnerable = true;   // survives the waves
+                MatchFixture.StartMatch();
                 SessionTimerService clock = SessionTimerService.I;
                 Engine.RunFrames(3050);
 

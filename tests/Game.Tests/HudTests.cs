@@ -82,9 +82,12 @@ namespace Game.Tests
         }
     
         [Fact]
-        public void AUnitWithALevelAddedDuringTheMatchGetsARomanLabelThatF1Hides()
+        public void AUnitWithALevelAddedDuringTheMatchGetsARomanLabelThatF1AndGameOverHide()
         {
             Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            TMP_Text[] Labels() => WorldBarsMasterManager.I.sharedCanvas.GetComponentsInChildren<TMP_Text>(true).Where(t => t.name.StartsWith("LevelLabel")).ToArray();
+            Engine.RunFrames(60);
+            TMP_Text[] before = Labels();
             GameObject template = GameHost.GameAssets.Current.Mob;
             template.SetActive(false);
             GameObject tower = Object.Instantiate(template, new Vector3(0f, 0f, 8f), Quaternion.identity);
@@ -94,12 +97,49 @@ namespace Game.Tests
             tower.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
             Engine.RunFrames(60);
 
-            TMP_Text label = WorldBarsMasterManager.I.sharedCanvas.GetComponentsInChildren<TMP_Text>(true).Single(t => t.name.StartsWith("LevelLabel"));
-            Assert.Equal("I", label.text);
-
+            TMP_Text label = Labels().Except(before).Single();
+            Assert.Equal(("I", true), (label.text, label.gameObject.activeSelf));
             Keyboard.current.Press(Key.F1);
             Engine.Step();
             Assert.False(label.gameObject.activeSelf);
+            Keyboard.current.Release(Key.F1);
+            Engine.Step();
+            Keyboard.current.Press(Key.F1);
+            Engine.RunFrames(2);
+            Assert.True(label.gameObject.activeSelf);
+
+            hero.Damageable.TakeDirectDamage(1e6f, null, true);
+            Engine.Step();
+            Assert.True(GameFlowManager.I.GameOverExecuted);
+            Assert.False(label.gameObject.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void ATeammateGetsAPanelWithHealthNameLevelAndBuffsAndANameTagThatF6Hides()
+        {
+            Unit mate = MatchFixture.StartMatch(clients: 2)[1];
+            UICoopPanel panel = Object.FindObjectsByType<UICoopPanel>(FindObjectsSortMode.None).Single();
+            string Text(string name) => panel.transform.Find(name).GetComponent<TMP_Text>().text;
+            GameObject Count(string slot) => panel.transform.Find("Buffs/" + slot + "/Count").gameObject;
+            PlayerGameDataManager.I.SetPlayerSteamName(PlayerTeam.Player2, "Mate");
+            Assert.Equal(("Mate", "1"), (Text("Name"), Text("Level")));
+
+            mate.Damageable.TakeDirectDamage(10f, null);
+            TeamUnitBuffPresetService buffs = TeamUnitBuffPresetService.I;
+            TeamUnitBuffPreset health = GameHost.GameAssets.Current.Buffs.presets[0], speed = GameHost.GameAssets.Current.Buffs.presets[1];
+            buffs.ApplyPresetForTeamServerRpc(PlayerTeam.Player2, health.SystemId, TeamUnitBuffPreset.Rarity.Common, null);
+            buffs.ApplyPresetForTeamServerRpc(PlayerTeam.Player2, speed.SystemId, TeamUnitBuffPreset.Rarity.Common, null);
+            Engine.Step();
+            Assert.True(panel.transform.Find("HpFill").GetComponent<UnityEngine.UI.Image>().fillAmount < 1f);
+            Assert.True(Count("buffPassive1").activeSelf && Count("buffPassive2").activeSelf);
+            buffs.RemoveBuff(PlayerTeam.Player2, speed);
+            Assert.False(Count("buffPassive2").activeSelf);
+
+            PlayerNamePanel tag = Object.FindObjectsByType<PlayerNamePanel>(FindObjectsSortMode.None).Single();
+            Keyboard.current.Press(Key.F6);
+            Engine.Step();
+            Assert.False(tag.gameObject.activeSelf);
             Assert.Empty(Engine.Exceptions);
         }
     }

@@ -13,6 +13,8 @@ namespace GameHost
         /// <summary>WorldBarsMasterManager.levelLabelPrefab and its visual config.</summary>
         public TextMeshProUGUI LevelLabel { get; private set; }
         public WorldBarsVisualConfig WorldBarsConfig { get; private set; }
+        /// <summary>UICoopPanelContainer.coopPanelPrefab: a teammate's HP, icon, name, level, kills and buff slots.</summary>
+        public UICoopPanel CoopPanel { get; private set; }
 
         partial void CreateHud()
         {
@@ -20,6 +22,22 @@ namespace GameHost
             label.AddComponent<RectTransform>();
             LevelLabel = label.AddComponent<TextMeshProUGUI>();
             WorldBarsConfig = Engine.CreateAsset<WorldBarsVisualConfig>("WorldBarsVisualConfig");
+
+            GameObject coop = Prefab("CoopPanel");
+            GameObject buffs = Engine.CreatePrefab("Buffs", coop.transform);
+            UIBuffPresetPanelController buffPanel = buffs.AddComponent<UIBuffPresetPanelController>();
+            foreach (string slot in new[] { "buffWeapon1", "buffWeapon2", "buffWeapon3", "buffWeapon4", "buffPassive1", "buffPassive2", "buffPassive3", "buffPassive4" })
+            {
+                GameObject vision = Engine.CreatePrefab(slot, buffs.transform);
+                buffPanel.SetField(slot, vision.AddComponent<UIBuffPresetVision>().SetField("buffIcon", Child<Image>(vision, "Icon"))
+                    .SetField("buffCount", Child<TextMeshProUGUI>(vision, "Count")).SetField("countBackground", Engine.CreatePrefab("CountBackground", vision.transform))
+                    .SetField("lockIcon", Engine.CreatePrefab("Lock", vision.transform)));
+            }
+            CoopPanel = coop.AddComponent<UICoopPanel>().SetField("hpFill", Child<Image>(coop, "HpFill")).SetField("heroIcon", Child<Image>(coop, "HeroIcon"))
+                .SetField("playerNameText", Child<TextMeshProUGUI>(coop, "Name")).SetField("heroLevelText", Child<TextMeshProUGUI>(coop, "Level"))
+                .SetField("playerBuffs", buffPanel)
+                .SetField("killCounter", Child<UILocalKillCounter>(coop, "Kills").SetField("localPlayer", false));
+            CoopPanel.transform.Find("Kills").GetComponent<UILocalKillCounter>().SetField("killCounterText", CoopPanel.transform.Find("Kills").gameObject.AddComponent<TextMeshProUGUI>());
 
             // The match's music and ambience in the sound database.
             List<SoundEventDatabase.Entry> sounds = SettingsScene.Get<List<SoundEventDatabase.Entry>>(Sounds, "entries");
@@ -52,6 +70,11 @@ namespace GameHost
                 .SetField("fillImage", ctx.Place("XpFill", hud).AddComponent<Image>())
                 .SetField("levelText", Text(ctx, "Level", hud)).SetField("experienceText", Text(ctx, "XpToNext", hud));
             ctx.Place("KillCounter", hud).AddComponent<UILocalKillCounter>().SetField("killCounterText", Text(ctx, "Kills", hud));
+
+            // A panel per teammate, and name tags over the other players' heroes (F6).
+            GameObject teammates = ctx.Place("CoopPanels", hud);
+            teammates.AddComponent<UICoopPanelContainer>().SetField("coopPanelPrefab", ctx.Assets.CoopPanel).SetField("coopPanelParent", teammates.transform);
+            ctx.Place<CoopPlayerNamePanelManager>().SetField("_panelPrefab", ctx.Assets.NamePanel.GetComponent<PlayerNamePanel>());
 
             // Match music after a short delay, and the ambience; muffled near the muffler (e.g. a shrine).
             FmodMusicPlayer music = ctx.Place<FmodMusicPlayer>("MatchMusic");

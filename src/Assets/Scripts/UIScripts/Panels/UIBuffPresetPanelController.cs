@@ -183,5 +183,12 @@ public class UIBuffPresetPanelController : MonoBehaviour
             slot.Setup(icon, kv.Value);
             pi++;
         }
+        // clear remaining passive slots
+        for (int i = passiveCounts.Count; i < 4; i++)
+        {
+            UIBuffPresetVision slot = i == 0 ? buffPassive1 : i == 1 ? buffPassive2 : i == 2 ? (_hasPassiveSlot3 ? buffPassive3 : null) : (_hasPassiveSlot4 ? buffPassive4 : null);
+            if (slot == null) continue;
+            slot.Clear();
+        }
     }
 }

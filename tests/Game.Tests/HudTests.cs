@@ -30,7 +30,12 @@ namespace Game.Tests
             Assert.Equal(Mathf.FloorToInt(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1)).ToString(), Text("Coins"));
             Assert.Equal("1", Text("Kills"));
             Assert.Equal(PlayerGameDataManager.I.GetPlayerLevel(PlayerTeam.Player1).ToString(), Text("Level"));
-            Assert.Equal(27, GameObject.Find("StatsPanel").transform.Find("Rows").childCount);
+            Transform rows = GameObject.Find("StatsPanel").transform.Find("Rows");
+            Assert.Equal(27, rows.childCount);
+            hero.GetComponent<StatsModule>().AddStatModifier(StatType.Armor, new StatModifier(7f, StatModType.Flat));
+            Transform armor = rows.Cast<Transform>().Single(r => r.Find("Name").GetComponent<TMP_Text>().text == "Armor");
+            Assert.Equal((hero.GetComponent<StatsModule>().Armor.ToString("0.##"), "Icon_Armor"),
+                (armor.Find("Value").GetComponent<TMP_Text>().text, armor.Find("Icon").GetComponent<UnityEngine.UI.Image>().sprite.name));
             Assert.Empty(Engine.Exceptions);
         }
     

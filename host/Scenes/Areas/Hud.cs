@@ -15,6 +15,8 @@ namespace GameHost
         public WorldBarsVisualConfig WorldBarsConfig { get; private set; }
         /// <summary>UICoopPanelContainer.coopPanelPrefab: a teammate's HP, icon, name, level, kills and buff slots.</summary>
         public UICoopPanel CoopPanel { get; private set; }
+        /// <summary>StatsPanel.statEntryPrefab: stat name, value and its icon from the IconDatabase.</summary>
+        public StatDebugEntryText StatsPanelRow { get; private set; }
 
         partial void CreateHud()
         {
@@ -22,6 +24,21 @@ namespace GameHost
             label.AddComponent<RectTransform>();
             LevelLabel = label.AddComponent<TextMeshProUGUI>();
             WorldBarsConfig = Engine.CreateAsset<WorldBarsVisualConfig>("WorldBarsVisualConfig");
+
+            // The stats panel's row, with an icon per stat (keys are the panel's stat names, also the string table's keys).
+            IconDatabase icons = Engine.CreateAsset<IconDatabase>("IconDatabase", d =>
+            {
+                var entries = (System.Collections.IList)typeof(IconDatabase).GetField("icons", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(d);
+                System.Type entryType = typeof(IconDatabase).GetNestedType("IconEntry", System.Reflection.BindingFlags.NonPublic);
+                foreach (string stat in new[] { "Max Health", "Damage", "Damage Mod", "Move Speed", "Attack Range", "Max Stamina", "Damage Reduction",
+                    "Attack Speed", "Health Regen", "Ricochet", "Barrier", "Lifesteal", "Lifesteal Chance", "Evasion", "Crit Chance", "Crit Damage", "Size",
+                    "Cooldown", "Projectile Speed", "Elites Damage", "Duration", "Knockback", "Mastery", "Magnet", "Luck", "XP Bonus", "Armor" })
+                    entries.Add(System.Activator.CreateInstance(entryType).SetField("key", stat).SetField("sprite", new Sprite { name = "Icon_" + stat }));
+            });
+            GameObject row = Prefab("StatsPanelRow");
+            StatsPanelRow = row.AddComponent<StatDebugEntryText>().SetField("statText", Child<TextMeshProUGUI>(row, "Name"))
+                .SetField("valueText", Child<TextMeshProUGUI>(row, "Value")).SetField("image", Child<Image>(row, "Icon")).SetField("iconDatabase", icons);
+            LoadStrings("hud");
 
             GameObject coop = Prefab("CoopPanel");
             GameObject buffs = Engine.CreatePrefab("Buffs", coop.transform);
@@ -87,7 +104,7 @@ namespace GameHost
 
             // The local hero's stats panel: a row per stat.
             GameObject stats = ctx.Place("StatsPanel", mainGui.transform);
-            stats.AddComponent<StatsPanel>().SetField("statEntryPrefab", ctx.Assets.StatRow)
+            stats.AddComponent<StatsPanel>().SetField("statEntryPrefab", ctx.Assets.StatsPanelRow)
                 .SetField("statsContainer", ctx.Place("Rows", stats.transform).transform);
         }
     }

@@ -11,6 +11,12 @@ using Xunit;
 
 namespace Game.Tests
 {
+    static class Reflected
+    {
+        public static T Field<T>(this object o, string name) =>
+            (T)o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(o);
+    }
+
     public class HudTests : SceneTest
     {
         static string Text(string name) =>
@@ -39,9 +45,24 @@ namespace Game.Tests
             Assert.Empty(Engine.Exceptions);
         }
     
+        [Fact]
+        public void TheHudShowsTheHealthMeterLowHealthVignetteClockAndBaseLevel()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            hero.Damageable.TakeDirectDamage(hero.Damageable.MaxHealth * 0.9f, null);
+            PlayerBaseManager.I.ServerIncreaseBaseLevel(PlayerTeam.Player1);
+            Engine.RunFrames(100);
+
+            Assert.Equal(hero.Damageable.CurrentHealth / hero.Damageable.MaxHealth, Object.FindAnyObjectByType<UIHealthMeterValueDriver>().Health01, 2);
+            Assert.True(GameObject.Find("DamageVignette").GetComponent<ScreenDamageVignette>().Field<Material>("damageMaterial").GetFloat("_VignetteSize") > 0f);
+            string Text(string path) => GameObject.Find("PlayerHud").transform.Find(path).GetComponent<TMP_Text>().text;
+            Assert.Equal(("00:02", "02:58", "2"), (Text("Clock/Elapsed"), Text("Clock/Countdown"), Text("KeepBar/BaseLevel")));
+            Assert.Empty(Engine.Exceptions);
+        }
+
         static PLAYBACK_STATE Music(out EventInstance instance)
         {
-            instance = (EventInstance)typeof(FmodMusicPlayer).GetField("instance", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Object.FindAnyObjectByType<FmodMusicPlayer>());
+            instance = Object.FindAnyObjectByType<FmodMusicPlayer>().Field<EventInstance>("instance");
             instance.getPlaybackState(out PLAYBACK_STATE state);
             return state;
         }

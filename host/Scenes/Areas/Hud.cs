@@ -79,7 +79,9 @@ namespace GameHost
             // The local player's HUD under the main GUI (the UI manager's root, toggled with Home).
             GameObject mainGui = SettingsScene.Get<GameObject>(ctx.Find<UIManager>(), "mainGUIRoot") ?? ctx.Place("MainGUI");
             Transform hud = ctx.Place("PlayerHud", mainGui.transform).transform;
-            ctx.Place("PlayersPanel", hud).AddComponent<UIPlayersPanel>()
+            GameObject meter = ctx.Place("HpMeter", hud);
+            meter.AddComponent<Image>().material = new Material(Shader.Find("UI/HealthMeter"));
+            ctx.Place("PlayersPanel", hud).AddComponent<UIPlayersPanel>().SetField("hpMeterValueDriver", meter.AddComponent<UIHealthMeterValueDriver>())
                 .SetField("hpFill", ctx.Place("HpFill", hud).AddComponent<Image>()).SetField("barrierFill", ctx.Place("BarrierFill", hud).AddComponent<Image>())
                 .SetField("hpText", Text(ctx, "Hp", hud)).SetField("barrierText", Text(ctx, "Barrier", hud))
                 .SetField("coinCountText", Text(ctx, "Coins", hud));
@@ -87,6 +89,23 @@ namespace GameHost
                 .SetField("fillImage", ctx.Place("XpFill", hud).AddComponent<Image>())
                 .SetField("levelText", Text(ctx, "Level", hud)).SetField("experienceText", Text(ctx, "XpToNext", hud));
             ctx.Place("KillCounter", hud).AddComponent<UILocalKillCounter>().SetField("killCounterText", Text(ctx, "Kills", hud));
+
+            // Low-health and ghost-hit vignettes (the screen shader's material), the match clock with the day/night countdown,
+            // the keep's HP and base level, enemies alive and the survival banners.
+            Material vignette = new Material(Shader.Find("FullScreen/DamageVignette"));
+            ctx.Place("DamageVignette", hud).AddComponent<ScreenDamageVignette>().SetField("damageMaterial", vignette);
+            ctx.Locator.initialServices.Add(ctx.Place("GhostVignette", hud).AddComponent<GhostDamageVignette>().SetField("vignette", vignette));
+            GameObject clock = ctx.Place("Clock", hud);
+            clock.AddComponent<TimeDisplayController>().SetField("attackTimeLabel", Text(ctx, "Countdown", clock.transform))
+                .SetField("fullTimeLabel", Text(ctx, "Elapsed", clock.transform)).SetField("backgroundImage", clock.AddComponent<Image>())
+                .SetField("daySprite", new Sprite { name = "Day" }).SetField("nightSprite", new Sprite { name = "Night" }).SetField("bloodMoonSprite", new Sprite { name = "BloodMoon" });
+            GameObject keep = ctx.Place("KeepBar", hud);
+            keep.AddComponent<UIKeepBar>().SetField("hpFill", ctx.Place("Fill", keep.transform).AddComponent<Image>())
+                .SetField("damageIndicatorFill", ctx.Place("Damage", keep.transform).AddComponent<Image>()).SetField("baseLevelText", Text(ctx, "BaseLevel", keep.transform));
+            ctx.Place("EnemiesAlive", hud).AddComponent<UINeutralAliveUnitsCounter>().SetField("counterText", Text(ctx, "EnemiesAliveText", hud));
+            GameObject banner = ctx.Place("Banner", hud);
+            banner.AddComponent<UIGlobalNotification>().SetField("notificationText", Text(ctx, "BannerText", banner.transform))
+                .SetField("canvasGroup", banner.AddComponent<CanvasGroup>());
 
             // A panel per teammate, and name tags over the other players' heroes (F6).
             GameObject teammates = ctx.Place("CoopPanels", hud);

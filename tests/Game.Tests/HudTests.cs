@@ -85,7 +85,7 @@ namespace Game.Tests
         }
     
         [Fact]
-        public void HomeTogglesTheMainGuiRightMouseTheCursorAndPausesAreCounted()
+        public void HomeTogglesTheMainGuiRightMouseTheCursorAGamepadSelectsAndPausesAreCounted()
         {
             MatchFixture.StartMatch(clients: 1);
             CanvasGroup gui = GameObject.Find("MainGUI").GetComponent<CanvasGroup>();
@@ -96,6 +96,14 @@ namespace Game.Tests
             Engine.Step();
             Assert.Equal(0f, gui.alpha);
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
+
+            Gamepad pad = InputSystem.AddDevice<Gamepad>();
+            pad.leftStick.Set(Vector2.up);
+            Engine.Step();
+            Assert.Equal("NavigationAnchor", UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name);
+            pad.buttonEast.Press();
+            Engine.Step();
+            Assert.Null(UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
 
             UIManager.I.RequestSingleplayerPause();
             UIManager.I.RequestSingleplayerPause();

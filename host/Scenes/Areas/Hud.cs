@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using TMPro;
 using TorreTo.Audio;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.UI;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 
@@ -39,6 +41,11 @@ namespace GameHost
             StatsPanelRow = row.AddComponent<StatDebugEntryText>().SetField("statText", Child<TextMeshProUGUI>(row, "Name"))
                 .SetField("valueText", Child<TextMeshProUGUI>(row, "Value")).SetField("image", Child<Image>(row, "Icon")).SetField("iconDatabase", icons);
             LoadStrings("hud");
+
+            // The UI map of the project's actions: gamepad navigation and cancel (the UI input module's move and cancel).
+            InputActionMap uiMap = InputActions.AddActionMap("UI");
+            uiMap.AddAction("Navigate", InputActionType.Value, "<Gamepad>/leftStick").Enable();
+            uiMap.AddAction("Cancel", InputActionType.Button, "<Gamepad>/buttonEast").Enable();
 
             GameObject coop = Prefab("CoopPanel");
             GameObject buffs = Engine.CreatePrefab("Buffs", coop.transform);
@@ -78,6 +85,12 @@ namespace GameHost
 
             // The local player's HUD under the main GUI (the UI manager's root, toggled with Home).
             GameObject mainGui = SettingsScene.Get<GameObject>(ctx.Find<UIManager>(), "mainGUIRoot") ?? ctx.Place("MainGUI");
+
+            // Gamepad navigation: the UI module's move and cancel actions, and the button a gamepad selects first.
+            InputSystemUIInputModule module = ctx.Find<InputSystemUIInputModule>();
+            module.move = InputActionReference.Create(ctx.Assets.InputActions.FindAction("UI/Navigate"));
+            module.cancel = InputActionReference.Create(ctx.Assets.InputActions.FindAction("UI/Cancel"));
+            ctx.Find<UIManager>().SetField("navigationAnchorButtonGO", ctx.Place("NavigationAnchor", mainGui.transform).AddComponent<Button>().gameObject);
             Transform hud = ctx.Place("PlayerHud", mainGui.transform).transform;
             GameObject meter = ctx.Place("HpMeter", hud);
             meter.AddComponent<Image>().material = new Material(Shader.Find("UI/HealthMeter"));

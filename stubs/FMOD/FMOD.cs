@@ -1,5 +1,5 @@
 // Stand-in for FMOD for Unity (FMOD, FMOD.Studio, FMODUnity): no audio device; events and buses keep their state
-// (playback, parameters, volume, pause). Events play until stopped; one-shots are not kept.
+// (playback, parameters, volume, pause). Events play until stopped; one-shots are only recorded (PlayedOneShots).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -99,7 +99,9 @@ namespace FMODUnity
     public static class RuntimeManager
     {
         private static readonly Dictionary<string, BusState> buses = new Dictionary<string, BusState>();
-        static RuntimeManager() { UnityEngine.StandIn.Engine.Resetting += buses.Clear; }
+        /// <summary>Stand-in record: the event paths of the one-shots played (attached ones too), oldest first.</summary>
+        public static readonly List<string> PlayedOneShots = new List<string>();
+        static RuntimeManager() { UnityEngine.StandIn.Engine.Resetting += buses.Clear; UnityEngine.StandIn.Engine.Resetting += PlayedOneShots.Clear; }
 
         // Any "bus:/..." path names a bus (there are no banks to look in).
         public static Bus GetBus(string path)
@@ -112,8 +114,8 @@ namespace FMODUnity
         public static EventInstance CreateInstance(string path) =>
             string.IsNullOrEmpty(path) ? default : new EventInstance(new EventState { path = path });
 
-        public static void PlayOneShot(string path, Vector3 position = default) { }
-        public static void PlayOneShotAttached(string path, GameObject gameObject) { }
+        public static void PlayOneShot(string path, Vector3 position = default) => PlayedOneShots.Add(path);
+        public static void PlayOneShotAttached(string path, GameObject gameObject) => PlayedOneShots.Add(path);
     }
 
     public static class RuntimeUtils

@@ -176,5 +176,36 @@ namespace Game.Tests
             Assert.False(tag.gameObject.activeSelf);
             Assert.Empty(Engine.Exceptions);
         }
+
+        [Fact]
+        public void AHeroLevelUpPlaysItsSoundAndFrequentHitSoundsAreRateLimited()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, PlayerGameDataManager.I.GetRequiredExperienceForLevel(1));
+            Assert.Contains("event:/Hero/LevelUp", RuntimeManager.PlayedOneShots);
+
+            bool Hit() => SoundEventService.I.Play(SoundEvent.SkeletonGetHit);
+            Assert.Equal(10, Enumerable.Range(0, 11).Count(_ => Hit()));
+            Engine.Step();
+            Assert.False(Hit());
+            Engine.RunFrames(5);
+            Assert.True(Hit());
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TheLocalHeroSpeaksInTheSelectedLanguageWhenTheBaseGrowsThenWaitsOutItsCooldown()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            hero.GetComponent<VoiceModule>().PlayChance = 1f;
+            UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale =
+                UnityEngine.Localization.Settings.LocalizationSettings.AvailableLocales.Locales.First(l => l.Identifier.Code == "ru");
+
+            PlayerBaseManager.I.ServerIncreaseBaseLevel(PlayerTeam.Player1);
+            PlayerBaseManager.I.ServerIncreaseBaseLevel(PlayerTeam.Player1);
+            hero.Damageable.TakeDirectDamage(1e6f, null, true);
+            Assert.Equal(new[] { "event:/VO/ru/Build" }, RuntimeManager.PlayedOneShots.Where(p => p.StartsWith("event:/VO/")));
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

@@ -67,6 +67,24 @@ namespace GameHost
             List<SoundEventDatabase.Entry> sounds = SettingsScene.Get<List<SoundEventDatabase.Entry>>(Sounds, "entries");
             sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.MatchMusic, fmodEventPath = "event:/Music/Match" });
             sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.Ambience, fmodEventPath = "event:/Ambience/Mornfall" });
+            sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.HeroLevelUp, fmodEventPath = "event:/Hero/LevelUp" });
+            sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.HeroDeath, fmodEventPath = "event:/Hero/Death" });
+            sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.SkeletonGetHit, fmodEventPath = "event:/Units/SkeletonGetHit" });
+
+            // The hero's sounds and its voice: a line per trigger in English and Russian (English for every other language).
+            UnitSoundPlayer heroSounds = Hero.GetComponent<UnitSoundPlayer>() ?? Hero.AddComponent<UnitSoundPlayer>();
+            heroSounds.SetField("levelUpEvent", SoundEvent.HeroLevelUp).SetField("deathEvent", SoundEvent.HeroDeath);
+            VoiceModule voice = Hero.AddComponent<VoiceModule>();
+            voice.Unit = Hero.GetComponent<Unit>();
+            voice.VoiceLinesDataList = new List<VoiceLinesData>();
+            foreach (string locale in new[] { "en", "ru" })
+                voice.VoiceLinesDataList.Add(Engine.CreateAsset<VoiceLinesData>("VoiceLines_" + locale, d =>
+                {
+                    d.Locale = locale;
+                    d.VoiceLines = new List<VoiceLinesData.VoiceLine>();
+                    foreach (VoiceModule.TriggerTypes trigger in System.Enum.GetValues(typeof(VoiceModule.TriggerTypes)))
+                        d.VoiceLines.Add(new VoiceLinesData.VoiceLine { Trigger = trigger, Paths = new List<string> { $"event:/VO/{locale}/{trigger}" } });
+                }));
         }
     }
 

@@ -81,6 +81,7 @@ public class VoiceModule : SoundEventPlayer
         BossModule.OnBossDefeated += OnBossDefeated;
         TeamUnitBuffPresetService.OnTeamBuffsChanged += OnTeamBuffsChanged;
         GameStageManager.I.OnStageChanged += OnStageChanged;
+        PlayerBaseManager.I.BaseLevelChanged += OnBaseLevelChanged;
     }
 
     private void OnDestroy()
@@ -91,6 +92,7 @@ public class VoiceModule : SoundEventPlayer
         BossModule.OnBossDefeated -= OnBossDefeated;
         TeamUnitBuffPresetService.OnTeamBuffsChanged -= OnTeamBuffsChanged;
         GameStageManager.I.OnStageChanged -= OnStageChanged;
+        PlayerBaseManager.I.BaseLevelChanged -= OnBaseLevelChanged;
     }
 
     private void Update()

@@ -207,5 +207,27 @@ namespace Game.Tests
             Assert.Equal(new[] { "event:/VO/ru/Build" }, RuntimeManager.PlayedOneShots.Where(p => p.StartsWith("event:/VO/")));
             Assert.Empty(Engine.Exceptions);
         }
+
+        [Fact]
+        public void LevelUpDeathAndTheTorchPlayTheirEffectsAndPooledEffectsAreCappedAndReused()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, PlayerGameDataManager.I.GetRequiredExperienceForLevel(1));
+            Assert.True(hero.GetComponentInChildren<HeroViewInternalVFXContainer>().levelUpVFX.IsPlaying);
+            Unit mob = RecordsTests.SpawnMob();
+            MoreMountains.Feedbacks.MMF_Player death = mob.GetComponentInChildren<UnitViewInternalVFXContainer>().deathVFX;
+            mob.Damageable.TakeDamage(1e6f, new RecordsTests.Hit { SourceUnit = hero });
+            Assert.True(death.IsPlaying);
+            BossModule.OnFinalBossDefeated?.Invoke(null);
+            Assert.True(Object.FindAnyObjectByType<SvetochViewInternalVFXContainer>().Field<MoreMountains.Feedbacks.MMF_Player>("svetochActivationVFX").IsPlaying);
+
+            GameObject[] spawned = Enumerable.Range(0, 5).Select(_ => VFXSpawner.I.SpawnVFX(VFXType.AlienMushrooms, Vector3.zero)).ToArray();
+            Assert.Null(spawned[4]);
+            VFXSpawner.I.DespawnVFX(spawned[0]);
+            Engine.Step();
+            Assert.False(spawned[0].activeSelf);
+            Assert.Same(spawned[0], VFXSpawner.I.SpawnVFX(VFXType.AlienMushrooms, Vector3.zero));
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using MoreMountains.Feedbacks;
 using TMPro;
 using TorreTo.Audio;
 using UnityEngine;
@@ -19,6 +20,8 @@ namespace GameHost
         public UICoopPanel CoopPanel { get; private set; }
         /// <summary>StatsPanel.statEntryPrefab: stat name, value and its icon from the IconDatabase.</summary>
         public StatDebugEntryText StatsPanelRow { get; private set; }
+        /// <summary>VFXSpawner's AlienMushrooms effect (kept until the passive despawns it).</summary>
+        public GameObject MushroomsVfx { get; private set; }
 
         partial void CreateHud()
         {
@@ -71,6 +74,12 @@ namespace GameHost
             sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.HeroDeath, fmodEventPath = "event:/Hero/Death" });
             sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.SkeletonGetHit, fmodEventPath = "event:/Units/SkeletonGetHit" });
 
+            // Effects: the hero view's level-up, the mob view's death, and a pooled effect of the spawner.
+            Feedback(Engine.CreatePrefab("View", Mob.transform).AddComponent<UnitViewInternalVFXContainer>(), "deathVFX");
+            Mob.AddComponent<UnitVFXModule>();
+            Feedback(HeroVisual.AddComponent<HeroViewInternalVFXContainer>(), "levelUpVFX");
+            MushroomsVfx = Prefab("AlienMushroomsVFX");
+
             // The hero's sounds and its voice: a line per trigger in English and Russian (English for every other language).
             UnitSoundPlayer heroSounds = Hero.GetComponent<UnitSoundPlayer>() ?? Hero.AddComponent<UnitSoundPlayer>();
             heroSounds.SetField("levelUpEvent", SoundEvent.HeroLevelUp).SetField("deathEvent", SoundEvent.HeroDeath);
@@ -85,6 +94,14 @@ namespace GameHost
                     foreach (VoiceModule.TriggerTypes trigger in System.Enum.GetValues(typeof(VoiceModule.TriggerTypes)))
                         d.VoiceLines.Add(new VoiceLinesData.VoiceLine { Trigger = trigger, Paths = new List<string> { $"event:/VO/{locale}/{trigger}" } });
                 }));
+        }
+        /// <summary>A feedback of an effects container: a child MMF_Player that plays for a second.</summary>
+        internal static MMF_Player Feedback(Component container, string field)
+        {
+            MMF_Player player = Engine.CreatePrefab(field, container.transform).AddComponent<MMF_Player>();
+            player.TotalDuration = 1f;
+            container.SetField(field, player);
+            return player;
         }
     }
 
@@ -137,6 +154,15 @@ namespace GameHost
             GameObject banner = ctx.Place("Banner", hud);
             banner.AddComponent<UIGlobalNotification>().SetField("notificationText", Text(ctx, "BannerText", banner.transform))
                 .SetField("canvasGroup", banner.AddComponent<CanvasGroup>());
+
+            // The torch's effects (activation once the final boss falls, level-up when lit) and the spawner's pooled effects.
+            GameObject torchView = ctx.Place("View", ctx.Find<Svetoch>().transform);
+            SvetochViewInternalVFXContainer torchVfx = torchView.AddComponent<SvetochViewInternalVFXContainer>();
+            GameAssets.Feedback(torchVfx, "svetochActivationVFX");
+            GameAssets.Feedback(torchVfx, "levelUpVFX");
+            ctx.Find<Svetoch>().SetField("vfxContainer", torchVfx);
+            ((List<VFXSpawner.VFXEntry>)typeof(VFXSpawner).GetField("vfxEntries", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(ctx.Find<VFXSpawner>())).Add(new VFXSpawner.VFXEntry { type = VFXType.AlienMushrooms, prefab = ctx.Assets.MushroomsVfx, maxActiveCount = 4 });
 
             // A panel per teammate, and name tags over the other players' heroes (F6).
             GameObject teammates = ctx.Place("CoopPanels", hud);

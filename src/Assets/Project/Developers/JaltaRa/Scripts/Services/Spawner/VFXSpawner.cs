@@ -82,7 +82,7 @@ public class VFXSpawner : MonoBehaviour, IService
     /// </summary>
     public void DespawnVFX(GameObject vfxGo)
     {
-        ReturnToPool(vfxGo, null);
+        ReturnToPool(vfxGo, vfxGo != null && instanceToTypeMap.TryGetValue(vfxGo, out var type) ? vfxMap[type] : null);
     }
 
     private GameObject SpawnVfxInternal(VFXType type, Transform parent, Vector3 position, bool positionIsLocal, float lifeTimeOverride, Vector3? overrideScale)

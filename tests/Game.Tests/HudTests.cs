@@ -229,5 +229,29 @@ namespace Game.Tests
             Assert.Same(spawned[0], VFXSpawner.I.SpawnVFX(VFXType.AlienMushrooms, Vector3.zero));
             Assert.Empty(Engine.Exceptions);
         }
+
+        [Fact]
+        public void ASoldierShowsItsFactionsViewAndClipsAndAFallenHeroIsAGhostUntilResurrected()
+        {
+            Unit mate = MatchFixture.StartMatch(clients: 2)[1];
+            Unit soldier = Object.Instantiate(GameHost.GameAssets.Current.Soldier, new Vector3(0f, 0f, 5f), Quaternion.identity).GetComponent<Unit>();
+            soldier.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+            soldier.SetTeam(PlayerTeam.Player1);
+            Engine.RunFrames(5);
+            Animation view = soldier.GetComponentInChildren<Animation>();
+            Assert.Equal(("SoldierVisual_knight", true), (view.name, view.IsPlaying("Idle")));
+            view.GetComponent<AnimationEventRouter>().OnAnimEvent("PlayHitSound");
+            Assert.Contains("event:/Units/Hit", RuntimeManager.PlayedOneShots);
+            soldier.Damageable.TakeDirectDamage(1e6f, null, true);
+            Engine.Step();
+            Assert.True(view.IsPlaying("Death"));
+
+            Renderer body = mate.ViewModule.Renderers[0];
+            mate.Damageable.TakeDirectDamage(1e6f, null, true);
+            Assert.Equal("Ghost", body.sharedMaterial.shader.name);
+            mate.ResurrectPlayerUnitRPC();
+            Assert.Equal("Hero", body.sharedMaterial.shader.name);
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

@@ -80,6 +80,27 @@ namespace GameHost
             Feedback(HeroVisual.AddComponent<HeroViewInternalVFXContainer>(), "levelUpVFX");
             MushroomsVfx = Prefab("AlienMushroomsVFX");
 
+            // Unit visuals: the barracks soldier takes its faction's view, a legacy Animation whose clips are picked by index
+            // (0 move, 1 death, 2 idle, 3 ability) and whose events reach the unit by name; the hero turns ghostly on death.
+            GameObject soldierView = Prefab("SoldierVisual_knight");
+            soldierView.AddComponent<MeshRenderer>();
+            soldierView.AddComponent<ViewModule>();
+            soldierView.AddComponent<Animation>();
+            LegacyAnimationHelper clips = soldierView.AddComponent<LegacyAnimationHelper>();
+            clips.moveClip = new AnimationClip { name = "Move", length = 1f };
+            clips.deathClip = new AnimationClip { name = "Death", length = 1f };
+            clips.idleClip = new AnimationClip { name = "Idle", length = 1f };
+            clips.abilityClip = new AnimationClip { name = "Ability", length = 1f };
+            soldierView.AddComponent<AnimationEventRouter>();
+            Units.unitEntries.Add(new UnitEntry { unitType = UnitType.Soldier, prefab = Soldier,
+                factionVisuals = { new FactionVisualEntry { faction = Faction, visualPrefab = soldierView } } });
+            Soldier.AddComponent<UnitVisualHandler>();
+            Soldier.AddComponent<LegacyAnimationUnitModule>();
+            Soldier.AddComponent<UnitSoundPlayer>().SetField("hitEvent", SoundEvent.UnitHit);
+            sounds.Add(new SoundEventDatabase.Entry { eventType = SoundEvent.UnitHit, fmodEventPath = "event:/Units/Hit" });
+            HeroVisual.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Hero"));
+            Hero.AddComponent<HeroMaterialSwitcher>().SetField("ghostMaterial", new Material(Shader.Find("Ghost")));
+
             // The hero's sounds and its voice: a line per trigger in English and Russian (English for every other language).
             UnitSoundPlayer heroSounds = Hero.GetComponent<UnitSoundPlayer>() ?? Hero.AddComponent<UnitSoundPlayer>();
             heroSounds.SetField("levelUpEvent", SoundEvent.HeroLevelUp).SetField("deathEvent", SoundEvent.HeroDeath);

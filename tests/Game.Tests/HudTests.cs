@@ -253,5 +253,25 @@ namespace Game.Tests
             Assert.Equal("Hero", body.sharedMaterial.shader.name);
             Assert.Empty(Engine.Exceptions);
         }
+
+        [Fact]
+        public void AHoveredLevelUpCardLiftsAndSettlesBack()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, PlayerGameDataManager.I.GetRequiredExperienceForLevel(1));
+            Engine.RunFrames(60);
+            UIRandBuffSelectionButton[] cards = Object.FindObjectsByType<UIRandBuffSelectionButton>(FindObjectsSortMode.None);
+            RectTransform first = cards[0].GetComponent<RectTransform>(), second = cards[1].GetComponent<RectTransform>();
+            float y = first.anchoredPosition.y;
+            var pointer = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+
+            first.GetComponent<UIHoverLift>().OnPointerEnter(pointer);
+            Engine.RunFrames(20);
+            Assert.Equal(y + 20f, first.anchoredPosition.y, 2);
+            second.GetComponent<UIHoverLift>().OnPointerEnter(pointer);
+            Engine.RunFrames(20);
+            Assert.Equal((y, y + 20f), (first.anchoredPosition.y, second.anchoredPosition.y));
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

@@ -101,6 +101,10 @@ namespace GameHost
             HeroVisual.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Hero"));
             Hero.AddComponent<HeroMaterialSwitcher>().SetField("ghostMaterial", new Material(Shader.Find("Ghost")));
 
+            // Level-up cards lift while hovered (UI elements carry a RectTransform).
+            if (BuffCard.GetComponent<RectTransform>() == null) BuffCard.gameObject.AddComponent<RectTransform>();
+            BuffCard.gameObject.AddComponent<UIHoverLift>();
+
             // The hero's sounds and its voice: a line per trigger in English and Russian (English for every other language).
             UnitSoundPlayer heroSounds = Hero.GetComponent<UnitSoundPlayer>() ?? Hero.AddComponent<UnitSoundPlayer>();
             heroSounds.SetField("levelUpEvent", SoundEvent.HeroLevelUp).SetField("deathEvent", SoundEvent.HeroDeath);

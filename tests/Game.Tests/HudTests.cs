@@ -11,6 +11,12 @@ using Xunit;
 
 namespace Game.Tests
 {
+    static class Reflected
+    {
+        public static T Field<T>(this object o, string name) =>
+            (T)o.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).GetValue(o);
+    }
+
     public class HudTests : SceneTest
     {
         static string Text(string name) =>
@@ -30,13 +36,33 @@ namespace Game.Tests
             Assert.Equal(Mathf.FloorToInt(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1)).ToString(), Text("Coins"));
             Assert.Equal("1", Text("Kills"));
             Assert.Equal(PlayerGameDataManager.I.GetPlayerLevel(PlayerTeam.Player1).ToString(), Text("Level"));
-            Assert.Equal(27, GameObject.Find("StatsPanel").transform.Find("Rows").childCount);
+            Transform rows = GameObject.Find("StatsPanel").transform.Find("Rows");
+            Assert.Equal(27, rows.childCount);
+            hero.GetComponent<StatsModule>().AddStatModifier(StatType.Armor, new StatModifier(7f, StatModType.Flat));
+            Transform armor = rows.Cast<Transform>().Single(r => r.Find("Name").GetComponent<TMP_Text>().text == "Armor");
+            Assert.Equal((hero.GetComponent<StatsModule>().Armor.ToString("0.##"), "Icon_Armor"),
+                (armor.Find("Value").GetComponent<TMP_Text>().text, armor.Find("Icon").GetComponent<UnityEngine.UI.Image>().sprite.name));
             Assert.Empty(Engine.Exceptions);
         }
     
+        [Fact]
+        public void TheHudShowsTheHealthMeterLowHealthVignetteClockAndBaseLevel()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            hero.Damageable.TakeDirectDamage(hero.Damageable.MaxHealth * 0.9f, null);
+            PlayerBaseManager.I.ServerIncreaseBaseLevel(PlayerTeam.Player1);
+            Engine.RunFrames(100);
+
+            Assert.Equal(hero.Damageable.CurrentHealth / hero.Damageable.MaxHealth, Object.FindAnyObjectByType<UIHealthMeterValueDriver>().Health01, 2);
+            Assert.True(GameObject.Find("DamageVignette").GetComponent<ScreenDamageVignette>().Field<Material>("damageMaterial").GetFloat("_VignetteSize") > 0f);
+            string Text(string path) => GameObject.Find("PlayerHud").transform.Find(path).GetComponent<TMP_Text>().text;
+            Assert.Equal(("00:02", "02:58", "2"), (Text("Clock/Elapsed"), Text("Clock/Countdown"), Text("KeepBar/BaseLevel")));
+            Assert.Empty(Engine.Exceptions);
+        }
+
         static PLAYBACK_STATE Music(out EventInstance instance)
         {
-            instance = (EventInstance)typeof(FmodMusicPlayer).GetField("instance", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Object.FindAnyObjectByType<FmodMusicPlayer>());
+            instance = Object.FindAnyObjectByType<FmodMusicPlayer>().Field<EventInstance>("instance");
             instance.getPlaybackState(out PLAYBACK_STATE state);
             return state;
         }
@@ -59,7 +85,7 @@ namespace Game.Tests
         }
     
         [Fact]
-        public void HomeTogglesTheMainGuiRightMouseTheCursorAndPausesAreCounted()
+        public void HomeTogglesTheMainGuiRightMouseTheCursorAGamepadSelectsAndPausesAreCounted()
         {
             MatchFixture.StartMatch(clients: 1);
             CanvasGroup gui = GameObject.Find("MainGUI").GetComponent<CanvasGroup>();
@@ -70,6 +96,14 @@ namespace Game.Tests
             Engine.Step();
             Assert.Equal(0f, gui.alpha);
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
+
+            Gamepad pad = InputSystem.AddDevice<Gamepad>();
+            pad.leftStick.Set(Vector2.up);
+            Engine.Step();
+            Assert.Equal("NavigationAnchor", UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name);
+            pad.buttonEast.Press();
+            Engine.Step();
+            Assert.Null(UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
 
             UIManager.I.RequestSingleplayerPause();
             UIManager.I.RequestSingleplayerPause();
@@ -82,7 +116,7 @@ namespace Game.Tests
         }
     
         [Fact]
-        public void AUnitWithALevelAddedDuringTheMatchGetsARomanLabelThatF1Hides()
+        public void AUnitWithALevelAddedDuringTheMatchGetsARomanLabelThatF1AndGameOverHide()
         {
             Unit hero = MatchFixture.StartMatch(clients: 1)[0];
             TMP_Text[] Labels() => WorldBarsMasterManager.I.sharedCanvas.GetComponentsInChildren<TMP_Text>(true).Where(t => t.name.StartsWith("LevelLabel")).ToArray();
@@ -98,11 +132,145 @@ namespace Game.Tests
             Engine.RunFrames(60);
 
             TMP_Text label = Labels().Except(before).Single();
-            Assert.Equal("I", label.text);
-
+            Assert.Equal(("I", true), (label.text, label.gameObject.activeSelf));
             Keyboard.current.Press(Key.F1);
             Engine.Step();
             Assert.False(label.gameObject.activeSelf);
+            Keyboard.current.Release(Key.F1);
+            Engine.Step();
+            Keyboard.current.Press(Key.F1);
+            Engine.RunFrames(2);
+            Assert.True(label.gameObject.activeSelf);
+
+            hero.Damageable.TakeDirectDamage(1e6f, null, true);
+            Engine.Step();
+            Assert.True(GameFlowManager.I.GameOverExecuted);
+            Assert.False(label.gameObject.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void ATeammateGetsAPanelWithHealthNameLevelAndBuffsAndANameTagThatF6Hides()
+        {
+            Unit mate = MatchFixture.StartMatch(clients: 2)[1];
+            UICoopPanel panel = Object.FindObjectsByType<UICoopPanel>(FindObjectsSortMode.None).Single();
+            string Text(string name) => panel.transform.Find(name).GetComponent<TMP_Text>().text;
+            GameObject Count(string slot) => panel.transform.Find("Buffs/" + slot + "/Count").gameObject;
+            PlayerGameDataManager.I.SetPlayerSteamName(PlayerTeam.Player2, "Mate");
+            Assert.Equal(("Mate", "1"), (Text("Name"), Text("Level")));
+
+            mate.Damageable.TakeDirectDamage(10f, null);
+            TeamUnitBuffPresetService buffs = TeamUnitBuffPresetService.I;
+            TeamUnitBuffPreset health = GameHost.GameAssets.Current.Buffs.presets[0], speed = GameHost.GameAssets.Current.Buffs.presets[1];
+            buffs.ApplyPresetForTeamServerRpc(PlayerTeam.Player2, health.SystemId, TeamUnitBuffPreset.Rarity.Common, null);
+            buffs.ApplyPresetForTeamServerRpc(PlayerTeam.Player2, speed.SystemId, TeamUnitBuffPreset.Rarity.Common, null);
+            Engine.Step();
+            Assert.True(panel.transform.Find("HpFill").GetComponent<UnityEngine.UI.Image>().fillAmount < 1f);
+            Assert.True(Count("buffPassive1").activeSelf && Count("buffPassive2").activeSelf);
+            buffs.RemoveBuff(PlayerTeam.Player2, speed);
+            Assert.False(Count("buffPassive2").activeSelf);
+
+            PlayerNamePanel tag = Object.FindObjectsByType<PlayerNamePanel>(FindObjectsSortMode.None).Single();
+            Keyboard.current.Press(Key.F6);
+            Engine.Step();
+            Assert.False(tag.gameObject.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void AHeroLevelUpPlaysItsSoundAndFrequentHitSoundsAreRateLimited()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, PlayerGameDataManager.I.GetRequiredExperienceForLevel(1));
+            Assert.Contains("event:/Hero/LevelUp", RuntimeManager.PlayedOneShots);
+
+            bool Hit() => SoundEventService.I.Play(SoundEvent.SkeletonGetHit);
+            Assert.Equal(10, Enumerable.Range(0, 11).Count(_ => Hit()));
+            Engine.Step();
+            Assert.False(Hit());
+            Engine.RunFrames(5);
+            Assert.True(Hit());
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TheLocalHeroSpeaksInTheSelectedLanguageWhenTheBaseGrowsThenWaitsOutItsCooldown()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            hero.GetComponent<VoiceModule>().PlayChance = 1f;
+            UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale =
+                UnityEngine.Localization.Settings.LocalizationSettings.AvailableLocales.Locales.First(l => l.Identifier.Code == "ru");
+
+            PlayerBaseManager.I.ServerIncreaseBaseLevel(PlayerTeam.Player1);
+            PlayerBaseManager.I.ServerIncreaseBaseLevel(PlayerTeam.Player1);
+            hero.Damageable.TakeDirectDamage(1e6f, null, true);
+            Assert.Equal(new[] { "event:/VO/ru/Build" }, RuntimeManager.PlayedOneShots.Where(p => p.StartsWith("event:/VO/")));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void LevelUpDeathAndTheTorchPlayTheirEffectsAndPooledEffectsAreCappedAndReused()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, PlayerGameDataManager.I.GetRequiredExperienceForLevel(1));
+            Assert.True(hero.GetComponentInChildren<HeroViewInternalVFXContainer>().levelUpVFX.IsPlaying);
+            Unit mob = RecordsTests.SpawnMob();
+            MoreMountains.Feedbacks.MMF_Player death = mob.GetComponentInChildren<UnitViewInternalVFXContainer>().deathVFX;
+            mob.Damageable.TakeDamage(1e6f, new RecordsTests.Hit { SourceUnit = hero });
+            Assert.True(death.IsPlaying);
+            BossModule.OnFinalBossDefeated?.Invoke(null);
+            Assert.True(Object.FindAnyObjectByType<SvetochViewInternalVFXContainer>().Field<MoreMountains.Feedbacks.MMF_Player>("svetochActivationVFX").IsPlaying);
+
+            GameObject[] spawned = Enumerable.Range(0, 5).Select(_ => VFXSpawner.I.SpawnVFX(VFXType.AlienMushrooms, Vector3.zero)).ToArray();
+            Assert.Null(spawned[4]);
+            VFXSpawner.I.DespawnVFX(spawned[0]);
+            Engine.Step();
+            Assert.False(spawned[0].activeSelf);
+            Assert.Same(spawned[0], VFXSpawner.I.SpawnVFX(VFXType.AlienMushrooms, Vector3.zero));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void ASoldierShowsItsFactionsViewAndClipsAndAFallenHeroIsAGhostUntilResurrected()
+        {
+            Unit mate = MatchFixture.StartMatch(clients: 2)[1];
+            Unit soldier = Object.Instantiate(GameHost.GameAssets.Current.Soldier, new Vector3(0f, 0f, 5f), Quaternion.identity).GetComponent<Unit>();
+            soldier.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+            soldier.SetTeam(PlayerTeam.Player1);
+            Engine.RunFrames(5);
+            Animation view = soldier.GetComponentInChildren<Animation>();
+            Assert.Equal(("SoldierVisual_knight", true), (view.name, view.IsPlaying("Idle")));
+            view.GetComponent<AnimationEventRouter>().OnAnimEvent("PlayHitSound");
+            Assert.Contains("event:/Units/Hit", RuntimeManager.PlayedOneShots);
+            soldier.Damageable.TakeDirectDamage(1e6f, null, true);
+            Engine.Step();
+            Assert.True(view.IsPlaying("Death"));
+
+            Renderer body = mate.ViewModule.Renderers[0];
+            mate.Damageable.TakeDirectDamage(1e6f, null, true);
+            Assert.Equal("Ghost", body.sharedMaterial.shader.name);
+            mate.ResurrectPlayerUnitRPC();
+            Assert.Equal("Hero", body.sharedMaterial.shader.name);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void AHoveredLevelUpCardLiftsAndSettlesBack()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, PlayerGameDataManager.I.GetRequiredExperienceForLevel(1));
+            Engine.RunFrames(60);
+            UIRandBuffSelectionButton[] cards = Object.FindObjectsByType<UIRandBuffSelectionButton>(FindObjectsSortMode.None);
+            RectTransform first = cards[0].GetComponent<RectTransform>(), second = cards[1].GetComponent<RectTransform>();
+            float y = first.anchoredPosition.y;
+            var pointer = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+
+            first.GetComponent<UIHoverLift>().OnPointerEnter(pointer);
+            Engine.RunFrames(20);
+            Assert.Equal(y + 20f, first.anchoredPosition.y, 2);
+            second.GetComponent<UIHoverLift>().OnPointerEnter(pointer);
+            Engine.RunFrames(20);
+            Assert.Equal((y, y + 20f), (first.anchoredPosition.y, second.anchoredPosition.y));
             Assert.Empty(Engine.Exceptions);
         }
     }

@@ -116,7 +116,13 @@ namespace Game.Tests
             Assert.Contains(BuffService.I.GetActiveBuffs(hero), b => b.Definition.displayName == "Drone Ally Aura");
 
             mob.GetComponent<NetworkObject>().Despawn();
-            Engine.RunFrames(500); // the zone lasts 10 s
+            Vector3 parked = drone.transform.position;
+            Unit far = Mob(parked + Vector3.forward * 6f); // found through the spatial grid: the drone seeks it
+            Engine.RunFrames(100);
+            Assert.True(Vector3.Distance(parked, drone.transform.position) > 1f);
+            Assert.InRange(Vector3.Distance(drone.transform.position, far.transform.position), 0f, 2f);
+            Assert.True(far.Damageable.CurrentHealth < 100f);
+            Engine.RunFrames(400); // the zone lasts 10 s
             Assert.True(drone == null || !drone.IsSpawned);
         }
 
@@ -133,6 +139,17 @@ namespace Game.Tests
             float coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
             hero.Damageable.TakeDamage(50f, null);
             Assert.InRange(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1), coins + 1f, coins + 5f); // 10 % of the damage left after armor
+        }
+
+        [Fact]
+        public void TheSkullPassiveHitsEnemiesInItsRadiusForAFifthOfTheirHealthEachSecond()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            Unit near = Mob(hero.transform.position + Vector3.forward * 3f), far = Mob(hero.transform.position + Vector3.forward * 15f);
+            GameAssets.Current.Passives[nameof(SkullWithCrystalPassive)].CreateRuntime(hero, hero.Abilities);
+            Engine.RunFrames(51);
+            Assert.Equal(80f, near.Damageable.CurrentHealth);
+            Assert.Equal(100f, far.Damageable.CurrentHealth);
         }
 
         [Fact]

@@ -156,8 +156,7 @@ namespace Game.Tests
 
             var burst = tower.GetComponent<LevelScaledBurstRangedAttackModule>();
             int hits = 0;
-            burst.AttackPerformed += _ => hits++;
-            burst.Attack(mob.GetComponent<Unit>().Damageable);
+            burst.AttackPerformed += _ => hits++; // the tower finds the enemy in range through the spatial grid
             Engine.RunFrames(50);
             Assert.Equal(tower.LevelModule.Level, hits);
             Assert.Equal(100f - hits * 10f, mob.GetComponent<Unit>().Damageable.CurrentHealth);

@@ -117,8 +117,13 @@ namespace Game.Tests
             Assert.Equal(xp + 3, PlayerGameDataManager.I.GetPlayerExperience(PlayerTeam.Player1));
             Assert.Equal(coins + 3, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
 
-            barracks.TryRequestBuildingBuffSelection(PlayerTeam.Player1);
+            PlayerInteractable upgrade = barracks.transform.Find("Upgrade").GetComponent<PlayerInteractable>();
+            int cost = upgrade.cost;
+            Assert.Equal(10, cost); // the team's base upgrade cost
+            coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
+            upgrade.Interact(hero.PlayerInteract); // the hero pays at the house's interactable
             Engine.RunFrames(40);
+            Assert.Equal(coins - cost, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
             Assert.Equal(3, barracks.LevelModule.Level);
             Assert.Equal(2, PlayerBaseManager.I.BaseLevel);
             Assert.Equal(2, All<UIRandBuffSelectionButton>().Length);

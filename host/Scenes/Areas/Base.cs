@@ -43,7 +43,7 @@ namespace GameHost
             spawner.trainingTime = 5f;
             spawner.soldiersPerBarracks = 2f;
             Barracks.AddComponent<Unit>().SetField("unitName", "Barracks");
-            Upgrade(Barracks, cost: 0);
+            Upgrade(Barracks, cost: 10); // the level-1 base upgrade cost; later ones come with BaseUpgradeCostChanged
 
             ImpactProjectile bolt = Prefab("TowerBolt").AddComponent<ImpactProjectile>();
             Tower = Building("Tower", HouseType.Tower);
@@ -123,6 +123,7 @@ namespace GameHost
             interactable.initialCost = cost;
             interactable.ShowCostPanel = true;
             interactable.onInteractTeam = new UnityEngine.Events.UnityEvent<PlayerTeam>();
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(interactable.onInteractTeam, building.GetComponent<PlayerBuilding>().TryRequestBuildingBuffSelection);
         }
 
         GameObject Visual(string name)

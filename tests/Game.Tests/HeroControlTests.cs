@@ -48,6 +48,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheHeroJumpsWithTheSavedJumpKey()
+        {
+            PlayerPrefs.SetString("settings_control_binding_control_jump", "<Keyboard>/f");
+            Unit hero = StartHero();
+            KinematicCharacterMotor motor = hero.GetComponent<KinematicCharacterMotor>();
+            Tap(Key.Space);
+            Engine.Step();
+            Assert.True(motor.Velocity.y <= 0f);
+            Tap(Key.F);
+            Engine.Step();
+            Assert.Equal(hero.Stats.JumpHeight, motor.Velocity.y, 0);
+        }
+
+        [Fact]
         public void TheHeroJumpsAsOftenAsItsJumpsCountAndLandsWithDust()
         {
             Unit hero = StartHero();

@@ -81,7 +81,7 @@ namespace GameHost
 
             CostPanel = Prefab("CostPanel").AddComponent<UICostPanel>();
             CostPanel.gameObject.AddComponent<RectTransform>();
-            UnityEngine.InputSystem.InputAction interact = InputActions.FindAction("Player/Interact")
+            UnityEngine.InputSystem.InputAction interact = PlayerControls.FindAction("Player/Interact")
                 ?? new UnityEngine.InputSystem.InputAction("Interact", UnityEngine.InputSystem.InputActionType.Button, "<Keyboard>/e");
             CostPanel.SetField("interactionAction", UnityEngine.InputSystem.InputActionReference.Create(interact)).SetField("hotkeyText", LevelUpParts.Text(CostPanel.gameObject, "Hotkey")).SetField("costText", LevelUpParts.Text(CostPanel.gameObject, "Cost"))
                 .SetField("buildLocalizedText", LevelUpParts.Text(CostPanel.gameObject, "Build"))

@@ -15,7 +15,7 @@ namespace GameHost
     // Hero control area: the hero's movement and input, the top-down controllers, the cameras and the jump pads.
     public sealed partial class GameAssets
     {
-        /// <summary>The player's Jump action (Space / gamepad south), referenced by the hero's PlayerInputModule.</summary>
+        /// <summary>The player's Jump action (Space / gamepad south) of PlayerControls, referenced by the hero's PlayerInputModule.</summary>
         public InputAction JumpAction { get; private set; }
         /// <summary>VFXSpawner's HeroLanding effect.</summary>
         public GameObject LandingVfx { get; private set; }
@@ -33,10 +33,13 @@ namespace GameHost
             Hero.GetComponent<StatsModule>().SetField("baseJumpsCount", 2f).SetField("baseJumpHeight", 12);
             if (Hero.GetComponent<AnimatorUnitModule>() == null) Hero.AddComponent<AnimatorHeroModule>();
 
-            JumpAction = new InputAction("Jump", InputActionType.Button);
-            JumpAction.AddBinding("<Keyboard>/space");
-            JumpAction.AddBinding("<Gamepad>/buttonSouth");
-            Hero.GetComponent<PlayerInputModule>().jump = InputActionReference.Create(JumpAction);
+            // The hero's input reads the settings' rebindable player controls (saved bindings re-applied on enable).
+            PlayerInputModule input = Hero.GetComponent<PlayerInputModule>();
+            input.move = InputActionReference.Create(PlayerControls.FindAction("Player/Move"));
+            input.slide = InputActionReference.Create(PlayerControls.FindAction("Player/Slide"));
+            input.interact = InputActionReference.Create(PlayerControls.FindAction("Player/Interact"));
+            JumpAction = PlayerControls.FindAction("Player/Jump");
+            input.jump = InputActionReference.Create(JumpAction);
 
             LandingVfx = Prefab("HeroLandingVFX");
             ((List<SoundEventDatabase.Entry>)Sounds.Entries).Add(new SoundEventDatabase.Entry { eventType = SoundEvent.Jumppad, fmodEventPath = "event:/World/Jumppad" });
@@ -108,7 +111,8 @@ namespace GameHost
             GameObject walker = TopDownUnit(ctx, "TopDownWalker", new Vector3(-20f, 0f, 0f));
             walker.AddComponent<FollowerEntity>();
             walker.AddComponent<DirectionalAbilityTelegraph>().SetField("_projector", ctx.Place("Telegraph", walker.transform).AddComponent<DecalProjector>());
-            walker.AddComponent<PlayerInputModule>().jump = InputActionReference.Create(ctx.Assets.JumpAction);
+            PlayerInputModule hero = ctx.Assets.Hero.GetComponent<PlayerInputModule>(), input = walker.AddComponent<PlayerInputModule>();
+            input.move = hero.move; input.slide = hero.slide; input.interact = hero.interact; input.jump = hero.jump; // the player's controls
             walker.AddComponent<TopDownController>();
             walker.AddComponent<AnimatorUnitModule>();
             walker.AddComponent<Animator>().AddState("ability1", ScriptableObject.CreateInstance<PositionLockBehaviour>());

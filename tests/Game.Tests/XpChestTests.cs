@@ -20,8 +20,12 @@ namespace Game.Tests
         {
             ServiceLocator.I.RegisterService(new GameObject("VFXSpawner").AddComponent<VFXSpawner>());
             NetworkManager.Singleton.StartHost();
+            GameAssets.Current.Hero.SetActive(false);
             GameObject hero = Object.Instantiate(GameAssets.Current.Hero, spot, Quaternion.identity);
-            Object.DestroyImmediate(hero.GetComponentInChildren<PlayerSurvivalSpawner>()); // the match's waves: no part of the lobby
+            GameAssets.Current.Hero.SetActive(true);
+            Object.DestroyImmediate(hero.GetComponent<VoiceModule>()); // the match hero's voice follows Mornfall's stages and base
+            Object.DestroyImmediate(hero.GetComponentInChildren<PlayerSurvivalSpawner>(true)); // the match's waves: no part of the lobby
+            hero.SetActive(true);
             hero.GetComponent<NetworkObject>().SpawnWithOwnership(0);
             Engine.RunFrames(3);
         }

@@ -31,6 +31,7 @@ namespace Game.Tests
         public void StandingByTheBellFocusesItFillsBothHoldsAndRingsTheBellOnce()
         {
             Unit hero = MatchFixture.StartMatch()[0];
+            hero.GetComponent<VoiceModule>().PlayChance = 1f;
             PlayerInteractable bell = Site("CursedBell"), shrine = Site("BuffShrine");
             int rung = 0;
             System.Action ring = () => rung++;
@@ -49,6 +50,7 @@ namespace Game.Tests
             Assert.False(bell.isEnabled);
             Assert.True(GameObject.Find("RingFeedback").GetComponent<MMF_Player>().IsPlaying);
             Assert.Contains("event:/World/DifficultyBell", RuntimeManager.PlayedOneShots);
+            Assert.Contains("event:/VO/en/BellUsage", RuntimeManager.PlayedOneShots); // the ringer's voice line
             Assert.Empty(Engine.Exceptions);
         }
 

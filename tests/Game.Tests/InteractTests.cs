@@ -7,6 +7,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
@@ -51,6 +52,23 @@ namespace Game.Tests
             Assert.True(GameObject.Find("RingFeedback").GetComponent<MMF_Player>().IsPlaying);
             Assert.Contains("event:/World/DifficultyBell", RuntimeManager.PlayedOneShots);
             Assert.Contains("event:/VO/en/BellUsage", RuntimeManager.PlayedOneShots); // the ringer's voice line
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void FocusShowsTheSpotsCostPanelThenTheBellsHoldInItsProductionPanel()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            MoveTo(hero, new Vector3(0f, 0f, 20f)); // the team's large building spot
+            Engine.RunFrames(2);
+            UICostPanel cost = Object.FindAnyObjectByType<UICostPanel>();
+            Assert.Equal("10", cost.transform.Find("Cost").GetComponent<TextMeshProUGUI>().text);
+
+            MoveTo(hero, new Vector3(21.5f, 0f, 20f));
+            Engine.RunFrames(26);
+            Assert.True(cost == null || !cost.gameObject.activeSelf);
+            Image fill = Object.FindAnyObjectByType<UIProductionPanel>().transform.Find("Fill").GetComponent<Image>();
+            Assert.Equal(0.5f, fill.fillAmount, 1);
             Assert.Empty(Engine.Exceptions);
         }
 

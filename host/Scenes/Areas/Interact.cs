@@ -70,6 +70,7 @@ namespace GameHost
             // The cursed bell: hold in range to ring it.
             GameObject bell = Site(ctx, "CursedBell", new Vector3(20f, 0f, 20f), SoundEvent.DifficultyBell);
             PlayerInteractable bellInteractable = GameAssets.Interactable(bell, PlayerInteractable.InteractionMode.HoldInRange, holdSeconds: 1f);
+            bellInteractable.ShowProductionPanel = true; // the hold's fill over the bell
             CursedBell cursedBell = bell.AddComponent<CursedBell>()
                 .SetField("activateFeedback", Feedback(ctx, "RingFeedback", bell.transform))
                 .SetField("interactable", bellInteractable);

@@ -117,8 +117,13 @@ namespace Game.Tests
             Assert.Equal(xp + 3, PlayerGameDataManager.I.GetPlayerExperience(PlayerTeam.Player1));
             Assert.Equal(coins + 3, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
 
-            barracks.TryRequestBuildingBuffSelection(PlayerTeam.Player1);
+            PlayerInteractable upgrade = barracks.transform.Find("Upgrade").GetComponent<PlayerInteractable>();
+            int cost = upgrade.cost;
+            Assert.Equal(10, cost); // the team's base upgrade cost
+            coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
+            upgrade.Interact(hero.PlayerInteract); // the hero pays at the house's interactable
             Engine.RunFrames(40);
+            Assert.Equal(coins - cost, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
             Assert.Equal(3, barracks.LevelModule.Level);
             Assert.Equal(2, PlayerBaseManager.I.BaseLevel);
             Assert.Equal(2, All<UIRandBuffSelectionButton>().Length);
@@ -156,8 +161,7 @@ namespace Game.Tests
 
             var burst = tower.GetComponent<LevelScaledBurstRangedAttackModule>();
             int hits = 0;
-            burst.AttackPerformed += _ => hits++;
-            burst.Attack(mob.GetComponent<Unit>().Damageable);
+            burst.AttackPerformed += _ => hits++; // the tower finds the enemy in range through the spatial grid
             Engine.RunFrames(50);
             Assert.Equal(tower.LevelModule.Level, hits);
             Assert.Equal(100f - hits * 10f, mob.GetComponent<Unit>().Damageable.CurrentHealth);

@@ -43,7 +43,7 @@ namespace GameHost
             spawner.trainingTime = 5f;
             spawner.soldiersPerBarracks = 2f;
             Barracks.AddComponent<Unit>().SetField("unitName", "Barracks");
-            Upgrade(Barracks, cost: 0);
+            Upgrade(Barracks, cost: 10); // the level-1 base upgrade cost; later ones come with BaseUpgradeCostChanged
 
             ImpactProjectile bolt = Prefab("TowerBolt").AddComponent<ImpactProjectile>();
             Tower = Building("Tower", HouseType.Tower);
@@ -81,7 +81,7 @@ namespace GameHost
 
             CostPanel = Prefab("CostPanel").AddComponent<UICostPanel>();
             CostPanel.gameObject.AddComponent<RectTransform>();
-            UnityEngine.InputSystem.InputAction interact = InputActions.FindAction("Player/Interact")
+            UnityEngine.InputSystem.InputAction interact = PlayerControls.FindAction("Player/Interact")
                 ?? new UnityEngine.InputSystem.InputAction("Interact", UnityEngine.InputSystem.InputActionType.Button, "<Keyboard>/e");
             CostPanel.SetField("interactionAction", UnityEngine.InputSystem.InputActionReference.Create(interact)).SetField("hotkeyText", LevelUpParts.Text(CostPanel.gameObject, "Hotkey")).SetField("costText", LevelUpParts.Text(CostPanel.gameObject, "Cost"))
                 .SetField("buildLocalizedText", LevelUpParts.Text(CostPanel.gameObject, "Build"))
@@ -123,6 +123,7 @@ namespace GameHost
             interactable.initialCost = cost;
             interactable.ShowCostPanel = true;
             interactable.onInteractTeam = new UnityEngine.Events.UnityEvent<PlayerTeam>();
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(interactable.onInteractTeam, building.GetComponent<PlayerBuilding>().TryRequestBuildingBuffSelection);
         }
 
         GameObject Visual(string name)

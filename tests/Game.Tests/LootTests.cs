@@ -71,6 +71,28 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void HeroPicksUpABuffForItsTeamsHero()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            hero.Movement.Teleport(GameObject.Find("SwiftnessBuff").transform.position);
+            RunUntil(() => BuffService.I.GetActiveBuffs(hero).Any(b => b.Definition == GameAssets.Current.SwiftnessBuff), 60);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void HeroPicksUpABuilderUpgradeThatLevelsABuildingOfItsTeam()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            Engine.RunFrames(3);
+            LevelModule tower = PlayerBaseManager.I.GetPlayerBuildings(hero.Team).Single().LevelModule;
+            int level = tower.Level;
+            hero.Movement.Teleport(GameObject.Find("BuilderUpgrade").transform.position);
+            RunUntil(() => tower.Level > level, 60);
+            Assert.Equal(level + 1, tower.Level);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void HeroPicksUpAPotionThatHealsItAndABombThatBlowsUpTheMobsAround()
         {
             Unit hero = MatchFixture.StartMatch()[0];

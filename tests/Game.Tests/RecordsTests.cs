@@ -5,6 +5,7 @@ using Heathen.SteamworksIntegration.StandIn;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -135,6 +136,40 @@ namespace Game.Tests
                 Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, System.IO.File.ReadAllBytes(png).Take(4));
             }
             finally { Application.dataPath = data; }
+        }
+
+        [Fact]
+        public void TheCheatsPanelHeldOpenWithBackquoteGivesGoldExperienceAndDropsItems()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            float gold = PlayerCoinCounter.I.GetCoins(hero.Team);
+
+            Keyboard.current.Press(Key.Backquote);
+            GUILayout.Click("1000 Gold");
+            GUILayout.Click("1000 Exp");
+            GUILayout.Click("BuilderUpgrade");
+            Engine.Step();
+
+            Assert.Equal(gold + 1000f, PlayerCoinCounter.I.GetCoins(hero.Team));
+            Assert.True(PlayerGameDataManager.I.GetPlayerLevel(hero.Team) > 1);
+            Assert.True(Object.FindAnyObjectByType<CheatsManager>().GuiBlockerGo.activeSelf);
+            Assert.Contains(Object.FindObjectsByType<CollectableItemBuilderUpgrade>(FindObjectsSortMode.None), c => Vector3.Distance(c.transform.position, hero.transform.position) < 11f);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void ADebugPresetButtonAppliesItsPresetToTheLocalTeamAtCommon()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            GameObject panel = Find<Transform>("DebugModifierPanel").gameObject;
+            panel.SetActive(true);
+
+            panel.GetComponentsInChildren<UIDebugModifierButton>().First(b => b.GetComponentInChildren<TMP_Text>().text == "Buff_Armor")
+                .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+
+            TeamUnitBuffPresetService.SelectedBuffSnapshotEntry applied = TeamUnitBuffPresetService.I.GetTeamSelectedBuffsSnapshot(PlayerTeam.Player1).Last();
+            Assert.Equal(("Buff_Armor", TeamUnitBuffPreset.Rarity.Common), (applied.preset.SystemId, applied.rarity));
+            Assert.Empty(Engine.Exceptions);
         }
     }
 }

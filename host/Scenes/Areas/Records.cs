@@ -37,7 +37,7 @@ namespace GameHost
             GameObject button = Prefab("DebugModifierButton");
             button.SetActive(false);
             DebugModifierButton = button.AddComponent<UIDebugModifierButton>().SetField("label", Child<TextMeshProUGUI>(button, "Label"));
-            button.AddComponent<Button>().onClick.AddListener(DebugModifierButton.OnClick);
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(button.AddComponent<Button>().onClick, DebugModifierButton.OnClick);
         }
     }
 

@@ -43,7 +43,7 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) => Add(call);
         public void RemoveListener(UnityAction call) => Remove(call);
-        public void Invoke() { foreach (UnityAction a in Current) a(); }
+        public void Invoke() { foreach (UnityAction a in Current) a(); InvokePersistent(); }
     }
     [Serializable]
     public class UnityEvent<T0> : UnityEventBase

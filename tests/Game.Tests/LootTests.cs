@@ -93,6 +93,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void GoldGainedByTheLocalTeamPopsUpOverItsHeroAndShowsOnTheHud()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            PlayerCoinCounter.I.AddCoins(hero.Team, 25f);
+
+            DamageNumbersPro.DamageNumber popup = Object.FindObjectsByType<DamageNumbersPro.DamageNumber>(FindObjectsSortMode.None).Single(n => n.number == 25f);
+            Assert.True(Vector3.Distance(hero.transform.position, popup.transform.position) < 2f);
+            Assert.Equal("35", GameObject.Find("Coins").GetComponent<TMPro.TMP_Text>().text);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void HeroPicksUpAPotionThatHealsItAndABombThatBlowsUpTheMobsAround()
         {
             Unit hero = MatchFixture.StartMatch()[0];

@@ -103,6 +103,21 @@ namespace Game.Tests
         }
     
         [Fact]
+        public void ASiegeArcherWalksUpToTheNearestBuildingOfItsEnemiesAndShootsIt()
+        {
+            GameAssets.Current.Tower.GetComponent<LevelScaledBurstRangedAttackModule>().enabled = false;
+            Unit hero = MatchFixture.StartMatch()[0];
+            Engine.RunFrames(3);
+            IDamageable tower = PlayerBaseManager.I.GetPlayerBuildings(hero.Team).Single().Owner.Damageable;
+            Unit archer = Spawn(GameAssets.Current.Archer, tower.Transform.position + new Vector3(20f, 0f, 0f));
+            archer.GetComponent<AICombatStrategyController>().ServerSetStrategy(AICombatStrategyController.CombatStrategy.Siege);
+
+            RunUntil(() => tower.CurrentHealth < tower.MaxHealth, 400);
+            Assert.True(Vector3.Distance(archer.transform.position, tower.Transform.position) < 10f);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void MobsOfEachMovementModuleChaseTheHeroAndTheServerStreamsTheirPositions()
         {
             Unit hero = StartShieldedMatch();

@@ -120,7 +120,7 @@ namespace Game.Tests
             Engine.RunFrames(Mathf.RoundToInt(seconds * 50f) - 5);
 
             Assert.True(hero.IsDead);
-            TextMeshProUGUI countdown = GameObject.Find("Countdown").GetComponent<TextMeshProUGUI>();
+            TextMeshProUGUI countdown = GameObject.Find("RespawnWindow").transform.Find("Countdown").GetComponent<TextMeshProUGUI>();
             Assert.Equal("Respawn in 00:01", countdown.text);
             Assert.True(GameObject.Find("DeathVolume").activeSelf);
 

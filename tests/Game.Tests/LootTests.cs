@@ -71,6 +71,40 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void HeroPicksUpABuffForItsTeamsHero()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            hero.Movement.Teleport(GameObject.Find("SwiftnessBuff").transform.position);
+            RunUntil(() => BuffService.I.GetActiveBuffs(hero).Any(b => b.Definition == GameAssets.Current.SwiftnessBuff), 60);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void HeroPicksUpABuilderUpgradeThatLevelsABuildingOfItsTeam()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            Engine.RunFrames(3);
+            LevelModule tower = PlayerBaseManager.I.GetPlayerBuildings(hero.Team).Single().LevelModule;
+            int level = tower.Level;
+            hero.Movement.Teleport(GameObject.Find("BuilderUpgrade").transform.position);
+            RunUntil(() => tower.Level > level, 60);
+            Assert.Equal(level + 1, tower.Level);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void GoldGainedByTheLocalTeamPopsUpOverItsHeroAndShowsOnTheHud()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            PlayerCoinCounter.I.AddCoins(hero.Team, 25f);
+
+            DamageNumbersPro.DamageNumber popup = Object.FindObjectsByType<DamageNumbersPro.DamageNumber>(FindObjectsSortMode.None).Single(n => n.number == 25f);
+            Assert.True(Vector3.Distance(hero.transform.position, popup.transform.position) < 2f);
+            Assert.Equal("35", GameObject.Find("Coins").GetComponent<TMPro.TMP_Text>().text);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void HeroPicksUpAPotionThatHealsItAndABombThatBlowsUpTheMobsAround()
         {
             Unit hero = MatchFixture.StartMatch()[0];

@@ -139,12 +139,15 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheCheatsPanelHeldOpenWithBackquoteGivesGoldExperienceAndDropsItems()
+        public void TheCheatsPanelHeldOpenWithBackquoteKillsTheMobsGivesGoldExperienceAndDropsItems()
         {
             Unit hero = MatchFixture.StartMatch(clients: 1)[0];
             float gold = PlayerCoinCounter.I.GetCoins(hero.Team);
+            Unit mob = Object.Instantiate(GameHost.GameAssets.Current.Mob, hero.transform.position + new Vector3(0f, 0f, 30f), Quaternion.identity).GetComponent<Unit>();
+            mob.NetworkObject.Spawn();
 
             Keyboard.current.Press(Key.Backquote);
+            GUILayout.Click("Kill all");
             GUILayout.Click("1000 Gold");
             GUILayout.Click("1000 Exp");
             GUILayout.Click("BuilderUpgrade");
@@ -153,6 +156,7 @@ namespace Game.Tests
             Assert.Equal(gold + 1000f, PlayerCoinCounter.I.GetCoins(hero.Team));
             Assert.True(PlayerGameDataManager.I.GetPlayerLevel(hero.Team) > 1);
             Assert.True(Object.FindAnyObjectByType<CheatsManager>().GuiBlockerGo.activeSelf);
+            Assert.True(mob.IsDead);
             Assert.Contains(Object.FindObjectsByType<CollectableItemBuilderUpgrade>(FindObjectsSortMode.None), c => Vector3.Distance(c.transform.position, hero.transform.position) < 11f);
             Assert.Empty(Engine.Exceptions);
         }

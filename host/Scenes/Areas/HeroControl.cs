@@ -131,6 +131,7 @@ namespace GameHost
             go.AddComponent<NetworkObject>();
             go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             go.AddComponent<StatsModule>();
+            go.AddComponent<SimpleDamageable>();
             return go;
         }
     }

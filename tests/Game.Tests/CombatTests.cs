@@ -41,6 +41,29 @@ namespace Game.Tests
         }
 
         [Theory]
+        [InlineData(false, 1f)]
+        [InlineData(true, 0f)]
+        public void AKilledEliteLeavesAChestByChanceAndTheBuildersUpgradeWhileNoneLiesAboutAndABossAlwaysAChest(bool boss, float chestChance)
+        {
+            GameAssets.Current.HouseStats.entries.Single(e => e.prefabType == HouseType.Tower).uniqueBuffPresetsByLevels.Add(new HouseStatsEntry.PresetsByLevel { Level = 2 }); // the team's tower, level 2 from the start, needs its unique level
+            var (hero, _) = Arena.Start();
+            Engine.RunFrames(3);
+            if (!boss) Object.FindObjectsByType<CollectableItemBuilderUpgrade>(FindObjectsSortMode.None).Single().NetworkObject.Despawn();
+            hero.Stats.AddStatModifier(StatType.ChestChance, new StatModifier(chestChance, StatModType.Flat));
+            Vector3 at = new Vector3(15f, 0f, -10f);
+            Unit mob = Arena.Mob(at, 20f, boss ? GameAssets.Current.MiniBoss : null);
+            mob.SetField("isElite", !boss);
+
+            mob.Damageable.TakeDirectDamage(1000f, new DamageSourceProxy("Hero", hero, hero.Team));
+            Engine.Step();
+
+            bool Near(Component c) => Vector3.Distance(new Vector3(c.transform.position.x, 0f, c.transform.position.z), at) < 1f;
+            Assert.Single(Object.FindObjectsByType<BuffChest>(FindObjectsSortMode.None).Where(Near));
+            Assert.Equal(boss ? 0 : 1, Object.FindObjectsByType<CollectableItemBuilderUpgrade>(FindObjectsSortMode.None).Count(Near));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Theory]
         [InlineData(StatType.Armor, 100f, 0f, 6.8f)]
         [InlineData(StatType.DamageReduction, 0.5f, 0f, 5f)]
         [InlineData(StatType.Armor, 0f, 1f, 30f)]

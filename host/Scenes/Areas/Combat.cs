@@ -23,6 +23,8 @@ namespace GameHost
         /// <summary>A mob whose MassDebuffer keeps two enemies around it hexed (-5 armor).</summary>
         public GameObject Hexer { get; private set; }
         public BuffDefinition Hex { get; private set; }
+        /// <summary>CustomItemDropService.buildingUpgradePrefab: the builder's upgrade an elite may drop for its killer's team.</summary>
+        public GameObject BuilderUpgrade { get; private set; }
 
         partial void CreateCombat()
         {
@@ -64,6 +66,10 @@ namespace GameHost
             vision.detectRadius = 8f;
             Hexer.AddComponent<MassDebuffer>().SetField("debuffDefinition", Hex).SetField("targetCount", 2).SetField("_vision", vision);
             Hexer.AddComponent<Unit>().SetField("unitName", "Hexer");
+
+            BuilderUpgrade = Prefab("BuilderUpgrade");
+            BuilderUpgrade.AddComponent<NetworkObject>();
+            BuilderUpgrade.AddComponent<CollectableItemBuilderUpgrade>();
         }
 
         private static BuffDefinition Buff(string name, StatType stat, StatModType type, float value) =>
@@ -89,6 +95,8 @@ namespace GameHost
                 .SetField("enemyBuff", ctx.Assets.EnemyBuff).SetField("stageBuff", ctx.Assets.StageBuff)
                 .SetField("endlessNightEnemyBuff", ctx.Assets.EnemyBuff).SetField("finalWaveEnemyBuff", ctx.Assets.EnemyBuff)
                 .SetField("finalBossBuff", ctx.Assets.EnemyBuff);
+            ctx.Services.AddComponent<CustomItemDropService>().SetField("buildingUpgradePrefab", ctx.Assets.BuilderUpgrade)
+                .SetField("dropTable", new List<CustomItemDropService.DropEntry> { new CustomItemDropService.DropEntry { prefab = ctx.Assets.BuilderUpgrade } });
         }
     }
 }

@@ -104,6 +104,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheKeepIsSparedWhileAnotherBuildingOfThePlayersStands()
+        {
+            Arena.Start();
+            Engine.RunFrames(3);
+            Unit keep = Object.Instantiate(GameAssets.Current.Keep, new Vector3(-20f, 0f, 0f), Quaternion.identity).GetComponent<Unit>();
+            keep.NetworkObject.Spawn();
+            keep.SetTeam(PlayerTeam.Player1);
+            Unit tower = PlayerBaseManager.I.GetPlayerBuildings(PlayerTeam.Player1).Single().GetComponent<Unit>(), mob = Arena.Mob(new Vector3(0f, 0f, 20f));
+
+            keep.Damageable.TakeDamage(60f, MobHit(mob));
+            Assert.Equal(0f, Arena.Lost(keep));
+            tower.Damageable.TakeDirectDamage(10000f, MobHit(mob));
+            keep.Damageable.TakeDamage(60f, MobHit(mob));
+
+            Assert.Equal(60f, Arena.Lost(keep));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void ABarrierAbsorbsHitsFirstRechargesAfterADelayAndIsEmptyUntilResurrection()
         {
             var (hero, _) = Arena.Start(clients: 2);

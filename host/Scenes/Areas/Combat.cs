@@ -20,6 +20,8 @@ namespace GameHost
         public BuffDefinition StageBuff { get; private set; }
         /// <summary>A player building (BuildingDamageable, LevelModule) whose level gives its team's hero +10 armor per level.</summary>
         public GameObject Banner { get; private set; }
+        /// <summary>The team's keep (a key building): spared while another building of the players stands.</summary>
+        public GameObject Keep { get; private set; }
         /// <summary>A mob whose MassDebuffer keeps two enemies around it hexed (-5 armor).</summary>
         public GameObject Hexer { get; private set; }
         public BuffDefinition Hex { get; private set; }
@@ -52,6 +54,16 @@ namespace GameHost
             Banner.AddComponent<UnitVFXModule>();
             Banner.AddComponent<SpatialEntity>();
             Banner.AddComponent<Unit>().SetField("unitName", "Banner");
+
+            Keep = Prefab("Keep");
+            Keep.AddComponent<NetworkObject>();
+            Keep.AddComponent<BoxCollider>();
+            Keep.AddComponent<StatsModule>().SetField("baseMaxHealth", 500f);
+            Keep.AddComponent<BuildingDamageable>();
+            Keep.AddComponent<UnitSoundPlayer>();
+            Keep.AddComponent<UnitVFXModule>();
+            Keep.AddComponent<SpatialEntity>();
+            Keep.AddComponent<Unit>().SetField("unitName", "Keep").SetField("keyBuilding", true);
 
             Hex = Buff("Hex", StatType.Armor, StatModType.Flat, -5f);
             Hexer = Prefab("Hexer");

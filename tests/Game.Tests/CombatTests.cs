@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DamageNumbersPro;
 using GameHost;
+using MoreMountains.Feedbacks;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -195,6 +196,32 @@ namespace Game.Tests
             Assert.Equal(0f, hero.Stats.Armor);
             Assert.Empty(BuffService.I.GetActiveBuffs(mob));
             Assert.Equal(15f, Arena.Lost(mob), 3);
+        }
+
+        [Fact]
+        public void ABuffOnTheHeroAppliesItsCustomModifiersAndPassivesAndPlaysItsVfxForItsDuration()
+        {
+            var (hero, _) = Arena.Start(clients: 2); // a co-op game: the level-up does not pause it
+            TorreTo.SessionTimerService.I.StartTimer(); // the session clock runs, as after the start panel closes
+            Unit mob = Arena.Mob(new Vector3(0f, 0f, 30f));
+            BuffDefinition blessing = Engine.CreateAsset<BuffDefinition>("Blessing", b =>
+            {
+                b.durationSeconds = 1f; b.vfxOnApply = HeroViewInternalVFXContainer.HeroVFXType.Shield;
+                b.customModifiers.Add(Engine.CreateAsset<HeroLevelModifier>("Level", m => m.Levels = 2));
+                b.passiveAbilities.Add(GameAssets.Current.Passives[nameof(DamageToGoldPassive)]);
+            });
+            int level = PlayerGameDataManager.I.GetPlayerLevel(hero.Team);
+            float coins = PlayerCoinCounter.I.GetCoins(hero.Team);
+            MMF_Player shield = hero.GetComponentInChildren<HeroViewInternalVFXContainer>().Shield;
+
+            BuffService.I.ApplyBuff(hero, blessing);
+            hero.Damageable.TakeDamage(50f, MobHit(mob));
+            Engine.Step();
+
+            Assert.Equal((level + 2, coins + 5f, true), (PlayerGameDataManager.I.GetPlayerLevel(hero.Team), PlayerCoinCounter.I.GetCoins(hero.Team), shield.IsPlaying));
+            Engine.RunFrames(60);
+            Assert.False(shield.IsPlaying);
+            Assert.Empty(Engine.Exceptions);
         }
 
         [Fact]

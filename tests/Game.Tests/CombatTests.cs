@@ -225,6 +225,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ABleedOfMaxHealthPercentTicksOnABossOnlyByDifficulty()
+        {
+            Arena.Start();
+            Unit boss = Arena.Mob(new Vector3(0f, 0f, 30f), 1000f, GameAssets.Current.MiniBoss);
+            EnemyBuffService.I.IncreaseDifficulty(2f - EnemyBuffService.I.DifficultyModifier);
+            BuffService.I.ApplyBuff(boss, Engine.CreateAsset<BleedBuffDefinition>("Bleed", b => { b.durationSeconds = 1f; b.damagePerTick = 0.05f; b.tickIntervalSeconds = 0.5f; b.damageAsPercentMaxHealth = true; }));
+
+            Engine.RunFrames(30);
+
+            Assert.Equal(20f, Arena.Lost(boss), 3);
+        }
+
+        [Fact]
         public void SurvivalEnemiesGetTheEnemyBuffScaledByDifficultyAndStageEachTimeTheySpawn()
         {
             MatchFixture.StartMatch(1, waves: true)[0].Damageable.IsInvulnerable = true;

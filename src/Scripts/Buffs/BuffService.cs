@@ -63,8 +63,7 @@ public class BuffService : NetworkBehaviour, IService
                             {
                                 amount = 10 * EnemyBuffService.I.DifficultyModifier;
                             }
-                            
-                            if (dot.DamageAsPercentMaxHealth)
+                            else if (dot.DamageAsPercentMaxHealth)
                             {
                                 amount = Mathf.Max(0f, target.Damageable.MaxHealth) * dot.DamagePerTick;
                             }

@@ -145,6 +145,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ChainLightningsVfxGoesBackToThePoolAndIsReusedByTheNextStrike()
+        {
+            var (_, weapons) = Arena.Start();
+            Arena.Mob(new Vector3(0f, 0f, 2f));
+            var seen = new HashSet<GameObject>();
+
+            weapons.EnableWeapon(WeaponType.Lightning);
+            for (int i = 0; i < 200; i++)
+            {
+                Engine.Step();
+                foreach (var vfx in Object.FindObjectsByType<UnityEngine.VFX.VisualEffect>(FindObjectsSortMode.None))
+                    if (vfx.name == "ChainLightningVFX(Clone)") seen.Add(vfx.gameObject);
+            }
+
+            Assert.Single(seen);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void ATowersUnitWeaponAlternatesItsMuzzlesForShotAndMuzzleVfx()
         {
             Arena.Start();

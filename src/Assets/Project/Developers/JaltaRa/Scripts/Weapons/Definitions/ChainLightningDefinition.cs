@@ -345,7 +345,7 @@ public class ChainLightningDefinition : WeaponDefinitionBase
             }
         }
 
-        Destroy(instance, duration);
+        DG.Tweening.DOVirtual.DelayedCall(duration, () => GameObjectPool.I.ReturnObject(instance), false);
     }
 
     private List<IDamageable> GatherAvailableTargets(float scanRange)

@@ -1,5 +1,5 @@
 // Stand-in for FMOD for Unity (FMOD, FMOD.Studio, FMODUnity): no audio device; events and buses keep their state
-// (playback, parameters, volume, pause). Events play until stopped; one-shots are listed.
+// (playback, parameters, volume, pause). Events play until stopped; one-shots are only recorded (PlayedOneShots).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -102,8 +102,9 @@ namespace FMODUnity
         private static readonly List<EventState> instances = new List<EventState>();
         static RuntimeManager() { UnityEngine.StandIn.Engine.Resetting += () => { buses.Clear(); instances.Clear(); PlayedOneShots.Clear(); }; }
 
-        // Stand-in control: the one-shot event paths played since the last reset, and whether an instance of a path is playing.
+        /// <summary>Stand-in record: the event paths of the one-shots played (attached ones too), oldest first.</summary>
         public static readonly List<string> PlayedOneShots = new List<string>();
+        // Stand-in control: whether an instance of a path is playing.
         public static bool IsPlaying(string path) => instances.Exists(e => e.path == path && e.state == PLAYBACK_STATE.PLAYING);
 
         // Any "bus:/..." path names a bus (there are no banks to look in).
@@ -123,7 +124,7 @@ namespace FMODUnity
         }
 
         public static void PlayOneShot(string path, Vector3 position = default) => PlayedOneShots.Add(path);
-        public static void PlayOneShotAttached(string path, GameObject gameObject) { }
+        public static void PlayOneShotAttached(string path, GameObject gameObject) => PlayedOneShots.Add(path);
     }
 
     public static class RuntimeUtils

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DamageNumbersPro;
-using MoreMountains.Feedbacks;
 using TorreTo.Audio;
 using Unity.Netcode;
 using UnityEngine;
@@ -36,11 +35,6 @@ namespace GameHost
             // that recharges when the Barrier stat is raised.
             Hero.GetComponent<StatsModule>().SetField("baseAttackRange", 1f).SetField("cooldownModifier", 0f).SetField("baseGoldByKill", 1);
             Hero.AddComponent<BarrierModule>();
-            // The hero's own effects (a buff's vfxOnApply plays one of them): a shield, long-lasting until it is stopped.
-            GameObject heroVfx = Prefab("HeroVFX", Hero.transform);
-            MMF_Player shield = Prefab("Shield", heroVfx.transform).AddComponent<MMF_Player>();
-            shield.TotalDuration = 60f;
-            heroVfx.AddComponent<HeroViewInternalVFXContainer>().Shield = shield;
 
             foreach (string popup in new[] { "damageNumber", "currencyNumber", "metaCurrencyNumber", "levelUpText", "damageToHeroNumber",
                          "evadeText", "critText", "megaCritText", "lifestealText", "barrierNumber" })

@@ -80,6 +80,7 @@ namespace GameHost
             HeroViewInternalVFXContainer heroView = HeroVisual.AddComponent<HeroViewInternalVFXContainer>();
             Feedback(heroView, "levelUpVFX");
             Feedback(heroView, "Barrier"); // the barrier module's shield and its hit effect
+            Feedback(heroView, "Shield").TotalDuration = 60f; // a buff's vfxOnApply (combat area): plays until the buff ends
             MushroomsVfx = Prefab("AlienMushroomsVFX");
 
             // Unit visuals: the barracks soldier takes its faction's view, a legacy Animation whose clips are picked by index

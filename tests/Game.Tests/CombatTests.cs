@@ -255,6 +255,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void InTheEndlessNightNewEnemiesAlsoGetTheEndlessNightBuffThatGrowsEveryFiveSeconds()
+        {
+            EnemiesTests.StartShieldedMatch();
+            DayNightController.I.dayDuration = DayNightController.I.nightDuration = 1f;
+            var spawned = new List<Unit>();
+            System.Action<Unit> onSpawn = spawned.Add;
+            EnemiesTests.RunUntil(() => DayNightController.I.IsEndlessNight, 1000);
+            EnemiesTests.RunUntil(() => EnemyBuffService.I.EndlessNightAdditionalDifficulty == 1, 300);
+            PlayerSurvivalSpawner.OnSurvivalEnemySpawned += onSpawn;
+            FinalWaveSpawner.OnFinalWaveEnemySpawned += onSpawn;
+            try { EnemiesTests.RunUntil(() => spawned.Count > 0, 300); }
+            finally { PlayerSurvivalSpawner.OnSurvivalEnemySpawned -= onSpawn; FinalWaveSpawner.OnFinalWaveEnemySpawned -= onSpawn; }
+
+            Assert.Equal(2, BuffService.I.GetActiveBuffs(spawned[0]).Count);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void ALevelledBuildingBuffsItsTeamsHeroPerLevelAndAHexerDebuffsOnlyItsEnemies()
         {
             var (hero, _) = Arena.Start();

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DamageNumbersPro;
 using GameHost;
+using MoreMountains.Feedbacks;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -37,6 +38,29 @@ namespace Game.Tests
             Assert.Equal(new[] { (mob, hero) }, kills);
             Assert.Equal(WeaponType.Bow, quests.Single().KillerWeapon);
             Assert.Equal(PlayerCoinCounter.DefaultCoins + gold, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Theory]
+        [InlineData(false, 1f)]
+        [InlineData(true, 0f)]
+        public void AKilledEliteLeavesAChestByChanceAndTheBuildersUpgradeWhileNoneLiesAboutAndABossAlwaysAChest(bool boss, float chestChance)
+        {
+            GameAssets.Current.HouseStats.entries.Single(e => e.prefabType == HouseType.Tower).uniqueBuffPresetsByLevels.Add(new HouseStatsEntry.PresetsByLevel { Level = 2 }); // the team's tower, level 2 from the start, needs its unique level
+            var (hero, _) = Arena.Start();
+            Engine.RunFrames(3);
+            if (!boss) Object.FindObjectsByType<CollectableItemBuilderUpgrade>(FindObjectsSortMode.None).Single().NetworkObject.Despawn();
+            hero.Stats.AddStatModifier(StatType.ChestChance, new StatModifier(chestChance, StatModType.Flat));
+            Vector3 at = new Vector3(15f, 0f, -10f);
+            Unit mob = Arena.Mob(at, 20f, boss ? GameAssets.Current.MiniBoss : null);
+            mob.SetField("isElite", !boss);
+
+            mob.Damageable.TakeDirectDamage(1000f, new DamageSourceProxy("Hero", hero, hero.Team));
+            Engine.Step();
+
+            bool Near(Component c) => Vector3.Distance(new Vector3(c.transform.position.x, 0f, c.transform.position.z), at) < 1f;
+            Assert.Single(Object.FindObjectsByType<BuffChest>(FindObjectsSortMode.None).Where(Near));
+            Assert.Equal(boss ? 0 : 1, Object.FindObjectsByType<CollectableItemBuilderUpgrade>(FindObjectsSortMode.None).Count(Near));
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -77,6 +101,25 @@ namespace Game.Tests
             Engine.RunFrames(20);
 
             Assert.Equal((clients == 1 ? 1 : 0, 100f), (deaths, banner.Damageable.CurrentHealth));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TheKeepIsSparedWhileAnotherBuildingOfThePlayersStands()
+        {
+            Arena.Start();
+            Engine.RunFrames(3);
+            Unit keep = Object.Instantiate(GameAssets.Current.Keep, new Vector3(-20f, 0f, 0f), Quaternion.identity).GetComponent<Unit>();
+            keep.NetworkObject.Spawn();
+            keep.SetTeam(PlayerTeam.Player1);
+            Unit tower = PlayerBaseManager.I.GetPlayerBuildings(PlayerTeam.Player1).Single().GetComponent<Unit>(), mob = Arena.Mob(new Vector3(0f, 0f, 20f));
+
+            keep.Damageable.TakeDamage(60f, MobHit(mob));
+            Assert.Equal(0f, Arena.Lost(keep));
+            tower.Damageable.TakeDirectDamage(10000f, MobHit(mob));
+            keep.Damageable.TakeDamage(60f, MobHit(mob));
+
+            Assert.Equal(60f, Arena.Lost(keep));
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -156,6 +199,45 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ABuffOnTheHeroAppliesItsCustomModifiersAndPassivesAndPlaysItsVfxForItsDuration()
+        {
+            var (hero, _) = Arena.Start(clients: 2); // a co-op game: the level-up does not pause it
+            TorreTo.SessionTimerService.I.StartTimer(); // the session clock runs, as after the start panel closes
+            Unit mob = Arena.Mob(new Vector3(0f, 0f, 30f));
+            BuffDefinition blessing = Engine.CreateAsset<BuffDefinition>("Blessing", b =>
+            {
+                b.durationSeconds = 1f; b.vfxOnApply = HeroViewInternalVFXContainer.HeroVFXType.Shield;
+                b.customModifiers.Add(Engine.CreateAsset<HeroLevelModifier>("Level", m => m.Levels = 2));
+                b.passiveAbilities.Add(GameAssets.Current.Passives[nameof(DamageToGoldPassive)]);
+            });
+            int level = PlayerGameDataManager.I.GetPlayerLevel(hero.Team);
+            float coins = PlayerCoinCounter.I.GetCoins(hero.Team);
+            MMF_Player shield = hero.GetComponentInChildren<HeroViewInternalVFXContainer>().Shield;
+
+            BuffService.I.ApplyBuff(hero, blessing);
+            hero.Damageable.TakeDamage(50f, MobHit(mob));
+            Engine.Step();
+
+            Assert.Equal((level + 2, coins + 5f, true), (PlayerGameDataManager.I.GetPlayerLevel(hero.Team), PlayerCoinCounter.I.GetCoins(hero.Team), shield.IsPlaying));
+            Engine.RunFrames(60);
+            Assert.False(shield.IsPlaying);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void ABleedOfMaxHealthPercentTicksOnABossOnlyByDifficulty()
+        {
+            Arena.Start();
+            Unit boss = Arena.Mob(new Vector3(0f, 0f, 30f), 1000f, GameAssets.Current.MiniBoss);
+            EnemyBuffService.I.IncreaseDifficulty(2f - EnemyBuffService.I.DifficultyModifier);
+            BuffService.I.ApplyBuff(boss, Engine.CreateAsset<BleedBuffDefinition>("Bleed", b => { b.durationSeconds = 1f; b.damagePerTick = 0.05f; b.tickIntervalSeconds = 0.5f; b.damageAsPercentMaxHealth = true; }));
+
+            Engine.RunFrames(30);
+
+            Assert.Equal(20f, Arena.Lost(boss), 3);
+        }
+
+        [Fact]
         public void SurvivalEnemiesGetTheEnemyBuffScaledByDifficultyAndStageEachTimeTheySpawn()
         {
             MatchFixture.StartMatch(1, waves: true)[0].Damageable.IsInvulnerable = true;
@@ -170,6 +252,24 @@ namespace Game.Tests
             PlayerSurvivalSpawner.OnSurvivalEnemySpawned -= onSpawn;
 
             Assert.Equal(new[] { (33f, 0f), (36f, 1f) }, spawned.Take(2));
+        }
+
+        [Fact]
+        public void InTheEndlessNightNewEnemiesAlsoGetTheEndlessNightBuffThatGrowsEveryFiveSeconds()
+        {
+            EnemiesTests.StartShieldedMatch();
+            DayNightController.I.dayDuration = DayNightController.I.nightDuration = 1f;
+            var spawned = new List<Unit>();
+            System.Action<Unit> onSpawn = spawned.Add;
+            EnemiesTests.RunUntil(() => DayNightController.I.IsEndlessNight, 1000);
+            EnemiesTests.RunUntil(() => EnemyBuffService.I.EndlessNightAdditionalDifficulty == 1, 300);
+            PlayerSurvivalSpawner.OnSurvivalEnemySpawned += onSpawn;
+            FinalWaveSpawner.OnFinalWaveEnemySpawned += onSpawn;
+            try { EnemiesTests.RunUntil(() => spawned.Count > 0, 300); }
+            finally { PlayerSurvivalSpawner.OnSurvivalEnemySpawned -= onSpawn; FinalWaveSpawner.OnFinalWaveEnemySpawned -= onSpawn; }
+
+            Assert.Equal(2, BuffService.I.GetActiveBuffs(spawned[0]).Count);
+            Assert.Empty(Engine.Exceptions);
         }
 
         [Fact]

@@ -20,9 +20,13 @@ namespace GameHost
         public BuffDefinition StageBuff { get; private set; }
         /// <summary>A player building (BuildingDamageable, LevelModule) whose level gives its team's hero +10 armor per level.</summary>
         public GameObject Banner { get; private set; }
+        /// <summary>The team's keep (a key building): spared while another building of the players stands.</summary>
+        public GameObject Keep { get; private set; }
         /// <summary>A mob whose MassDebuffer keeps two enemies around it hexed (-5 armor).</summary>
         public GameObject Hexer { get; private set; }
         public BuffDefinition Hex { get; private set; }
+        /// <summary>CustomItemDropService.buildingUpgradePrefab: the builder's upgrade an elite may drop for its killer's team.</summary>
+        public GameObject BuilderUpgrade { get; private set; }
 
         partial void CreateCombat()
         {
@@ -51,6 +55,16 @@ namespace GameHost
             Banner.AddComponent<SpatialEntity>();
             Banner.AddComponent<Unit>().SetField("unitName", "Banner");
 
+            Keep = Prefab("Keep");
+            Keep.AddComponent<NetworkObject>();
+            Keep.AddComponent<BoxCollider>();
+            Keep.AddComponent<StatsModule>().SetField("baseMaxHealth", 500f);
+            Keep.AddComponent<BuildingDamageable>();
+            Keep.AddComponent<UnitSoundPlayer>();
+            Keep.AddComponent<UnitVFXModule>();
+            Keep.AddComponent<SpatialEntity>();
+            Keep.AddComponent<Unit>().SetField("unitName", "Keep").SetField("keyBuilding", true);
+
             Hex = Buff("Hex", StatType.Armor, StatModType.Flat, -5f);
             Hexer = Prefab("Hexer");
             Hexer.AddComponent<NetworkObject>();
@@ -64,6 +78,10 @@ namespace GameHost
             vision.detectRadius = 8f;
             Hexer.AddComponent<MassDebuffer>().SetField("debuffDefinition", Hex).SetField("targetCount", 2).SetField("_vision", vision);
             Hexer.AddComponent<Unit>().SetField("unitName", "Hexer");
+
+            BuilderUpgrade = Prefab("BuilderUpgrade");
+            BuilderUpgrade.AddComponent<NetworkObject>();
+            BuilderUpgrade.AddComponent<CollectableItemBuilderUpgrade>();
         }
 
         private static BuffDefinition Buff(string name, StatType stat, StatModType type, float value) =>
@@ -89,6 +107,8 @@ namespace GameHost
                 .SetField("enemyBuff", ctx.Assets.EnemyBuff).SetField("stageBuff", ctx.Assets.StageBuff)
                 .SetField("endlessNightEnemyBuff", ctx.Assets.EnemyBuff).SetField("finalWaveEnemyBuff", ctx.Assets.EnemyBuff)
                 .SetField("finalBossBuff", ctx.Assets.EnemyBuff);
+            ctx.Services.AddComponent<CustomItemDropService>().SetField("buildingUpgradePrefab", ctx.Assets.BuilderUpgrade)
+                .SetField("dropTable", new List<CustomItemDropService.DropEntry> { new CustomItemDropService.DropEntry { prefab = ctx.Assets.BuilderUpgrade } });
         }
     }
 }

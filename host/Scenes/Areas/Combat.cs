@@ -25,7 +25,7 @@ namespace GameHost
         /// <summary>A mob whose MassDebuffer keeps two enemies around it hexed (-5 armor).</summary>
         public GameObject Hexer { get; private set; }
         public BuffDefinition Hex { get; private set; }
-        /// <summary>CustomItemDropService.buildingUpgradePrefab: the builder's upgrade an elite may drop for its killer's team.</summary>
+        /// <summary>CustomItemDropService.buildingUpgradePrefab (also its drop table): the builder's upgrade (CollectableItemBuilderUpgrade) an elite may drop for its killer's team.</summary>
         public GameObject BuilderUpgrade { get; private set; }
 
         partial void CreateCombat()

@@ -18,8 +18,6 @@ namespace GameHost
         /// <summary>GoldChestsManager.buffChestPrefab: a paid/free chest activated through its PlayerInteractable.</summary>
         public GameObject BuffChest { get; private set; }
         public BuffDefinition SwiftnessBuff { get; private set; }
-        /// <summary>CustomItemDropService's building upgrade (also in its drop table): a CollectableItemBuilderUpgrade.</summary>
-        public GameObject BuilderUpgrade { get; private set; }
 
         // A chest as its prefab is authored: interactable (paid or free) whose interaction activates it, its two looks and feedbacks.
         internal static GameObject ChestParts(GameObject go, System.Func<string, Transform, GameObject> child)
@@ -49,10 +47,6 @@ namespace GameHost
 
             BuffChest = ChestParts(Prefab("BuffChest"), Prefab);
 
-            BuilderUpgrade = Prefab("BuilderUpgrade");
-            BuilderUpgrade.AddComponent<NetworkObject>();
-            BuilderUpgrade.AddComponent<CollectableItemBuilderUpgrade>();
-
             SwiftnessBuff = Engine.CreateAsset<BuffDefinition>("Buff_Swiftness", b =>
             {
                 b.displayName = "Swiftness";
@@ -71,8 +65,6 @@ namespace GameHost
             ctx.Place<CoinDropService>().SetField("coinPrefab", assets.Coin);
             ctx.Place<CoinSpatialManager>();
             ctx.Place<CollectableSpatialManager>();
-            ctx.Place<CustomItemDropService>().SetField("buildingUpgradePrefab", assets.BuilderUpgrade)
-                .SetField("dropTable", new System.Collections.Generic.List<CustomItemDropService.DropEntry> { new CustomItemDropService.DropEntry { prefab = assets.BuilderUpgrade } });
             ctx.Place<NetworkObject>("PlayerCoinCounter").gameObject.AddComponent<PlayerCoinCounter>();
             ctx.Place<NetworkObject>("GoldChestsManager").gameObject.AddComponent<GoldChestsManager>()
                 .SetField("buffChestPrefab", assets.BuffChest);

@@ -131,8 +131,17 @@ namespace Game.Tests
             cycle.dayDuration = 2f;
             cycle.nightDuration = 1f;
 
+            // a player's soldier leaves buildings alone by day only (AICombatModule reads the state)
+            Unit soldier = GameObjectSpawner.I.SpawnObject(GameHost.GameAssets.Current.Soldier, new Vector3(50, 0, 50), Quaternion.identity).GetComponent<Unit>();
+            soldier.SetTeam(PlayerTeam.Player1);
+            Unit building = GameObjectSpawner.I.SpawnObject(GameHost.GameAssets.Current.Tower, new Vector3(60, 0, 50), Quaternion.identity).GetComponent<Unit>();
+            bool Ignores() => (bool)typeof(AICombatModule).GetMethod("ShouldIgnoreUnit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(soldier.GetComponent<AICombatModule>(), new object[] { building });
+            Assert.True(Ignores());
+
             Engine.RunFrames(110);
             Assert.Equal(GameCicleState.Night, cycle.CurrentState);
+            Assert.False(Ignores());
             Engine.RunFrames(50);
             DayNightController.OnDayStarted -= onDay;
             Assert.Equal(GameCicleState.Day, cycle.CurrentState);

@@ -21,6 +21,9 @@ namespace Game.Tests
             MatchFixture.Host(clients);
             MatchFixture.LoadMornfall();
             Assert.Equal(single, GameFlowManager.I.GameplayStarted);
+            Probe probe = new GameObject("Probe", typeof(NetworkObject)).AddComponent<Probe>();
+            probe.GetComponent<NetworkObject>().Spawn();
+            Assert.Equal(single ? 1 : 0, probe.Started);
 
             MatchFixture.ReportClientsReady();
             Assert.True(GameFlowManager.I.GameplayStarted);
@@ -30,7 +33,18 @@ namespace Game.Tests
 
             MatchFixture.RunUntilRegistered();
             Assert.True(GameFlowManager.I.AllPlayersRegistered);
+            GameFlowManager flow = GameFlowManager.I;
+            flow.GameplayStartedNV.Value = flow.AllPlayersRegisteredNV.Value = false;
+            flow.GameplayStartedNV.Value = flow.AllPlayersRegisteredNV.Value = true;
+            Assert.Equal((1, 1), (probe.Started, probe.Registered));
             Assert.Empty(Engine.Exceptions);
+        }
+
+        class Probe : MatchNetworkObject
+        {
+            public int Started, Registered;
+            protected override void OnMatchStarted() => Started++;
+            protected override void OnAllPlayersRegistered() => Registered++;
         }
 
         [Fact]
@@ -129,8 +143,11 @@ namespace Game.Tests
         {
             var heroes = MatchFixture.StartMatch(clients: 2);
             bool? shown = null, mapCleared = null;
+            int ended = 0;
             System.Action<bool> onShown = v => shown = v;
+            System.Action onEnded = () => ended++;
             GameFlowManager.OnGameOverScreenShown += onShown;
+            QuestEventBus.OnSessionEnded += onEnded;
             QuestEventBus.OnMapCleared += _ => mapCleared = true;
 
             if (ending == Ending.KeepDestroyed)
@@ -154,8 +171,11 @@ namespace Game.Tests
                 Object.FindAnyObjectByType<Svetoch>().OnInteraction(PlayerTeam.Player1);
             }
             GameFlowManager.OnGameOverScreenShown -= onShown;
+            QuestEventBus.OnSessionEnded -= onEnded;
 
             Assert.Equal(victory, shown);
+            Assert.Equal(1, ended);
+            Assert.Contains(victory ? "event:/UI/MatchVictory" : "event:/UI/MatchDefeat", FMODUnity.RuntimeManager.PlayedOneShots);
             Assert.Equal(victory ? true : null, mapCleared);
             Assert.True(GameFlowManager.I.GameOverExecuted);
             Assert.Equal(0f, Time.timeScale);

@@ -222,6 +222,12 @@ namespace Game.Tests
         public void WhenAllPlayersVoteForARematchTheMapReloads()
         {
             var heroes = MatchFixture.StartMatch(clients: 2);
+            var generator = InteractableObjects.InteractableObjectsGenerator.I;
+            Transform point = new GameObject("ChestPoint").transform;
+            point.position = new Vector3(0f, 0f, -30f);
+            generator.SetField("prefabs", new System.Collections.Generic.List<GameObject> { GameAssets.Current.BuffChest })
+                .SetField("spawnPoints", new System.Collections.Generic.List<Transform> { point }).RegenerateObjects();
+            NetworkObject chest = Object.FindObjectsByType<BuffChest>(FindObjectsSortMode.None).Single(c => c.transform.position.z == -30f).GetComponent<NetworkObject>();
             heroes.ForEach(h => h.Damageable.TakeDirectDamage(1e6f, null, true));
             Transform widget = UIManager.I.gameOverScreen.transform.Find("MainPanel/RepeatMatchVote");
             GameFlowManager oldFlow = GameFlowManager.I;
@@ -231,6 +237,7 @@ namespace Game.Tests
 
             NetworkManager.Singleton.ReceiveServerRpc(1, oldFlow, "VoteRematchServerRpc");
             Assert.Equal("Starting…", widget.Find("Votes").GetComponent<TMPro.TMP_Text>().text);
+            Assert.False(chest.IsSpawned);
             Engine.RunFrames(3);
             Assert.Equal(1f, Time.timeScale);
             Assert.NotSame(oldFlow, GameFlowManager.I);
@@ -240,6 +247,10 @@ namespace Game.Tests
             Assert.True(GameFlowManager.I.AllPlayersRegistered);
             Assert.False(GameFlowManager.I.GameOverExecuted);
             Assert.Equal(2, MatchFixture.Heroes().Count(h => !h.IsDead));
+
+            UIEscapeMenu.I.transform.Find("MainPanel/Quit").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.True(Engine.QuitRequested);
+            Assert.False(NetworkManager.Singleton.IsListening);
             Assert.Empty(Engine.Exceptions);
         }
     

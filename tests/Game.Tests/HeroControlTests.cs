@@ -142,6 +142,19 @@ namespace Game.Tests
             runner.Teleport(new Vector3(-30f, -3f, 5f));
             Engine.Step();
             Assert.Equal(new Vector3(-30f, 0f, 5f), runner.transform.position);
+
+            var sprintForward = new PlayerCharacterInputs { MoveAxisForward = 1f, SprintHeld = true }; // nothing feeds it in the game (moves by orders only)
+            runner.SetInputs(ref sprintForward);
+            Engine.RunFrames(50);
+            Assert.True(runner.IsSprinting && runner.transform.position.z > 6f);
+            Assert.Equal(runner.MaxStamina - runner.staminaDrainPerSecond, runner.CurrentStamina, 1);
+            runner.GetComponent<Unit>().OrderStop();
+            Engine.RunFrames(25);
+            float z = runner.transform.position.z, stamina = runner.CurrentStamina;
+            Engine.RunFrames(25);
+            Assert.False(runner.IsSprinting);
+            Assert.Equal(z, runner.transform.position.z, 2);
+            Assert.Equal(stamina + 0.5f * runner.staminaRegenPerSecond, runner.CurrentStamina, 2);
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -218,6 +231,14 @@ namespace Game.Tests
             Mouse.current.scroll.Set(new Vector2(0f, -120f));
             Engine.Step();
             Assert.Equal(1f, zoom.GetZoomLevel(), 3);
+            GameObject window = new GameObject("Window"); // a lobby window that lets the camera turn
+            window.SetActive(false);
+            GameHost.Serialized.SetField(window.AddComponent<UILobbyWindow>(), "allowCameraRotationWhileActive", true);
+            window.SetActive(true);
+            Mouse.current.scroll.Set(new Vector2(0f, -120f));
+            Engine.Step();
+            Assert.True(PlayerInputModule.IsFullyBlocked && zoom.GetZoomLevel() < 1f);
+            window.SetActive(false);
 
             Camera.main.transform.position = new Vector3(3f, 9f, -4f);
             Camera.main.fieldOfView = 50f;

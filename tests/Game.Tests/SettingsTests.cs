@@ -51,6 +51,10 @@ namespace Game.Tests
             Assert.Equal("ru", LocalizationSettings.SelectedLocale.Identifier.Code);
             InputAction jump = Object.FindAnyObjectByType<PlayerInputModule>().jump.action;
             Assert.Equal("<Keyboard>/k", jump.bindings[0].effectivePath);
+
+            PlayerPrefs.SetInt("settings_vsync", 1);
+            Load(Scenes.Lobby);
+            Assert.Equal((1, -1), (QualitySettings.vSyncCount, Application.targetFrameRate));
         }
 
         [Fact]
@@ -134,6 +138,36 @@ namespace Game.Tests
             slide.transform.Find("Title").GetComponent<UIChildClickForwarder>().OnPointerDown(new PointerEventData(EventSystem.current));
             Assert.True(slide.IsSelected);
             Assert.False(jump.GetComponent<UISettingEntry>().IsSelected);
+        }
+
+        [Fact]
+        public void SliderAndFlagRowsSetTheirValuesAndAGamepadFocusesTheFirstRowAndRebindsWithAButton()
+        {
+            OpenLobbySettings();
+            Row("mouse_sensitivity").transform.Find("Slider").GetComponent<Slider>().value = 80f;
+            Row("invert_x").transform.Find("Toggle").GetComponent<Toggle>().isOn = true;
+            Assert.Equal((80, true), (GameSettingsManager.I.MouseSensitivity, GameSettingsManager.I.InvertX));
+
+            Gamepad pad = InputSystem.AddDevice<Gamepad>();
+            try
+            {
+                Click("Tab_controls");
+                EventSystem.current.SetSelectedGameObject(null);
+                Engine.Step();
+                Assert.Equal("control_move_up", EventSystem.current.currentSelectedGameObject.GetComponent<UISettingEntry>().Id);
+                Assert.IsType<UISettingInfoEntry>(Row("controls_gamepad_move_info"));
+
+                Transform jump = Row("control_gamepad_jump").transform;
+                jump.Find("Rebind").GetComponent<Button>().onClick.Invoke();
+                Engine.Step();
+                pad.buttonNorth.Press();
+                Engine.Step();
+                Assert.False(UISettingKeyBindingEntry.IsAnyEntryWaitingForInput);
+                Assert.Equal("<Gamepad>/buttonNorth", PlayerPrefs.GetString("settings_control_binding_control_gamepad_jump"));
+                Assert.Equal("<Gamepad>/buttonNorth", Object.FindAnyObjectByType<PlayerInputModule>().jump.action.bindings[1].effectivePath);
+                Assert.Empty(Engine.Exceptions);
+            }
+            finally { InputSystem.RemoveDevice(pad); }
         }
 
         [Fact]

@@ -87,18 +87,19 @@ namespace Game.Tests
         public void PresetLevelsAreCountedPerKindAndTheEndOfRunPanelShowsThemWithLevelAndTime()
         {
             Unit hero = MatchFixture.StartMatch(clients: 1)[0];
-            foreach (string preset in new[] { "Buff_Armor", "Buff_Armor", "Item_Rare" })
+            foreach (string preset in new[] { "Buff_Armor", "Buff_Armor", "Item_Rare", "Item_Rare" })
                 TeamUnitBuffPresetService.I.ApplyPresetForTeamServerRpc(hero.Team, preset, TeamUnitBuffPreset.Rarity.Common, "");
             Engine.RunFrames(500);
             hero.Damageable.TakeDirectDamage(1e6f, null, true);
             Engine.Step();
 
             PlayerStatisticsManager stats = PlayerStatisticsManager.I;
-            Assert.Equal((2, 1, 1), (stats.GetPassiveLevel(hero.Team, "Buff_Armor"), stats.GetItemLevel(hero.Team, "Item_Rare"), stats.GetWeaponLevel(hero.Team, WeaponType.Sword)));
+            Assert.Equal((2, 2, 1), (stats.GetPassiveLevel(hero.Team, "Buff_Armor"), stats.GetItemLevel(hero.Team, "Item_Rare"), stats.GetWeaponLevel(hero.Team, WeaponType.Sword)));
             Transform panel = Object.FindAnyObjectByType<GameStatsPanel>().transform;
             Assert.Equal(("1", "00:10"), (panel.Find("Level").GetComponent<TMP_Text>().text, panel.Find("Time").GetComponent<TMP_Text>().text));
             Assert.Equal("2", panel.Find("buffPassive1/Count").GetComponent<TMP_Text>().text);
             Assert.Equal("1", panel.Find("buffWeapon1/Count").GetComponent<TMP_Text>().text);
+            Assert.Equal("x2", panel.Find("Items").GetChild(0).Find("Quantity").GetComponent<TMP_Text>().text);
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -106,7 +106,8 @@ namespace GameHost
                 .SetField("heroNameText", ctx.Place("HeroName", stats.transform).AddComponent<TextMeshProUGUI>())
                 .SetField("timeLastedText", ctx.Place("Time", stats.transform).AddComponent<TextMeshProUGUI>())
                 .SetField("killsText", ctx.Place("Kills", stats.transform).AddComponent<TextMeshProUGUI>())
-                .SetField("heroLevelText", ctx.Place("Level", stats.transform).AddComponent<TextMeshProUGUI>());
+                .SetField("heroLevelText", ctx.Place("Level", stats.transform).AddComponent<TextMeshProUGUI>())
+                .SetField("itemIconPrefab", ctx.Assets.ItemIcon).SetField("itemIconsParent", ctx.Place("Items", stats.transform).transform);
             foreach (string slot in new[] { "buffWeapon1", "buffWeapon2", "buffWeapon3", "buffWeapon4", "buffPassive1", "buffPassive2", "buffPassive3", "buffPassive4" })
             {
                 GameObject vision = ctx.Place(slot, stats.transform);

@@ -165,8 +165,11 @@ namespace Game.Tests
             float gold = PlayerCoinCounter.I.GetCoins(hero.Team);
             Unit mob = Object.Instantiate(GameHost.GameAssets.Current.Mob, hero.transform.position + new Vector3(0f, 0f, 30f), Quaternion.identity).GetComponent<Unit>();
             mob.NetworkObject.Spawn();
+            GameObject spawner = hero.GetComponentInChildren<PlayerSurvivalSpawner>(true).gameObject;
+            bool spawning = spawner.activeSelf;
 
             Keyboard.current.Press(Key.Backquote);
+            foreach (string button in new[] { "Leg x30", "Feather x99", "10 Reroll/Skip/Ban", "Toggle spawn", "Coin", "Mob" }) GUILayout.Click(button);
             GUILayout.Click("Kill all");
             GUILayout.Click("1000 Gold");
             GUILayout.Click("1000 Exp");
@@ -174,10 +177,16 @@ namespace Game.Tests
             Engine.Step();
 
             Assert.Equal(gold + 1000f, PlayerCoinCounter.I.GetCoins(hero.Team));
-            Assert.True(PlayerGameDataManager.I.GetPlayerLevel(hero.Team) > 1);
+            Assert.Equal(17, PlayerGameDataManager.I.GetPlayerLevel(hero.Team)); // 7+14+…+112 = 952 of 1000
+            Assert.Equal((30, 99), (PlayerStatisticsManager.I.GetItemLevel(hero.Team, "LegOfMonster"), PlayerStatisticsManager.I.GetItemLevel(hero.Team, "Phoenix feather")));
+            Assert.NotEqual(spawning, spawner.activeSelf);
+            Assert.Contains(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None), c => Vector3.Distance(c.transform.position, hero.transform.position) < 15f);
+            Assert.Contains(UnitManager.I.ActiveUnits, u => u != mob && !u.isPlayerCharacter && !u.IsDead);
             Assert.True(Object.FindAnyObjectByType<CheatsManager>().GuiBlockerGo.activeSelf);
             Assert.True(mob.IsDead);
             Assert.Contains(Object.FindObjectsByType<CollectableItemBuilderUpgrade>(FindObjectsSortMode.None), c => Vector3.Distance(c.transform.position, hero.transform.position) < 11f);
+            Engine.RunFrames(40); // the level-up choice opens: the bonus rerolls show its reroll button
+            Assert.True(UIManager.I.randBuffSelectionPanel.transform.Find("Reroll").gameObject.activeSelf);
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -24,6 +24,9 @@ namespace GameHost
             if (SettingsScene.Get<UnityEngine.Localization.LocalizedString>(Faction, "heroName") == null)
                 Faction.SetField("heroName", new UnityEngine.Localization.LocalizedString("Valdavex_lore", "hero_name_knight"));
             LoadStrings("records");
+            // The items the cheats panel hands out by display name.
+            foreach (string item in new[] { "LegOfMonster", "Phoenix feather" })
+                Items.presets.Add(HeroPreset<ItemBuffPreset>(item, RandBuffType.Passive, p => { }));
 
             GameObject row = Prefab("StatRow");
             StatRow = row.AddComponent<StatDebugEntryText>()
@@ -125,7 +128,7 @@ namespace GameHost
             blocker.SetActive(false);
             CheatsManager cheats = ctx.Place<CheatsManager>();
             cheats.GuiBlockerGo = blocker;
-            cheats.MobPrefabs = new System.Collections.Generic.List<GameObject>();
+            cheats.MobPrefabs = new System.Collections.Generic.List<GameObject> { ctx.Assets.Mob };
             cheats.IsEnabled = true;
             GameObject debugPanel = ctx.Place("DebugModifierPanel");
             debugPanel.SetActive(false);

@@ -84,6 +84,26 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void CountsBeforeTheMatchAreResetAtItsStartAndAClientsReportedKillsAndDamageCount()
+        {
+            NetworkManager nm = MatchFixture.Host(clients: 2);
+            MatchFixture.LoadMornfall();
+            PlayerStatisticsManager stats = PlayerStatisticsManager.I;
+            stats.AddKill(PlayerTeam.Player1, 3);
+            stats.AddDamage(PlayerTeam.Player1, "Sword", 50f);
+            Assert.Equal(3, stats.GetKills(PlayerTeam.Player1));
+            MatchFixture.ReportClientsReady();
+            MatchFixture.RunUntilRegistered();
+            Assert.Equal((0, 0f), (stats.GetKills(PlayerTeam.Player1), stats.GetDamageBySource(PlayerTeam.Player1, "Sword")));
+
+            ulong client = nm.ConnectedClientsIds.First(id => id != NetworkManager.ServerClientId);
+            nm.ReceiveServerRpc(client, stats, "AddKillServerRpc", PlayerTeam.Player2, 2);
+            nm.ReceiveServerRpc(client, stats, "AddDamageServerRpc", PlayerTeam.Player2, new Unity.Collections.FixedString128Bytes("Bow"), 12f);
+            Assert.Equal((2, 12f), (stats.GetKills(PlayerTeam.Player2), stats.GetDamageBySource(PlayerTeam.Player2, "Bow")));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void PresetLevelsAreCountedPerKindAndTheEndOfRunPanelShowsThemWithLevelAndTime()
         {
             Unit hero = MatchFixture.StartMatch(clients: 1)[0];

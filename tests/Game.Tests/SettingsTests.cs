@@ -156,6 +156,11 @@ namespace Game.Tests
                 Engine.Step();
                 Assert.Equal("control_move_up", EventSystem.current.currentSelectedGameObject.GetComponent<UISettingEntry>().Id);
                 Assert.IsType<UISettingInfoEntry>(Row("controls_gamepad_move_info"));
+                ScrollRect scroll = Find<ScrollRect>("Scroll");
+                pad.rightStick.Set(new Vector2(0f, -1f));
+                Engine.Step();
+                pad.rightStick.Set(Vector2.zero);
+                Assert.Equal(1f - 600f * 0.02f / 700f, scroll.verticalNormalizedPosition, 4); // 600 px/s over 700 px of overflow
 
                 Transform jump = Row("control_gamepad_jump").transform;
                 jump.Find("Rebind").GetComponent<Button>().onClick.Invoke();

@@ -92,6 +92,9 @@ namespace GameHost
             Transform content = ctx.Place("Content", screenRoot.transform).AddComponent<RectTransform>();
             ScrollRect scroll = ctx.Place("Scroll", screenRoot.transform).AddComponent<ScrollRect>();
             scroll.content = (RectTransform)content;
+            // The sizes the scene file holds: the rows' content (fitted to its rows) is taller than the scroll view.
+            ((RectTransform)content).sizeDelta = new Vector2(800f, 1300f);
+            scroll.gameObject.AddComponent<RectTransform>().sizeDelta = new Vector2(800f, 600f);
             GameAssets a = ctx.Assets;
             screen.SetField("contentRoot", content).SetField("contentScrollRect", scroll)
                 .SetField("title2Text", ctx.Place("SelectedTitle", screenRoot.transform).AddComponent<TextMeshProUGUI>())

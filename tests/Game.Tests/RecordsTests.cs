@@ -84,6 +84,46 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void CountsBeforeTheMatchAreResetAtItsStartAndAClientsReportedKillsAndDamageCount()
+        {
+            NetworkManager nm = MatchFixture.Host(clients: 2);
+            MatchFixture.LoadMornfall();
+            PlayerStatisticsManager stats = PlayerStatisticsManager.I;
+            stats.AddKill(PlayerTeam.Player1, 3);
+            stats.AddDamage(PlayerTeam.Player1, "Sword", 50f);
+            Assert.Equal(3, stats.GetKills(PlayerTeam.Player1));
+            MatchFixture.ReportClientsReady();
+            MatchFixture.RunUntilRegistered();
+            Assert.Equal((0, 0f), (stats.GetKills(PlayerTeam.Player1), stats.GetDamageBySource(PlayerTeam.Player1, "Sword")));
+
+            ulong client = nm.ConnectedClientsIds.First(id => id != NetworkManager.ServerClientId);
+            nm.ReceiveServerRpc(client, stats, "AddKillServerRpc", PlayerTeam.Player2, 2);
+            nm.ReceiveServerRpc(client, stats, "AddDamageServerRpc", PlayerTeam.Player2, new Unity.Collections.FixedString128Bytes("Bow"), 12f);
+            Assert.Equal((2, 12f), (stats.GetKills(PlayerTeam.Player2), stats.GetDamageBySource(PlayerTeam.Player2, "Bow")));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void PresetLevelsAreCountedPerKindAndTheEndOfRunPanelShowsThemWithLevelAndTime()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            foreach (string preset in new[] { "Buff_Armor", "Buff_Armor", "Item_Rare", "Item_Rare" })
+                TeamUnitBuffPresetService.I.ApplyPresetForTeamServerRpc(hero.Team, preset, TeamUnitBuffPreset.Rarity.Common, "");
+            Engine.RunFrames(500);
+            hero.Damageable.TakeDirectDamage(1e6f, null, true);
+            Engine.Step();
+
+            PlayerStatisticsManager stats = PlayerStatisticsManager.I;
+            Assert.Equal((2, 2, 1), (stats.GetPassiveLevel(hero.Team, "Buff_Armor"), stats.GetItemLevel(hero.Team, "Item_Rare"), stats.GetWeaponLevel(hero.Team, WeaponType.Sword)));
+            Transform panel = Object.FindAnyObjectByType<GameStatsPanel>().transform;
+            Assert.Equal(("1", "00:10"), (panel.Find("Level").GetComponent<TMP_Text>().text, panel.Find("Time").GetComponent<TMP_Text>().text));
+            Assert.Equal("2", panel.Find("buffPassive1/Count").GetComponent<TMP_Text>().text);
+            Assert.Equal("1", panel.Find("buffWeapon1/Count").GetComponent<TMP_Text>().text);
+            Assert.Equal("x2", panel.Find("Items").GetChild(0).Find("Quantity").GetComponent<TMP_Text>().text);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void TheLobbyLeaderboardShowsTheTopTenAndTheLocalRank()
         {
             SteamStandIn.UploadScore("Solo", SteamStandIn.User(7, "Ann"), 90);
@@ -145,8 +185,11 @@ namespace Game.Tests
             float gold = PlayerCoinCounter.I.GetCoins(hero.Team);
             Unit mob = Object.Instantiate(GameHost.GameAssets.Current.Mob, hero.transform.position + new Vector3(0f, 0f, 30f), Quaternion.identity).GetComponent<Unit>();
             mob.NetworkObject.Spawn();
+            GameObject spawner = hero.GetComponentInChildren<PlayerSurvivalSpawner>(true).gameObject;
+            bool spawning = spawner.activeSelf;
 
             Keyboard.current.Press(Key.Backquote);
+            foreach (string button in new[] { "Leg x30", "Feather x99", "10 Reroll/Skip/Ban", "Toggle spawn", "Coin", "Mob" }) GUILayout.Click(button);
             GUILayout.Click("Kill all");
             GUILayout.Click("1000 Gold");
             GUILayout.Click("1000 Exp");
@@ -154,10 +197,16 @@ namespace Game.Tests
             Engine.Step();
 
             Assert.Equal(gold + 1000f, PlayerCoinCounter.I.GetCoins(hero.Team));
-            Assert.True(PlayerGameDataManager.I.GetPlayerLevel(hero.Team) > 1);
+            Assert.Equal(17, PlayerGameDataManager.I.GetPlayerLevel(hero.Team)); // 7+14+…+112 = 952 of 1000
+            Assert.Equal((30, 99), (PlayerStatisticsManager.I.GetItemLevel(hero.Team, "LegOfMonster"), PlayerStatisticsManager.I.GetItemLevel(hero.Team, "Phoenix feather")));
+            Assert.NotEqual(spawning, spawner.activeSelf);
+            Assert.Contains(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None), c => Vector3.Distance(c.transform.position, hero.transform.position) < 15f);
+            Assert.Contains(UnitManager.I.ActiveUnits, u => u != mob && !u.isPlayerCharacter && !u.IsDead);
             Assert.True(Object.FindAnyObjectByType<CheatsManager>().GuiBlockerGo.activeSelf);
             Assert.True(mob.IsDead);
             Assert.Contains(Object.FindObjectsByType<CollectableItemBuilderUpgrade>(FindObjectsSortMode.None), c => Vector3.Distance(c.transform.position, hero.transform.position) < 11f);
+            Engine.RunFrames(40); // the level-up choice opens: the bonus rerolls show its reroll button
+            Assert.True(UIManager.I.randBuffSelectionPanel.transform.Find("Reroll").gameObject.activeSelf);
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -149,6 +149,40 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void PlayRaisesTheWeaponBoostArtifactChestAndShrineEvents()
+        {
+            var raised = new System.Collections.Generic.List<string>();
+            System.Action<WeaponLevelArgs> weapon = a => raised.Add($"weapon {a.WeaponType} {a.NewLevel}");
+            System.Action<BoostLevelArgs> boost = a => raised.Add($"boost {a.BoostSystemId} {a.NewLevel}");
+            System.Action<ArtifactCollectedArgs> artifact = a => raised.Add("artifact");
+            System.Action<ChestOpenedArgs> chest = a => raised.Add($"chest {a.MapId}");
+            System.Action shrine = () => raised.Add("shrine");
+            QuestEventBus.OnWeaponLevelReached += weapon; QuestEventBus.OnBoostLevelReached += boost; QuestEventBus.OnArtifactCollected += artifact;
+            QuestEventBus.OnChestOpened += chest; QuestEventBus.OnShrineActivated += shrine;
+            try
+            {
+                Unit hero = MatchFixture.StartMatch()[0];
+                hero.Damageable.IsInvulnerable = true;
+                TeamUnitBuffPresetService.I.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "WeaponStats_Sword", TeamUnitBuffPreset.Rarity.Common, ""); // the second level of the starting sword
+                GoldChestsManager.I.SpawnChestAt(new Vector3(-10f, 0f, 10f), BuffChest.ChestType.Free);
+                Engine.Step();
+                Object.FindObjectsByType<BuffChest>(FindObjectsSortMode.None).Single(c => c.transform.position.z == 10f)
+                    .GetComponent<PlayerInteractable>().Interact(hero.PlayerInteract);
+                Engine.RunFrames(300); // the chest opens and its spinner gives an item
+                hero.GetComponent<FreeLookKinematicController>().Teleport(new Vector3(26f, 0f, 20f)); // the buff shrine
+                Engine.RunFrames(120);
+            }
+            finally
+            {
+                QuestEventBus.OnWeaponLevelReached -= weapon; QuestEventBus.OnBoostLevelReached -= boost; QuestEventBus.OnArtifactCollected -= artifact;
+                QuestEventBus.OnChestOpened -= chest; QuestEventBus.OnShrineActivated -= shrine;
+            }
+
+            Assert.Equal(new[] { "weapon Sword 2", "boost WeaponStats_Sword 1", "chest Mornfall", "artifact", "shrine" }, raised);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void CompletedQuestUnlocksAndStoresItsSteamAchievement()
         {
             Start(Scenes.Mornfall);

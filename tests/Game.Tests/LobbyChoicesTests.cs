@@ -155,5 +155,32 @@ namespace Game.Tests
             Assert.Equal((3.4, 3.6), (System.Math.Round(spawner.soldiersPerBarracks, 3), System.Math.Round(spawner.trainingTime, 3)));
             Assert.Empty(Engine.Exceptions);
         }
+
+        [Fact]
+        public void BarracksCardsMirrorTheHerosHealthToItsSoldiersAndOfferItsBuffs()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 2)[0]; // no pause for the barracks' own buff pick
+            GameObject barracks = Object.Instantiate(GameAssets.Current.Barracks);
+            barracks.GetComponent<NetworkObject>().Spawn();
+            barracks.GetComponent<Unit>().SetTeam(PlayerTeam.Player1);
+            Engine.Step();
+            LevelUpTests.Press(UnityEngine.InputSystem.Key.Digit1, 30);
+            void Pick(string card) => TeamUnitBuffPresetService.I.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Card_" + card, TeamUnitBuffPreset.Rarity.Rare, "");
+            float Health(Unit unit) => unit.Stats.GetStat(StatType.Health).Value;
+
+            Pick("HeroStatsToUnits");
+            Engine.RunFrames(560); // two soldiers trained
+            UnitSpawner spawner = barracks.GetComponent<UnitSpawner>();
+            Assert.Equal(new[] { 120f, 120f }, spawner.MySoldiers.Select(Health)); // the soldier's 100 and a fifth of the hero's 100
+            hero.Stats.AddStatModifier(StatType.Health, new StatModifier(100f, StatModType.Flat));
+            Engine.RunFrames(30);
+            Assert.Equal(new[] { 140f, 140f }, spawner.MySoldiers.Select(Health));
+
+            Pick("RandomArtifacts");
+            Engine.Step();
+            Assert.Equal(new[] { "Building_Damage", "Building_Health" },
+                Object.FindObjectsByType<UIRandBuffSelectionButton>(FindObjectsSortMode.InstanceID).Select(c => c.preset.SystemId).OrderBy(id => id));
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

@@ -213,6 +213,13 @@ namespace Game.Tests
             Engine.Step();
             Assert.True(Obj("Slot1").transform.Find("ReadyCheck").gameObject.activeSelf);
             Assert.True(Obj("StartTimer").activeSelf);
+            Engine.RunFrames(100);
+            Click("Unready"); // stops and resets the countdown until everyone is ready again
+            Engine.Step();
+            Assert.False(Obj("Slot1").transform.Find("ReadyCheck").gameObject.activeSelf || Obj("StartTimer").activeSelf || Obj("Unready").activeSelf);
+            Click("Ready");
+            Engine.RunFrames(200); // 4 of the countdown's full 5 s
+            Assert.Equal(Scenes.Lobby, SceneManager.GetActiveScene().name);
 
             for (int i = 0; i < 400 && SceneManager.GetActiveScene().name != Scenes.Mornfall; i++) Engine.Step();
             Assert.Equal(Scenes.Mornfall, SceneManager.GetActiveScene().name);

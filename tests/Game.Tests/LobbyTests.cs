@@ -183,10 +183,8 @@ namespace Game.Tests
                 SteamStandIn.Invite(owner, lobby);
             else
             {
-                LobbyData[] found = null;
-                Obj("LobbiesList").GetComponent<SteamLobbySearch>().onResults.AddListener(r => found = r);
-                Obj("LobbyWindow").SetActive(true);
-                Obj("LobbyRow1").GetComponent<SteamLobbyData>().Data = found.Single(); // as the lobby list display fills its rows
+                Obj("LobbyWindow").SetActive(true); // the list searches and shows the lobby in its first row
+                Assert.Equal((lobby, default(LobbyData)), (Obj("LobbyRow1").GetComponent<SteamLobbyData>().Data, Obj("LobbyRow2").GetComponent<SteamLobbyData>().Data));
                 Obj("LobbiesList").GetComponent<UILobbySubWindow>().Activate();
                 Assert.True(Obj("LobbyRow1").transform.Find("Selected").gameObject.activeSelf);
                 Click("Join");

@@ -175,6 +175,11 @@ namespace GameHost
                 rows.Add(entry);
                 entries.Add(row.AddComponent<LobbySelectableEntry>().SetField("lobbySelectionEntry", entry));
             }
+            // The list display: the search's lobbies go into the rows' SteamLobbyData, in order (as the list's records are filled).
+            list.GetComponent<SteamLobbySearch>().onResults.AddListener(found =>
+            {
+                for (int i = 0; i < rows.Count; i++) rows[i].GetComponent<SteamLobbyData>().Data = i < found.Length ? found[i] : default;
+            });
             UILobbySelector selector2 = ctx.Place<UILobbySelector>("LobbySelector").SetField("lobbySelectionEntries", rows).SetField("steamLobbyJoin", join);
             list.AddComponent<UILobbySubWindow>().SetField("entries", entries);
             MakeButton("Join", list.transform).onClick.AddListener(selector2.RequestJoinCurrentLobby);

@@ -36,6 +36,9 @@ namespace Game.Tests
             Assert.Equal(Mathf.FloorToInt(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1)).ToString(), Text("Coins"));
             Assert.Equal("1", Text("Kills"));
             Assert.Equal(PlayerGameDataManager.I.GetPlayerLevel(PlayerTeam.Player1).ToString(), Text("Level"));
+            PlayerGameDataManager data = PlayerGameDataManager.I;
+            float xp = data.GetPlayerExperience(PlayerTeam.Player1), required = data.GetRequiredExperienceForLevel(data.GetPlayerLevel(PlayerTeam.Player1));
+            Assert.Equal((xp / required, (required - xp).ToString()), (GameObject.Find("XpFill").GetComponent<UnityEngine.UI.Image>().fillAmount, Text("XpToNext")));
             Transform rows = GameObject.Find("StatsPanel").transform.Find("Rows");
             Assert.Equal(27, rows.childCount);
             hero.GetComponent<StatsModule>().AddStatModifier(StatType.Armor, new StatModifier(7f, StatModType.Flat));

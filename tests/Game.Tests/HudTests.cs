@@ -161,6 +161,9 @@ namespace Game.Tests
             GameObject Count(string slot) => panel.transform.Find("Buffs/" + slot + "/Count").gameObject;
             PlayerGameDataManager.I.SetPlayerSteamName(PlayerTeam.Player2, "Mate");
             Assert.Equal(("Mate", "1"), (Text("Name"), Text("Level")));
+            RecordsTests.SpawnMob().Damageable.TakeDamage(1e6f, new RecordsTests.Hit { SourceUnit = mate });
+            Engine.Step();
+            Assert.Equal("1", Text("Kills"));
 
             mate.Damageable.TakeDirectDamage(10f, null);
             TeamUnitBuffPresetService buffs = TeamUnitBuffPresetService.I;

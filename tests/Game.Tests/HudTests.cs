@@ -211,6 +211,13 @@ namespace Game.Tests
             PlayerBaseManager.I.ServerIncreaseBaseLevel(PlayerTeam.Player1);
             hero.Damageable.TakeDirectDamage(1e6f, null, true);
             Assert.Equal(new[] { "event:/VO/ru/Build" }, RuntimeManager.PlayedOneShots.Where(p => p.StartsWith("event:/VO/")));
+
+            VoiceModule voice = hero.GetComponent<VoiceModule>();
+            voice.GlobalCooldownDuration = 0f;
+            voice.TriggerCooldownDurationMinMax = Vector2.zero;
+            PlayerBaseManager.I.ServerIncreaseBaseLevel(PlayerTeam.Player1); // Build has had its one play
+            TeamUnitBuffPresetService.I.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Item_Rare", TeamUnitBuffPreset.Rarity.Rare, "");
+            Assert.Equal(new[] { "event:/VO/ru/Build", "event:/VO/ru/Artifact" }, RuntimeManager.PlayedOneShots.Where(p => p.StartsWith("event:/VO/")));
             Assert.Empty(Engine.Exceptions);
         }
 

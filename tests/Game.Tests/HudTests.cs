@@ -29,9 +29,11 @@ namespace Game.Tests
             RecordsTests.SpawnMob().Damageable.TakeDamage(1e6f, new RecordsTests.Hit { SourceUnit = hero });
             hero.Damageable.TakeDirectDamage(10f, null);
             PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, 1);
+            hero.Stats.AddStatModifier(StatType.Barrier, new StatModifier(20f, StatModType.Flat));
             Engine.Step();
 
             Assert.Equal(Mathf.CeilToInt(hero.Damageable.CurrentHealth).ToString(), Text("Hp"));
+            Assert.Equal("20", Text("Barrier"));
             Assert.True(hero.Damageable.CurrentHealth < hero.Damageable.MaxHealth);
             Assert.Equal(Mathf.FloorToInt(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1)).ToString(), Text("Coins"));
             Assert.Equal("1", Text("Kills"));

@@ -65,6 +65,15 @@ namespace Game.Tests
             Assert.Empty(Engine.Exceptions);
         }
 
+        [Fact]
+        public void TheEnemiesAliveCounterFollowsTheSurvivalWaves()
+        {
+            MatchFixture.StartMatch(clients: 1, waves: true);
+            EnemiesTests.RunUntil(() => PlayerSurvivalSpawner.GlobalAliveCount == 2, 250);
+            Assert.Equal("Neutral alive: 2", Text("EnemiesAliveText"));
+            Assert.Empty(Engine.Exceptions);
+        }
+
         static PLAYBACK_STATE Music(out EventInstance instance)
         {
             instance = Object.FindAnyObjectByType<FmodMusicPlayer>().Field<EventInstance>("instance");

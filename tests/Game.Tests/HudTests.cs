@@ -29,13 +29,18 @@ namespace Game.Tests
             RecordsTests.SpawnMob().Damageable.TakeDamage(1e6f, new RecordsTests.Hit { SourceUnit = hero });
             hero.Damageable.TakeDirectDamage(10f, null);
             PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, 1);
+            hero.Stats.AddStatModifier(StatType.Barrier, new StatModifier(20f, StatModType.Flat));
             Engine.Step();
 
             Assert.Equal(Mathf.CeilToInt(hero.Damageable.CurrentHealth).ToString(), Text("Hp"));
+            Assert.Equal("20", Text("Barrier"));
             Assert.True(hero.Damageable.CurrentHealth < hero.Damageable.MaxHealth);
             Assert.Equal(Mathf.FloorToInt(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1)).ToString(), Text("Coins"));
             Assert.Equal("1", Text("Kills"));
             Assert.Equal(PlayerGameDataManager.I.GetPlayerLevel(PlayerTeam.Player1).ToString(), Text("Level"));
+            PlayerGameDataManager data = PlayerGameDataManager.I;
+            float xp = data.GetPlayerExperience(PlayerTeam.Player1), required = data.GetRequiredExperienceForLevel(data.GetPlayerLevel(PlayerTeam.Player1));
+            Assert.Equal((xp / required, (required - xp).ToString()), (GameObject.Find("XpFill").GetComponent<UnityEngine.UI.Image>().fillAmount, Text("XpToNext")));
             Transform rows = GameObject.Find("StatsPanel").transform.Find("Rows");
             Assert.Equal(27, rows.childCount);
             hero.GetComponent<StatsModule>().AddStatModifier(StatType.Armor, new StatModifier(7f, StatModType.Flat));
@@ -57,6 +62,15 @@ namespace Game.Tests
             Assert.True(GameObject.Find("DamageVignette").GetComponent<ScreenDamageVignette>().Field<Material>("damageMaterial").GetFloat("_VignetteSize") > 0f);
             string Text(string path) => GameObject.Find("PlayerHud").transform.Find(path).GetComponent<TMP_Text>().text;
             Assert.Equal(("00:02", "02:58", "2"), (Text("Clock/Elapsed"), Text("Clock/Countdown"), Text("KeepBar/BaseLevel")));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TheEnemiesAliveCounterFollowsTheSurvivalWaves()
+        {
+            MatchFixture.StartMatch(clients: 1, waves: true);
+            EnemiesTests.RunUntil(() => PlayerSurvivalSpawner.GlobalAliveCount == 2, 250);
+            Assert.Equal("Neutral alive: 2", Text("EnemiesAliveText"));
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -158,6 +172,9 @@ namespace Game.Tests
             GameObject Count(string slot) => panel.transform.Find("Buffs/" + slot + "/Count").gameObject;
             PlayerGameDataManager.I.SetPlayerSteamName(PlayerTeam.Player2, "Mate");
             Assert.Equal(("Mate", "1"), (Text("Name"), Text("Level")));
+            RecordsTests.SpawnMob().Damageable.TakeDamage(1e6f, new RecordsTests.Hit { SourceUnit = mate });
+            Engine.Step();
+            Assert.Equal("1", Text("Kills"));
 
             mate.Damageable.TakeDirectDamage(10f, null);
             TeamUnitBuffPresetService buffs = TeamUnitBuffPresetService.I;
@@ -205,6 +222,13 @@ namespace Game.Tests
             PlayerBaseManager.I.ServerIncreaseBaseLevel(PlayerTeam.Player1);
             hero.Damageable.TakeDirectDamage(1e6f, null, true);
             Assert.Equal(new[] { "event:/VO/ru/Build" }, RuntimeManager.PlayedOneShots.Where(p => p.StartsWith("event:/VO/")));
+
+            VoiceModule voice = hero.GetComponent<VoiceModule>();
+            voice.GlobalCooldownDuration = 0f;
+            voice.TriggerCooldownDurationMinMax = Vector2.zero;
+            PlayerBaseManager.I.ServerIncreaseBaseLevel(PlayerTeam.Player1); // Build has had its one play
+            TeamUnitBuffPresetService.I.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Item_Rare", TeamUnitBuffPreset.Rarity.Rare, "");
+            Assert.Equal(new[] { "event:/VO/ru/Build", "event:/VO/ru/Artifact" }, RuntimeManager.PlayedOneShots.Where(p => p.StartsWith("event:/VO/")));
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -183,10 +183,8 @@ namespace Game.Tests
                 SteamStandIn.Invite(owner, lobby);
             else
             {
-                LobbyData[] found = null;
-                Obj("LobbiesList").GetComponent<SteamLobbySearch>().onResults.AddListener(r => found = r);
-                Obj("LobbyWindow").SetActive(true);
-                Obj("LobbyRow1").GetComponent<SteamLobbyData>().Data = found.Single(); // as the lobby list display fills its rows
+                Obj("LobbyWindow").SetActive(true); // the list searches and shows the lobby in its first row
+                Assert.Equal((lobby, default(LobbyData)), (Obj("LobbyRow1").GetComponent<SteamLobbyData>().Data, Obj("LobbyRow2").GetComponent<SteamLobbyData>().Data));
                 Obj("LobbiesList").GetComponent<UILobbySubWindow>().Activate();
                 Assert.True(Obj("LobbyRow1").transform.Find("Selected").gameObject.activeSelf);
                 Click("Join");
@@ -213,6 +211,13 @@ namespace Game.Tests
             Engine.Step();
             Assert.True(Obj("Slot1").transform.Find("ReadyCheck").gameObject.activeSelf);
             Assert.True(Obj("StartTimer").activeSelf);
+            Engine.RunFrames(100);
+            Click("Unready"); // stops and resets the countdown until everyone is ready again
+            Engine.Step();
+            Assert.False(Obj("Slot1").transform.Find("ReadyCheck").gameObject.activeSelf || Obj("StartTimer").activeSelf || Obj("Unready").activeSelf);
+            Click("Ready");
+            Engine.RunFrames(200); // 4 of the countdown's full 5 s
+            Assert.Equal(Scenes.Lobby, SceneManager.GetActiveScene().name);
 
             for (int i = 0; i < 400 && SceneManager.GetActiveScene().name != Scenes.Mornfall; i++) Engine.Step();
             Assert.Equal(Scenes.Mornfall, SceneManager.GetActiveScene().name);

@@ -189,7 +189,8 @@ namespace Game.Tests
             bool spawning = spawner.activeSelf;
 
             Keyboard.current.Press(Key.Backquote);
-            foreach (string button in new[] { "Leg x30", "Feather x99", "10 Reroll/Skip/Ban", "Toggle spawn", "Coin", "Mob" }) GUILayout.Click(button);
+            int towers = hero.TowerBuilderModule.CurrentTowerReserve;
+            foreach (string button in new[] { "Leg x30", "Feather x99", "10 Reroll/Skip/Ban", "Toggle spawn", "Coin", "Mob", "10 towers" }) GUILayout.Click(button);
             GUILayout.Click("Kill all");
             GUILayout.Click("1000 Gold");
             GUILayout.Click("1000 Exp");
@@ -197,6 +198,7 @@ namespace Game.Tests
             Engine.Step();
 
             Assert.Equal(gold + 1000f, PlayerCoinCounter.I.GetCoins(hero.Team));
+            Assert.Equal(towers + 10, hero.TowerBuilderModule.CurrentTowerReserve);
             Assert.Equal(17, PlayerGameDataManager.I.GetPlayerLevel(hero.Team)); // 7+14+…+112 = 952 of 1000
             Assert.Equal((30, 99), (PlayerStatisticsManager.I.GetItemLevel(hero.Team, "LegOfMonster"), PlayerStatisticsManager.I.GetItemLevel(hero.Team, "Phoenix feather")));
             Assert.NotEqual(spawning, spawner.activeSelf);

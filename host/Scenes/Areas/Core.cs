@@ -55,6 +55,7 @@ namespace GameHost
             Hero.AddComponent<StatsModule>();
             Hero.AddComponent<SimpleDamageable>();
             Hero.AddComponent<UnitVFXModule>();
+            Hero.AddComponent<TowerBuilderModule>();
             GameObject interact = Engine.CreatePrefab("Interact", Hero.transform);
             interact.AddComponent<SphereCollider>().isTrigger = true;
             interact.AddComponent<PlayerInteract>();

@@ -54,6 +54,34 @@ namespace Game.Tests
             Assert.Equal(hero.Damageable.MaxHealth - 20f, hero.Damageable.CurrentHealth, 1);
         }
     
+        [Fact]
+        public void BossPatternsAimAheadOfAMovingHeroAndAroundTheBossItself()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            hero.Damageable.IsInvulnerable = true;
+            Unit mini = Spawn(GameAssets.Current.MiniBoss, hero.transform.position + new Vector3(0f, 0f, 20f));
+            Spawn(GameAssets.Current.FinalBoss, hero.transform.position + new Vector3(0f, 0f, -20f));
+            var velocity = new Vector3(4f, 0f, 0f);
+            var active = new HashSet<BossDamageZone>();
+            List<Vector3> fromHero = new List<Vector3>(), fromMini = new List<Vector3>();
+            for (int i = 0; i < 220; i++)
+            {
+                hero.Movement.Teleport(hero.transform.position + velocity * Engine.FrameStep);
+                Engine.Step();
+                var now = new HashSet<BossDamageZone>(Object.FindObjectsByType<BossDamageZone>(FindObjectsSortMode.None));
+                foreach (BossDamageZone zone in now.Where(z => !active.Contains(z)))
+                {
+                    fromHero.Add(zone.transform.position - hero.transform.position);
+                    fromMini.Add(zone.transform.position - mini.transform.position);
+                }
+                active = now;
+            }
+
+            Assert.Empty(Engine.Exceptions);
+            Assert.Contains(fromHero, d => Vector3.Distance(d, velocity * 2f) < 0.3f);   // the Cutoff: where the hero will be in 2 s
+            Assert.Contains(fromMini, d => new Vector3(d.x, 0f, d.z).magnitude < 0.3f);   // the Quake: around the mini boss
+        }
+
         static Unit KillSpawnedFinalBoss(Unit hero)
         {
             Unit boss = Spawn(GameAssets.Current.FinalBoss, hero.transform.position + new Vector3(0f, 0f, 30f));
@@ -109,14 +137,25 @@ namespace Game.Tests
             LightTheTorch(heroes[0]);
             Assert.Equal(0, GameStageManager.I.CurrentStage);
 
-            KillSpawnedFinalBoss(heroes[0]);
+            var defeated = new List<Unit>();
+            Action<Unit> onDefeated = defeated.Add, onFinalDefeated = defeated.Add;
+            BossModule.OnBossDefeated += onDefeated;
+            BossModule.OnFinalBossDefeated += onFinalDefeated;
+            Unit boss;
+            try { boss = KillSpawnedFinalBoss(heroes[0]); }
+            finally { BossModule.OnBossDefeated -= onDefeated; BossModule.OnFinalBossDefeated -= onFinalDefeated; }
+            Assert.Equal(new[] { boss, boss }, defeated);
             LightTheTorch(heroes[0]);
+            heroes[0].Movement.Teleport(new Vector3(500f, 0f, 0f));   // off the new terrain: back to the team's respawn point
             Engine.RunFrames(60);
 
             Assert.Equal(1, GameStageManager.I.CurrentStage);
             Assert.False(GameObject.Find("Terrain_Stage1") != null);
             Assert.True(GameObject.Find("Terrain_Stage2").activeInHierarchy);
             Assert.False(heroes[1].IsDead);
+            Vector3 respawn = PlayerGameDataManager.I.GetPlayerRespawnPoint(heroes[0].Team).position;
+            Vector3 at = heroes[0].transform.position;
+            Assert.True(Vector2.Distance(new Vector2(respawn.x, respawn.z), new Vector2(at.x, at.z)) < 0.5f && at.y > -0.5f);
             Assert.Empty(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None));
             Assert.Equal(0.75f, Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Single(l => l.name == "Sun").intensity, 3);
             Assert.Empty(Engine.Exceptions);

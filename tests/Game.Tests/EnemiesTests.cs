@@ -97,11 +97,32 @@ namespace Game.Tests
             RunUntil(() => Object.FindAnyObjectByType<ImpactProjectile>() != null, 30);
             Assert.Equal(hero.Damageable.MaxHealth, hero.Damageable.CurrentHealth);
 
-            RunUntil(() => hero.Damageable.CurrentHealth < hero.Damageable.MaxHealth, 60);
+            Transform arrow = Object.FindAnyObjectByType<ImpactProjectile>().transform;
+            var heights = new List<float>();
+            RunUntil(() => { heights.Add(arrow.position.y); return hero.Damageable.CurrentHealth < hero.Damageable.MaxHealth; }, 60);
             Assert.Empty(Engine.Exceptions);
             Assert.Equal(hero.Damageable.MaxHealth - 4f, hero.Damageable.CurrentHealth, 2);
+            Assert.True(heights.Max() > Mathf.Max(heights.First(), heights.Last()) + 1f, "it flies in an arc");
         }
     
+        [Fact]
+        public void AWeaponsKnockbackPushesOnlyMobsMovedByEntityMovement()
+        {
+            GameAssets.Current.SwordStats.Knockback = 100f;
+            var (hero, weapons) = Arena.Start();
+            WeaponDefinitionBase sword = weapons.GetWeapon(WeaponType.Sword);
+            Vector3 at = hero.transform.position + new Vector3(0f, 0f, 8f);
+            Unit[] mobs = { Spawn(GameAssets.Current.Grunt, at), Spawn(GameAssets.Current.Archer, at + 3f * Vector3.right), Spawn(GameAssets.Current.Brute, at - 3f * Vector3.right) };
+            float[] before = mobs.Select(m => Vector3.Distance(m.transform.position, hero.transform.position)).ToArray();
+            foreach (Unit mob in mobs) mob.Damageable.TakeDamage(1f, sword);
+            Engine.RunFrames(10);
+
+            Assert.Empty(Engine.Exceptions);
+            float[] after = mobs.Select(m => Vector3.Distance(m.transform.position, hero.transform.position)).ToArray();
+            Assert.True(after[0] > before[0] + 1f, "the grunt (EntityMovement) is pushed away");
+            Assert.True(after[1] <= before[1] && after[2] <= before[2], "knockback is switched off for the NavMesh agent and the CharacterController");
+        }
+
         [Fact]
         public void ASiegeArcherWalksUpToTheNearestBuildingOfItsEnemiesAndShootsIt()
         {
@@ -135,6 +156,7 @@ namespace Game.Tests
             Assert.True(Vector3.Distance(grunt.transform.position, hero.transform.position) < 4f);
             Assert.InRange(Vector3.Distance(archer.transform.position, hero.transform.position), 6f, 8.3f);
             Assert.True(Vector3.Distance(brute.transform.position, hero.transform.position) < 7f);
+            Assert.All(new[] { grunt, archer, brute }, m => Assert.Equal(AICombatStrategyController.CombatStrategy.Standard, m.GetComponent<AICombatStrategyController>().Current));
             Assert.True(streamed.ContainsKey(grunt.NetworkObjectId));
             Assert.True(Vector3.Distance(streamed[grunt.NetworkObjectId], at) > 1f);
         }

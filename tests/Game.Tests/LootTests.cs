@@ -27,6 +27,10 @@ namespace Game.Tests
             Coin coin = Assert.Single(Coins());
             Assert.True(value >= 1);
             Assert.Equal(0f, coin.transform.position.y, 3);
+            Transform spin = coin.GetComponentInChildren<SiegeOfSundown.Collectibles.CoinFloatSpin>().transform;
+            Quaternion turned = spin.localRotation;
+            Engine.Step();
+            Assert.True(Quaternion.Angle(turned, spin.localRotation) > 1f, "the coin spins");
             Assert.True(Vector3.Distance(coin.transform.position, grunt.transform.position) <= 1.8f);
 
             RunUntil(() => Coins().Length == 0, 60);
@@ -79,16 +83,24 @@ namespace Game.Tests
             Assert.Empty(Engine.Exceptions);
         }
 
-        [Fact]
-        public void HeroPicksUpABuilderUpgradeThatLevelsABuildingOfItsTeam()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void HeroPicksUpABuilderUpgradeThatLevelsABuildingOfItsTeamOrBuildsAFreeLargeOne(bool towerAtMaxLevel)
         {
             Unit hero = MatchFixture.StartMatch()[0];
             Engine.RunFrames(3);
             LevelModule tower = PlayerBaseManager.I.GetPlayerBuildings(hero.Team).Single().LevelModule;
+            while (towerAtMaxLevel && tower.UpgradeLevel(false)) { }
             int level = tower.Level;
+            BuildingSpot large = PlayerBaseManager.I.GetBuildingSpots(hero.Team).Single(s => s.BuildingSize == BuildingSize.Large_building);
+            float coins = PlayerCoinCounter.I.GetCoins(hero.Team);
             hero.Movement.Teleport(GameObject.Find("BuilderUpgrade").transform.position);
-            RunUntil(() => tower.Level > level, 60);
-            Assert.Equal(level + 1, tower.Level);
+            RunUntil(() => tower.Level > level || UIBuildingPanel.I.inSelectionProcess, 60);
+            Assert.Equal(towerAtMaxLevel ? level : level + 1, tower.Level);
+            Assert.Equal(towerAtMaxLevel, UIBuildingPanel.I.inSelectionProcess);   // the large spot's build cards, free of charge
+            Assert.Equal(!towerAtMaxLevel, large.Interactable.isEnabled);
+            Assert.Equal(coins, PlayerCoinCounter.I.GetCoins(hero.Team));
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -89,7 +89,8 @@ namespace Game.Tests
             Engine.RunFrames(105);
             Assert.True(RuntimeManager.IsPlaying("event:/World/ShrineLoop"));
             Assert.True(GameObject.Find("Feel_Activate_VFX").GetComponent<MMF_Player>().IsPlaying);
-            Assert.Equal(icons - 1, MinimapIcons);
+            Engine.Step();
+            Assert.Equal(icons + 2 - 1, MinimapIcons);   // the two chests' icons in, the shrine's out
         }
 
         [Fact]
@@ -107,7 +108,7 @@ namespace Game.Tests
             // The second player, rich, presses Interact there: its client sends the request.
             PlayerCoinCounter.I.AddCoins(PlayerTeam.Player2, 1000f);
             float richCoins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2);
-            int grants = 0, paid = 0;
+            int grants = 0, paid = 0, uses = 0, icons = MinimapIcons;
             System.Action fox = () => grants++;
             QuestEventBus.OnFoxUsed += fox;
             for (int i = 0; i < 30 && greed.isEnabled; i++)
@@ -115,12 +116,17 @@ namespace Game.Tests
                 int cost = greed.cost;
                 NetworkManager.Singleton.ReceiveServerRpc(1, greed, "RequestInteractRpc", PlayerTeam.Player2);
                 paid += cost;
+                uses++;
                 Assert.Equal(Mathf.CeilToInt(cost * 4f / 3f), greed.cost);
             }
             QuestEventBus.OnFoxUsed -= fox;
 
             Assert.Equal(2, grants);
             Assert.Equal(richCoins - paid, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2));
+            Engine.Step();
+            Assert.Equal(icons + 2 - 1, MinimapIcons);   // the two chests' icons in, the shrine's out
+            Assert.Equal(2, RuntimeManager.PlayedOneShots.Count(e => e == "event:/World/GreedShrineSuccess"));
+            Assert.Equal(uses - 2, RuntimeManager.PlayedOneShots.Count(e => e == "event:/World/GreedShrineFail"));
             NetworkObject[] spawned = Object.FindObjectsByType<NetworkObject>(FindObjectsSortMode.None);
             foreach (Vector3 point in new[] { new Vector3(-23f, 0f, 20f), new Vector3(-17f, 0f, 20f) })
                 Assert.Single(spawned, n => n.transform.position == point);

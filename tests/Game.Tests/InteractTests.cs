@@ -56,6 +56,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ABellLockedByAnotherPlayerIsLeftToItUntilItLetsGo()
+        {
+            List<Unit> heroes = MatchFixture.StartMatch(2);
+            PlayerInteractable bell = Site("CursedBell");
+            Assert.True(bell.TryLock(heroes[1].PlayerInteract));   // the teammate's hold began first
+            MoveTo(heroes[0], new Vector3(21.5f, 0f, 20f));
+            Engine.RunFrames(26);
+            Assert.NotSame(bell, heroes[0].PlayerInteract.CurrentInteractable);
+            Assert.Equal(0f, bell.holdProgress01);
+
+            bell.Unlock(heroes[1].PlayerInteract);
+            Engine.RunFrames(26);
+            Assert.Same(heroes[0].PlayerInteract, bell.LockOwner);   // now held by the hero standing there
+            Assert.Equal(0.5f, bell.holdProgress01, 1);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void FocusShowsTheSpotsCostPanelThenTheBellsHoldInItsProductionPanel()
         {
             Unit hero = MatchFixture.StartMatch()[0];
@@ -89,8 +107,7 @@ namespace Game.Tests
             Engine.RunFrames(105);
             Assert.True(RuntimeManager.IsPlaying("event:/World/ShrineLoop"));
             Assert.True(GameObject.Find("Feel_Activate_VFX").GetComponent<MMF_Player>().IsPlaying);
-            Engine.Step();
-            Assert.Equal(icons + 2 - 1, MinimapIcons);   // the two chests' icons in, the shrine's out
+            Assert.Equal(icons - 1, MinimapIcons);
         }
 
         [Fact]

@@ -82,6 +82,23 @@ namespace Game.Tests
             Assert.Contains(fromMini, d => new Vector3(d.x, 0f, d.z).magnitude < 0.3f);   // the Quake: around the mini boss
         }
 
+        [Fact]
+        public void ABlackHoleTicksDamageOnEnemiesInsideAndPullsThemIn()
+        {
+            var (hero, weapons) = Arena.Start();
+            Vector3 center = hero.transform.position + new Vector3(0f, 0f, 8f);
+            Unit grunt = Spawn(GameAssets.Current.Grunt, center - new Vector3(0f, 0f, 2.5f));
+            new GameObject("BlackHole").AddComponent<BlackHoleProjectile>()
+                .Launch(weapons.GetWeapon(WeaponType.Bow), hero, null, 5f, center, Vector3.zero, 0f, 2f, size: 4f, range: 40f);
+            Engine.RunFrames(20);
+            Assert.Equal(grunt.Damageable.MaxHealth, grunt.Damageable.CurrentHealth);
+
+            Engine.RunFrames(30);
+            Assert.Empty(Engine.Exceptions);
+            Assert.True(grunt.Damageable.CurrentHealth < grunt.Damageable.MaxHealth, "hit by the first tick");
+            Assert.True(Vector3.Distance(grunt.transform.position, center) < 2f, "pulled in, though it chases the hero");
+        }
+
         static Unit KillSpawnedFinalBoss(Unit hero)
         {
             Unit boss = Spawn(GameAssets.Current.FinalBoss, hero.transform.position + new Vector3(0f, 0f, 30f));

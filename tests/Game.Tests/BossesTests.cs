@@ -162,6 +162,8 @@ namespace Game.Tests
             try { boss = KillSpawnedFinalBoss(heroes[0]); }
             finally { BossModule.OnBossDefeated -= onDefeated; BossModule.OnFinalBossDefeated -= onFinalDefeated; }
             Assert.Equal(new[] { boss, boss }, defeated);
+            BuffChest PlacedChest() => Object.FindObjectsByType<BuffChest>(FindObjectsSortMode.None).Single(c => c.transform.position == new Vector3(-60f, 0f, 60f));
+            ulong placed = PlacedChest().NetworkObjectId;
             LightTheTorch(heroes[0]);
             heroes[0].Movement.Teleport(new Vector3(500f, 0f, 0f));   // off the new terrain: back to the team's respawn point
             Engine.RunFrames(60);
@@ -170,6 +172,7 @@ namespace Game.Tests
             Assert.False(GameObject.Find("Terrain_Stage1") != null);
             Assert.True(GameObject.Find("Terrain_Stage2").activeInHierarchy);
             Assert.False(heroes[1].IsDead);
+            Assert.NotEqual(placed, PlacedChest().NetworkObjectId);   // the map's interactables placed anew
             Vector3 respawn = PlayerGameDataManager.I.GetPlayerRespawnPoint(heroes[0].Team).position;
             Vector3 at = heroes[0].transform.position;
             Assert.True(Vector2.Distance(new Vector2(respawn.x, respawn.z), new Vector2(at.x, at.z)) < 0.5f && at.y > -0.5f);

@@ -43,16 +43,18 @@ namespace Game.Tests
         {
             Unit hero = StartShieldedMatch();
             var spawned = new List<Unit>();
-            Action<Unit> onSpawned = spawned.Add;
+            var offsets = new List<Vector3>();   // where each grunt appeared (it chases the hero at once)
+            Action<Unit> onSpawned = u => { spawned.Add(u); offsets.Add(u.transform.position - hero.transform.position); };
             PlayerSurvivalSpawner.OnSurvivalEnemySpawned += onSpawned;
             try { RunUntil(() => spawned.Count == 2, 250); }
             finally { PlayerSurvivalSpawner.OnSurvivalEnemySpawned -= onSpawned; }
 
             Assert.Empty(Engine.Exceptions);
             Assert.Equal(2, PlayerSurvivalSpawner.GlobalAliveCount);
-            foreach (Unit grunt in spawned)
+            for (int i = 0; i < spawned.Count; i++)
             {
-                Vector3 offset = grunt.transform.position - hero.transform.position;
+                Unit grunt = spawned[i];
+                Vector3 offset = offsets[i];
                 Assert.Equal("Grunt(Clone)", grunt.name);
                 Assert.InRange(offset.magnitude, 11.9f, 20.1f);
                 Assert.True(Vector3.Dot(hero.transform.forward, offset.normalized) >= Mathf.Cos(45f * Mathf.Deg2Rad));

@@ -112,6 +112,11 @@ namespace GameHost
                 });
             }
             ctx.Find<GameStageManager>().SetField("stageTerrains", stages);
+            // The map's interactable objects, placed at the match start and again after each stage change.
+            GameObject interactableSpot = ctx.Place("InteractableSpot");
+            interactableSpot.transform.position = new Vector3(-60f, 0f, 60f);
+            ctx.Find<InteractableObjects.InteractableObjectsGenerator>().SetField("prefabs", new List<GameObject> { ctx.Assets.BuffChest })
+                .SetField("spawnPoints", new List<Transform> { interactableSpot.transform });
             ctx.Place<StageVisualTransition>().SetField("stages", visuals).SetField("activeLight", ctx.Place("Sun").AddComponent<Light>());
             ctx.Place<NetworkObject>("StageCoinCollector").gameObject.AddComponent<StageCoinCollector>();
             ctx.Place<NetworkObject>("LevelQuestManager").gameObject.AddComponent<LevelQuestManager>();

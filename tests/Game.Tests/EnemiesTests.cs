@@ -43,16 +43,18 @@ namespace Game.Tests
         {
             Unit hero = StartShieldedMatch();
             var spawned = new List<Unit>();
-            Action<Unit> onSpawned = spawned.Add;
+            var offsets = new List<Vector3>();   // where each grunt appeared (it chases the hero at once)
+            Action<Unit> onSpawned = u => { spawned.Add(u); offsets.Add(u.transform.position - hero.transform.position); };
             PlayerSurvivalSpawner.OnSurvivalEnemySpawned += onSpawned;
             try { RunUntil(() => spawned.Count == 2, 250); }
             finally { PlayerSurvivalSpawner.OnSurvivalEnemySpawned -= onSpawned; }
 
             Assert.Empty(Engine.Exceptions);
             Assert.Equal(2, PlayerSurvivalSpawner.GlobalAliveCount);
-            foreach (Unit grunt in spawned)
+            for (int i = 0; i < spawned.Count; i++)
             {
-                Vector3 offset = grunt.transform.position - hero.transform.position;
+                Unit grunt = spawned[i];
+                Vector3 offset = offsets[i];
                 Assert.Equal("Grunt(Clone)", grunt.name);
                 Assert.InRange(offset.magnitude, 11.9f, 20.1f);
                 Assert.True(Vector3.Dot(hero.transform.forward, offset.normalized) >= Mathf.Cos(45f * Mathf.Deg2Rad));
@@ -97,11 +99,32 @@ namespace Game.Tests
             RunUntil(() => Object.FindAnyObjectByType<ImpactProjectile>() != null, 30);
             Assert.Equal(hero.Damageable.MaxHealth, hero.Damageable.CurrentHealth);
 
-            RunUntil(() => hero.Damageable.CurrentHealth < hero.Damageable.MaxHealth, 60);
+            Transform arrow = Object.FindAnyObjectByType<ImpactProjectile>().transform;
+            var heights = new List<float>();
+            RunUntil(() => { heights.Add(arrow.position.y); return hero.Damageable.CurrentHealth < hero.Damageable.MaxHealth; }, 60);
             Assert.Empty(Engine.Exceptions);
             Assert.Equal(hero.Damageable.MaxHealth - 4f, hero.Damageable.CurrentHealth, 2);
+            Assert.True(heights.Max() > Mathf.Max(heights.First(), heights.Last()) + 1f, "it flies in an arc");
         }
     
+        [Fact]
+        public void AWeaponsKnockbackPushesOnlyMobsMovedByEntityMovement()
+        {
+            GameAssets.Current.SwordStats.Knockback = 100f;
+            var (hero, weapons) = Arena.Start();
+            WeaponDefinitionBase sword = weapons.GetWeapon(WeaponType.Sword);
+            Vector3 at = hero.transform.position + new Vector3(0f, 0f, 8f);
+            Unit[] mobs = { Spawn(GameAssets.Current.Grunt, at), Spawn(GameAssets.Current.Archer, at + 3f * Vector3.right), Spawn(GameAssets.Current.Brute, at - 3f * Vector3.right) };
+            float[] before = mobs.Select(m => Vector3.Distance(m.transform.position, hero.transform.position)).ToArray();
+            foreach (Unit mob in mobs) mob.Damageable.TakeDamage(1f, sword);
+            Engine.RunFrames(10);
+
+            Assert.Empty(Engine.Exceptions);
+            float[] after = mobs.Select(m => Vector3.Distance(m.transform.position, hero.transform.position)).ToArray();
+            Assert.True(after[0] > before[0] + 1f, "the grunt (EntityMovement) is pushed away");
+            Assert.True(after[1] <= before[1] && after[2] <= before[2], "knockback is switched off for the NavMesh agent and the CharacterController");
+        }
+
         [Fact]
         public void ASiegeArcherWalksUpToTheNearestBuildingOfItsEnemiesAndShootsIt()
         {
@@ -135,6 +158,7 @@ namespace Game.Tests
             Assert.True(Vector3.Distance(grunt.transform.position, hero.transform.position) < 4f);
             Assert.InRange(Vector3.Distance(archer.transform.position, hero.transform.position), 6f, 8.3f);
             Assert.True(Vector3.Distance(brute.transform.position, hero.transform.position) < 7f);
+            Assert.All(new[] { grunt, archer, brute }, m => Assert.Equal(AICombatStrategyController.CombatStrategy.Standard, m.GetComponent<AICombatStrategyController>().Current));
             Assert.True(streamed.ContainsKey(grunt.NetworkObjectId));
             Assert.True(Vector3.Distance(streamed[grunt.NetworkObjectId], at) > 1f);
         }

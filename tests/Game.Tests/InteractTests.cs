@@ -56,6 +56,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ABellLockedByAnotherPlayerIsLeftToItUntilItLetsGo()
+        {
+            List<Unit> heroes = MatchFixture.StartMatch(2);
+            PlayerInteractable bell = Site("CursedBell");
+            Assert.True(bell.TryLock(heroes[1].PlayerInteract));   // the teammate's hold began first
+            MoveTo(heroes[0], new Vector3(21.5f, 0f, 20f));
+            Engine.RunFrames(26);
+            Assert.NotSame(bell, heroes[0].PlayerInteract.CurrentInteractable);
+            Assert.Equal(0f, bell.holdProgress01);
+
+            bell.Unlock(heroes[1].PlayerInteract);
+            Engine.RunFrames(26);
+            Assert.Same(heroes[0].PlayerInteract, bell.LockOwner);   // now held by the hero standing there
+            Assert.Equal(0.5f, bell.holdProgress01, 1);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void FocusShowsTheSpotsCostPanelThenTheBellsHoldInItsProductionPanel()
         {
             Unit hero = MatchFixture.StartMatch()[0];
@@ -107,7 +125,7 @@ namespace Game.Tests
             // The second player, rich, presses Interact there: its client sends the request.
             PlayerCoinCounter.I.AddCoins(PlayerTeam.Player2, 1000f);
             float richCoins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2);
-            int grants = 0, paid = 0;
+            int grants = 0, paid = 0, uses = 0, icons = MinimapIcons;
             System.Action fox = () => grants++;
             QuestEventBus.OnFoxUsed += fox;
             for (int i = 0; i < 30 && greed.isEnabled; i++)
@@ -115,12 +133,17 @@ namespace Game.Tests
                 int cost = greed.cost;
                 NetworkManager.Singleton.ReceiveServerRpc(1, greed, "RequestInteractRpc", PlayerTeam.Player2);
                 paid += cost;
+                uses++;
                 Assert.Equal(Mathf.CeilToInt(cost * 4f / 3f), greed.cost);
             }
             QuestEventBus.OnFoxUsed -= fox;
 
             Assert.Equal(2, grants);
             Assert.Equal(richCoins - paid, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2));
+            Engine.Step();
+            Assert.Equal(icons + 2 - 1, MinimapIcons);   // the two chests' icons in, the shrine's out
+            Assert.Equal(2, RuntimeManager.PlayedOneShots.Count(e => e == "event:/World/GreedShrineSuccess"));
+            Assert.Equal(uses - 2, RuntimeManager.PlayedOneShots.Count(e => e == "event:/World/GreedShrineFail"));
             NetworkObject[] spawned = Object.FindObjectsByType<NetworkObject>(FindObjectsSortMode.None);
             foreach (Vector3 point in new[] { new Vector3(-23f, 0f, 20f), new Vector3(-17f, 0f, 20f) })
                 Assert.Single(spawned, n => n.transform.position == point);

@@ -55,6 +55,7 @@ namespace Game.Tests
             Unit mob = Arena.Mob(at, 20f, boss ? GameAssets.Current.MiniBoss : null);
             mob.SetField("isElite", !boss);
 
+            Random.InitState(5); // the next rolls are 0.66, 0.43, 0.60: the elite's 75% builder-upgrade roll passes
             mob.Damageable.TakeDirectDamage(1000f, new DamageSourceProxy("Hero", hero, hero.Team));
             Engine.Step();
 

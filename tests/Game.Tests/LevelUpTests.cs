@@ -33,11 +33,14 @@ namespace Game.Tests
             var levels = new List<int>();
             PlayerGameDataManager data = PlayerGameDataManager.I;
             data.OnLevelUp += (t, level) => { if (t == team) levels.Add(level); };
+            var changes = new List<(int, float)>();
+            data.OnExperienceChanged += (t, level, xp) => { if (t == team) changes.Add((level, xp)); };
 
             data.AddExperience(team, 7 + 14 + 5);
             data.AddLevel(team);
 
             Assert.Equal(new[] { 2, 3, 4 }, levels);
+            Assert.Equal(new[] { (3, 5f), (4, 5f) }, changes); // once per grant, after its levels
             Assert.Equal(4, data.GetPlayerLevel(team));
             Assert.Equal(5f, data.GetPlayerExperience(team));
             Assert.Equal(1, data.GetPlayerLevel(clients == 1 ? PlayerTeam.Player2 : PlayerTeam.Player1));
@@ -158,6 +161,43 @@ namespace Game.Tests
             Assert.True(Presets.IsSessionBanned(banned));
             Assert.Equal(new[] { "Unlock_Sword" }, Ids(PlayerTeam.Player1));
             Assert.False(ban.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void BoughtBonusesGiveTheCardsRerollsAndTheTeamAWeaponSlotAndAClickedCardIsTaken()
+        {
+            MatchFixture.Host();
+            LocalBonusRepository.I.SetLevel("Bonus_Reroll", 1);
+            LocalBonusRepository.I.SetLevel("Bonus_WeaponSlot", 1);
+            MatchFixture.LoadMornfall();
+            MatchFixture.RunUntilRegistered();
+
+            // weapon unlocks: the sword and two more fill the 2 + 1 slots, a fourth is left out
+            var unlocks = new[] { WeaponType.Bow, WeaponType.Dagger, WeaponType.Trident }.Select(w => Engine.CreateAsset<TeamUnitWeaponUnlockPreset>("Unlock_" + w,
+                p => { p.SetField("systemId", "Unlock_" + w).SetField("_isHeroicBuff", true); p.weaponToUnlock = w;
+                    p.passiveAbilities = new PassiveAbilityDefinition[0]; p.onHitEffects = new WeaponOnHitEffect[0]; })).ToList();
+            GameAssets.Current.Buffs.presets.AddRange(unlocks);
+            Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Unlock_Bow", TeamUnitBuffPreset.Rarity.Common, "");
+            Assert.True(Presets.IsBuffCanBeApplied(PlayerTeam.Player1, unlocks[1]));
+            Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Unlock_Dagger", TeamUnitBuffPreset.Rarity.Common, "");
+            Assert.False(Presets.IsBuffCanBeApplied(PlayerTeam.Player1, unlocks[2]));
+            GameAssets.Current.Buffs.presets.RemoveAll(unlocks.Contains);
+
+            UIRandBuffSelectionPanel panel = UIManager.I.randBuffSelectionPanel;
+            GameObject reroll = panel.transform.Find("Reroll").gameObject;
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, 7);
+            Engine.RunFrames(40);
+            Assert.True(reroll.activeSelf && !panel.transform.Find("Skip").gameObject.activeSelf);
+            reroll.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.False(reroll.activeSelf); // the one bought reroll is spent
+            Engine.RunFrames(40);
+
+            UIRandBuffSelectionButton card = Cards()[1];
+            card.GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); // a mouse click
+            Engine.RunFrames(30);
+            Assert.Contains(card.preset.SystemId, Ids(PlayerTeam.Player1));
+            Assert.False(UIRandBuffSelectionPanel.IsBuffPanelActive);
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -57,6 +57,8 @@ namespace GameHost
                 HeroPreset<RandomWeaponStatLevelPreset>("WeaponStats_Sword", RandBuffType.Weapon, p => { p.weaponType = WeaponType.Sword; p.weaponStats = swordStats; })));
 
             BuffCard = Prefab("BuffCard").AddComponent<UIRandBuffSelectionButton>();
+            // The card is a button: a click takes it (the prefab's onClick → OnClick).
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(BuffCard.gameObject.AddComponent<Button>().onClick, BuffCard.OnClick);
             GameObject description = Prefab("CardDescription");
             description.AddComponent<UIRanBuffCardDescription>().SetField("statText", LevelUpParts.Text(description, "Stat"))
                 .SetField("DescriptionGroup", Engine.CreatePrefab("Group", description.transform))

@@ -85,6 +85,8 @@ namespace Game.Tests
             Assert.Equal(6f, Vector3.Distance(start, hero.transform.position), 2);
             Assert.Equal(enemyOnPath, BuffService.I.GetActiveBuffs(mob).Any(b => b.Definition == GameAssets.Current.DashBleed.bleedBuff));
             Assert.Equal(cooldown, GameAssets.Current.DashBleed.GetCooldownToApply());
+            Engine.RunFrames(110); // 2.2 s: as applied by AbilitiesManager, only the short cooldown is over
+            Assert.Equal(enemyOnPath, AbilitiesManager.I.CanCast(hero, 0));
         }
 
         [Fact]
@@ -133,6 +135,15 @@ namespace Game.Tests
             hero.Stats.AddStatModifier(StatType.Armor, new StatModifier(10f, StatModType.Flat)); // the knight's armor
             Assert.Equal(10f, hero.Stats.Armor);
             PlayerGameDataManager.I.AddLevel(PlayerTeam.Player1, 4); // level 5: +2 % armor per level
+            Assert.Equal(11f, hero.Stats.Armor, 3);
+            UnityEngine.InputSystem.Keyboard.current.Press(UnityEngine.InputSystem.Key.W); // sliding on the move: +50 flat armor
+            Engine.RunFrames(30);
+            UnityEngine.InputSystem.Keyboard.current.Press(UnityEngine.InputSystem.Key.LeftCtrl);
+            Engine.RunFrames(3);
+            Assert.Equal(66f, hero.Stats.Armor, 3);
+            UnityEngine.InputSystem.Keyboard.current.Release(UnityEngine.InputSystem.Key.LeftCtrl);
+            UnityEngine.InputSystem.Keyboard.current.Release(UnityEngine.InputSystem.Key.W);
+            Engine.RunFrames(3);
             Assert.Equal(11f, hero.Stats.Armor, 3);
 
             TeamUnitBuffPresetService.I.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Item_GoldenScale", TeamUnitBuffPreset.Rarity.Rare, "");

@@ -153,6 +153,29 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AMushroomArtifactHealsAnIdleHeroThroughItsServerAndItsClientRuntimeAlsoAfterARemoval()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            var presets = TeamUnitBuffPresetService.I;
+            presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Buff_Armor", TeamUnitBuffPreset.Rarity.Common, "");
+            presets.RemoveBuff(PlayerTeam.Player1, GameAssets.Current.Buffs.presets.First(p => p.SystemId == "Buff_Armor"));
+            GameAssets.Current.Items.presets.Add(Engine.CreateAsset<ItemBuffPreset>("Item_Mushroom", p =>
+            {
+                p.SetField("systemId", "Item_Mushroom").SetField("_prefabNames", new List<string> { GameAssets.Current.Hero.name });
+                p.targetPrefabs.Add(GameAssets.Current.Hero);
+                p.onHitEffects = new WeaponOnHitEffect[0];
+                p.passiveAbilities = new[] { GameAssets.Current.Passives[nameof(AlienMushroomPassive)] };
+            }));
+            presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Item_Mushroom", TeamUnitBuffPreset.Rarity.Rare, "");
+
+            Engine.RunFrames(200); // standing still for 4 s: the regeneration has started
+            hero.Damageable.TakeDamage(hero.Stats.MaxHealth * 0.6f, null);
+            float health = hero.Damageable.CurrentHealth;
+            Engine.RunFrames(40);
+            Assert.InRange(hero.Damageable.CurrentHealth - health, 22f, 31f); // two runtimes: 1.5 × 1200 / 240 per quarter second
+        }
+
+        [Fact]
         public void TheSkullPassiveHitsEnemiesInItsRadiusForAFifthOfTheirHealthEachSecond()
         {
             var hero = MatchFixture.StartMatch(clients: 1)[0];

@@ -102,6 +102,30 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ALargeSpotOffersThreeRandomHousesWhichABoughtRerollDrawsAgainOnR()
+        {
+            GameAssets.Current.HouseStats.entries.AddRange(Enumerable.Range(3, 3).Select(i => // more house kinds, listed only
+                new HouseStatsEntry { prefabType = (HouseType)i, buildingSize = BuildingSize.Large_building, cost = 10, displayName = "House" + i }));
+            MatchFixture.Host();
+            LocalBonusRepository.I.SetLevel("Bonus_Reroll", 1);
+            MatchFixture.LoadMornfall();
+            MatchFixture.RunUntilRegistered();
+            UIBuildingPanel panel = All<UIBuildingPanel>().Single();
+            string[] Cards() => All<UIBuildingButton>().Select(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text).Distinct().ToArray();
+
+            Spot(PlayerTeam.Player1, BuildingSize.Large_building).Interactable.Interact(MatchFixture.Heroes()[0].PlayerInteract);
+            Assert.Equal(3, Cards().Length);
+            Assert.True(panel.transform.Find("Reroll").gameObject.activeSelf);
+
+            LevelUpTests.Press(Key.R);
+            Assert.Equal(3, Cards().Length);
+            Assert.Equal(0, panel.BuildingRerollsRemaining);
+            Assert.False(panel.transform.Find("Reroll").gameObject.activeSelf);
+            Assert.False(panel.TryRerollBuildings());
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void ANewHouseLevelsUpOffersItsBuffsPaysIncomeAndLevelsAgainOnAPaidUpgrade()
         {
             var hero = MatchFixture.StartMatch(clients: 1)[0];
@@ -176,13 +200,14 @@ namespace Game.Tests
         [Fact]
         public void FocusingASpotShowsItsCostInTheAffordabilityColourWithTheInteractKey()
         {
+            GameAssets.Current.Hero.GetComponent<StatsModule>().SetField("baseBuildCostDiscount", 2); // the hero's discount is in the first cost
             MatchFixture.StartMatch(clients: 1);
             PlayerInteractable interactable = Spot(PlayerTeam.Player1, BuildingSize.Large_building).Interactable;
 
             interactable.ShowCostPanelForLocal(true);
             UICostPanel panel = All<UICostPanel>().Single();
             TMPro.TextMeshProUGUI Text(string name) => panel.transform.Find(name).GetComponent<TMPro.TextMeshProUGUI>();
-            Assert.Equal("10", Text("Cost").text);
+            Assert.Equal("8", Text("Cost").text);
             Assert.Equal("E", Text("Hotkey").text);
             Assert.Equal(Color.white, Text("Cost").color); // the starting gold pays it
 

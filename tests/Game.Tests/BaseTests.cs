@@ -128,6 +128,7 @@ namespace Game.Tests
         [Fact]
         public void ANewHouseLevelsUpOffersItsBuffsPaysIncomeAndLevelsAgainOnAPaidUpgrade()
         {
+            GameAssets.Current.Barracks.GetComponent<StatsModule>().SetField("baseMaxLevel", 3);
             var hero = MatchFixture.StartMatch(clients: 1)[0];
             PlayerBuilding barracks = BuildBarracks(hero);
             Engine.RunFrames(40);
@@ -144,11 +145,15 @@ namespace Game.Tests
             PlayerInteractable upgrade = barracks.transform.Find("Upgrade").GetComponent<PlayerInteractable>();
             int cost = upgrade.cost;
             Assert.Equal(10, cost); // the team's base upgrade cost
+            upgrade.ShowCostPanelForLocal(true); // focused: the upgrade's cost, after it the max level
+            GameObject Part(string name) => All<UICostPanel>().Single().transform.Find(name).gameObject;
+            Assert.True(Part("costObject").activeSelf && !Part("maxLevelObject").activeSelf);
             coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
             upgrade.Interact(hero.PlayerInteract); // the hero pays at the house's interactable
             Engine.RunFrames(40);
             Assert.Equal(coins - cost, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
             Assert.Equal(3, barracks.LevelModule.Level);
+            Assert.True(!Part("costObject").activeSelf && Part("maxLevelObject").activeSelf);
             Assert.Equal(2, PlayerBaseManager.I.BaseLevel);
             Assert.Equal(2, All<UIRandBuffSelectionButton>().Length);
             Assert.Empty(Engine.Exceptions);

@@ -122,6 +122,7 @@ namespace GameHost
             PlayerInteractable interactable = child.AddComponent<PlayerInteractable>();
             interactable.initialCost = cost;
             interactable.ShowCostPanel = true;
+            interactable.SetField("oneShot", false); // paid again at every level
             interactable.onInteractTeam = new UnityEngine.Events.UnityEvent<PlayerTeam>();
             UnityEditor.Events.UnityEventTools.AddPersistentListener(interactable.onInteractTeam, building.GetComponent<PlayerBuilding>().TryRequestBuildingBuffSelection);
         }

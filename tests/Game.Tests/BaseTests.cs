@@ -73,6 +73,7 @@ namespace Game.Tests
         [Fact]
         public void TheHeroBuildsBarracksFromItsSpotsPanelWhichPausesTheSinglePlayerGame()
         {
+            GameAssets.Current.Barracks.GetComponent<Unit>().SetField("keyBuilding", true); // a key building becomes the team's keep
             var hero = MatchFixture.StartMatch(clients: 1)[0];
             BuildingSpot spot = Spot(PlayerTeam.Player1, BuildingSize.Large_building);
             PlayerCoinCounter.I.AddCoins(PlayerTeam.Player1, 100);
@@ -93,6 +94,7 @@ namespace Game.Tests
             Assert.False(spot.gameObject.activeSelf);
             Assert.True(PlayerBaseManager.I.HasBuilt(PlayerTeam.Player1, HouseType.Barracks));
             Assert.Contains(barracks, PlayerBaseManager.I.GetPlayerBuildings(PlayerTeam.Player1));
+            Assert.Same(barracks.GetComponent<Unit>(), PlayerGameDataManager.I.GetPlayerKeep());
             Assert.False(UIBuildingPanel.IsBuildingPanelActive);
 
             Spot(PlayerTeam.Player1, BuildingSize.Tower).Interactable.Interact(hero.PlayerInteract); // a tower spot builds at once

@@ -165,7 +165,7 @@ namespace Game.Tests
         public void BarracksTrainSoldiersOfItsTeamUpToItsLimitAndSendThemToTheHero()
         {
             var hero = MatchFixture.StartMatch(clients: 2)[0]; // no pause for the hero's level-ups from the house's income
-            BuildBarracks(hero);
+            PlayerBuilding barracks = BuildBarracks(hero);
             Engine.RunFrames(40);
             LevelUpTests.Press(Key.Digit1, 30); // the house's buff pick
 
@@ -179,6 +179,12 @@ namespace Game.Tests
             Assert.Equal(2, soldiers.Length);
             Assert.All(soldiers, s => Assert.Equal(PlayerTeam.Player1, s.Team));
             Assert.All(soldiers, s => Assert.Equal(hero.transform.position, s.LastMoveDestination));
+
+            barracks.Owner.Damageable.TakeDirectDamage(100000f, null, true); // a fallen house shows its repair
+            Engine.RunFrames(100);
+            IProductionProgress repair = barracks.GetComponent<BuildingDamageable>();
+            Assert.InRange(repair.Progress01, 0.01f, 0.99f);
+            Assert.Equal(repair.Progress01, All<UIProductionPanel>().Single(p => p != production).transform.Find("Fill").GetComponent<UnityEngine.UI.Image>().fillAmount, 3);
         }
 
         [Fact]

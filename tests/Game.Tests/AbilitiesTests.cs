@@ -119,7 +119,8 @@ namespace Game.Tests
 
             mob.GetComponent<NetworkObject>().Despawn();
             Vector3 parked = drone.transform.position;
-            Unit far = Mob(parked + Vector3.forward * 6f); // found through the spatial grid: the drone seeks it
+            Mob(parked + Vector3.left * 4f);
+            Unit far = Mob(parked + Vector3.forward * 6f).SetField("isElite", true); // found through the spatial grid: the drone seeks the elite first
             Engine.RunFrames(100);
             Assert.True(Vector3.Distance(parked, drone.transform.position) > 1f);
             Assert.InRange(Vector3.Distance(drone.transform.position, far.transform.position), 0f, 2f);

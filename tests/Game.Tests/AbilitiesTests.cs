@@ -104,6 +104,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ABattleSenseFactionPassiveCountsTheHerosCastsUpToItsStacks()
+        {
+            GameAssets.Current.Faction.passiveAbility = GameAssets.Current.Passives[nameof(BattleSensePassive)];
+            var hero = StartWith(GameAssets.Current.ToggleBuffs)[0];
+            for (int i = 0; i < 4; i++)
+            {
+                hero.OrderCastAbility(0);
+                Engine.RunFrames(60);
+            }
+            Assert.Equal(3, hero.Abilities.PassiveStacks);
+        }
+
+        [Fact]
         public void TheDroneDamagesEnemiesInsideSlowsThemBuffsAlliesAndLeavesInTime()
         {
             var hero = MatchFixture.StartMatch(clients: 1, drone: true)[0];

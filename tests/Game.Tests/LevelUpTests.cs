@@ -97,15 +97,15 @@ namespace Game.Tests
             Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Buff_Luck", TeamUnitBuffPreset.Rarity.Legendary, "");
             WeaponStatsModule sword = MatchFixture.Heroes()[0].GetComponent<WeaponControlModule>().GetWeaponStatsModule(WeaponType.Sword);
             float damage = sword.Damage;
-            Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "WeaponStats_Sword", TeamUnitBuffPreset.Rarity.Rare, "1:2"); // the card's rolled mods: +2 damage
-            Assert.Equal(damage + 2f, sword.Damage, 3);
+            Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "WeaponStats_Sword", TeamUnitBuffPreset.Rarity.Rare, "1:3"); // the card's rolled mods: +3 damage
+            Assert.Equal(damage + 3f, sword.Damage, 3);
 
             Presets.RemoveBuff(PlayerTeam.Player1, GameAssets.Current.StartingWeapon);
 
             var snapshot = Presets.GetTeamSelectedBuffsSnapshot(PlayerTeam.Player1);
             Assert.Equal(new[] { "Buff_Armor", "Buff_Luck", "WeaponStats_Sword" }, snapshot.Select(s => s.preset.SystemId));
             Assert.Equal(new[] { TeamUnitBuffPreset.Rarity.Epic, TeamUnitBuffPreset.Rarity.Legendary, TeamUnitBuffPreset.Rarity.Rare }, snapshot.Select(s => s.rarity));
-            Assert.Equal(new[] { "", "", "1:2" }, snapshot.Select(s => s.encodedWeaponMods));
+            Assert.Equal(new[] { "", "", "1:3" }, snapshot.Select(s => s.encodedWeaponMods));
         }
 
         [Fact]

@@ -90,6 +90,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheHerosLuckMakesTheCardsRarer()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            foreach (string id in new[] { "Buff_Health", "Buff_Speed", "Buff_Armor", "Buff_Luck" }) // taken once: later cards roll a rarity
+                Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, id, TeamUnitBuffPreset.Rarity.Common, "");
+            double RareShare() => Enumerable.Range(0, 200).SelectMany(_ => Presets.GenerateRandomPresetsForTeam(PlayerTeam.Player1, 3))
+                .Average(c => c.rarity == TeamUnitBuffPreset.Rarity.Epic || c.rarity == TeamUnitBuffPreset.Rarity.Legendary ? 1.0 : 0.0);
+
+            Assert.InRange(RareShare(), 0.0, 0.15); // Epic and Legendary weigh 8 of 100
+            hero.Stats.AddStatModifier(StatType.Luck, new StatModifier(1000f, StatModType.Flat));
+            Assert.InRange(RareShare(), 0.25, 0.5); // with luck 18 of 51.6
+        }
+
+        [Fact]
         public void RemovingAPresetKeepsTheLaterRaritiesInStep()
         {
             MatchFixture.StartMatch(clients: 1);

@@ -215,6 +215,16 @@ namespace Game.Tests
             hero.Damageable.TakeDamage(1f, null);
             Assert.Equal(0, arrogance.CurrentStacks);
             Assert.Equal(speed, hero.Stats.MovementSpeed, 3);
+
+            // on a unit with an attack module its kills count through the attack hook: a tower's shot that kills
+            Engine.RunFrames(3);
+            Unit tower = Object.FindObjectsByType<PlayerBuilding>(FindObjectsSortMode.None).First(b => b.HouseType == HouseType.Tower).Owner;
+            PassiveAbilityRuntime towers = GameAssets.Current.Passives[nameof(ArrogancePassive)].CreateRuntime(tower, null);
+            Unit mob = Mob(tower.transform.position + Vector3.forward * 5f);
+            mob.Damageable.TakeDamage(95f, null);
+            Engine.RunFrames(50);
+            Assert.False(mob.Damageable.IsAlive);
+            Assert.Equal(1, towers.CurrentStacks);
         }
     }
 }

@@ -131,6 +131,7 @@ namespace Game.Tests
         public void ANewHouseLevelsUpOffersItsBuffsPaysIncomeAndLevelsAgainOnAPaidUpgrade()
         {
             GameAssets.Current.Barracks.GetComponent<StatsModule>().SetField("baseMaxLevel", 3);
+            GameAssets.Current.HouseStats.entries.First(e => e.prefabType == HouseType.Barracks).uniqueBuffPresetsByLevels.Add(new HouseStatsEntry.PresetsByLevel { Level = 2 });
             var hero = MatchFixture.StartMatch(clients: 1)[0];
             PlayerBuilding barracks = BuildBarracks(hero);
             Engine.RunFrames(40);
@@ -147,9 +148,13 @@ namespace Game.Tests
             PlayerInteractable upgrade = barracks.transform.Find("Upgrade").GetComponent<PlayerInteractable>();
             int cost = upgrade.cost;
             Assert.Equal(10, cost); // the team's base upgrade cost
-            upgrade.ShowCostPanelForLocal(true); // focused: the upgrade's cost, after it the max level
+            upgrade.ShowCostPanelForLocal(true); // focused: a builder upgrade due at level 2, then the upgrade's cost, after it the max level
+            Engine.Step();
             GameObject Part(string name) => All<UICostPanel>().Single().transform.Find(name).gameObject;
-            Assert.True(Part("costObject").activeSelf && !Part("maxLevelObject").activeSelf);
+            Assert.True(Part("builderUpgradeObject").activeSelf && !Part("costObject").activeSelf);
+            barracks.RequestPaidBuildingUpgradeServerRpc(PlayerTeam.Player1, true); // as a picked-up builder upgrade sends it
+            Engine.Step();
+            Assert.True(Part("costObject").activeSelf && !Part("builderUpgradeObject").activeSelf && !Part("maxLevelObject").activeSelf);
             coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
             upgrade.Interact(hero.PlayerInteract); // the hero pays at the house's interactable
             Engine.RunFrames(40);

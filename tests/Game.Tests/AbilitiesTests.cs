@@ -85,6 +85,8 @@ namespace Game.Tests
             Assert.Equal(6f, Vector3.Distance(start, hero.transform.position), 2);
             Assert.Equal(enemyOnPath, BuffService.I.GetActiveBuffs(mob).Any(b => b.Definition == GameAssets.Current.DashBleed.bleedBuff));
             Assert.Equal(cooldown, GameAssets.Current.DashBleed.GetCooldownToApply());
+            Engine.RunFrames(110); // 2.2 s: as applied by AbilitiesManager, only the short cooldown is over
+            Assert.Equal(enemyOnPath, AbilitiesManager.I.CanCast(hero, 0));
         }
 
         [Fact]
@@ -99,6 +101,19 @@ namespace Game.Tests
             Engine.RunFrames(60);
             hero.OrderCastAbility(0);
             Assert.Same(toggle.buffB, Stance());
+        }
+
+        [Fact]
+        public void ABattleSenseFactionPassiveCountsTheHerosCastsUpToItsStacks()
+        {
+            GameAssets.Current.Faction.passiveAbility = GameAssets.Current.Passives[nameof(BattleSensePassive)];
+            var hero = StartWith(GameAssets.Current.ToggleBuffs)[0];
+            for (int i = 0; i < 4; i++)
+            {
+                hero.OrderCastAbility(0);
+                Engine.RunFrames(60);
+            }
+            Assert.Equal(3, hero.Abilities.PassiveStacks);
         }
 
         [Fact]
@@ -117,7 +132,8 @@ namespace Game.Tests
 
             mob.GetComponent<NetworkObject>().Despawn();
             Vector3 parked = drone.transform.position;
-            Unit far = Mob(parked + Vector3.forward * 6f); // found through the spatial grid: the drone seeks it
+            Mob(parked + Vector3.left * 4f);
+            Unit far = Mob(parked + Vector3.forward * 6f).SetField("isElite", true); // found through the spatial grid: the drone seeks the elite first
             Engine.RunFrames(100);
             Assert.True(Vector3.Distance(parked, drone.transform.position) > 1f);
             Assert.InRange(Vector3.Distance(drone.transform.position, far.transform.position), 0f, 2f);
@@ -134,11 +150,43 @@ namespace Game.Tests
             Assert.Equal(10f, hero.Stats.Armor);
             PlayerGameDataManager.I.AddLevel(PlayerTeam.Player1, 4); // level 5: +2 % armor per level
             Assert.Equal(11f, hero.Stats.Armor, 3);
+            UnityEngine.InputSystem.Keyboard.current.Press(UnityEngine.InputSystem.Key.W); // sliding on the move: +50 flat armor
+            Engine.RunFrames(30);
+            UnityEngine.InputSystem.Keyboard.current.Press(UnityEngine.InputSystem.Key.LeftCtrl);
+            Engine.RunFrames(3);
+            Assert.Equal(66f, hero.Stats.Armor, 3);
+            UnityEngine.InputSystem.Keyboard.current.Release(UnityEngine.InputSystem.Key.LeftCtrl);
+            UnityEngine.InputSystem.Keyboard.current.Release(UnityEngine.InputSystem.Key.W);
+            Engine.RunFrames(3);
+            Assert.Equal(11f, hero.Stats.Armor, 3);
 
             TeamUnitBuffPresetService.I.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Item_GoldenScale", TeamUnitBuffPreset.Rarity.Rare, "");
             float coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
             hero.Damageable.TakeDamage(50f, null);
             Assert.InRange(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1), coins + 1f, coins + 5f); // 10 % of the damage left after armor
+        }
+
+        [Fact]
+        public void AMushroomArtifactHealsAnIdleHeroThroughItsServerAndItsClientRuntimeAlsoAfterARemoval()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            var presets = TeamUnitBuffPresetService.I;
+            presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Buff_Armor", TeamUnitBuffPreset.Rarity.Common, "");
+            presets.RemoveBuff(PlayerTeam.Player1, GameAssets.Current.Buffs.presets.First(p => p.SystemId == "Buff_Armor"));
+            GameAssets.Current.Items.presets.Add(Engine.CreateAsset<ItemBuffPreset>("Item_Mushroom", p =>
+            {
+                p.SetField("systemId", "Item_Mushroom").SetField("_prefabNames", new List<string> { GameAssets.Current.Hero.name });
+                p.targetPrefabs.Add(GameAssets.Current.Hero);
+                p.onHitEffects = new WeaponOnHitEffect[0];
+                p.passiveAbilities = new[] { GameAssets.Current.Passives[nameof(AlienMushroomPassive)] };
+            }));
+            presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Item_Mushroom", TeamUnitBuffPreset.Rarity.Rare, "");
+
+            Engine.RunFrames(200); // standing still for 4 s: the regeneration has started
+            hero.Damageable.TakeDamage(hero.Stats.MaxHealth * 0.6f, null);
+            float health = hero.Damageable.CurrentHealth;
+            Engine.RunFrames(40);
+            Assert.InRange(hero.Damageable.CurrentHealth - health, 22f, 31f); // two runtimes: 1.5 × 1200 / 240 per quarter second
         }
 
         [Fact]
@@ -167,6 +215,16 @@ namespace Game.Tests
             hero.Damageable.TakeDamage(1f, null);
             Assert.Equal(0, arrogance.CurrentStacks);
             Assert.Equal(speed, hero.Stats.MovementSpeed, 3);
+
+            // on a unit with an attack module its kills count through the attack hook: a tower's shot that kills
+            Engine.RunFrames(3);
+            Unit tower = Object.FindObjectsByType<PlayerBuilding>(FindObjectsSortMode.None).First(b => b.HouseType == HouseType.Tower).Owner;
+            PassiveAbilityRuntime towers = GameAssets.Current.Passives[nameof(ArrogancePassive)].CreateRuntime(tower, null);
+            Unit mob = Mob(tower.transform.position + Vector3.forward * 5f);
+            mob.Damageable.TakeDamage(95f, null);
+            Engine.RunFrames(50);
+            Assert.False(mob.Damageable.IsAlive);
+            Assert.Equal(1, towers.CurrentStacks);
         }
     }
 }

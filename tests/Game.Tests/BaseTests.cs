@@ -73,6 +73,7 @@ namespace Game.Tests
         [Fact]
         public void TheHeroBuildsBarracksFromItsSpotsPanelWhichPausesTheSinglePlayerGame()
         {
+            GameAssets.Current.Barracks.GetComponent<Unit>().SetField("keyBuilding", true); // a key building becomes the team's keep
             var hero = MatchFixture.StartMatch(clients: 1)[0];
             BuildingSpot spot = Spot(PlayerTeam.Player1, BuildingSize.Large_building);
             PlayerCoinCounter.I.AddCoins(PlayerTeam.Player1, 100);
@@ -93,6 +94,7 @@ namespace Game.Tests
             Assert.False(spot.gameObject.activeSelf);
             Assert.True(PlayerBaseManager.I.HasBuilt(PlayerTeam.Player1, HouseType.Barracks));
             Assert.Contains(barracks, PlayerBaseManager.I.GetPlayerBuildings(PlayerTeam.Player1));
+            Assert.Same(barracks.GetComponent<Unit>(), PlayerGameDataManager.I.GetPlayerKeep());
             Assert.False(UIBuildingPanel.IsBuildingPanelActive);
 
             Spot(PlayerTeam.Player1, BuildingSize.Tower).Interactable.Interact(hero.PlayerInteract); // a tower spot builds at once
@@ -102,8 +104,34 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ALargeSpotOffersThreeRandomHousesWhichABoughtRerollDrawsAgainOnR()
+        {
+            GameAssets.Current.HouseStats.entries.AddRange(Enumerable.Range(3, 3).Select(i => // more house kinds, listed only
+                new HouseStatsEntry { prefabType = (HouseType)i, buildingSize = BuildingSize.Large_building, cost = 10, displayName = "House" + i }));
+            MatchFixture.Host();
+            LocalBonusRepository.I.SetLevel("Bonus_Reroll", 1);
+            MatchFixture.LoadMornfall();
+            MatchFixture.RunUntilRegistered();
+            UIBuildingPanel panel = All<UIBuildingPanel>().Single();
+            string[] Cards() => All<UIBuildingButton>().Select(b => b.GetComponentInChildren<TMPro.TextMeshProUGUI>().text).Distinct().ToArray();
+
+            Spot(PlayerTeam.Player1, BuildingSize.Large_building).Interactable.Interact(MatchFixture.Heroes()[0].PlayerInteract);
+            Assert.Equal(3, Cards().Length);
+            Assert.True(panel.transform.Find("Reroll").gameObject.activeSelf);
+
+            LevelUpTests.Press(Key.R);
+            Assert.Equal(3, Cards().Length);
+            Assert.Equal(0, panel.BuildingRerollsRemaining);
+            Assert.False(panel.transform.Find("Reroll").gameObject.activeSelf);
+            Assert.False(panel.TryRerollBuildings());
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void ANewHouseLevelsUpOffersItsBuffsPaysIncomeAndLevelsAgainOnAPaidUpgrade()
         {
+            GameAssets.Current.Barracks.GetComponent<StatsModule>().SetField("baseMaxLevel", 3);
+            GameAssets.Current.HouseStats.entries.First(e => e.prefabType == HouseType.Barracks).uniqueBuffPresetsByLevels.Add(new HouseStatsEntry.PresetsByLevel { Level = 2 });
             var hero = MatchFixture.StartMatch(clients: 1)[0];
             PlayerBuilding barracks = BuildBarracks(hero);
             Engine.RunFrames(40);
@@ -120,11 +148,19 @@ namespace Game.Tests
             PlayerInteractable upgrade = barracks.transform.Find("Upgrade").GetComponent<PlayerInteractable>();
             int cost = upgrade.cost;
             Assert.Equal(10, cost); // the team's base upgrade cost
+            upgrade.ShowCostPanelForLocal(true); // focused: a builder upgrade due at level 2, then the upgrade's cost, after it the max level
+            Engine.Step();
+            GameObject Part(string name) => All<UICostPanel>().Single().transform.Find(name).gameObject;
+            Assert.True(Part("builderUpgradeObject").activeSelf && !Part("costObject").activeSelf);
+            barracks.RequestPaidBuildingUpgradeServerRpc(PlayerTeam.Player1, true); // as a picked-up builder upgrade sends it
+            Engine.Step();
+            Assert.True(Part("costObject").activeSelf && !Part("builderUpgradeObject").activeSelf && !Part("maxLevelObject").activeSelf);
             coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
             upgrade.Interact(hero.PlayerInteract); // the hero pays at the house's interactable
             Engine.RunFrames(40);
             Assert.Equal(coins - cost, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
             Assert.Equal(3, barracks.LevelModule.Level);
+            Assert.True(!Part("costObject").activeSelf && Part("maxLevelObject").activeSelf);
             Assert.Equal(2, PlayerBaseManager.I.BaseLevel);
             Assert.Equal(2, All<UIRandBuffSelectionButton>().Length);
             Assert.Empty(Engine.Exceptions);
@@ -134,7 +170,7 @@ namespace Game.Tests
         public void BarracksTrainSoldiersOfItsTeamUpToItsLimitAndSendThemToTheHero()
         {
             var hero = MatchFixture.StartMatch(clients: 2)[0]; // no pause for the hero's level-ups from the house's income
-            BuildBarracks(hero);
+            PlayerBuilding barracks = BuildBarracks(hero);
             Engine.RunFrames(40);
             LevelUpTests.Press(Key.Digit1, 30); // the house's buff pick
 
@@ -148,6 +184,12 @@ namespace Game.Tests
             Assert.Equal(2, soldiers.Length);
             Assert.All(soldiers, s => Assert.Equal(PlayerTeam.Player1, s.Team));
             Assert.All(soldiers, s => Assert.Equal(hero.transform.position, s.LastMoveDestination));
+
+            barracks.Owner.Damageable.TakeDirectDamage(100000f, null, true); // a fallen house shows its repair
+            Engine.RunFrames(100);
+            IProductionProgress repair = barracks.GetComponent<BuildingDamageable>();
+            Assert.InRange(repair.Progress01, 0.01f, 0.99f);
+            Assert.Equal(repair.Progress01, All<UIProductionPanel>().Single(p => p != production).transform.Find("Fill").GetComponent<UnityEngine.UI.Image>().fillAmount, 3);
         }
 
         [Fact]
@@ -176,13 +218,14 @@ namespace Game.Tests
         [Fact]
         public void FocusingASpotShowsItsCostInTheAffordabilityColourWithTheInteractKey()
         {
+            GameAssets.Current.Hero.GetComponent<StatsModule>().SetField("baseBuildCostDiscount", 2); // the hero's discount is in the first cost
             MatchFixture.StartMatch(clients: 1);
             PlayerInteractable interactable = Spot(PlayerTeam.Player1, BuildingSize.Large_building).Interactable;
 
             interactable.ShowCostPanelForLocal(true);
             UICostPanel panel = All<UICostPanel>().Single();
             TMPro.TextMeshProUGUI Text(string name) => panel.transform.Find(name).GetComponent<TMPro.TextMeshProUGUI>();
-            Assert.Equal("10", Text("Cost").text);
+            Assert.Equal("8", Text("Cost").text);
             Assert.Equal("E", Text("Hotkey").text);
             Assert.Equal(Color.white, Text("Cost").color); // the starting gold pays it
 

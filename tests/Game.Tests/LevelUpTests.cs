@@ -33,11 +33,14 @@ namespace Game.Tests
             var levels = new List<int>();
             PlayerGameDataManager data = PlayerGameDataManager.I;
             data.OnLevelUp += (t, level) => { if (t == team) levels.Add(level); };
+            var changes = new List<(int, float)>();
+            data.OnExperienceChanged += (t, level, xp) => { if (t == team) changes.Add((level, xp)); };
 
             data.AddExperience(team, 7 + 14 + 5);
             data.AddLevel(team);
 
             Assert.Equal(new[] { 2, 3, 4 }, levels);
+            Assert.Equal(new[] { (3, 5f), (4, 5f) }, changes); // once per grant, after its levels
             Assert.Equal(4, data.GetPlayerLevel(team));
             Assert.Equal(5f, data.GetPlayerExperience(team));
             Assert.Equal(1, data.GetPlayerLevel(clients == 1 ? PlayerTeam.Player2 : PlayerTeam.Player1));
@@ -87,17 +90,36 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheHerosLuckMakesTheCardsRarer()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            foreach (string id in new[] { "Buff_Health", "Buff_Speed", "Buff_Armor", "Buff_Luck" }) // taken once: later cards roll a rarity
+                Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, id, TeamUnitBuffPreset.Rarity.Common, "");
+            double RareShare() => Enumerable.Range(0, 200).SelectMany(_ => Presets.GenerateRandomPresetsForTeam(PlayerTeam.Player1, 3))
+                .Average(c => c.rarity == TeamUnitBuffPreset.Rarity.Epic || c.rarity == TeamUnitBuffPreset.Rarity.Legendary ? 1.0 : 0.0);
+
+            Assert.InRange(RareShare(), 0.0, 0.15); // Epic and Legendary weigh 8 of 100
+            hero.Stats.AddStatModifier(StatType.Luck, new StatModifier(1000f, StatModType.Flat));
+            Assert.InRange(RareShare(), 0.25, 0.5); // with luck 18 of 51.6
+        }
+
+        [Fact]
         public void RemovingAPresetKeepsTheLaterRaritiesInStep()
         {
             MatchFixture.StartMatch(clients: 1);
             Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Buff_Armor", TeamUnitBuffPreset.Rarity.Epic, "");
             Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Buff_Luck", TeamUnitBuffPreset.Rarity.Legendary, "");
+            WeaponStatsModule sword = MatchFixture.Heroes()[0].GetComponent<WeaponControlModule>().GetWeaponStatsModule(WeaponType.Sword);
+            float damage = sword.Damage;
+            Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "WeaponStats_Sword", TeamUnitBuffPreset.Rarity.Rare, "1:3"); // the card's rolled mods: +3 damage
+            Assert.Equal(damage + 3f, sword.Damage, 3);
 
             Presets.RemoveBuff(PlayerTeam.Player1, GameAssets.Current.StartingWeapon);
 
             var snapshot = Presets.GetTeamSelectedBuffsSnapshot(PlayerTeam.Player1);
-            Assert.Equal(new[] { "Buff_Armor", "Buff_Luck" }, snapshot.Select(s => s.preset.SystemId));
-            Assert.Equal(new[] { TeamUnitBuffPreset.Rarity.Epic, TeamUnitBuffPreset.Rarity.Legendary }, snapshot.Select(s => s.rarity));
+            Assert.Equal(new[] { "Buff_Armor", "Buff_Luck", "WeaponStats_Sword" }, snapshot.Select(s => s.preset.SystemId));
+            Assert.Equal(new[] { TeamUnitBuffPreset.Rarity.Epic, TeamUnitBuffPreset.Rarity.Legendary, TeamUnitBuffPreset.Rarity.Rare }, snapshot.Select(s => s.rarity));
+            Assert.Equal(new[] { "", "", "1:3" }, snapshot.Select(s => s.encodedWeaponMods));
         }
 
         [Fact]
@@ -158,6 +180,43 @@ namespace Game.Tests
             Assert.True(Presets.IsSessionBanned(banned));
             Assert.Equal(new[] { "Unlock_Sword" }, Ids(PlayerTeam.Player1));
             Assert.False(ban.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void BoughtBonusesGiveTheCardsRerollsAndTheTeamAWeaponSlotAndAClickedCardIsTaken()
+        {
+            MatchFixture.Host();
+            LocalBonusRepository.I.SetLevel("Bonus_Reroll", 1);
+            LocalBonusRepository.I.SetLevel("Bonus_WeaponSlot", 1);
+            MatchFixture.LoadMornfall();
+            MatchFixture.RunUntilRegistered();
+
+            // weapon unlocks: the sword and two more fill the 2 + 1 slots, a fourth is left out
+            var unlocks = new[] { WeaponType.Bow, WeaponType.Dagger, WeaponType.Trident }.Select(w => Engine.CreateAsset<TeamUnitWeaponUnlockPreset>("Unlock_" + w,
+                p => { p.SetField("systemId", "Unlock_" + w).SetField("_isHeroicBuff", true); p.weaponToUnlock = w;
+                    p.passiveAbilities = new PassiveAbilityDefinition[0]; p.onHitEffects = new WeaponOnHitEffect[0]; })).ToList();
+            GameAssets.Current.Buffs.presets.AddRange(unlocks);
+            Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Unlock_Bow", TeamUnitBuffPreset.Rarity.Common, "");
+            Assert.True(Presets.IsBuffCanBeApplied(PlayerTeam.Player1, unlocks[1]));
+            Presets.ApplyPresetForTeamServerRpc(PlayerTeam.Player1, "Unlock_Dagger", TeamUnitBuffPreset.Rarity.Common, "");
+            Assert.False(Presets.IsBuffCanBeApplied(PlayerTeam.Player1, unlocks[2]));
+            GameAssets.Current.Buffs.presets.RemoveAll(unlocks.Contains);
+
+            UIRandBuffSelectionPanel panel = UIManager.I.randBuffSelectionPanel;
+            GameObject reroll = panel.transform.Find("Reroll").gameObject;
+            PlayerGameDataManager.I.AddExperience(PlayerTeam.Player1, 7);
+            Engine.RunFrames(40);
+            Assert.True(reroll.activeSelf && !panel.transform.Find("Skip").gameObject.activeSelf);
+            reroll.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.False(reroll.activeSelf); // the one bought reroll is spent
+            Engine.RunFrames(40);
+
+            UIRandBuffSelectionButton card = Cards()[1];
+            card.GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); // a mouse click
+            Engine.RunFrames(30);
+            Assert.Contains(card.preset.SystemId, Ids(PlayerTeam.Player1));
+            Assert.False(UIRandBuffSelectionPanel.IsBuffPanelActive);
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -139,6 +139,7 @@ namespace Game.Tests
             var cards = All<UIRandBuffSelectionButton>().Select(c => c.preset.SystemId).ToArray();
             Assert.Equal(new[] { "Building_Damage", "Building_Health" }, cards.OrderBy(c => c));
             LevelUpTests.Press(Key.Digit1, 30);
+            Assert.Contains(TeamUnitBuffPresetService.I.GetTeamSelectedBuffsSnapshot(PlayerTeam.Player1), e => e.preset.SystemId == cards[0]);
 
             float xp = PlayerGameDataManager.I.GetPlayerExperience(PlayerTeam.Player1), coins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1);
             Engine.RunFrames(151); // 3 s: 1 XP and 1 gold a second (60 a minute each)

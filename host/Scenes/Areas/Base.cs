@@ -59,6 +59,7 @@ namespace GameHost
             barracksBuffs.presets.AddRange(new[] { StatPreset("Building_Health", StatType.Health, StatModType.Flat, 20f), StatPreset("Building_Damage", StatType.DamageModifier, StatModType.PercentAdd, 0.1f) });
             barracksBuffs.SetProbability(0, 50f);
             barracksBuffs.SetProbability(1, 50f);
+            UniqueUpgrades.presets.AddRange(barracksBuffs.presets); // a picked building buff is found by its id
             HouseStats = Engine.CreateAsset<HousesStatsDatabase>("HousesStatsDatabase", d => d.entries = new List<HouseStatsEntry>
             {
                 new HouseStatsEntry { prefabType = HouseType.Barracks, buildingSize = BuildingSize.Large_building, cost = 10, displayName = "Barracks", buildingDefinition = barracksBuffs },

@@ -207,9 +207,19 @@ namespace Game.Tests
             Click("Create");
             Engine.RunFrames(3);
             LobbyData lobby = UILobbySteamController.I.steamLobbyData.Data;
+            // A guest joins the Steam lobby and connects; its machine writes its member data and sends its RPCs.
+            UserData guestUser = SteamStandIn.User(76561198000000002UL, "Guest");
+            SteamStandIn.AddMember(lobby, guestUser);
+            SteamStandIn.SetMemberData(lobby, guestUser, "Faction", "ranger");
+            NetworkManager nm = NetworkManager.Singleton;
+            ulong guest = nm.ConnectClient(Payload(guestUser.SteamId, 1, 0));
             Click("Ready");
             Engine.Step();
             Assert.True(Obj("Slot1").transform.Find("ReadyCheck").gameObject.activeSelf);
+            Assert.False(Obj("StartTimer").activeSelf); // the guest is not ready yet
+            SteamStandIn.SetMemberData(lobby, guestUser, "Ready", "True");
+            Engine.Step();
+            Assert.True(Obj("Slot2").transform.Find("ReadyCheck").gameObject.activeSelf);
             Assert.True(Obj("StartTimer").activeSelf);
             Engine.RunFrames(100);
             Click("Unready"); // stops and resets the countdown until everyone is ready again
@@ -219,10 +229,15 @@ namespace Game.Tests
             Engine.RunFrames(200); // 4 of the countdown's full 5 s
             Assert.Equal(Scenes.Lobby, SceneManager.GetActiveScene().name);
 
-            for (int i = 0; i < 400 && SceneManager.GetActiveScene().name != Scenes.Mornfall; i++) Engine.Step();
+            Engine.RunFrames(60); // the countdown ends: the host left the Steam lobby and waits for the guest to leave it
+            Assert.Equal((Scenes.Lobby, false), (SceneManager.GetActiveScene().name, lobby.Members.Any(m => m.user == SteamStandIn.LocalUser)));
+            SteamStandIn.RemoveMember(lobby, guestUser);
+            nm.ReceiveServerRpc(guest, LobbyFactionManager.I, "NotifyLobbyLeftServerRpc");
+            Engine.RunFrames(2);
             Assert.Equal(Scenes.Mornfall, SceneManager.GetActiveScene().name);
-            LobbySessionData.PlayerEntry host = GameAssets.Current.SessionData.GetByClientId(0);
+            LobbySessionData.PlayerEntry host = GameAssets.Current.SessionData.GetByClientId(0), other = GameAssets.Current.SessionData.GetByClientId(guest);
             Assert.Equal((PlayerTeam.Player1, "knight", "knight", "Player"), (host.Team, host.FactionId, host.SkinId, host.SteamName));
+            Assert.Equal((PlayerTeam.Player2, "ranger", "Guest"), (other.Team, other.FactionId, other.SteamName));
             Assert.False(lobby.IsValid);
             Assert.Empty(Engine.Exceptions);
         }

@@ -7,6 +7,7 @@ using Netcode.Transports;
 using TMPro;
 using Unity.Cinemachine;
 using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -147,6 +148,26 @@ namespace Game.Tests
             Engine.Step();
             Assert.Single(LobbyFactionManager.I.PlayerFactions);
             Assert.Empty(UnityEngine.Object.FindObjectsByType<PlayerNamePanel>(FindObjectsSortMode.None));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void OutsideSteamModeTheSceneStartHostsOverUnityTransportAndEveryClientGetsALobbyPlayer()
+        {
+            Engine.LoadNow(Scenes.Lobby);
+            Obj("NetworkManager").GetComponent<NetworkTransportSelector>().SetField("mode", NetworkTransportSelector.TransportMode.UnityTransport);
+            Engine.Step(); // a local-test build: the selector's serialized mode is UnityTransport
+            NetworkManager nm = NetworkManager.Singleton;
+            UnityTransport utp = Assert.IsType<UnityTransport>(nm.NetworkConfig.NetworkTransport);
+            Assert.True(nm.IsHost && !nm.NetworkConfig.ConnectionApproval);
+            Assert.Equal(("0.0.0.0", (ushort)7777), (utp.ConnectionData.Address, utp.ConnectionData.Port));
+
+            ulong guest = nm.ConnectClient();
+            Engine.Step();
+            LobbyPlayerFactionData data = LobbyFactionManager.I.PlayerFactions.First(p => p.ClientId == guest);
+            Assert.Equal(PlayerTeam.Player2, PlayerTeamResolver.ResolveTeam(nm, guest));
+            Assert.Equal(Obj("LobbySpawnPoint2").transform.position, nm.SpawnManager.SpawnedObjects[data.NetworkObjectId].transform.position);
+            Assert.Equal(2, LobbyFactionManager.I.PlayerFactions.Count);
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -297,5 +297,38 @@ namespace Game.Tests
             Assert.Equal((y, y + 20f), (first.anchoredPosition.y, second.anchoredPosition.y));
             Assert.Empty(Engine.Exceptions);
         }
+    
+
+        [Fact]
+        public void StatsTabsFollowTheGamepadTheRightPanelFormsASemicircleAndAMarkerStaysOverTheTorch()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            Transform panel = GameObject.Find("StatsPanel").transform;
+            GameObject stats = panel.Find("StatsPage").gameObject, buffs = panel.Find("BuffsPage").gameObject;
+            Assert.Equal((true, false), (stats.activeSelf, buffs.activeSelf));
+            Gamepad pad = InputSystem.AddDevice<Gamepad>();
+            pad.rightShoulder.Press();
+            Engine.Step();
+            Assert.Equal((false, true, true), (stats.activeSelf, buffs.activeSelf, panel.Find("BuffsTab/Selected").gameObject.activeSelf));
+            pad.rightShoulder.Release();
+            pad.buttonNorth.Press();
+            Engine.RunFrames(2);
+            Assert.Equal((true, false), (stats.activeSelf, buffs.activeSelf));
+
+            Vector2 At(int i) => GameObject.Find("Icon" + i).GetComponent<RectTransform>().anchoredPosition;
+            Assert.Equal(new[] { new Vector2(-150f, 0f), new Vector2(0f, 150f), new Vector2(150f, 0f), new Vector2(0f, 30f) }.Select(v => (Mathf.Round(v.x), Mathf.Round(v.y))),
+                new[] { At(0), At(2), At(4), At(5) }.Select(v => (Mathf.Round(v.x), Mathf.Round(v.y))));
+
+            RectTransform marker = GameObject.Find("TorchMarker").GetComponent<RectTransform>();
+            Transform torch = Object.FindAnyObjectByType<Svetoch>().transform;
+            Vector2 before = marker.anchoredPosition;
+            torch.position += new Vector3(2f, 0f, 0f);
+            Engine.Step();
+            Assert.NotEqual(before, marker.anchoredPosition);
+            torch.gameObject.SetActive(false);
+            Engine.Step();
+            Assert.False(marker.gameObject.activeSelf);
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

@@ -49,6 +49,9 @@ namespace GameHost
             InputActionMap uiMap = InputActions.AddActionMap("UI");
             uiMap.AddAction("Navigate", InputActionType.Value, "<Gamepad>/leftStick").Enable();
             uiMap.AddAction("Cancel", InputActionType.Button, "<Gamepad>/buttonEast").Enable();
+            uiMap.AddAction("NextTab", InputActionType.Button, "<Gamepad>/rightShoulder").Enable();
+            uiMap.AddAction("PrevTab", InputActionType.Button, "<Gamepad>/leftShoulder").Enable();
+            uiMap.AddAction("FirstTab", InputActionType.Button, "<Gamepad>/buttonNorth");
 
             GameObject coop = Prefab("CoopPanel");
             GameObject buffs = Engine.CreatePrefab("Buffs", coop.transform);
@@ -210,6 +213,32 @@ namespace GameHost
             GameObject stats = ctx.Place("StatsPanel", mainGui.transform);
             stats.AddComponent<StatsPanel>().SetField("statEntryPrefab", ctx.Assets.StatsPanelRow)
                 .SetField("statsContainer", ctx.Place("Rows", stats.transform).transform);
+
+            // The stats panel's pages behind tabs (RB/LB switch them, Y jumps back to the first tab), with a tooltip on the page.
+            var tabs = new List<UITabPanel.TabEntry>();
+            foreach (string page in new[] { "Stats", "Buffs" })
+            {
+                GameObject tab = ctx.Place(page + "Tab", stats.transform);
+                tab.AddComponent<Button>();
+                GameObject indicator = ctx.Place("Selected", tab.transform);
+                tabs.Add(new UITabPanel.TabEntry { button = tab.AddComponent<UITabButton>().SetField("selectedIndicator", indicator)
+                    .SetField("text", Text(ctx, "Label", tab.transform)).SetField("selectedColor", Color.white).SetField("neutralColor", Color.gray),
+                    content = ctx.Place(page + "Page", stats.transform) });
+            }
+            stats.AddComponent<UITabPanel>().SetField("tabs", tabs)
+                .SetField("nextTabAction", InputActionReference.Create(ctx.Assets.InputActions.FindAction("UI/NextTab")))
+                .SetField("prevTabAction", InputActionReference.Create(ctx.Assets.InputActions.FindAction("UI/PrevTab")));
+            stats.AddComponent<UIControllerMapper>().SetField("bindings", new List<UIControllerMapper.Binding> { new UIControllerMapper.Binding
+                { label = "First tab", action = InputActionReference.Create(ctx.Assets.InputActions.FindAction("UI/FirstTab")), targetButton = tabs[0].button.GetComponent<Button>() } });
+
+            // The right panel's icons on a two-row semicircle, and a marker pinned over the torch.
+            GameObject right = ctx.Place("RightPanel", hud);
+            right.AddComponent<RectTransform>();
+            for (int i = 0; i < 6; i++) ctx.Place("Icon" + i, right.transform).AddComponent<RectTransform>();
+            right.AddComponent<SemicircleTwoRowLayoutGroup>();
+            GameObject marker = ctx.Place("TorchMarker", ctx.Find<Canvas>().transform);
+            marker.AddComponent<RectTransform>();
+            marker.AddComponent<CanvasScreenSpacePositioner>().SetField("target", ctx.Find<Svetoch>().transform);
         }
     }
 }

@@ -300,7 +300,7 @@ namespace Game.Tests
     
 
         [Fact]
-        public void StatsTabsFollowTheGamepadTheRightPanelFormsASemicircleAndAMarkerStaysOverTheTorch()
+        public void StatsTabsFollowTheGamepadTheRightPanelFormsASemicircleAMarkerStaysOverTheTorchAndASiteShowsItsTooltip()
         {
             MatchFixture.StartMatch(clients: 1);
             Transform panel = GameObject.Find("StatsPanel").transform;
@@ -328,6 +328,11 @@ namespace Game.Tests
             torch.gameObject.SetActive(false);
             Engine.Step();
             Assert.False(marker.gameObject.activeSelf);
+
+            Object.FindObjectsByType<BuildingSpot>(FindObjectsSortMode.None).First(s => s.InitialTeam == PlayerTeam.Player1 && s.BuildingSize == BuildingSize.Large_building)
+                .GetComponentInChildren<PlayerInteractable>().ShowCostPanelForLocal(true);
+            Transform tip = Object.FindAnyObjectByType<UICostPanel>().transform.Find("Tooltip");
+            Assert.Equal((true, "Large site", "Holds a barracks or a keep."), (tip.gameObject.activeSelf, tip.Find("Header").GetComponent<TextMeshProUGUI>().text, tip.Find("Content").GetComponent<TextMeshProUGUI>().text));
             Assert.Empty(Engine.Exceptions);
         }
     }

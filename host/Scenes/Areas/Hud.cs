@@ -107,6 +107,11 @@ namespace GameHost
             HeroVisual.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Hero"));
             Hero.AddComponent<HeroMaterialSwitcher>().SetField("ghostMaterial", new Material(Shader.Find("Ghost")));
 
+            // The cost panel's tooltip: the focused spot's name and description.
+            GameObject tooltip = Engine.CreatePrefab("Tooltip", CostPanel.transform);
+            CostPanel.SetField("tooltip", tooltip.AddComponent<UITooltip>().SetField("headerText", Child<TextMeshProUGUI>(tooltip, "Header"))
+                .SetField("contentText", Child<TextMeshProUGUI>(tooltip, "Content")));
+
             // Level-up cards lift while hovered (UI elements carry a RectTransform).
             if (BuffCard.GetComponent<RectTransform>() == null) BuffCard.gameObject.AddComponent<RectTransform>();
             BuffCard.gameObject.AddComponent<UIHoverLift>();
@@ -230,6 +235,12 @@ namespace GameHost
                 .SetField("prevTabAction", InputActionReference.Create(ctx.Assets.InputActions.FindAction("UI/PrevTab")));
             stats.AddComponent<UIControllerMapper>().SetField("bindings", new List<UIControllerMapper.Binding> { new UIControllerMapper.Binding
                 { label = "First tab", action = InputActionReference.Create(ctx.Assets.InputActions.FindAction("UI/FirstTab")), targetButton = tabs[0].button.GetComponent<Button>() } });
+
+            // The large building sites carry a tooltip (shown by the cost panel while focused).
+            foreach (GameObject layout in SettingsScene.Get<GameObject[]>(ctx.Find<PlayerBaseManager>(), "baseLayoutsByPlayerCount"))
+                foreach (BuildingSpot spot in layout != null ? layout.GetComponentsInChildren<BuildingSpot>(true) : new BuildingSpot[0])
+                    if (spot.BuildingSize == BuildingSize.Large_building)
+                        spot.GetComponentInChildren<PlayerInteractable>(true).SetField("tooltipHeaderText", "spot_large_name").SetField("tooltipDescriptionText", "spot_large_description");
 
             // The right panel's icons on a two-row semicircle, and a marker pinned over the torch.
             GameObject right = ctx.Place("RightPanel", hud);

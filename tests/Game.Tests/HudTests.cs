@@ -300,7 +300,7 @@ namespace Game.Tests
     
 
         [Fact]
-        public void StatsTabsFollowTheGamepadTheRightPanelFormsASemicircleAMarkerStaysOverTheTorchAndASiteShowsItsTooltip()
+        public void StatsTabsFollowTheGamepadWithAnAnimatedMarkerTheRightPanelFormsASemicircleAMarkerStaysOverTheTorchAndASiteShowsItsTooltip()
         {
             MatchFixture.StartMatch(clients: 1);
             Transform panel = GameObject.Find("StatsPanel").transform;
@@ -309,7 +309,12 @@ namespace Game.Tests
             Gamepad pad = InputSystem.AddDevice<Gamepad>();
             pad.rightShoulder.Press();
             Engine.Step();
-            Assert.Equal((false, true, true), (stats.activeSelf, buffs.activeSelf, panel.Find("BuffsTab/Selected").gameObject.activeSelf));
+            Transform marked = panel.Find("BuffsTab/Selected");
+            Assert.Equal((false, true, true), (stats.activeSelf, buffs.activeSelf, marked.gameObject.activeSelf));
+            Assert.True(marked.GetComponent<CanvasGroup>().alpha < 0.1f); // fading in
+            Engine.RunFrames(25);
+            Assert.Equal(1f, marked.GetComponent<CanvasGroup>().alpha, 2);
+            Assert.True(marked.localScale.x > 1.05f);
             pad.rightShoulder.Release();
             pad.buttonNorth.Press();
             Engine.RunFrames(2);

@@ -219,13 +219,15 @@ namespace GameHost
             stats.AddComponent<StatsPanel>().SetField("statEntryPrefab", ctx.Assets.StatsPanelRow)
                 .SetField("statsContainer", ctx.Place("Rows", stats.transform).transform);
 
-            // The stats panel's pages behind tabs (RB/LB switch them, Y jumps back to the first tab), with a tooltip on the page.
+            // The stats panel's pages behind tabs (RB/LB switch them, the picked tab's marker is animated, Y jumps back to the first tab), with a tooltip on the page.
             var tabs = new List<UITabPanel.TabEntry>();
             foreach (string page in new[] { "Stats", "Buffs" })
             {
                 GameObject tab = ctx.Place(page + "Tab", stats.transform);
                 tab.AddComponent<Button>();
-                GameObject indicator = ctx.Place("Selected", tab.transform);
+                GameObject indicator = ctx.Place("Selected", tab.transform); // fades in when its tab is picked, then pulses
+                indicator.AddComponent<RectTransform>();
+                indicator.AddComponent<UIAnimatedElement>().SetField("useScalePulse", true);
                 tabs.Add(new UITabPanel.TabEntry { button = tab.AddComponent<UITabButton>().SetField("selectedIndicator", indicator)
                     .SetField("text", Text(ctx, "Label", tab.transform)).SetField("selectedColor", Color.white).SetField("neutralColor", Color.gray),
                     content = ctx.Place(page + "Page", stats.transform) });

@@ -77,8 +77,8 @@ public class UIAnimatedElement : MonoBehaviour
             fadeInTween?.Kill();
             alphaTween?.Kill();
             suppressAlphaPulseOnPlay = true;
-            canvasGroup.alpha = 0f;
             Play();
+            canvasGroup.alpha = 0f;
             suppressAlphaPulseOnPlay = false;
             
             float duration = Mathf.Max(0f, fadeInDuration);

@@ -340,5 +340,35 @@ namespace Game.Tests
             Assert.Equal((true, "Large site", "Holds a barracks or a keep."), (tip.gameObject.activeSelf, tip.Find("Header").GetComponent<TextMeshProUGUI>().text, tip.Find("Content").GetComponent<TextMeshProUGUI>().text));
             Assert.Empty(Engine.Exceptions);
         }
+
+        [Fact]
+        public void AUnitsAnimatorShowsItMovingWhileDrivenAndDeadOnceKilled()
+        {
+            MatchFixture.StartMatch()[0].Damageable.IsInvulnerable = true;
+            Unit walker = GameObject.Find("TopDownWalker").GetComponent<Unit>();
+            Animator animator = walker.GetComponent<Animator>();
+            Keyboard.current.Press(Key.W);
+            Engine.RunFrames(5);
+            Assert.Equal((true, false), (animator.GetBool("isMoving"), animator.GetBool("isDead")));
+            walker.Damageable.TakeDirectDamage(1e6f, null);
+            Engine.Step();
+            Assert.Equal((false, true), (animator.GetBool("isMoving"), animator.GetBool("isDead")));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TheFocusedBellIsDrawnOnTheOutlineLayerUntilTheHeroWalksOff()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            Renderer bell = GameObject.Find("CursedBell").GetComponentInChildren<MeshRenderer>();
+            int layer = bell.gameObject.layer;
+            hero.GetComponent<FreeLookKinematicController>().Teleport(new Vector3(21.5f, 0f, 20f));
+            Engine.RunFrames(5);
+            Assert.Equal((LayerMask.NameToLayer("Outline"), 5u), (bell.gameObject.layer, bell.renderingLayerMask));
+            hero.GetComponent<FreeLookKinematicController>().Teleport(Vector3.zero);
+            Engine.RunFrames(5);
+            Assert.Equal(layer, bell.gameObject.layer);
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

@@ -297,5 +297,78 @@ namespace Game.Tests
             Assert.Equal((y, y + 20f), (first.anchoredPosition.y, second.anchoredPosition.y));
             Assert.Empty(Engine.Exceptions);
         }
+    
+
+        [Fact]
+        public void StatsTabsFollowTheGamepadWithAnAnimatedMarkerTheRightPanelFormsASemicircleAMarkerStaysOverTheTorchAndASiteShowsItsTooltip()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            Transform panel = GameObject.Find("StatsPanel").transform;
+            GameObject stats = panel.Find("StatsPage").gameObject, buffs = panel.Find("BuffsPage").gameObject;
+            Assert.Equal((true, false), (stats.activeSelf, buffs.activeSelf));
+            Gamepad pad = InputSystem.AddDevice<Gamepad>();
+            pad.rightShoulder.Press();
+            Engine.Step();
+            Transform marked = panel.Find("BuffsTab/Selected");
+            Assert.Equal((false, true, true), (stats.activeSelf, buffs.activeSelf, marked.gameObject.activeSelf));
+            Assert.True(marked.GetComponent<CanvasGroup>().alpha < 0.1f); // fading in
+            Engine.RunFrames(25);
+            Assert.Equal(1f, marked.GetComponent<CanvasGroup>().alpha, 2);
+            Assert.True(marked.localScale.x > 1.05f);
+            pad.rightShoulder.Release();
+            pad.buttonNorth.Press();
+            Engine.RunFrames(2);
+            Assert.Equal((true, false), (stats.activeSelf, buffs.activeSelf));
+
+            Vector2 At(int i) => GameObject.Find("Icon" + i).GetComponent<RectTransform>().anchoredPosition;
+            Assert.Equal(new[] { new Vector2(-150f, 0f), new Vector2(0f, 150f), new Vector2(150f, 0f), new Vector2(0f, 30f) }.Select(v => (Mathf.Round(v.x), Mathf.Round(v.y))),
+                new[] { At(0), At(2), At(4), At(5) }.Select(v => (Mathf.Round(v.x), Mathf.Round(v.y))));
+
+            RectTransform marker = GameObject.Find("TorchMarker").GetComponent<RectTransform>();
+            Transform torch = Object.FindAnyObjectByType<Svetoch>().transform;
+            Vector2 before = marker.anchoredPosition;
+            torch.position += new Vector3(2f, 0f, 0f);
+            Engine.Step();
+            Assert.NotEqual(before, marker.anchoredPosition);
+            torch.gameObject.SetActive(false);
+            Engine.Step();
+            Assert.False(marker.gameObject.activeSelf);
+
+            Object.FindObjectsByType<BuildingSpot>(FindObjectsSortMode.None).First(s => s.InitialTeam == PlayerTeam.Player1 && s.BuildingSize == BuildingSize.Large_building)
+                .GetComponentInChildren<PlayerInteractable>().ShowCostPanelForLocal(true);
+            Transform tip = Object.FindAnyObjectByType<UICostPanel>().transform.Find("Tooltip");
+            Assert.Equal((true, "Large site", "Holds a barracks or a keep."), (tip.gameObject.activeSelf, tip.Find("Header").GetComponent<TextMeshProUGUI>().text, tip.Find("Content").GetComponent<TextMeshProUGUI>().text));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void AUnitsAnimatorShowsItMovingWhileDrivenAndDeadOnceKilled()
+        {
+            MatchFixture.StartMatch()[0].Damageable.IsInvulnerable = true;
+            Unit walker = GameObject.Find("TopDownWalker").GetComponent<Unit>();
+            Animator animator = walker.GetComponent<Animator>();
+            Keyboard.current.Press(Key.W);
+            Engine.RunFrames(5);
+            Assert.Equal((true, false), (animator.GetBool("isMoving"), animator.GetBool("isDead")));
+            walker.Damageable.TakeDirectDamage(1e6f, null);
+            Engine.Step();
+            Assert.Equal((false, true), (animator.GetBool("isMoving"), animator.GetBool("isDead")));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TheFocusedBellIsDrawnOnTheOutlineLayerUntilTheHeroWalksOff()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            Renderer bell = GameObject.Find("CursedBell").GetComponentInChildren<MeshRenderer>();
+            int layer = bell.gameObject.layer;
+            hero.GetComponent<FreeLookKinematicController>().Teleport(new Vector3(21.5f, 0f, 20f));
+            Engine.RunFrames(5);
+            Assert.Equal((LayerMask.NameToLayer("Outline"), 5u), (bell.gameObject.layer, bell.renderingLayerMask));
+            hero.GetComponent<FreeLookKinematicController>().Teleport(Vector3.zero);
+            Engine.RunFrames(5);
+            Assert.Equal(layer, bell.gameObject.layer);
+            Assert.Empty(Engine.Exceptions);
+        }
     }
 }

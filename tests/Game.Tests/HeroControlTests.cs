@@ -39,6 +39,11 @@ namespace Game.Tests
             Assert.Equal(hero.Stats.MovementSpeed, hero.GetComponent<FreeLookKinematicController>().CurrentSpeed, 1);
             Assert.True(hero.GetComponentInChildren<Animator>().GetBool("isMoving"));
 
+            Keyboard.current.Release(Key.W);
+            InputSystem.AddDevice<Gamepad>().leftStick.Set(Vector2.up);
+            Engine.RunFrames(50);
+            Assert.True(hero.transform.position.x - walked.x > 3f, hero.transform.position.ToString());
+
             hero.GetComponent<KinematicPlayer>().SetLockState(true);
             Engine.RunFrames(20);
             Vector3 stopped = hero.transform.position;

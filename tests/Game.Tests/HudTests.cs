@@ -112,7 +112,7 @@ namespace Game.Tests
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
 
             Gamepad pad = InputSystem.AddDevice<Gamepad>();
-            pad.leftStick.Set(Vector2.up);
+            pad.dpad.up.Press();
             Engine.Step();
             Assert.Equal("NavigationAnchor", UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject?.name);
             pad.buttonEast.Press();

@@ -47,7 +47,7 @@ namespace GameHost
 
             // The UI map of the project's actions: gamepad navigation and cancel (the UI input module's move and cancel).
             InputActionMap uiMap = InputActions.AddActionMap("UI");
-            uiMap.AddAction("Navigate", InputActionType.Value, "<Gamepad>/leftStick").Enable();
+            uiMap.AddAction("Navigate", InputActionType.Value, "<Gamepad>/dpad").Enable();
             uiMap.AddAction("Cancel", InputActionType.Button, "<Gamepad>/buttonEast").Enable();
             uiMap.AddAction("NextTab", InputActionType.Button, "<Gamepad>/rightShoulder").Enable();
             uiMap.AddAction("PrevTab", InputActionType.Button, "<Gamepad>/leftShoulder").Enable();

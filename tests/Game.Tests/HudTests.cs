@@ -342,6 +342,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void MinimapIconsSitInProportionToTheirObjectsPlacesOnTheMap()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            var icons = MinimapController.I.Field<System.Collections.Generic.Dictionary<IMiniMapEntry, UnityEngine.UI.Image>>("_staticIcons");
+            Vector2 At(string name) => icons.First(p => ((Component)p.Key).name == name).Value.rectTransform.anchoredPosition;
+            // the 400 m ground on the 100 px map: a quarter pixel a metre from its centre (shrine at (-20, 20), bag at (-20, -20))
+            Assert.Equal(new[] { (-5f, 5f), (-5f, -5f) }, new[] { At("GreedShrine"), At("AnkhoBag") }.Select(v => (Mathf.Round(v.x), Mathf.Round(v.y))));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void AUnitsAnimatorShowsItMovingWhileDrivenAndDeadOnceKilled()
         {
             MatchFixture.StartMatch()[0].Damageable.IsInvulnerable = true;

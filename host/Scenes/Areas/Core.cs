@@ -101,6 +101,7 @@ namespace GameHost
             ctx.Services.AddComponent<UnitManager>();
             ctx.Services.AddComponent<GameObjectPool>();
             ctx.Services.AddComponent<VFXSpawner>();
+            ctx.Locator.initialServices.Add(ctx.Services.AddComponent<TerrainBoundsProvider>()); // the map's bounds: colliders on the Terrain layer
 
             GameObject pools = ctx.Place("Pools");
             pools.AddComponent<NetworkObject>();

@@ -120,7 +120,8 @@ namespace Game.Tests
 
             Click("StoreLink");
             Assert.Equal("https://store.steampowered.com/app/480/", Application.lastOpenedURL);
-            Obj("LobbyWindow").SetActive(false);
+            Click("Back");
+            Assert.True(Obj("MainMenu").activeSelf && !Obj("LobbyWindow").activeSelf);
             Assert.False(PlayerInputModule.IsFullyBlocked);
             Click("Quit");
             Assert.True(Engine.QuitRequested);
@@ -228,12 +229,16 @@ namespace Game.Tests
             Click("Create");
             Engine.RunFrames(3);
             LobbyData lobby = UILobbySteamController.I.steamLobbyData.Data;
+            Obj("FactionGrid").GetComponentsInChildren<LobbyHeroItemUI>()[1].SelectableButton.onClick.Invoke(); // ranger, picked in the lobby
+            Click("NextSkin");
+            Engine.Step();
+            Assert.True(Obj("CharacterModels").transform.Find("ranger").gameObject.activeSelf);
             // A guest joins the Steam lobby and connects; its machine writes its member data and sends its RPCs.
             UserData guestUser = SteamStandIn.User(76561198000000002UL, "Guest");
             SteamStandIn.AddMember(lobby, guestUser);
-            SteamStandIn.SetMemberData(lobby, guestUser, "Faction", "ranger");
+            SteamStandIn.SetMemberData(lobby, guestUser, "Faction", "knight");
             NetworkManager nm = NetworkManager.Singleton;
-            ulong guest = nm.ConnectClient(Payload(guestUser.SteamId, 1, 0));
+            ulong guest = nm.ConnectClient(Payload(guestUser.SteamId, 0, 0));
             Click("Ready");
             Engine.Step();
             Assert.True(Obj("Slot1").transform.Find("ReadyCheck").gameObject.activeSelf);
@@ -257,8 +262,8 @@ namespace Game.Tests
             Engine.RunFrames(2);
             Assert.Equal(Scenes.Mornfall, SceneManager.GetActiveScene().name);
             LobbySessionData.PlayerEntry host = GameAssets.Current.SessionData.GetByClientId(0), other = GameAssets.Current.SessionData.GetByClientId(guest);
-            Assert.Equal((PlayerTeam.Player1, "knight", "knight", "Player"), (host.Team, host.FactionId, host.SkinId, host.SteamName));
-            Assert.Equal((PlayerTeam.Player2, "ranger", "Guest"), (other.Team, other.FactionId, other.SteamName));
+            Assert.Equal((PlayerTeam.Player1, "ranger", "ranger_winter", "Player"), (host.Team, host.FactionId, host.SkinId, host.SteamName));
+            Assert.Equal((PlayerTeam.Player2, "knight", "Guest"), (other.Team, other.FactionId, other.SteamName));
             Assert.False(lobby.IsValid);
             Assert.Empty(Engine.Exceptions);
         }

@@ -120,9 +120,12 @@ namespace GameHost
             GameObject lobbyUi = ctx.Place("LobbyWindow");
             lobbyUi.SetActive(false);
             lobbyUi.AddComponent<UILobbyWindow>();
-            ctx.Place<MainMenuManager>().SetField("lobbyUi", lobbyUi).SetField("mainMenuUi", mainMenu)
+            MainMenuManager menu = ctx.Place<MainMenuManager>();
+            Button back = MakeButton("Back", lobbyUi.transform);
+            UnityEditor.Events.UnityEventTools.AddVoidPersistentListener(back.onClick, menu.ShowMainMenu);
+            menu.SetField("lobbyUi", lobbyUi).SetField("mainMenuUi", mainMenu)
                 .SetField("playButton", MakeButton("Play", mainMenu.transform)).SetField("settingsButton", MakeButton("Settings", mainMenu.transform))
-                .SetField("quitButton", MakeButton("Quit", mainMenu.transform)).SetField("backButton", MakeButton("Back", lobbyUi.transform));
+                .SetField("quitButton", MakeButton("Quit", mainMenu.transform)).SetField("backButton", back);
             LobbyStateSwitcher heroes = Switcher(ctx, "HeroesPanel", lobbyUi.transform);
             LobbyStateSwitcher mods = Switcher(ctx, "ModsPanel", lobbyUi.transform);
             MakeButton("HeroesTab", lobbyUi.transform).gameObject.AddComponent<LobbyWindowClick>()

@@ -67,5 +67,10 @@ public class LobbyHeroItemUI : MonoBehaviour
         if (factionMgr == null || NetworkManager.Singleton == null || _factionIndex < 0) return;
 
         factionMgr.SetFaction(NetworkManager.Singleton.LocalClientId, _factionIndex);
+
+        // В Steam-лобби выбор идёт и в данные участника "Faction": их читают модель героя и старт матча.
+        var steamLobby = UILobbySteamController.I != null ? UILobbySteamController.I.steamLobbyData : null;
+        if (steamLobby != null && steamLobby.Data.IsValid)
+            steamLobby.Data.Me["Faction"] = Database.I.FactionsDatabase.factions[_factionIndex].factionId;
     }
 }

@@ -104,6 +104,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ASpotRefusedForTooLittleGoldBuildsOnALaterPressUnderOneCostPanel()
+        {
+            var hero = MatchFixture.StartMatch(clients: 2)[0];
+            Engine.RunFrames(3); // the team's first tower is built on one of its two tower spots
+            BuildingSpot spot = Spot(PlayerTeam.Player1, BuildingSize.Tower);
+            PlayerCoinCounter.I.SpendCoins(PlayerTeam.Player1, (int)PlayerCoinCounter.DefaultCoins);
+            hero.Movement.Teleport(spot.transform.position);
+
+            LevelUpTests.Press(Key.E, 2);
+            Assert.Single(All<UICostPanel>()); // the hidden one-player spot at the same place is not focused
+            Assert.False(spot.IsBuilt);
+            PlayerCoinCounter.I.AddCoins(PlayerTeam.Player1, spot.Interactable.cost);
+            LevelUpTests.Press(Key.E, 2);
+            Assert.True(spot.IsBuilt);
+            Assert.Equal(0f, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void ALargeSpotOffersThreeRandomHousesWhichABoughtRerollDrawsAgainOnR()
         {
             GameAssets.Current.HouseStats.entries.AddRange(Enumerable.Range(3, 3).Select(i => // more house kinds, listed only

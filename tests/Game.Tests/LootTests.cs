@@ -4,6 +4,7 @@ using System.Linq;
 using GameHost;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 using static Game.Tests.EnemiesTests;
@@ -218,24 +219,26 @@ namespace Game.Tests
             Assert.All(Coins(), c => Assert.True(Vector3.Distance(c.transform.position, emitter) <= 1.2f));
         }
     
-        [Theory]
-        [InlineData(5f, false)]
-        [InlineData(400f, true)]
-        public void APaidChestOpensOnlyForATeamThatPaysItsCost(float coins, bool opens)
+        [Fact]
+        public void APaidChestRefusedForTooLittleGoldOpensOnALaterPressOnlyOnce()
         {
-            List<Unit> heroes = MatchFixture.StartMatch(clients: 2);
-            heroes.ForEach(h => h.Damageable.IsInvulnerable = true);
-            if (coins > PlayerCoinCounter.DefaultCoins) PlayerCoinCounter.I.AddCoins(PlayerTeam.Player2, coins - PlayerCoinCounter.DefaultCoins);
-            else PlayerCoinCounter.I.SpendCoins(PlayerTeam.Player2, (int)(PlayerCoinCounter.DefaultCoins - coins));
+            Unit hero = MatchFixture.StartMatch(clients: 1)[0];
+            PlayerCoinCounter.I.SpendCoins(PlayerTeam.Player1, (int)PlayerCoinCounter.DefaultCoins);
             GoldChestsManager.I.SpawnChestAt(new Vector3(10f, 0f, 10f), BuffChest.ChestType.Paid);
             Engine.Step();
             PlayerInteractable chest = Object.FindObjectsByType<BuffChest>(FindObjectsSortMode.None).Single(c => c.transform.position.z == 10f).GetComponent<PlayerInteractable>();
             int icons = GameObject.Find("Map").transform.childCount; // the chest's own icon among the others of the map
+            hero.Movement.Teleport(chest.transform.position);
 
-            chest.Interact(heroes[1].PlayerInteract);
-            Engine.Step();
-            Assert.Equal(opens, GameObject.Find("Map").transform.childCount == icons - 1);
-            Assert.Equal(opens ? coins - chest.cost : coins, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2));
+            LevelUpTests.Press(Key.E, 2); // refused: the chest stays closed and usable
+            Assert.Equal(icons, GameObject.Find("Map").transform.childCount);
+            PlayerCoinCounter.I.AddCoins(PlayerTeam.Player1, chest.cost);
+            LevelUpTests.Press(Key.E, 2);
+            Assert.Equal(icons - 1, GameObject.Find("Map").transform.childCount);
+            Assert.Equal(0f, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
+            PlayerCoinCounter.I.AddCoins(PlayerTeam.Player1, chest.cost);
+            LevelUpTests.Press(Key.E, 2); // an opened chest is not paid again
+            Assert.Equal(chest.cost, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
             Assert.Empty(Engine.Exceptions);
         }
     }

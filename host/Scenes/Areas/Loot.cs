@@ -26,6 +26,7 @@ namespace GameHost
             go.AddComponent<SphereCollider>().isTrigger = true;
             go.AddComponent<FmodSoundEventPlayer>();
             PlayerInteractable interactable = go.AddComponent<PlayerInteractable>();
+            interactable.SetField("mode", PlayerInteractable.InteractionMode.PressToInteract); // paid: the cost is checked before use
             BuffChest chest = go.AddComponent<BuffChest>();
             chest.SetField("PaidChestVisuals", child("Paid", go.transform)).SetField("FreeChestVisuals", child("Free", go.transform))
                 .SetField("activateFeedbackPaid", child("OpenPaid", go.transform).AddComponent<MMF_Player>())

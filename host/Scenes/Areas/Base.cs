@@ -204,18 +204,16 @@ namespace GameHost
                 .SetField("tooltip", ctx.Place("Tooltip", panel.transform)).SetField("rerollButton", ctx.Place("Reroll", panel.transform)));
         }
 
-        // A building spot: its network object, the placeholder visual and under it the interactable whose use opens the build panel.
+        // A building spot: its network object, the placeholder visual and the interactable whose use opens the build panel,
+        // on the spot's own trigger (the CapsuleCollider BuildingSpot adds), which hiding the spot switches off.
         static void Spot(SceneContext ctx, Transform layout, PlayerTeam team, BuildingSize size, HouseType type, Vector3 position)
         {
             GameObject go = ctx.Place($"Spot_{team}_{size}", layout);
             go.transform.position = position;
             go.AddComponent<NetworkObject>();
-            GameObject visual = ctx.Place("Placeholder", go.transform);
             BuildingSpot spot = go.AddComponent<BuildingSpot>().SetField("initialTeam", team).SetField("buildingSize", size)
-                .SetField("housePrefabType", type).SetField("visual", visual);
-            GameObject child = ctx.Place("Interact", visual.transform); // hidden with the spot's visual
-            child.AddComponent<SphereCollider>().isTrigger = true;
-            PlayerInteractable interactable = child.AddComponent<PlayerInteractable>();
+                .SetField("housePrefabType", type).SetField("visual", ctx.Place("Placeholder", go.transform));
+            PlayerInteractable interactable = go.AddComponent<PlayerInteractable>();
             interactable.SetField("mode", PlayerInteractable.InteractionMode.PressToInteract); // paid: the cost is checked before use
             interactable.ShowCostPanel = true;
             interactable.onInteractTeam = new UnityEngine.Events.UnityEvent<PlayerTeam>();

@@ -204,7 +204,8 @@ namespace GameHost
                 .SetField("tooltip", ctx.Place("Tooltip", panel.transform)).SetField("rerollButton", ctx.Place("Reroll", panel.transform)));
         }
 
-        // A building spot: its network object, the placeholder visual and the child interactable whose use opens the build panel.
+        // A building spot: its network object, the placeholder visual and the interactable whose use opens the build panel,
+        // on the spot's own trigger (the CapsuleCollider BuildingSpot adds), which hiding the spot switches off.
         static void Spot(SceneContext ctx, Transform layout, PlayerTeam team, BuildingSize size, HouseType type, Vector3 position)
         {
             GameObject go = ctx.Place($"Spot_{team}_{size}", layout);
@@ -212,9 +213,8 @@ namespace GameHost
             go.AddComponent<NetworkObject>();
             BuildingSpot spot = go.AddComponent<BuildingSpot>().SetField("initialTeam", team).SetField("buildingSize", size)
                 .SetField("housePrefabType", type).SetField("visual", ctx.Place("Placeholder", go.transform));
-            GameObject child = ctx.Place("Interact", go.transform);
-            child.AddComponent<SphereCollider>().isTrigger = true;
-            PlayerInteractable interactable = child.AddComponent<PlayerInteractable>();
+            PlayerInteractable interactable = go.AddComponent<PlayerInteractable>();
+            interactable.SetField("mode", PlayerInteractable.InteractionMode.PressToInteract); // paid: the cost is checked before use
             interactable.ShowCostPanel = true;
             interactable.onInteractTeam = new UnityEngine.Events.UnityEvent<PlayerTeam>();
             interactable.onInteractTeam.AddListener(spot.Interact);

@@ -32,7 +32,7 @@ namespace Game.Tests
         {
             LobbyHeroItemUI[] buttons = OpenHeroGrid();
             NetworkManager.Singleton.ConnectClient(Payload(76561198000000002UL, 1, 0));
-            Assert.Equal(2, buttons.Length);
+            Assert.Equal(3, buttons.Length);
 
             buttons[1].SelectableButton.onClick.Invoke();
             Click("NextSkin");
@@ -42,6 +42,27 @@ namespace Game.Tests
             Assert.True(Mark(buttons[1], "Local") && Mark(buttons[1], "Second") && !Mark(buttons[0], "Local"));
             GameObject hero = NetworkManager.Singleton.SpawnManager.SpawnedObjects[Host().NetworkObjectId].gameObject;
             Assert.True(hero.GetComponent<HeroVisualHandler>().HasVisual);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void TheEmberButtonIsLockedAndASavedEmberChoiceFallsBackUntilItsShardsUnlockIt()
+        {
+            LocalFactionPrefs.Save("ember", 2);
+            LobbyHeroItemUI[] buttons = OpenHeroGrid();
+            Assert.False(buttons[2].SelectableButton.interactable);
+            Assert.Equal((0, "knight"), (Host().FactionIndex, LocalFactionPrefs.LoadId()));
+
+            ShardService.I.GrantContentShards("ember", 5);
+            Database.I.ContentRegistry.TryGetCondition("ember", out ShardUnlockCondition ember);
+            ShardService.I.RequestUnlock(ember, _ => { });
+            Engine.Reset(); // the program starts anew over the same saves
+            Scenes.RegisterAll();
+            Engine.Boot(typeof(ServiceLocator).Assembly);
+            buttons = OpenHeroGrid();
+            Assert.True(buttons[2].SelectableButton.interactable);
+            buttons[2].SelectableButton.onClick.Invoke();
+            Assert.Equal(("ember", 2), (LocalFactionPrefs.LoadId(), Host().FactionIndex));
             Assert.Empty(Engine.Exceptions);
         }
 

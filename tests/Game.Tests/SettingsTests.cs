@@ -112,6 +112,9 @@ namespace Game.Tests
             LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.Locales.First(l => l.Identifier.Code == "ru");
             Engine.Step();
             Assert.Equal("Громкость музыки", Row("music_volume").transform.Find("Title").GetComponent<TMPro.TMP_Text>().text);
+            Click("Tab_video");
+            Engine.Step();
+            Assert.Equal("Без рамки", Row("window_mode").transform.Find("Value").GetComponent<TMPro.TMP_Text>().text);
             Assert.Empty(Engine.Exceptions);
         }
 

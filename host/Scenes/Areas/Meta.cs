@@ -17,7 +17,8 @@ namespace GameHost
         public BonusDefinition CurrencyMultiplierBonus { get; private set; }
         public MetaCurrencyConfig MetaCurrencyConfig { get; private set; }
         public ContentUnlockRegistry ContentRegistry { get; private set; }
-        /// <summary>The faction of the collection: shard condition "ember" (5), skins with each kind of unlock condition.</summary>
+        /// <summary>The faction of the collection: shard condition "ember" (5), skins with each kind of unlock condition; the lobby's
+        /// third playable faction (same hero template as "knight").</summary>
         public FactionDefinition EmberFaction { get; private set; }
         public UIShopBonusEntry ShopBonusEntry { get; private set; }
         public UIUnlockableEntry UnlockableEntry { get; private set; }
@@ -44,6 +45,7 @@ namespace GameHost
             EmberFaction = Engine.CreateAsset<FactionDefinition>("Faction_Ember", f =>
             {
                 f.factionId = "ember"; f.icon = new Sprite { name = "ember_icon" }; f.unlockCondition = emberShards; f.bannable = true;
+                f.heroPrefab = Hero; f.SetField("heroVisualPrefab", HeroVisual);
                 f.SetField("heroName", new LocalizedString("Valdavex_lore", "faction_name_ember"));
                 f.SetField("heroDescription", new LocalizedString("Valdavex_lore", "faction_description_ember"));
                 f.defaultSkin = Skin("ember_default", Engine.CreateAsset<FreeUnlockCondition>("Unlock_Free"));
@@ -52,6 +54,7 @@ namespace GameHost
                 f.alternateSkins.Add(Skin("ember_gold", Engine.CreateAsset<MetaCurrencyUnlockCondition>("Unlock_ember_gold", c => { c.unlockId = "ember_gold"; c.cost = 150; })));
                 f.alternateSkins.Add(Skin("ember_hero", Engine.CreateAsset<AchievementUnlockCondition>("Unlock_ember_hero", c => c.achievementId = "ach_ember_hero")));
             });
+            Factions.factions.Add(EmberFaction);
             ItemBuffPreset amulet = Engine.CreateAsset<ItemBuffPreset>("artifact_amulet", i =>
             {
                 i.SetField("systemId", "artifact_amulet");

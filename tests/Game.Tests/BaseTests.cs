@@ -17,7 +17,7 @@ namespace Game.Tests
         static PlayerBuilding[] Buildings(HouseType type) => All<PlayerBuilding>().Where(b => b.HouseType == type).ToArray();
 
         // The hero uses its large spot (paying the base cost) and picks the first card of the build panel.
-        static PlayerBuilding BuildBarracks(Unit hero)
+        internal static PlayerBuilding BuildBarracks(Unit hero)
         {
             PlayerCoinCounter.I.AddCoins(PlayerTeam.Player1, 100);
             Spot(PlayerTeam.Player1, BuildingSize.Large_building).GetComponentInChildren<PlayerInteractable>().Interact(hero.PlayerInteract);
@@ -184,7 +184,7 @@ namespace Game.Tests
             Unit[] soldiers = All<Unit>().Where(u => u.UnitName == "Soldier").ToArray();
             Assert.Equal(2, soldiers.Length);
             Assert.All(soldiers, s => Assert.Equal(PlayerTeam.Player1, s.Team));
-            Assert.All(soldiers, s => Assert.Equal(hero.transform.position, s.LastMoveDestination));
+            Assert.All(soldiers, s => Assert.Same(hero.transform, s.LastFollowTarget)); // into the hero's squad
 
             barracks.Owner.Damageable.TakeDirectDamage(100000f, null, true); // a fallen house shows its repair
             Engine.RunFrames(100);

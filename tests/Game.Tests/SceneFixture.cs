@@ -14,6 +14,8 @@ namespace Game.Tests
         protected SceneTest()
         {
             Engine.Reset();
+            // The FMOD one-shot limiter keeps play times on the clock that Reset set back to zero: a fresh start forgets them.
+            ((System.Collections.IDictionary)typeof(TorreTo.Audio.FmodOneShotRateLimiter).GetField("Entries", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
             Scenes.RegisterAll();
         }

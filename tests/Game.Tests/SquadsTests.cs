@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using GameHost;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -9,30 +8,30 @@ namespace Game.Tests
 {
     public class SquadsTests : SceneTest
     {
-        // A built barracks of the team, as BuildingSpot spawns it through the pool and hands it the team.
         static Unit Spawn(GameObject template, Vector3 position, PlayerTeam team)
         {
-            Unit unit = null;
-            NetworkObjectPool.I.ScheduleSpawn(template, position, Quaternion.identity, no =>
-            {
-                unit = no.GetComponent<Unit>();
-                unit.SetTeam(team);
-            });
-            Engine.Step();
+            Unit unit = GameObjectSpawner.I.SpawnObject(template, position, Quaternion.identity).GetComponent<Unit>();
+            unit.SetTeam(team);
             return unit;
         }
 
-        [Fact]
-        public void TheBarracksFillsTheHerosSquadWhichFollowsInAGridBehindTheHero()
+        // The hero builds a barracks on its large spot; its first soldier is trained after 5 s.
+        static SquadController BuildAndTrain(Unit hero)
         {
-            Unit hero = MatchFixture.StartMatch()[0];
+            BaseTests.BuildBarracks(hero);
+            Engine.RunFrames(260);
+            return hero.GetComponent<SquadController>();
+        }
+
+        [Fact]
+        public void TheHerosBarracksFillsItsSquadWhichFollowsInAGridBehindTheHero()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 2)[0]; // no pause for the house's buff pick
             hero.Damageable.IsInvulnerable = true;
-            SquadController squad = hero.GetComponent<SquadController>();
-            Spawn(GameAssets.Current.SquadBarracks, new Vector3(10f, 0f, -20f), hero.Team);
-            Engine.RunFrames(5);
+            SquadController squad = BuildAndTrain(hero);
             Assert.Single(squad.members);
 
-            Engine.RunFrames(500);
+            Engine.RunFrames(260);
             Assert.Equal(2, squad.members.Count);
             Vector3 center = hero.GetComponent<PlayerSquadCommander>().formationCenterOffset;
             for (int i = 0; i < 2; i++)
@@ -49,12 +48,27 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void SquadSoldiersStrikeAndKillAMobNearThem()
+        {
+            Unit hero = MatchFixture.StartMatch(clients: 2)[0];
+            hero.Damageable.IsInvulnerable = true;
+            SquadController squad = BuildAndTrain(hero);
+            var kills = new List<(Unit victim, Unit killer)>();
+            System.Action<Unit, Unit> onKill = (victim, killer) => kills.Add((victim, killer));
+            SimpleDamageable.UnitKilled += onKill;
+            Unit grunt = Spawn(GameAssets.Current.Grunt, squad.members[0].transform.position + Vector3.forward * 6f, PlayerTeam.Neutral);
+            Engine.RunFrames(300);
+            SimpleDamageable.UnitKilled -= onKill;
+
+            Assert.Contains(kills, k => k.victim == grunt && squad.members.Contains(k.killer));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void WhenTheHeroDiesItsSquadRalliesWhereItLastStoodAndIsReleased()
         {
-            Unit hero = MatchFixture.StartMatch()[0];
-            SquadController squad = hero.GetComponent<SquadController>();
-            Spawn(GameAssets.Current.SquadBarracks, new Vector3(10f, 0f, -20f), hero.Team);
-            Engine.RunFrames(5);
+            Unit hero = MatchFixture.StartMatch(clients: 2)[0];
+            SquadController squad = BuildAndTrain(hero);
             Unit soldier = squad.members[0];
             hero.GetComponent<FreeLookKinematicController>().Teleport(new Vector3(6f, 0f, 6f));
             Engine.Step();
@@ -70,9 +84,9 @@ namespace Game.Tests
         {
             List<Unit> heroes = MatchFixture.StartMatch(2);
             PlayerSquadCommander commander = heroes[0].GetComponent<PlayerSquadCommander>();
-            Unit barracks = Spawn(GameAssets.Current.SquadBarracks, new Vector3(10f, 0f, -20f), PlayerTeam.Player1);
+            Unit barracks = BaseTests.BuildBarracks(heroes[0]).Owner;
+            Engine.RunFrames(260);
             Unit foreign = Spawn(GameAssets.Current.Soldier, new Vector3(-10f, 0f, -20f), PlayerTeam.Player2);
-            Engine.RunFrames(5);
             Unit own = commander.squad.members[0];
 
             Assert.False(commander.TryAddUnitToSquad(heroes[0]));

@@ -14,7 +14,7 @@ namespace GameHost
         public GameObject Barracks { get; private set; }
         /// <summary>Tower: bursts of Level projectiles at enemies in range (LevelScaledBurstRangedAttackModule), AutoTower frees its spot on death.</summary>
         public GameObject Tower { get; private set; }
-        /// <summary>The knight's barracks soldier (HousesDatabase faction entry): movement, AI combat, team set by its barracks.</summary>
+        /// <summary>The knight's barracks soldier (HousesDatabase faction entry): movement, grid entry, AI combat, contact strikes, team set by its barracks.</summary>
         public GameObject Soldier { get; private set; }
         public HousesStatsDatabase HouseStats { get; private set; }
         public HousesDatabase Houses { get; private set; }
@@ -29,11 +29,13 @@ namespace GameHost
             Soldier.AddComponent<CapsuleCollider>();
             Soldier.AddComponent<StatsModule>();
             Soldier.AddComponent<SimpleDamageable>();
+            Soldier.AddComponent<SpatialEntity>();
             Soldier.AddComponent<UnityEngine.AI.NavMeshAgent>().radius = 0.5f;
             Soldier.AddComponent<NavMeshAgentMovement>();
             Engine.CreatePrefab("Vision", Soldier.transform).AddComponent<UnitVisionModule>().detectRadius = 15f;
             Soldier.AddComponent<AICombatModule>();
             Soldier.AddComponent<AICombatStrategyController>();
+            Soldier.AddComponent<CollisionDamageAttackModule>().SetField("rehitCooldown", 1f); // a strike of its 10 damage a second on what it walks into
             Soldier.AddComponent<Unit>().SetField("unitName", "Soldier");
 
             Barracks = Building("Barracks", HouseType.Barracks);
@@ -42,6 +44,7 @@ namespace GameHost
             spawner.soldierPrefab = Soldier.GetComponent<Unit>();
             spawner.trainingTime = 5f;
             spawner.soldiersPerBarracks = 2f;
+            spawner.assignToPlayerSquadInsteadOfRally = true; // each soldier joins its team hero's squad
             Barracks.AddComponent<Unit>().SetField("unitName", "Barracks");
             Upgrade(Barracks, cost: 10); // the level-1 base upgrade cost; later ones come with BaseUpgradeCostChanged
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using GameHost;
 using TMPro;
@@ -94,6 +95,14 @@ namespace Game.Tests
             Assert.Equal("ranger", FactionManager.I.GetTeamFaction(PlayerTeam.Player1).factionId);
             Assert.Equal("ranger_winter", FactionManager.I.GetTeamSkin(PlayerTeam.Player1).skinId);
             Assert.Equal("knight", FactionManager.I.GetTeamFaction(PlayerTeam.Player2).factionId);
+
+            // the host's ranger starts with its faction's weapon, the bow, which kills a grunt beside it
+            MatchFixture.ReportClientsReady();
+            MatchFixture.RunUntilRegistered();
+            List<Unit> heroes = MatchFixture.Heroes();
+            Assert.True(heroes[0].GetComponent<WeaponControlModule>().IsWeaponEnabled(WeaponType.Bow));
+            Unit grunt = EnemiesTests.Spawn(GameAssets.Current.Grunt, heroes[0].transform.position + new Vector3(3f, 0f, 0f));
+            EnemiesTests.RunUntil(() => !grunt.Damageable.IsAlive, 300);
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -35,14 +35,16 @@ namespace GameHost
                 p.weaponToUnlock = WeaponType.Sword;
                 p.SetField("_isHeroicBuff", true);
             });
-            Faction.startingWeaponUnlock = StartingWeapon;
+            // Each playable faction's starting weapon: the knight's and the ember knight's sword, the ranger's bow.
+            Faction.startingWeaponUnlock = EmberFaction.startingWeaponUnlock = StartingWeapon;
+            Ranger.startingWeaponUnlock = BowUnlock;
             Buffs = Engine.CreateAsset<ModificatorsDatabase>("ModificatorsDatabase", d => d.presets.AddRange(new TeamUnitBuffPreset[]
             {
                 StatPreset("Buff_Health", StatType.Health, StatModType.Flat, 10f), StatPreset("Buff_Speed", StatType.MovementSpeed, StatModType.PercentAdd, 0.1f),
                 StatPreset("Buff_Armor", StatType.Armor, StatModType.Flat, 2f), StatPreset("Buff_Luck", StatType.Luck, StatModType.Flat, 1f), StartingWeapon,
             }));
             ShrineBuffs = Engine.CreateAsset<ModificatorsDatabase>("ShrineModificatorsDatabase");
-            UniqueUpgrades = Engine.CreateAsset<ModificatorsDatabase>("UniqueUpgradesDatabase");
+            UniqueUpgrades = Engine.CreateAsset<ModificatorsDatabase>("UniqueUpgradesDatabase", d => d.presets.Add(BowUnlock)); // the ranger's start weapon is found by its id
             Items = Engine.CreateAsset<ItemDatabase>("ItemsDatabase", d =>
             {
                 foreach (TeamUnitBuffPreset.Rarity r in new[] { TeamUnitBuffPreset.Rarity.Uncommon, TeamUnitBuffPreset.Rarity.Rare, TeamUnitBuffPreset.Rarity.Epic, TeamUnitBuffPreset.Rarity.Legendary })

@@ -135,6 +135,8 @@ namespace GameHost
             {
                 p.SetField("systemId", "Unlock_Bow").SetField("_prefabNames", new System.Collections.Generic.List<string> { Hero.name });
                 p.weaponToUnlock = WeaponType.Bow;
+                p.onHitEffects = new WeaponOnHitEffect[0];
+                p.passiveAbilities = new PassiveAbilityDefinition[0];
             });
         }
 

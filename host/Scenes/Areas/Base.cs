@@ -220,7 +220,7 @@ namespace GameHost
             interactable.SetField("mode", PlayerInteractable.InteractionMode.PressToInteract); // paid: the cost is checked before use
             interactable.ShowCostPanel = true;
             interactable.onInteractTeam = new UnityEngine.Events.UnityEvent<PlayerTeam>();
-            interactable.onInteractTeam.AddListener(spot.Interact);
+            UnityEditor.Events.UnityEventTools.AddPersistentListener(interactable.onInteractTeam, spot.Interact);
         }
     }
 }

@@ -74,7 +74,7 @@ namespace GameHost
             CursedBell cursedBell = bell.AddComponent<CursedBell>()
                 .SetField("activateFeedback", Feedback(ctx, "RingFeedback", bell.transform))
                 .SetField("interactable", bellInteractable);
-            bellInteractable.onInteractTeam.AddListener(cursedBell.Activate);
+            UnityEventTools.AddPersistentListener(bellInteractable.onInteractTeam, cursedBell.Activate);
 
             // The greed shrine: pay gold (Interact key) for a chance at a free chest, twice.
             GameObject greed = Site(ctx, "GreedShrine", new Vector3(-20f, 0f, 20f), SoundEvent.GreedShrineSuccess);
@@ -85,7 +85,7 @@ namespace GameHost
                 .SetField("interactable", greedInteractable);
             greedShrine.SetField("chestSpawnPosition1", Point(ctx, greed.transform, new Vector3(-3f, 0f, 0f)))
                 .SetField("chestSpawnPosition2", Point(ctx, greed.transform, new Vector3(3f, 0f, 0f)));
-            greedInteractable.onInteractTeam.AddListener(greedShrine.ActivateShrine);
+            UnityEventTools.AddPersistentListener(greedInteractable.onInteractTeam, greedShrine.ActivateShrine);
 
             // The buff shrine beside the bell: hold in range (hold sound while held), activated once.
             GameObject buff = Site(ctx, "BuffShrine", new Vector3(24f, 0f, 20f), SoundEvent.ShrineFill);
@@ -93,7 +93,7 @@ namespace GameHost
             Feedback(ctx, "Feel_Activate_VFX", buff.transform);
             FmodSoundEventPlayer loop = ctx.Place("LoopSound", buff.transform).AddComponent<FmodSoundEventPlayer>().SetField("soundEvent", SoundEvent.ShrineLoop);
             BuffShrine buffShrine = buff.AddComponent<BuffShrine>().SetField("soundPlayerLoop", loop);
-            buffInteractable.onInteractTeam.AddListener(buffShrine.ActivateShrine);
+            UnityEventTools.AddPersistentListener(buffInteractable.onInteractTeam, buffShrine.ActivateShrine);
         }
 
         // A networked site with its interaction zone, sound and outlined visual.

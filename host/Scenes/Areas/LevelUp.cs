@@ -149,7 +149,7 @@ namespace GameHost
 
             // The level-up card panel (a network object of the HUD) with its reroll, skip and ban buttons.
             Transform ui = ctx.Find<Canvas>().transform;
-            GameObject panelRoot = ctx.Place("RandBuffSelectionPanel");
+            GameObject panelRoot = ctx.Place("RandBuffSelectionPanel", ui);
             panelRoot.AddComponent<NetworkObject>();
             GameObject layout = ctx.Place("ButtonsLayout", panelRoot.transform);
             UIRandBuffSelectionPanel panel = panelRoot.AddComponent<UIRandBuffSelectionPanel>()

@@ -200,7 +200,7 @@ namespace GameHost
                 GameObject user = ctx.Place("User", slot.transform);
                 readyState.SetField(users[i], user.AddComponent<SteamUserData>());
                 UILobbyProfileReset profile = user.AddComponent<UILobbyProfileReset>()
-                    .SetField("profileImage", user.AddComponent<RawImage>()).SetField("playerNameText", user.AddComponent<TextMeshProUGUI>())
+                    .SetField("profileImage", user.AddComponent<RawImage>()).SetField("playerNameText", ctx.Place("Name", user.transform).AddComponent<TextMeshProUGUI>())
                     .SetField("defaultProfileSprite", new Sprite { name = "DefaultProfile", texture = new Texture2D(1, 1, TextureFormat.RGBA32, false) });
                 if (i > 0) events.onUserLeft.AddListener(profile.OnLobbyLeave);
             }

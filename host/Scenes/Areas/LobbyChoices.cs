@@ -66,7 +66,7 @@ namespace GameHost
             FactionButton.AddComponent<RectTransform>();
             FactionButton.AddComponent<LobbyHeroItemUI>().SetField("selectableButton", FactionButton.AddComponent<Button>())
                 .SetField("iconImage", FactionButton.AddComponent<Image>())
-                .SetField("nameText", FactionButton.AddComponent<TextMeshProUGUI>())
+                .SetField("nameText", Engine.CreatePrefab("Name", FactionButton.transform).AddComponent<TextMeshProUGUI>())
                 .SetField("localSelectedMark", Engine.CreatePrefab("Local", FactionButton.transform))
                 .SetField("secondSelectedMark", Engine.CreatePrefab("Second", FactionButton.transform))
                 .SetField("thirdSelectedMark", Engine.CreatePrefab("Third", FactionButton.transform))
@@ -78,7 +78,7 @@ namespace GameHost
 
             ModificatorItem = Prefab("ModificatorItem");
             ModificatorItem.AddComponent<UILobbyModificator>().SetField("icon", ModificatorItem.AddComponent<Image>())
-                .SetField("label", ModificatorItem.AddComponent<TextMeshProUGUI>()).SetField("button", ModificatorItem.AddComponent<Button>());
+                .SetField("label", Engine.CreatePrefab("Label", ModificatorItem.transform).AddComponent<TextMeshProUGUI>()).SetField("button", ModificatorItem.AddComponent<Button>());
 
             ModifierCards.AddRange(new[]
             {

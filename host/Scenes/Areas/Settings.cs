@@ -94,7 +94,7 @@ namespace GameHost
             scroll.content = (RectTransform)content;
             // The sizes the scene file holds: the rows' content (fitted to its rows) is taller than the scroll view.
             ((RectTransform)content).sizeDelta = new Vector2(800f, 1300f);
-            scroll.gameObject.AddComponent<RectTransform>().sizeDelta = new Vector2(800f, 600f);
+            ((RectTransform)scroll.transform).sizeDelta = new Vector2(800f, 600f);
             GameAssets a = ctx.Assets;
             screen.SetField("contentRoot", content).SetField("contentScrollRect", scroll)
                 .SetField("title2Text", ctx.Place("SelectedTitle", screenRoot.transform).AddComponent<TextMeshProUGUI>())

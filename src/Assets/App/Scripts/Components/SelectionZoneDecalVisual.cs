@@ -44,6 +44,7 @@ public class SelectionZoneDecalVisual : MonoBehaviour
         // Создаём runtime-материал чтобы не менять ассет
         _runtimeMat = new Material(decal.material);
         decal.material = _runtimeMat;
+        _colorPropertyId = Shader.PropertyToID("_BaseColor");
 
         _currentAlpha = minAlpha;
         ApplyAlpha();

@@ -34,6 +34,7 @@ public class VFXSpawner : MonoBehaviour, IService
     private readonly Dictionary<GameObject, MMF_Player> mmfPlayerCache = new Dictionary<GameObject, MMF_Player>();
     private readonly Dictionary<VFXType, HashSet<GameObject>> activeInstancesByType = new Dictionary<VFXType, HashSet<GameObject>>();
     private readonly Dictionary<GameObject, VFXType> instanceToTypeMap = new Dictionary<GameObject, VFXType>();
+    private readonly Dictionary<GameObject, Coroutine> lifeTimeRoutines = new Dictionary<GameObject, Coroutine>();
 
     private GameObjectPool gameObjectPool;
 
@@ -159,7 +160,7 @@ public class VFXSpawner : MonoBehaviour, IService
         // Запускаем корутину для деспавна через lifeTime:
         if (lifeTime > 0f)
         {
-            StartCoroutine(ReturnToPoolAfterDelay(instance, prefab, lifeTime));
+            lifeTimeRoutines[instance] = StartCoroutine(ReturnToPoolAfterDelay(instance, prefab, lifeTime));
         }
 
         return instance;
@@ -171,6 +172,7 @@ public class VFXSpawner : MonoBehaviour, IService
     private IEnumerator ReturnToPoolAfterDelay(GameObject instance, GameObject prefab, float delay)
     {
         yield return new WaitForSeconds(delay);
+        lifeTimeRoutines.Remove(instance);
         if (instance == null)
             yield break;
 
@@ -179,6 +181,12 @@ public class VFXSpawner : MonoBehaviour, IService
 
     private void ReturnToPool(GameObject instance, GameObject prefab)
     {
+        if (instance != null && lifeTimeRoutines.TryGetValue(instance, out var routine))
+        {
+            if (routine != null)
+                StopCoroutine(routine);
+            lifeTimeRoutines.Remove(instance);
+        }
         // Если пул существует и есть ссылка на prefab, возвращаем туда,
         if (gameObjectPool != null && prefab != null)
         {

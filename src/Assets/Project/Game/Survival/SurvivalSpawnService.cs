@@ -76,11 +76,14 @@ public class SurvivalSpawnService: MonoBehaviour,  IService
    {
       if (Time.timeScale <= 0f) return;
 
+      if (sessionTimerService == null) sessionTimerService = TorreTo.SessionTimerService.I;
+      if (sessionTimerService == null) return;
+
       UpdateByTime(sessionTimerService.ElapsedTime);
    }
 
    public int CurrentDifficultyStep => _currentDifficultyStep;
-   public float StageElapsedTime => sessionTimerService.ElapsedTime - _stageStartTime;
+   public float StageElapsedTime => (sessionTimerService != null ? sessionTimerService.ElapsedTime : 0f) - _stageStartTime;
 
    public int EvaluateSpawnCount()
    {

@@ -60,6 +60,12 @@ public class BossDamageZone : NetworkBehaviour, IDamageSource
         damagedUnits.Clear();
 
         StartCoroutineClientRPC();
+
+        if (!IsClient)
+        {
+            transform.localScale = Vector3.zero;
+            StartCoroutine(ExpandAndDamage());
+        }
     }
 
     [ClientRpc]

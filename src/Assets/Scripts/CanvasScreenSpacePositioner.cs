@@ -147,7 +147,7 @@ public class CanvasScreenSpacePositioner : MonoBehaviour
 
         if (hideWhenOffscreen && _canvasGroup != null)
         {
-            _canvasGroup.alpha = IsOnScreen(screenPos) ? 1f : 0f;
+            _canvasGroup.alpha = IsOnScreen(screenPos) && (cam == null || cam.WorldToScreenPoint(worldPos).z > 0f) ? 1f : 0f;
         }
     }
 

@@ -65,6 +65,22 @@ namespace Game.Tests
             Assert.Empty(Engine.Exceptions);
         }
 
+        [Fact]
+        public void AnEliteKilledByASourceOfATeamWithoutAHeroStillDies()
+        {
+            Arena.Start();
+            Unit mob = Arena.Mob(new Vector3(0f, 0f, 4f), health: 20f);
+            mob.SetField("isElite", true);
+            int deaths = 0;
+            mob.Damageable.Died += _ => deaths++;
+
+            mob.Damageable.TakeDirectDamage(1000f, new DamageSourceProxy("Trap", null, PlayerTeam.Neutral));
+            Engine.Step();
+
+            Assert.Equal(1, deaths);
+            Assert.Empty(Engine.Exceptions);
+        }
+
         [Theory]
         [InlineData(StatType.Armor, 100f, 0f, 6.8f)]
         [InlineData(StatType.DamageReduction, 0.5f, 0f, 5f)]

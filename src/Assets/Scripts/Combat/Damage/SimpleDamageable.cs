@@ -768,7 +768,7 @@ public class SimpleDamageable : NetworkBehaviour, IDamageable, IUnitModule
     if (Owner.isEliteUnit && source != null)
     {
       var team = PlayerGameDataManager.I.GetTeamHeroUnit(source.Team);
-      float chestChance = team.Stats.ChestChance;
+      float chestChance = team != null ? team.Stats.ChestChance : 0f;
       if (UnityEngine.Random.value < chestChance)
       {
         GoldChestsManager.I.SpawnChestAt(transform.position, BuffChest.ChestType.Free);

@@ -85,6 +85,7 @@ namespace Game.Tests
         [InlineData(StatType.Armor, 100f, 0f, 6.8f)]
         [InlineData(StatType.DamageReduction, 0.5f, 0f, 5f)]
         [InlineData(StatType.Armor, 0f, 1f, 30f)]
+        [InlineData(StatType.Armor, 0f, 2f, 30f)]
         public void AHitIsReducedByArmorAndDamageReductionAndMultipliedByACrit(StatType defence, float value, float critChance, float expected)
         {
             var (_, weapons) = Arena.Start();

@@ -47,9 +47,9 @@ public class DamageCalculator : MonoBehaviour
         // 2. Проверка крита (если нет, то пропускаем)
         if (critChance > 0)
         {
-            if (Random.value < critChance) // обычный крит
+            if (Random.value < (critChance > 1f ? critChance % 1f : critChance)) // обычный крит
             {
-                int megaCritCount = source.Stats.MegaCrit;
+                int megaCritCount = source != null ? source.Stats.MegaCrit : 0;
                 bool isMega = false;
 
                 // Каждый мега-крит даёт дополнительный шанс 1% на мега-крит.
@@ -130,7 +130,7 @@ public class DamageCalculator : MonoBehaviour
         }
 
         // Общая вероятность: сначала бросаем с дробной вероятностью, потом детерминированно умножаем на floor(прокаст).
-        if (Random.value <= lifestealChance)
+        if (Random.value <= (lifestealChance > 1f ? lifestealChance % 1f : lifestealChance))
             lifestealAmount *= (int)(lifestealChance + 1);
         else
             lifestealAmount *= (int)lifestealChance;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GameHost;
 using TMPro;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
@@ -179,6 +180,21 @@ namespace Game.Tests
             Assert.Empty(Object.FindObjectsByType<Coin>(FindObjectsSortMode.None));
             Assert.Equal(0.75f, Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Single(l => l.name == "Sun").intensity, 3);
             Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void ABossLeftAliveWhenTheSessionEndsIsNotDefeated()
+        {
+            Unit hero = MatchFixture.StartMatch()[0];
+            Spawn(GameAssets.Current.FinalBoss, hero.transform.position + new Vector3(0f, 0f, 30f));
+            var defeated = new List<Unit>();
+            Action<Unit> onDefeated = defeated.Add, onFinalDefeated = defeated.Add;
+            BossModule.OnBossDefeated += onDefeated;
+            BossModule.OnFinalBossDefeated += onFinalDefeated;
+            try { NetworkManager.Singleton.Shutdown(); }
+            finally { BossModule.OnBossDefeated -= onDefeated; BossModule.OnFinalBossDefeated -= onFinalDefeated; }
+
+            Assert.Empty(defeated);
         }
 
         [Fact]

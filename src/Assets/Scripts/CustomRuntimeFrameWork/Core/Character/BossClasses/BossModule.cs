@@ -63,6 +63,9 @@ public class BossModule : NetworkBehaviour, IUnitModule
     {
         base.OnNetworkDespawn();
         _targetMotionSamples.Clear();
+        if (_owner == null || !_owner.IsDead)
+            return;
+
         OnBossDefeated?.Invoke(_owner);
 
         if (isFinalBoss)

@@ -40,6 +40,22 @@ namespace Game.Tests
             Assert.Empty(Engine.Exceptions);
         }
 
+        [Fact]
+        public void AClientLeavingBeforeItIsReadyLetsTheReadyOnesStart()
+        {
+            NetworkManager nm = MatchFixture.Host(clients: 3);
+            MatchFixture.LoadMornfall();
+            nm.ReceiveServerRpc(1, GameFlowManager.I, "NotifyClientReadyServerRpc");
+            Assert.False(GameFlowManager.I.GameplayStarted);
+
+            nm.DisconnectClient(2);
+            Engine.Step();
+            Assert.True(GameFlowManager.I.GameplayStarted);
+            MatchFixture.RunUntilRegistered();
+            Assert.True(GameFlowManager.I.AllPlayersRegistered);
+            Assert.Empty(Engine.Exceptions);
+        }
+
         class Probe : MatchNetworkObject
         {
             public int Started, Registered;

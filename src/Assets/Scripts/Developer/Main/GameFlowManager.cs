@@ -150,6 +150,9 @@ public class GameFlowManager : NetworkBehaviour, IService
 
         UpdateIsSinglePlayer();
 
+        // Если игрок отключился во время рукопожатия — проверяем, готовы ли оставшиеся
+        TryStartGameplay();
+
         // Если игрок отключился во время голосования — убираем голос и обновляем прогресс
         if (gameOverExecuted.Value && rematchVoters.Count > 0)
         {

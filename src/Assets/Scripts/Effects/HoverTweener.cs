@@ -171,7 +171,7 @@ namespace TorreTo.Effects
                 _tRot = 0f;
             }
 
-            CacheBase();
+            ResetToBase();
             Play();
         }
 

@@ -291,6 +291,26 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void InTheEndlessNightOnlyTheFinalWavesEnemiesGetTheFinalWaveBuff()
+        {
+            EnemiesTests.StartShieldedMatch();
+            DayNightController.I.dayDuration = DayNightController.I.nightDuration = 1f;
+            EnemiesTests.RunUntil(() => DayNightController.I.IsEndlessNight, 1000);
+            EnemiesTests.RunUntil(() => EnemyBuffService.I.EndlessNightAdditionalDifficulty == 1, 300);
+            EnemyBuffService.I.IncreaseFinalWaveDifficulty();
+            var survival = new List<Unit>();
+            var finalWave = new List<Unit>();
+            System.Action<Unit> onSurvival = survival.Add, onFinalWave = finalWave.Add;
+            PlayerSurvivalSpawner.OnSurvivalEnemySpawned += onSurvival;
+            FinalWaveSpawner.OnFinalWaveEnemySpawned += onFinalWave;
+            try { EnemiesTests.RunUntil(() => survival.Count > 0 && finalWave.Count > 0, 600); }
+            finally { PlayerSurvivalSpawner.OnSurvivalEnemySpawned -= onSurvival; FinalWaveSpawner.OnFinalWaveEnemySpawned -= onFinalWave; }
+
+            Assert.Equal(2, BuffService.I.GetActiveBuffs(survival[0]).Count);
+            Assert.Equal(3, BuffService.I.GetActiveBuffs(finalWave[0]).Count);
+        }
+
+        [Fact]
         public void ALevelledBuildingBuffsItsTeamsHeroPerLevelAndAHexerDebuffsOnlyItsEnemies()
         {
             var (hero, _) = Arena.Start();

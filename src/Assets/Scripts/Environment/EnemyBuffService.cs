@@ -34,6 +34,8 @@ public class EnemyBuffService : MatchNetworkObject, IService
     private int finalWaveDifficulty = 0; // Дополнительная сложность только для final wave spawn events
     private int finalBossDifficulty = 0; // Дополнительная сложность только для final boss
     private int stageDifficulty = 0; // Дополнительная сложность за стадии (GameStageManager)
+    private double lastUpdateServerTime = -1;
+    private bool applyingFinalWaveSpawn = false;
 
     public static EnemyBuffService I => ServiceLocator.I.GetService<EnemyBuffService>();
     
@@ -74,7 +76,7 @@ public class EnemyBuffService : MatchNetworkObject, IService
         // Subscribe to spawner and birth events
         BaseLairSpawner.OnLairUnitSpawned += ApplyBuffToEnemy;
         PlayerSurvivalSpawner.OnSurvivalEnemySpawned += ApplyBuffToEnemy;
-        FinalWaveSpawner.OnFinalWaveEnemySpawned += ApplyBuffToEnemy;
+        FinalWaveSpawner.OnFinalWaveEnemySpawned += ApplyBuffToFinalWaveEnemy;
 
         // Initialize runtime versions from the authored assets
         if (runtimeBuff == null)
@@ -134,7 +136,7 @@ public class EnemyBuffService : MatchNetworkObject, IService
 
         BaseLairSpawner.OnLairUnitSpawned -= ApplyBuffToEnemy;
         PlayerSurvivalSpawner.OnSurvivalEnemySpawned -= ApplyBuffToEnemy;
-        FinalWaveSpawner.OnFinalWaveEnemySpawned -= ApplyBuffToEnemy;
+        FinalWaveSpawner.OnFinalWaveEnemySpawned -= ApplyBuffToFinalWaveEnemy;
 
         nextDifficultyIncreaseTime = -1;
         nextEndlessNightDifficultyIncreaseTime = -1;
@@ -157,11 +159,19 @@ public class EnemyBuffService : MatchNetworkObject, IService
         if (!IsServer || !isStarted)
             return;
 
+        double now = NetworkManager.ServerTime.Time;
+        double elapsed = lastUpdateServerTime >= 0 ? now - lastUpdateServerTime : 0;
+        lastUpdateServerTime = now;
+
         // Не увеличиваем сложность при паузе
         if (Time.timeScale <= 0f)
+        {
+            nextDifficultyIncreaseTime = ShiftTimer(nextDifficultyIncreaseTime, elapsed);
+            nextEndlessNightDifficultyIncreaseTime = ShiftTimer(nextEndlessNightDifficultyIncreaseTime, elapsed);
+            nextFinalWaveDifficultyIncreaseTime = ShiftTimer(nextFinalWaveDifficultyIncreaseTime, elapsed);
+            nextFinalBossDifficultyIncreaseTime = ShiftTimer(nextFinalBossDifficultyIncreaseTime, elapsed);
             return;
-
-        double now = NetworkManager.ServerTime.Time;
+        }
 
         bool endlessNightActive = IsEndlessNightActive();
         bool applyBaseDifficultyThisNight = !endlessNightActive || applyBaseBuffInEndlessNight;
@@ -175,6 +185,10 @@ public class EnemyBuffService : MatchNetworkObject, IService
                 IncreaseDifficulty(1f);
                 nextDifficultyIncreaseTime += difficultyIncreaseIntervalSeconds;
             }
+        }
+        else
+        {
+            nextDifficultyIncreaseTime = ShiftTimer(nextDifficultyIncreaseTime, elapsed);
         }
 
         // Автоматическое увеличение дополнительной сложности в endless night
@@ -229,6 +243,24 @@ public class EnemyBuffService : MatchNetworkObject, IService
                 IncreaseFinalBossDifficulty();
                 nextFinalBossDifficultyIncreaseTime += finalBossDifficultyIncreaseIntervalSeconds;
             }
+        }
+    }
+
+    private static double ShiftTimer(double time, double delta)
+    {
+        return time > 0 ? time + delta : time;
+    }
+
+    private void ApplyBuffToFinalWaveEnemy(Unit enemyUnit)
+    {
+        applyingFinalWaveSpawn = true;
+        try
+        {
+            ApplyBuffToEnemy(enemyUnit);
+        }
+        finally
+        {
+            applyingFinalWaveSpawn = false;
         }
     }
 
@@ -371,7 +403,7 @@ public class EnemyBuffService : MatchNetworkObject, IService
             BuffService.I.ApplyBuff(enemyUnit, runtimeEndlessNightBuff, null, TeamUnitBuffPreset.Rarity.Common);
         }
 
-        if (endlessNightActive && finalWaveDifficulty > 0 && runtimeFinalWaveBuff != null)
+        if (applyingFinalWaveSpawn && endlessNightActive && finalWaveDifficulty > 0 && runtimeFinalWaveBuff != null)
         {
             BuffService.I.ApplyBuff(enemyUnit, runtimeFinalWaveBuff, null, TeamUnitBuffPreset.Rarity.Common);
         }

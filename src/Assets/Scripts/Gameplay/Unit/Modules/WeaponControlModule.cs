@@ -102,6 +102,8 @@ public class WeaponControlModule : MatchNetworkObject, IWeaponControlModule, IUn
 
     private void OnWeaponActiveStateChanged(WeaponDefinitionBase weapon, bool active)
     {
+        if (weapon != null && weapon.WeaponStats != null)
+            _weaponEnabledStates[weapon.WeaponStats.DisplayName] = active;
         RefreshWeaponViewPositions();
     }
 

@@ -141,7 +141,7 @@ public class LevelBasedPlayerBuffEmitter : NetworkBehaviour
         }
 
         var team = _ownerUnit.Team;
-        var playerData = PlayerGameDataManager.I.GetPlayerData(team);
+        var playerData = PlayerGameDataManager.I != null ? PlayerGameDataManager.I.GetPlayerData(team) : null;
         if (playerData == null || playerData.playerUnit == null)
         {
             return false;

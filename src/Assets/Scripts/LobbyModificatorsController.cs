@@ -157,8 +157,7 @@ public class LobbyModificatorsController : MonoBehaviour
         _gridItemTemplate.gameObject.SetActive(false);
 
         // Перезагружаем на случай, если пресет-сервис готов после ожидания
-        TryLoadFromBuffServiceCatalog();
-        if (_available.Count == 0)
+        if (!TryLoadFromBuffServiceCatalog() && _database != null && _database.presets != null)
         {
             // Доп. резервный источник: локальная база данных, если задана
             LoadFromDatabaseIfAny();
@@ -306,6 +305,7 @@ public class LobbyModificatorsController : MonoBehaviour
     private void OnGridItemClicked(UILobbyModificator item)
     {
         if (item == null) return;
+        if (_lastMode == UILobbyModificator.ModsVisualMode.ModsLocked) return;
         D($"OnGridItemClicked: '{item.Label}', currently selected={_selected.Count}, contains={_selected.Contains(item.Label)}");
         bool wasSelected = _selected.Contains(item.Label);
         if (wasSelected)

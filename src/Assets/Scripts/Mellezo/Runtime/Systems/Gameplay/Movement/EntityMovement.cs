@@ -321,7 +321,7 @@ public class EntityMovement : NetworkBehaviour, IMovementModule, IUnitModule
     public void Stop()
     {
         if (!IsServer) return;
-        if (ai.isStopped) return;
+        if (ai.isStopped && !_isKnockedBack && !_isPulled) return;
 
         _followTarget = null;
         ClearCombatTarget();
@@ -356,6 +356,10 @@ public class EntityMovement : NetworkBehaviour, IMovementModule, IUnitModule
                 if (targetNetObj != null && targetNetObj.IsSpawned)
                     FollowCommandClientRpc(targetNetObj.NetworkObjectId, Vector3.zero);
             }
+            else
+            {
+                StopCommandClientRpc();
+            }
         }
     }
 
@@ -365,6 +369,8 @@ public class EntityMovement : NetworkBehaviour, IMovementModule, IUnitModule
         if (_combatFollowTarget != null)
             _combatFollowTarget.target = null;
 
+        if (IsServer && _lastSyncedCombatTarget != null)
+            StopCommandClientRpc();
         _lastSyncedCombatTarget = null;
     }
 

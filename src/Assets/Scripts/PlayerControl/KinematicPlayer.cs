@@ -56,6 +56,8 @@ public class KinematicPlayer : NetworkBehaviour
             }
         }
 
+        if (!IsOwner) return;
+
         if (controlLocked)
         {
             Character.Stop();
@@ -104,10 +106,10 @@ public class KinematicPlayer : NetworkBehaviour
         {
             MoveAxisForward = invertControls ? move.y : -move.y,
             MoveAxisRight = invertControls ? move.x : -move.x,
-            JumpDown = InputModule.JumpPressedThisFrame,
-            JumpHeld = InputModule.JumpHeld,
+            JumpDown = InputModule != null && InputModule.JumpPressedThisFrame,
+            JumpHeld = InputModule != null && InputModule.JumpHeld,
             SprintHeld = false,
-            SlideHeld = InputModule.SlideHeld,
+            SlideHeld = InputModule != null && InputModule.SlideHeld,
 
             LookDelta = lookDelta
         };

@@ -445,6 +445,9 @@ public class PlayerInteract : NetworkBehaviour, IUnitModule
             {
                 if (!entry.Obj.TryLock(this))
                 {
+                    SetInteractableHighlight(entry.Obj, false);
+                    entry.Obj.ShowCostPanelForLocal(false);
+                    entry.Obj.playerInteract = null;
                     _bgHoldList.RemoveAt(i);
                     continue;
                 }

@@ -56,7 +56,17 @@ public class TeamUnitWeaponStatLevelPreset : TeamUnitBuffPreset
 
         IWeaponControlModule module = unit.GetComponent<IWeaponControlModule>();
         WeaponControlModule controlModule = module as WeaponControlModule;
+        if (controlModule == null)
+        {
+            Debug.LogWarning($"[TeamUnitWeaponStatLevelPreset] Unit {unit.name} has no WeaponControlModule");
+            return;
+        }
         WeaponDefinitionBase weaponDef = controlModule.GetWeapon(weaponType);
+        if (weaponDef == null)
+        {
+            Debug.LogWarning($"[TeamUnitWeaponStatLevelPreset] Unit {unit.name} has no weapon of type {weaponType}");
+            return;
+        }
         WeaponStatsModule statsModule = weaponDef.GetComponent<WeaponStatsModule>();
         float adjustedValue = statIncreaseAmount * Database.I.LuckCalculatorSettings.GetBuffMultiplier(rarity);
         WeaponStatModifier mod = new WeaponStatModifier(weaponStatType, modType, adjustedValue);

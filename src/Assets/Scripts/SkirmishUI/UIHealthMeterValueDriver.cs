@@ -72,6 +72,10 @@ public class UIHealthMeterValueDriver : UIBehaviour, IMaterialModifier
     {
         base.OnDisable();
         ReleaseRuntimeMaterial();
+        if (Graphic != null)
+        {
+            Graphic.SetMaterialDirty();
+        }
     }
 
     protected override void OnDestroy()

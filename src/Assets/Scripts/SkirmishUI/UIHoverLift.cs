@@ -96,7 +96,7 @@ public class UIHoverLift : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
 			currentlyHovered = null;
 		}
 
-		if (rectTransform != null)
+		if (rectTransform != null && initialYCaptured)
 		{
 			rectTransform.anchoredPosition = new Vector2(rectTransform.anchoredPosition.x, initialY);
 		}

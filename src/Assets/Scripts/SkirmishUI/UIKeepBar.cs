@@ -27,6 +27,7 @@ public class UIKeepBar : MonoBehaviour
 
     private void OnEnable()
     {
+        PlayerBaseManager.I.BaseLevelChanged -= HandleBaseLevelChanged;
         PlayerBaseManager.I.BaseLevelChanged += HandleBaseLevelChanged;
         if (damageIndicatorFill != null)
         {

@@ -205,6 +205,10 @@ public class UILobbyWindow : MonoBehaviour
             UIManager.I.SetDefaultSelectedUI();
             UIManager.I.ShowLeaderboard(true);
         }
+        else if (!affectCursor && _openWindowCount <= 0)
+        {
+            UIManager.I.ShowLeaderboard(true);
+        }
     }
 
     // Count of open windows that allow camera rotation while a rotate-button is held.

@@ -20,8 +20,8 @@ public class PositionLockBehaviour : StateMachineBehaviour
     public NavMeshAgent agentOverride;
 
     // per-instance tracking — позволяет корректно работать при кросс-фейдах и нескольких стейтах
-    private bool _appliedMoveLock = false;
-    private bool _appliedRotationLock = false;
+    private int _appliedMoveLock = 0;
+    private int _appliedRotationLock = 0;
     private TopDownController _controller;
     private NavMeshAgent _agent;
 
@@ -34,13 +34,13 @@ public class PositionLockBehaviour : StateMachineBehaviour
         if (lockPosition && _controller != null)
         {
             _controller.AddMovementLock();
-            _appliedMoveLock = true;
+            _appliedMoveLock++;
         }
 
         if (lockRotation && _controller != null)
         {
             _controller.AddRotationLock();
-            _appliedRotationLock = true;
+            _appliedRotationLock++;
         }
 
         if (resetAgentPathOnEnter && (lockPosition || lockRotation))
@@ -59,12 +59,13 @@ public class PositionLockBehaviour : StateMachineBehaviour
 
         if (_controller != null)
         {
-            if (_appliedMoveLock)
+            if (_appliedMoveLock > 0)
                 _controller.RemoveMovementLock();
-            if (_appliedRotationLock)
+            if (_appliedRotationLock > 0)
                 _controller.RemoveRotationLock();
         }
 
-        _appliedMoveLock = _appliedRotationLock = false;
+        _appliedMoveLock = Mathf.Max(0, _appliedMoveLock - 1);
+        _appliedRotationLock = Mathf.Max(0, _appliedRotationLock - 1);
     }
 }

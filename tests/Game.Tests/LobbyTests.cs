@@ -79,6 +79,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ALanguagePickedWhileTheStartWaitsForSteamStaysSaved()
+        {
+            Load(Scenes.Lobby);
+            Engine.RunFrames(5);
+            Obj("LanguageDropdown").GetComponent<TMP_Dropdown>().value = 1;
+            Engine.RunFrames(260);
+            Assert.Equal("ja", PlayerPrefs.GetString("Lobby.LocalePrefix"));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void SavedLocaleIsSelectedAtStart()
         {
             PlayerPrefs.SetString("Lobby.LocalePrefix", "ja");

@@ -230,6 +230,11 @@ public class LobbyLocalizationManager : MonoBehaviour
 
         waitForSteamLocaleCoroutine = null;
 
+        if (PlayerPrefs.HasKey(LocalePrefKey))
+        {
+            yield break;
+        }
+
         if (IsSteamInitialized())
         {
             TryApplySteamLocaleWithEnglishFallback(saveSelection: true);

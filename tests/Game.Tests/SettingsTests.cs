@@ -174,6 +174,15 @@ namespace Game.Tests
                 Assert.Equal("<Gamepad>/buttonNorth", PlayerPrefs.GetString("settings_control_binding_control_gamepad_jump"));
                 Assert.Equal("<Gamepad>/buttonNorth", Object.FindAnyObjectByType<PlayerInputModule>().jump.action.bindings[1].effectivePath);
                 Assert.Empty(Engine.Exceptions);
+
+                // With only the gamepad connected the row still takes the next button.
+                InputSystem.RemoveDevice(Keyboard.current);
+                jump.Find("Rebind").GetComponent<Button>().onClick.Invoke();
+                Engine.Step();
+                pad.buttonWest.Press();
+                Engine.Step();
+                Assert.False(UISettingKeyBindingEntry.IsAnyEntryWaitingForInput);
+                Assert.Equal("<Gamepad>/buttonWest", PlayerPrefs.GetString("settings_control_binding_control_gamepad_jump"));
             }
             finally { InputSystem.RemoveDevice(pad); }
         }

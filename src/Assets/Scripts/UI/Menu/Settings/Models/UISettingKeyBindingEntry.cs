@@ -72,12 +72,12 @@ public class UISettingKeyBindingEntry : UISettingEntry
         }
 
         var keyboard = Keyboard.current;
-        if (keyboard == null)
+        if (keyboard == null && rebindDeviceTarget == RebindDeviceTarget.Keyboard)
         {
             return;
         }
 
-        if (keyboard.escapeKey != null && keyboard.escapeKey.wasPressedThisFrame)
+        if (keyboard != null && keyboard.escapeKey != null && keyboard.escapeKey.wasPressedThisFrame)
         {
             isWaitingForInput = false;
             IsAnyEntryWaitingForInput = false;

@@ -40,12 +40,12 @@ public partial class BuffShrine : MatchNetworkObject, IMiniMapEntry
     {
         base.OnMatchStarted();
 
-        activateFeedback.Initialization();
+        if (activateFeedback != null) activateFeedback.Initialization();
         soundPlayer = GetComponent<FmodSoundEventPlayer>();
 
         _isActivated.OnValueChanged += OnActivatedChanged;
-        ApplyActivationState(_isActivated.Value, _activatedTeam.Value);
         PushToMinimap(transform.position, iconColor, iconSize);
+        ApplyActivationState(_isActivated.Value, _activatedTeam.Value);
         SubscribeToInteractable();
     }
 
@@ -142,7 +142,7 @@ public partial class BuffShrine : MatchNetworkObject, IMiniMapEntry
             activateFeedback.PlayFeedbacks();
         }
 
-        soundPlayerLoop.PlayManagedManual();
+        if (soundPlayerLoop != null) soundPlayerLoop.PlayManagedManual();
         
         RemoveIcon();
     }

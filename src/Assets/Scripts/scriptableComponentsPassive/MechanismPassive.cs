@@ -37,14 +37,17 @@ public class MechanismPassive : PassiveAbilityDefinition
     {
         private readonly float _radius ;
         private readonly float _cooldownPercent;
+        private readonly Unit _unit;
+        private static Unit _updateHost;
         public Runtime(Unit owner, AbilityModule module, MechanismPassive def)
             : base(owner, module, def)
         {
             _radius = def.Radius;
             _cooldownPercent = def.CooldownPercent;
+            _unit = owner;
             var value = MechanismPassiveCounters.GetValue(owner, _ => new MechanismPassiveCounter());
             value.Count++;
-            if (value.Count == 1 && MechanismPassiveCounters.Count() ==1)
+            if (value.Count == 1)
             {
                 owner.StartCoroutine(UpdateCoroutine());
             }
@@ -55,8 +58,20 @@ public class MechanismPassive : PassiveAbilityDefinition
             float sqrRadius = _radius * _radius;
             while (true)
             {
+                if (_updateHost == null)
+                {
+                    _updateHost = _unit;
+                }
+
+                if (_updateHost != _unit)
+                {
+                    yield return new WaitForSeconds(0.2f);
+                    continue;
+                }
+
                 foreach (var (owner, counter) in MechanismPassiveCounters)
                 {
+                    if (owner == null) continue;
                     var cooldownPercent = counter.Count * _cooldownPercent;
                     var oldStatModifier = counter.StatModifier;
                     if (counter.StatModifier == null || counter.StatModifier.Value < cooldownPercent)

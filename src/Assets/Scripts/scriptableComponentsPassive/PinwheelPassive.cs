@@ -40,21 +40,22 @@ public class PinwheelPassive : PassiveAbilityDefinition
             _maxBonus = def.MaxBonus;
             var value = PinwheelCounters.GetValue(owner, _ => new PinwheelCounter());
             value.Count++;
-            if (value.Count == 1 && PinwheelCounters.Count() ==1)
+            if (value.Count == 1)
             {
                 value.LastPosition = owner.transform.position;
                 value.LastTime = Time.time;
                 value.StatModifier = new StatModifier(0, StatModType.Flat);
-                owner.StartCoroutine(UpdateCoroutine());
+                owner.StartCoroutine(UpdateCoroutine(value));
             }
         }
 
-        private IEnumerator UpdateCoroutine()
+        private IEnumerator UpdateCoroutine(PinwheelCounter self)
         {
             while (true)
             {
                 foreach (var (owner, counter) in PinwheelCounters)
                 {
+                    if (counter != self) continue;
                     owner.Stats.RemoveStatModifier(StatType.Cooldown, counter.StatModifier);
                     float speed = 0;
                     var dt = Time.time - counter.LastTime;

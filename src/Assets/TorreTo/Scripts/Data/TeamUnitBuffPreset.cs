@@ -232,6 +232,10 @@ public class TeamUnitBuffPreset : ScriptableObject
                     {
                         sb.AppendLine();
                     }
+                    else
+                    {
+                        sb.Append(", ");
+                    }
                 }
 
                 sb.Append(GetLocalizedStatName(mod.stat));
@@ -272,6 +276,10 @@ public class TeamUnitBuffPreset : ScriptableObject
                     if (total <= 2)
                     {
                         sb.AppendLine();
+                    }
+                    else
+                    {
+                        sb.Append(", ");
                     }
                 }
                 sb.Append(name);

@@ -28,7 +28,7 @@ namespace Unity.Netcode
     }
 
     public enum SendTo { Owner, Server, NotServer, Everyone, ClientsAndHost, SpecifiedInParams }
-    public enum RpcInvokePermission { Everyone }
+    public enum RpcInvokePermission { Everyone, Owner }
     public enum RpcTargetUse { Temp }
 
     [AttributeUsage(AttributeTargets.Method)]

@@ -71,7 +71,7 @@ public class KinematicPlayer : NetworkBehaviour
     {
     }
 
-    [Rpc(SendTo.Everyone)]
+    [Rpc(SendTo.Everyone, InvokePermission = RpcInvokePermission.Owner)]
     private void RequestCastServerRpc(int index)
     {
         if (!IsServer) return;

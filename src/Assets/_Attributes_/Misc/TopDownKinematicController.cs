@@ -221,7 +221,7 @@ public class TopDownKinematicController : NetworkBehaviour, ICharacterController
         RequestCastServerRpc(index);
     }
 
-    [Rpc(SendTo.Everyone, InvokePermission = RpcInvokePermission.Everyone)]
+    [Rpc(SendTo.Everyone, InvokePermission = RpcInvokePermission.Owner)]
     private void RequestCastServerRpc(int index)
     {
         if (!IsServer) return;

@@ -48,6 +48,12 @@ namespace SiegeOfSundown.Collectibles {
             }
         }
 
+        private void OnDisable() {
+            // Возвращаем базовый локальный трансформ, чтобы при повторном включении кэшировалась именно база
+            transform.localPosition = _startLocalPos;
+            transform.localRotation = _startLocalRot;
+        }
+
         private void Update() {
             float t = Time.time;
 

@@ -231,7 +231,11 @@ namespace Game.Tests
             Assert.True(RandomItemPanel.IsSpinnerActive);
             Assert.False(SessionTimerService.I.IsRunning);
             Assert.Equal(0f, Time.timeScale);
-            Engine.RunFrames(250);
+            Engine.Step();
+            CanvasGroup[] cards = Object.FindAnyObjectByType<SiegeOfSundown.UI.SlotSpinner>().GetComponentsInChildren<CanvasGroup>();
+            Assert.NotEmpty(cards);
+            Assert.All(cards, card => Assert.Equal(1f, card.alpha)); // the spin is seen from its first frame
+            Engine.RunFrames(249);
 
             Assert.False(RandomItemPanel.IsSpinnerActive);
             Assert.True(SessionTimerService.I.IsRunning);

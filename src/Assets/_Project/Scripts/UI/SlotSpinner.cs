@@ -104,7 +104,7 @@ namespace SiegeOfSundown.UI {
             }
             for (int i = 0; i < _itemGroups.Count; i++) {
                 var cg = _itemGroups[i];
-                if (cg != null) {
+                if (cg != null && !spinning) {
                     cg.alpha = 0f;
                     Debug.Log($"[SlotSpinner] Start fade-in for item {i} with group {cg.name}", this);
                 }

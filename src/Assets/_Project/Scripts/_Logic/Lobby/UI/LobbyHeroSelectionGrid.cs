@@ -14,6 +14,7 @@ public class LobbyHeroSelectionGrid : MonoBehaviour {
     [SerializeField] private LobbyHeroItemUI factionButtonTemplate;
 
     private Coroutine buildButtonsCoroutine;
+    private bool buildButtonsPending;
     private void Start() {
         if (buildButtonsCoroutine != null)
             StopCoroutine(buildButtonsCoroutine);
@@ -21,6 +22,10 @@ public class LobbyHeroSelectionGrid : MonoBehaviour {
     }
 
     private void OnEnable() {
+        if (buildButtonsPending) {
+            buildButtonsPending = false;
+            buildButtonsCoroutine = StartCoroutine(BuildFactionButtonsWhenReady());
+        }
         // Восстанавливаем фокус геймпада при повторном открытии сетки
         if (factionButtons.Count > 0)
             SetInitialGamepadFocus();
@@ -30,6 +35,7 @@ public class LobbyHeroSelectionGrid : MonoBehaviour {
         if (buildButtonsCoroutine != null) {
             StopCoroutine(buildButtonsCoroutine);
             buildButtonsCoroutine = null;
+            buildButtonsPending = true;
         }
     }
 

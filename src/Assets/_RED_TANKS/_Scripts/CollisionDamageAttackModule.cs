@@ -122,13 +122,26 @@ public class CollisionDamageAttackModule : NetworkBehaviour, IAttackModule, IUni
     }
 
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
-    private void RequestCollisionDamageServerRpc(ulong targetId)
+    private void RequestCollisionDamageServerRpc(ulong targetId, RpcParams rpcParams = default)
     {
         var target = Helper.ResolveDamageableById(targetId);
 
         if (target == null || !target.IsAlive) return;
         if (target.IsInvulnerable) return;
         if (GameManager.isAlly(target.Team, _owner.Team)) return;
+        if (target.Owner == null) return;
+        if (target.Owner.OwnerClientId != rpcParams.Receive.SenderClientId) return;
+
+        Vector3 delta = target.Owner.transform.position - _owner.transform.position;
+        delta.y = 0f;
+        float maxDist = (_spatialEntity != null ? _spatialEntity.CollisionRadiusFloat : 0f) + scanRangeBuffer;
+        if (delta.sqrMagnitude > maxDist * maxDist) return;
+
+        float now = Time.time;
+        if (_lastHitTime.TryGetValue(target, out var last) &&
+            now - last < Mathf.Max(0f, rehitCooldown))
+            return;
+        _lastHitTime[target] = now;
 
         ApplyDamage(target);
     }

@@ -90,6 +90,8 @@ public class CJKFontLoader : MonoBehaviour
     [Tooltip("Сколько кадров подождать после старта сцены перед загрузкой. Даёт UI возможность отрисоваться до тяжёлой операции.")]
     [SerializeField] private int delayFrames = 2;
 
+    private bool _ownsLoading;
+
     // -----------------------------------------------------------------------
     // Статика — переживёт смену сцен. Первая сцена загружает шрифты,
     // остальные сцены получают их автоматически без повторной загрузки.
@@ -230,6 +232,12 @@ public class CJKFontLoader : MonoBehaviour
             StartCoroutine(LoadFontsAsync());
     }
 
+    private void OnDestroy()
+    {
+        if (_ownsLoading)
+            _isLoading = false;
+    }
+
     // -----------------------------------------------------------------------
     // Async загрузка
     // -----------------------------------------------------------------------
@@ -237,6 +245,7 @@ public class CJKFontLoader : MonoBehaviour
     private IEnumerator LoadFontsAsync()
     {
         _isLoading = true;
+        _ownsLoading = true;
 
         // Ждём delayFrames кадров перед началом загрузки.
         for (int i = 0; i < delayFrames; i++)
@@ -289,6 +298,7 @@ public class CJKFontLoader : MonoBehaviour
         ResolveHandle(handles[7], koreanDynamicAddress, ref _cachedKoreanDynamic, ref _koreanDynamicHandle);
 
         _isLoading = false;
+        _ownsLoading = false;
         InjectIntoFallbacks();
     }
 

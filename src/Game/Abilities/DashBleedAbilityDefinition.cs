@@ -27,8 +27,8 @@ public class DashBleedAbilityDefinition : AbilityDefinition, IAbilityDynamicCool
         return _lastCastHitAny ? hitCooldown : missCooldown;
     }
 
-    public float EffectWidth => dashDistance;
-    public float EffectLength => halfWidth * 2;
+    public float EffectWidth => halfWidth * 2;
+    public float EffectLength => dashDistance;
 
     public override bool ServerExecute(Unit owner)
     {
@@ -103,7 +103,8 @@ public class DashBleedAbilityDefinition : AbilityDefinition, IAbilityDynamicCool
         foreach (var v in victims)
         {
             BuffService.I.ApplyBuff(v, bleedBuff, owner);
-            Instantiate(hitVFX, v.transform.transform.position + Vector3.up * 1, Quaternion.identity);
+            if (hitVFX != null)
+                Instantiate(hitVFX, v.transform.transform.position + Vector3.up * 1, Quaternion.identity);
         }
 
         // 4) Телеграф НЕ чистим здесь — это сделает AbilitiesManager.TryServerCast

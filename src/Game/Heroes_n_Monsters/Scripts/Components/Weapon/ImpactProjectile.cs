@@ -237,6 +237,7 @@ public class ImpactProjectile : WeaponProjectile
         WeaponAuraProjectile proj = GameObjectSpawner.I.SpawnObject(AuraProjectile.gameObject, auraPos, Quaternion.identity).GetComponent<WeaponAuraProjectile>();
         proj.transform.SetParent(transform, true);
         proj.LaunchAura(sourceWeapon, _owner, _size, _effectDuration, _damage, _applyDamage);
+        proj.transform.SetParent(null, true);
     }
     
     private void Impact(IDamageable damageable)

@@ -96,6 +96,7 @@ public class FreeLookKinematicController : NetworkBehaviour, ICharacterControlle
     private bool _prevSlideHeld = false;
     private bool _slideBoostEligible = false;
     private bool _isSliding = false;
+    private bool _slideStopLatched = false;
     private Vector3 _slideDirection = Vector3.zero;
     private float _slideSpeed = 0f;
     private float _slideBoostRemainingSpeed = 0f;
@@ -274,6 +275,7 @@ public class FreeLookKinematicController : NetworkBehaviour, ICharacterControlle
         else if (!slideHeld)
         {
             _slideBoostEligible = false;
+            _slideStopLatched = false;
         }
 
         if (slideReleasedThisFrame)
@@ -405,7 +407,7 @@ public class FreeLookKinematicController : NetworkBehaviour, ICharacterControlle
             _slideBoostRemainingSpeed = Mathf.Max(0f, _slideBoostRemainingSpeed - Mathf.Max(0f, SlideFlatDeceleration) * deltaTime);
         }
 
-        if (EnableSliding && _slideHeld && !_isSliding && Motor.GroundingStatus.IsStableOnGround)
+        if (EnableSliding && _slideHeld && !_isSliding && !_slideStopLatched && Motor.GroundingStatus.IsStableOnGround)
         {
             bool releaseGuardActive = GetCurrentServerTime() < _slideReleaseGuardEndTime;
             Vector3 groundNormal = Motor.GroundingStatus.GroundNormal;
@@ -511,6 +513,11 @@ public class FreeLookKinematicController : NetworkBehaviour, ICharacterControlle
 
             _slideSpeed = Mathf.Max(0f, _slideSpeed - Mathf.Max(0f, decel) * deltaTime);
             _slideBoostRemainingSpeed = Mathf.Max(0f, _slideBoostRemainingSpeed - Mathf.Max(0f, decel) * deltaTime);
+            if (_slideSpeed <= SlideStopSpeed)
+            {
+                _isSliding = false;
+                _slideStopLatched = true;
+            }
 
             currentVelocity = _slideDirection * _slideSpeed;
 
@@ -519,6 +526,7 @@ public class FreeLookKinematicController : NetworkBehaviour, ICharacterControlle
             {
                 _canWallJump = false;
             }
+            _canWallJump = false;
 
             Vector3 slideDelta = Motor.Transform.position - _lastPosition;
             slideDelta.y = 0f;
@@ -639,8 +647,9 @@ public class FreeLookKinematicController : NetworkBehaviour, ICharacterControlle
                 _slideReleaseGuardEndTime = 0d;
             }
 
-            _canWallJump = false;
         }
+
+        _canWallJump = false;
 
         if (_knockbackVelocity.sqrMagnitude > KnockbackStopThreshold * KnockbackStopThreshold)
         {
@@ -1153,7 +1162,8 @@ public class FreeLookKinematicController : NetworkBehaviour, ICharacterControlle
 
     private bool IsUnderMap()
     {
-        return Physics.Raycast(_transform.position, Vector3.up, RecoveryUpwardRayDistance, Motor.StableGroundLayers, QueryTriggerInteraction.Ignore);
+        return Physics.Raycast(_transform.position, Vector3.up, RecoveryUpwardRayDistance, Motor.StableGroundLayers, QueryTriggerInteraction.Ignore)
+            && !Physics.Raycast(_transform.position, Vector3.down, RecoveryUpwardRayDistance, Motor.StableGroundLayers, QueryTriggerInteraction.Ignore);
     }
 
     private void TryRecoverFromUnderMap()

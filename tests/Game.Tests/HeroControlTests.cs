@@ -113,6 +113,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ASlideHeldUntilItSlowsDownEndsAndTheHeroWalksOn()
+        {
+            Unit hero = StartHero();
+            FreeLookKinematicController controller = hero.GetComponent<FreeLookKinematicController>();
+            Keyboard.current.Press(Key.W);
+            Engine.RunFrames(30);
+
+            Keyboard.current.Press(Key.LeftCtrl);
+            Engine.RunFrames(300);
+            Assert.False(controller.IsSliding);
+            Assert.Equal(hero.Stats.MovementSpeed, controller.CurrentSpeed, 1);
+        }
+
+        [Fact]
         public void KnockbackPushesTheHeroAndAHeroUnderTheMapIsPutBackOnIt()
         {
             Unit hero = StartHero();

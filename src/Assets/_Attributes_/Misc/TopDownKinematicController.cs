@@ -397,9 +397,9 @@ public class TopDownKinematicController : NetworkBehaviour, ICharacterController
                 _jumpConsumed    = true;
                 _jumpedThisFrame = true;
             }
-
-            _canWallJump = false;
         }
+
+        _canWallJump = false;
         
             Vector3 deltaPos = Motor.Transform.position - _lastPosition;
             deltaPos.y = 0f; // только по земле

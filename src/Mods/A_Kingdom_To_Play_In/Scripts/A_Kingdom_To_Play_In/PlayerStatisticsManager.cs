@@ -125,7 +125,14 @@ public partial class PlayerStatisticsManager : MatchNetworkObject, IService
         {
             foreach (var pending in pendingOps)
             {
-                AddKillServerLogic(pending.Team, pending.Amount);
+                if (IsServer)
+                {
+                    AddKillServerLogic(pending.Team, pending.Amount);
+                }
+                else
+                {
+                    AddKillServerRpc(pending.Team, pending.Amount);
+                }
             }
 
             pendingOps.Clear();
@@ -135,7 +142,14 @@ public partial class PlayerStatisticsManager : MatchNetworkObject, IService
         {
             foreach (var pending in pendingDamageOps)
             {
-                AddDamageServerLogic(pending.Team, pending.SourceName, pending.Amount);
+                if (IsServer)
+                {
+                    AddDamageServerLogic(pending.Team, pending.SourceName, pending.Amount);
+                }
+                else
+                {
+                    AddDamageServerRpc(pending.Team, pending.SourceName, pending.Amount);
+                }
             }
 
             pendingDamageOps.Clear();

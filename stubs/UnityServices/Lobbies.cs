@@ -62,7 +62,12 @@ namespace Unity.Services.Lobbies.Models
 
 namespace Unity.Services.Lobbies
 {
-    public class LobbyServiceException : Exception { public LobbyServiceException(string message) : base(message) { } }
+    public enum LobbyExceptionReason { Unknown, LobbyNotFound }
+    public class LobbyServiceException : Exception
+    {
+        public LobbyServiceException(LobbyExceptionReason reason, string message) : base(message) { Reason = reason; }
+        public LobbyExceptionReason Reason { get; }
+    }
 
     public class CreateLobbyOptions { public bool? IsPrivate { get; set; } public bool? IsLocked { get; set; } public Player Player { get; set; } public Dictionary<string, DataObject> Data { get; set; } }
     public class QueryLobbiesOptions { public int Count { get; set; } = 10; }
@@ -78,7 +83,7 @@ namespace Unity.Services.Lobbies
         private static int count;
         static LobbyService() { Engine.Resetting += () => { lobbies.Clear(); count = 0; }; }
 
-        private static Task<T> Fail<T>(string message) => Task.FromException<T>(new LobbyServiceException(message));
+        private static Task<T> Fail<T>(string message) => Task.FromException<T>(new LobbyServiceException(message == "Lobby not found." ? LobbyExceptionReason.LobbyNotFound : LobbyExceptionReason.Unknown, message));
         private static string Me => AuthenticationService.Instance.PlayerId;
         private static Lobby Find(string id) => lobbies.Find(l => l.Id == id);
         private static Task<Lobby> Done(Lobby l) => Task.FromResult(l.Copy());

@@ -260,7 +260,8 @@ public class LobbyManager : MonoBehaviour
         catch (LobbyServiceException e)
         {
             Debug.LogWarning($"[LobbyManager] Lobby poll failed: {e.Message}");
-            _joinedLobby = null;
+            if (e.Reason == LobbyExceptionReason.LobbyNotFound && _joinedLobby != null && _joinedLobby.Id == lobbyId)
+                _joinedLobby = null;
             return;
         }
 

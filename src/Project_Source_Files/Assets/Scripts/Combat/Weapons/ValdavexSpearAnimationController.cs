@@ -13,18 +13,29 @@ public class SpearAnimationController : MonoBehaviour, IWeaponAnimationControlle
     [SerializeField] private HoverTweener spearHoverTweener;
 
     private Coroutine currentAnimation;
+    private Vector3 restLocalPos;
+    private Quaternion restLocalRot;
+    private float baseRotateDuration = -1f;
+    private float baseThrustDuration;
+    private float baseReturnDuration;
     
     public float ThrustStartDelay => rotateDuration;
     public float ReturnStartDelay => rotateDuration + thrustDuration;
     public float TotalAttackDuration => rotateDuration + thrustDuration + returnDuration;
     
-    public float GetAnimationDuration() => TotalAttackDuration;
+    public float GetAnimationDuration() => baseRotateDuration < 0f ? TotalAttackDuration : baseRotateDuration + baseThrustDuration + baseReturnDuration;
 
     public void SetAnimationSpeed(float speed)
     {
-        rotateDuration  /= speed;
-        thrustDuration /= speed;
-        returnDuration  /= speed;
+        if (baseRotateDuration < 0f)
+        {
+            baseRotateDuration = rotateDuration;
+            baseThrustDuration = thrustDuration;
+            baseReturnDuration = returnDuration;
+        }
+        rotateDuration  = baseRotateDuration / speed;
+        thrustDuration = baseThrustDuration / speed;
+        returnDuration  = baseReturnDuration / speed;
     }
 
     public void PlayAttackAnimation(IDamageable target, float range)
@@ -33,6 +44,8 @@ public class SpearAnimationController : MonoBehaviour, IWeaponAnimationControlle
         {
             StopCoroutine(currentAnimation);
             currentAnimation = null;
+            spearTransform.localPosition = restLocalPos;
+            spearTransform.localRotation = restLocalRot;
         }
 
         currentAnimation = StartCoroutine(AttackRoutine(target, range));
@@ -42,6 +55,8 @@ public class SpearAnimationController : MonoBehaviour, IWeaponAnimationControlle
     {
         Vector3 startLocalPos = spearTransform.localPosition;
         Quaternion startLocalRot = spearTransform.localRotation;
+        restLocalPos = startLocalPos;
+        restLocalRot = startLocalRot;
         
         // Отключаем idle-анимацию для tween
         spearHoverTweener.enabled = false;

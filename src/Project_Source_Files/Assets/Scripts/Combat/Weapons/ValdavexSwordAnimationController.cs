@@ -17,16 +17,24 @@ public class SwordAnimationController : MonoBehaviour, IWeaponAnimationControlle
     [SerializeField] private HoverTweener swordHoverTweener;
     
     private Coroutine currentAnimation;
+    private Vector3 restEuler;
+    private float baseSlashDuration = -1f;
+    private float baseReturnDuration;
     
     public float HitStartDelay => slashDuration * 0.5f; //Сastpoint 
     public float TotalAttackDuration => slashDuration + returnDuration;
     
-    public float GetAnimationDuration() => TotalAttackDuration;
+    public float GetAnimationDuration() => baseSlashDuration < 0f ? TotalAttackDuration : baseSlashDuration + baseReturnDuration;
 
     public void SetAnimationSpeed(float speed)
     {
-        slashDuration /= speed;
-        returnDuration /= speed;
+        if (baseSlashDuration < 0f)
+        {
+            baseSlashDuration = slashDuration;
+            baseReturnDuration = returnDuration;
+        }
+        slashDuration = baseSlashDuration / speed;
+        returnDuration = baseReturnDuration / speed;
     }
 
     public void PlayAttackAnimation(IDamageable target, float range)
@@ -35,6 +43,7 @@ public class SwordAnimationController : MonoBehaviour, IWeaponAnimationControlle
         {
             StopCoroutine(currentAnimation);
             currentAnimation = null;
+            (swordTransform != null ? swordTransform : transform).localEulerAngles = restEuler;
         }
 
         currentAnimation = StartCoroutine(SlashRoutine());
@@ -44,6 +53,7 @@ public class SwordAnimationController : MonoBehaviour, IWeaponAnimationControlle
     {
         Transform tTransform = swordTransform != null ? swordTransform : transform;
         Vector3 startEuler = tTransform.localEulerAngles;
+        restEuler = startEuler;
 
         float baseX = NormalizeAngle(startEuler.x);
 

@@ -279,6 +279,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ASoldiersAbilityClipReturnsItToIdleWhenTheClipEnds()
+        {
+            MatchFixture.StartMatch();
+            Unit soldier = Object.Instantiate(GameHost.GameAssets.Current.Soldier, new Vector3(0f, 0f, 5f), Quaternion.identity).GetComponent<Unit>();
+            soldier.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+            soldier.SetTeam(PlayerTeam.Player1);
+            Engine.RunFrames(5);
+            Animation view = soldier.GetComponentInChildren<Animation>();
+            soldier.GetComponent<LegacyAnimationUnitModule>().TriggerAbility();
+            Engine.Step();
+            Assert.True(view.IsPlaying("Ability"));
+            Engine.RunFrames(90);
+            Assert.True(view.IsPlaying("Idle"));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void AHoveredLevelUpCardLiftsAndSettlesBack()
         {
             MatchFixture.StartMatch(clients: 1);

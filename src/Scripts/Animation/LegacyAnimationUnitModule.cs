@@ -281,7 +281,7 @@ public class LegacyAnimationUnitModule : NetworkBehaviour, IUnitModule
                 return;
             }
 
-            if (!_abilityPersistent && !_animation.IsPlaying(abilityState.name))
+            if (!_abilityPersistent && (!_animation.IsPlaying(abilityState.name) || abilityState.time >= abilityState.length))
             {
                 _abilityPlaying = false;
                 _activeAbilityIndex = -1;

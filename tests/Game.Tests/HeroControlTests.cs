@@ -268,6 +268,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void OneWheelNotchOutMovesTheCameraOneStepBack()
+        {
+            StartHero();
+            CinemachineOrbitalFollow orbit = Object.FindAnyObjectByType<CinemachineCamera>().GetComponent<CinemachineOrbitalFollow>();
+            float radius = orbit.Radius;
+            Mouse.current.scroll.Set(new Vector2(0f, -120f));
+            Engine.Step();
+            Assert.InRange(orbit.Radius, radius + 1f, radius + 15f);
+        }
+
+        [Fact]
         public void APadLaunchesTheHeroOncePerContactWithItsSoundAndTheSpringBouncesItBack()
         {
             Unit hero = StartHero();

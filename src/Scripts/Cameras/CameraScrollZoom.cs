@@ -27,7 +27,7 @@ public class CameraScrollZoom : MonoBehaviour
         if (Mathf.Abs(scrollDelta) > Mathf.Epsilon)
         {
             // Вычисляем новое расстояние
-            float newDistance = _orbitalFollow.Radius - _orbitalFollow.Radius * scrollDelta * scrollSensitivity;
+            float newDistance = _orbitalFollow.Radius - scrollDelta * scrollSensitivity;
 
             // Применяем ограничения
             newDistance = Mathf.Clamp(newDistance, minCameraDistance, maxCameraDistance);

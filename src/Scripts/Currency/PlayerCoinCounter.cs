@@ -63,11 +63,11 @@ public partial class PlayerCoinCounter : MatchNetworkObject, IService
             {
                 if (op.IsSpend)
                 {
-                    SpendCoinsServerLogic(op.Team, op.Amount);
+                    SpendCoins(op.Team, (int)op.Amount);
                 }
                 else
                 {
-                    AddCoinsServerLogic(op.Team, op.Amount);
+                    AddCoins(op.Team, op.Amount);
                 }
             }
             pendingOps.Clear();

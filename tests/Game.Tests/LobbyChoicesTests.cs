@@ -202,9 +202,13 @@ namespace Game.Tests
             Engine.RunFrames(560); // two soldiers trained
             UnitSpawner spawner = barracks.GetComponent<UnitSpawner>();
             Assert.Equal(new[] { 120f, 120f }, spawner.MySoldiers.Select(Health)); // the soldier's 100 and a fifth of the hero's 100
-            hero.Stats.AddStatModifier(StatType.Health, new StatModifier(100f, StatModType.Flat));
+            var bonus = new StatModifier(100f, StatModType.Flat);
+            hero.Stats.AddStatModifier(StatType.Health, bonus);
             Engine.RunFrames(30);
             Assert.Equal(new[] { 140f, 140f }, spawner.MySoldiers.Select(Health));
+            hero.Stats.RemoveStatModifier(StatType.Health, bonus); // the hero's health goes down: so does the soldiers'
+            Engine.RunFrames(30);
+            Assert.Equal(new[] { 120f, 120f }, spawner.MySoldiers.Select(Health));
 
             Pick("RandomArtifacts");
             Engine.Step();

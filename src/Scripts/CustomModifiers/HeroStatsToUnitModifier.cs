@@ -85,6 +85,7 @@ public class HeroStatsToUnitModifier : CustomModifier
             var syncStat = syncStats[i];
 
             unit.Stats.RemoveStatModifier(syncStat.StatType, syncStat.OldStatModifier);
+            unit.Stats.RemoveStatModifier(syncStat.StatType, syncStat.NewStatModifier);
             unit.Stats.AddStatModifier(syncStat.StatType, syncStat.NewStatModifier);
         }
 
@@ -98,7 +99,7 @@ public class HeroStatsToUnitModifier : CustomModifier
 
 
         if (syncStat.NewStatModifier != null &&
-            newHealth - syncStat.NewStatModifier.Value < 0.01f)
+            Mathf.Abs(newHealth - syncStat.NewStatModifier.Value) < 0.01f)
         {
             return false;
         }

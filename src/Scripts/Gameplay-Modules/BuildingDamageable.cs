@@ -56,6 +56,8 @@ public class BuildingDamageable
 
     private float _lastKnownMaxHealth;
     private Coroutine _repairRoutine;
+    private readonly List<Collider> _disabledColliders = new List<Collider>();
+    private readonly List<Collider2D> _disabledColliders2D = new List<Collider2D>();
 
     // "Фаза" жизни для детекта переходов (клиент)
     private bool _isDeadLocal;
@@ -456,6 +458,8 @@ public class BuildingDamageable
                 _houseVisualHandler.RespawnVisual();
             }
 
+            EnableChildColliders();
+
             UIManager.I.HidePersistentProductionPanel(this);
         }
 
@@ -474,20 +478,37 @@ public class BuildingDamageable
         var childColliders = GetComponentsInChildren<Collider>(true);
         foreach (var collider in childColliders)
         {
-            if (collider != null && collider.transform != transform)
+            if (collider != null && collider.transform != transform && collider.enabled)
             {
                 collider.enabled = false;
+                _disabledColliders.Add(collider);
             }
         }
 
         var childColliders2D = GetComponentsInChildren<Collider2D>(true);
         foreach (var collider in childColliders2D)
         {
-            if (collider != null && collider.transform != transform)
+            if (collider != null && collider.transform != transform && collider.enabled)
             {
                 collider.enabled = false;
+                _disabledColliders2D.Add(collider);
             }
         }
+    }
+
+    private void EnableChildColliders()
+    {
+        foreach (var collider in _disabledColliders)
+        {
+            if (collider != null) collider.enabled = true;
+        }
+        _disabledColliders.Clear();
+
+        foreach (var collider in _disabledColliders2D)
+        {
+            if (collider != null) collider.enabled = true;
+        }
+        _disabledColliders2D.Clear();
     }
 
     #endregion

@@ -86,7 +86,7 @@ public class LevelModule : NetworkBehaviour, IUnitModule
     public bool UpgradeUniqueLevel()
     {
         if (!IsServer) return false;
-        if (MaxLevel > 0 && Level >= MaxLevel) return false;
+        if (MaxLevel > 0 && Level > MaxLevel) return false;
         
         if(_owner.isBuilding)
         {
@@ -122,9 +122,10 @@ public class LevelModule : NetworkBehaviour, IUnitModule
     }
 
     // сюда сервер попадает напрямую, без лишнего RPC
-    [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
+    [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
     void SetLevelServerRpc(int newLevel)
     {
+        if (newLevel < 1 || (MaxLevel > 0 && newLevel > MaxLevel)) return;
         _levelNV.Value = newLevel; // дальше подхватит OnLevelNvChanged
     }
 

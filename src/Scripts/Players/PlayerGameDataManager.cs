@@ -213,7 +213,7 @@ public partial class PlayerGameDataManager : NetworkBehaviour, IService
         if (unit.isPlayerCharacter)
         {
             Transform playerRespawnPoint = I.GetPlayerRespawnPoint(team);
-            if (unit.GetComponent<KinematicCharacterMotor>())
+            if (playerRespawnPoint != null && unit.GetComponent<KinematicCharacterMotor>())
             {
                 unit.GetComponent<KinematicCharacterMotor>().SetPosition(playerRespawnPoint.position, true);
             }

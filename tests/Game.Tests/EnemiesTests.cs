@@ -106,6 +106,21 @@ namespace Game.Tests
             Assert.Equal(hero.Damageable.MaxHealth - 4f, hero.Damageable.CurrentHealth, 2);
             Assert.True(heights.Max() > Mathf.Max(heights.First(), heights.Last()) + 1f, "it flies in an arc");
         }
+
+        [Fact]
+        public void AnArchersBurstFiresEachShotOnceAndTheNextBurstAfterTheCooldown()
+        {
+            GameAssets.Current.Archer.GetComponent<SimpleAutoRangedAttackModule>().SetField("burstCount", 3);
+            Unit hero = MatchFixture.StartMatch()[0];
+            Spawn(GameAssets.Current.Archer, hero.transform.position + new Vector3(0f, 0f, 6f));
+            RunUntil(() => hero.Damageable.CurrentHealth < hero.Damageable.MaxHealth, 60);
+            Engine.RunFrames(30);
+
+            Assert.Equal(hero.Damageable.MaxHealth - 3 * 4f, hero.Damageable.CurrentHealth, 2);
+            Engine.RunFrames(60);
+            Assert.Equal(hero.Damageable.MaxHealth - 6 * 4f, hero.Damageable.CurrentHealth, 2);
+            Assert.Empty(Engine.Exceptions);
+        }
     
         [Fact]
         public void AWeaponsKnockbackPushesOnlyMobsMovedByEntityMovement()

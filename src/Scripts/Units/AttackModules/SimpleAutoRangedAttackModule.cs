@@ -87,6 +87,7 @@ public class SimpleAutoRangedAttackModule : NetworkBehaviour, IAttackModule, IUn
     private UnitVisionModule _vision;
 
     private Coroutine _burstRoutine;
+    private bool _burstActive;
     private int _lastUsedMuzzleIndex;
 
     public float Range => _stats != null ? _stats.AttackRange : 0f;
@@ -177,7 +178,7 @@ public class SimpleAutoRangedAttackModule : NetworkBehaviour, IAttackModule, IUn
 
             if (dist <= effectiveRange)
             {
-                if (_cooldownLeft <= 0f && dist <= Range)
+                if (_cooldownLeft <= 0f && !_burstActive && dist <= Range)
                 {
                     Shoot(_currentTarget);
                 }
@@ -200,7 +201,7 @@ public class SimpleAutoRangedAttackModule : NetworkBehaviour, IAttackModule, IUn
 
         _currentTarget = target;
 
-        if (_cooldownLeft <= 0f)
+        if (_cooldownLeft <= 0f && !_burstActive)
             Shoot(_currentTarget);
     }
 
@@ -242,6 +243,7 @@ public class SimpleAutoRangedAttackModule : NetworkBehaviour, IAttackModule, IUn
 
         int shots = Mathf.Max(1, burstCount);
         int muzzleIndex = _lastUsedMuzzleIndex;
+        _burstActive = true;
 
         for (int i = 0; i < shots; i++)
         {
@@ -277,7 +279,13 @@ public class SimpleAutoRangedAttackModule : NetworkBehaviour, IAttackModule, IUn
 
         _lastUsedMuzzleIndex = muzzleIndex;
         _cooldownLeft = 1f / AttackSpeed;
+        _burstActive = false;
         _burstRoutine = null;
+    }
+
+    private void OnDisable()
+    {
+        _burstActive = false;
     }
 
     private Vector3 GetMuzzlePosition()

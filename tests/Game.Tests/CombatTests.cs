@@ -152,9 +152,9 @@ namespace Game.Tests
 
             hero.Damageable.TakeDamage(15f, MobHit(mob));
             hero.Damageable.TakeDamage(15f, MobHit(mob));
-            Assert.Equal((0f, 0f), (barrier.CurrentBarrier, Arena.Lost(hero)));
+            Assert.Equal((0f, 10f), (barrier.CurrentBarrier, Arena.Lost(hero)));
             hero.Damageable.TakeDamage(15f, MobHit(mob));
-            Assert.Equal(15f, Arena.Lost(hero));
+            Assert.Equal(25f, Arena.Lost(hero));
 
             Engine.RunFrames(140);
             Assert.Equal(0f, barrier.CurrentBarrier);

@@ -137,7 +137,7 @@ public class BarrierModule : NetworkBehaviour, IIncomingDamageListener, IUnitMod
 
     /// <summary>
     /// Поглощает входящий урон барьером: уменьшает <see cref="_netCurrentBarrier"/>, сбрасывает таймер перезарядки
-    /// и возвращает 0. Если барьер пуст — возвращает урон без изменений.
+    /// и возвращает непоглощённый остаток урона. Если барьер пуст — возвращает урон без изменений.
     /// </summary>
     public float OnIncomingDamage(float amount, Unit source, Unit target)
     {
@@ -167,7 +167,7 @@ public class BarrierModule : NetworkBehaviour, IIncomingDamageListener, IUnitMod
             _rechargeRoutine = StartCoroutine(RechargeRoutine());
         }
 
-        return 0f;
+        return amount - consumed;
     }
 
     private void OnOwnerDied(IDamageable damaged)

@@ -958,7 +958,8 @@ public partial class TeamUnitBuffPresetService : MatchNetworkObject, IService
 
                 // A weapon stat upgrade card is valid only if the hero has this weapon
                 // and this weapon has not reached per-weapon display cap.
-                if (IsWeaponAvailableForTeam(team, rwp.weaponType) &&
+                if (heroUnit != null &&
+                    IsWeaponAvailableForTeam(team, rwp.weaponType) &&
                     CountWeaponStacks(selected, rwp.weaponType) < heroUnit.Stats.WeaponMaxLevel)
                 {
                     if (string.IsNullOrEmpty(rwp.SystemId) || !_sessionBannedIds.Contains(rwp.SystemId))
@@ -1096,7 +1097,8 @@ public partial class TeamUnitBuffPresetService : MatchNetworkObject, IService
             {
                 var rwp = randomWeaponPresetDatabase.presets[i];
                 if (rwp == null) continue;
-                if (IsWeaponAvailableForTeam(team, rwp.weaponType) &&
+                if (heroUnit != null &&
+                    IsWeaponAvailableForTeam(team, rwp.weaponType) &&
                     CountWeaponStacks(selected, rwp.weaponType) < heroUnit.Stats.WeaponMaxLevel)
                 {
                     if (string.IsNullOrEmpty(rwp.SystemId) || !_sessionBannedIds.Contains(rwp.SystemId))

@@ -157,7 +157,11 @@ public class SeekingAuraObject : NetworkBehaviour, IDamageSource
         if (IsServer)
         {
             if (!_initialized)
+            {
                 duration.Value = defaultDuration;
+                SetupTimers();
+                _initialized = true;
+            }
         }
 
         // Подтягиваем состояние и запускаем локальные визуалы/таймеры на клиентах.

@@ -127,10 +127,13 @@ public class UIManager : MonoBehaviour, IService
         if (_singleplayerPauseRequests == 0)
         {
             singleplayerPausePanel.SetActive(false);
-            SetCursorLock(true);
             var gameFlow = GameFlowManager.I;
             bool gameOverActive = gameFlow != null && gameFlow.GameOverExecuted;
             bool pauseMenuOpen = UIEscapeMenu.I != null && UIEscapeMenu.I.IsOpen;
+            if (!pauseMenuOpen)
+            {
+                SetCursorLock(true);
+            }
             if (!gameOverActive && !pauseMenuOpen)
             {
                 GameManager.I.Unpause();

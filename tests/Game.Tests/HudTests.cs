@@ -126,6 +126,12 @@ namespace Game.Tests
             UIManager.I.ReleaseSingleplayerPause();
             Assert.Equal((1f, true), (Time.timeScale, SessionTimerService.I.IsRunning));
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+
+            // The last pause released with the escape menu open leaves the cursor free for the menu.
+            UIManager.I.RequestSingleplayerPause();
+            UIEscapeMenu.I.ShowMainPanel();
+            UIManager.I.ReleaseSingleplayerPause();
+            Assert.Equal(CursorLockMode.None, Cursor.lockState);
             Assert.Empty(Engine.Exceptions);
         }
     

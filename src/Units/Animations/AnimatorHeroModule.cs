@@ -45,6 +45,8 @@ public class AnimatorHeroModule : AnimatorUnitModule
     private FreeLookKinematicController _kinematicController;
     private Vector3 _lastPos;
     private float _lastPosTime;
+    private float _derivedSpeed;
+    private int _derivedSpeedFrame = -1;
 
     private bool _slideStateActive;
     private bool _slot0PersistentActive;
@@ -228,6 +230,10 @@ public class AnimatorHeroModule : AnimatorUnitModule
 
     private float GetDerivedSpeedFromPosition()
     {
+        int frame = Time.frameCount;
+        if (frame == _derivedSpeedFrame) return _derivedSpeed;
+        _derivedSpeedFrame = frame;
+        _derivedSpeed = 0f;
         float now = Time.time;
         if (_lastPosTime <= 0f)
         {
@@ -241,7 +247,8 @@ public class AnimatorHeroModule : AnimatorUnitModule
         float dist = (pos - _lastPos).magnitude;
         _lastPos = pos;
         _lastPosTime = now;
-        return dist / dt;
+        _derivedSpeed = dist / dt;
+        return _derivedSpeed;
     }
 
     private int _slot0LastSetFrame = -1;

@@ -220,7 +220,7 @@ public class AICombatSiegeModule : BaseAICombatModule
     /// <summary>Принудительный перевыбор цели прямо сейчас и подписка на её смерть</summary>
     private void RetargetNow()
     {
-        IDamageable t = AcquireNearestEnemyPlayerBuilding();
+        IDamageable t = AcquireTarget();
         _currentTarget = t;
 
         SubscribeToObservedTarget(_currentTarget);

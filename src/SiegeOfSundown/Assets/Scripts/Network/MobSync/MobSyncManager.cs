@@ -27,6 +27,7 @@ public class MobSyncManager : MonoBehaviour, IService
     private const string CorrectionMessageName = "MobSync_Corr";
 
     private bool _messageHandlerRegistered;
+    private CustomMessagingManager _registeredMessagingManager;
 
     // Max entries per message: 4 (count) + 50 * 20 = 1004 bytes
     private const int MaxEntriesPerMessage = 50;
@@ -89,15 +90,16 @@ public class MobSyncManager : MonoBehaviour, IService
 
     private void Update()
     {
-        if (!_messageHandlerRegistered
-            && networkManager != null
+        if (networkManager != null
             && networkManager.IsListening
             && networkManager.CustomMessagingManager != null
-            && !networkManager.IsServer)
+            && !networkManager.IsServer
+            && (!_messageHandlerRegistered || _registeredMessagingManager != networkManager.CustomMessagingManager))
         {
             networkManager.CustomMessagingManager.RegisterNamedMessageHandler(
                 CorrectionMessageName,
                 OnCorrectionMessageReceived);
+            _registeredMessagingManager = networkManager.CustomMessagingManager;
             _messageHandlerRegistered = true;
         }
     }

@@ -26,6 +26,7 @@ public class DamageBatchManager : MonoBehaviour, IService
     private readonly List<PullEntry> _pullBatch = new List<PullEntry>(8);
     private readonly List<int> _relevantIndices = new List<int>(64);
     private bool _messageHandlerRegistered;
+    private CustomMessagingManager _registeredMessagingManager;
     private NetworkManager _nm;
 
     public static DamageBatchManager I => ServiceLocator.I?.GetService<DamageBatchManager>();
@@ -101,12 +102,14 @@ public class DamageBatchManager : MonoBehaviour, IService
             return;
         }
 
-        if (!_messageHandlerRegistered && _nm.CustomMessagingManager != null && !_nm.IsServer)
+        if ((!_messageHandlerRegistered || _registeredMessagingManager != _nm.CustomMessagingManager)
+            && _nm.CustomMessagingManager != null && !_nm.IsServer)
         {
             _nm.CustomMessagingManager.RegisterNamedMessageHandler(HitMessageName, OnHitMessageReceived);
             _nm.CustomMessagingManager.RegisterNamedMessageHandler(LifeMessageName, OnLifeMessageReceived);
             _nm.CustomMessagingManager.RegisterNamedMessageHandler(KnockbackMessageName, OnKnockbackMessageReceived);
             _nm.CustomMessagingManager.RegisterNamedMessageHandler(PullMessageName, OnPullMessageReceived);
+            _registeredMessagingManager = _nm.CustomMessagingManager;
             _messageHandlerRegistered = true;
         }
     }

@@ -14,6 +14,7 @@ public class UIMetaCurrencyDisplay : MonoBehaviour
     private void OnEnable()
     {
         MetaCurrencyService.I.OnBalanceChanged += Refresh;
+        Refresh();
     }
 
     private void OnDisable()

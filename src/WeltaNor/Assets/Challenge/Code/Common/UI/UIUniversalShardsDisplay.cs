@@ -13,6 +13,7 @@ public class UIUniversalShardsDisplay : MonoBehaviour
     void OnEnable()
     {
         ShardService.I.OnShardsChanged += Refresh;
+        Refresh();
     }
 
     private void OnDisable()

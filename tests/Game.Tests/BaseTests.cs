@@ -104,6 +104,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AHotkeyPressedAgainWhileThePickedCardPlaysOutBuildsTheHouseOnce()
+        {
+            var hero = MatchFixture.StartMatch(clients: 1)[0];
+            PlayerCoinCounter.I.AddCoins(PlayerTeam.Player1, 100);
+            Spot(PlayerTeam.Player1, BuildingSize.Large_building).Interactable.Interact(hero.PlayerInteract);
+            LevelUpTests.Press(Key.Digit1);
+            LevelUpTests.Press(Key.Digit1, 30);
+            Assert.Single(Buildings(HouseType.Barracks));
+            Assert.False(UIBuildingPanel.IsBuildingPanelActive);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void ASpotRefusedForTooLittleGoldBuildsOnALaterPressUnderOneCostPanel()
         {
             var hero = MatchFixture.StartMatch(clients: 2)[0];

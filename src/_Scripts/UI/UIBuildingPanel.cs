@@ -37,6 +37,9 @@ public class UIBuildingPanel : MonoBehaviour, IService
 
     private bool _wasBlockedBySpinner;
 
+    // Выбор здания уже сделан, ждём окончания анимации карточек.
+    private bool _buildSelectionPending;
+
     // Building rerolls (large_building only), remaining count.
     // -1 = not inited: resolved lazily on the first read.
     private int _rerollsRemaining = -1;
@@ -66,6 +69,7 @@ public class UIBuildingPanel : MonoBehaviour, IService
         InputSystem.onDeviceChange -= OnInputDeviceChange;
         UnsubscribeNavActions();
         IsBuildingPanelActive = false;
+        _buildSelectionPending = false;
     }
 
     public int GetCurrentBuildCost()
@@ -221,7 +225,7 @@ public class UIBuildingPanel : MonoBehaviour, IService
 
     public void OnBuildingSelected(HouseStatsEntry entry, UIBuildingButton clickedButton = null)
     {
-        if (buildingSpot == null || entry == null)
+        if (buildingSpot == null || entry == null || _buildSelectionPending)
             return;
 
         if (clickedButton != null)
@@ -235,12 +239,14 @@ public class UIBuildingPanel : MonoBehaviour, IService
         }
 
         EventSystem.current?.SetSelectedGameObject(null);
+        _buildSelectionPending = true;
         StartCoroutine(DelayedOnBuildingSelected(entry));
     }
 
     private IEnumerator DelayedOnBuildingSelected(HouseStatsEntry entry)
     {
         yield return new WaitForSecondsRealtime(cardDisappearDuration);
+        _buildSelectionPending = false;
 
         if (PlayerBaseManager.I != null && playerInteract != null)
             PlayerBaseManager.I.RegisterBuilt(playerInteract.team, entry.prefabType);
@@ -325,7 +331,7 @@ public class UIBuildingPanel : MonoBehaviour, IService
     /// <summary>Returns false if there is no spot or rerolls are exhausted.</summary>
     public bool TryRerollBuildings()
     {
-        if (buildingSpot == null)
+        if (buildingSpot == null || _wasBlockedBySpinner)
             return false;
 
         if (_rerollsRemaining < 0)

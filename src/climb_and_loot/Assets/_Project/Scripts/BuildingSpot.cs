@@ -259,8 +259,14 @@ public partial class BuildingSpot : MatchNetworkObject
     }
 
     [ServerRpc(RequireOwnership = false)]
-    void RequestBuildServerRpc(PlayerTeam playerTeam, HouseType houseType)
+    void RequestBuildServerRpc(PlayerTeam playerTeam, HouseType houseType, ServerRpcParams rpcParams = default)
     {
+        if (_layoutInactive)
+            return;
+
+        if (PlayerTeamResolver.ResolveTeam(NetworkManager, rpcParams.Receive.SenderClientId) != playerTeam)
+            return;
+
         TrySpawnHouseServer(playerTeam, houseType);
     }
 

@@ -5,6 +5,8 @@ using Unity.Netcode;
 
 public static class PlayerTeamResolver
 {
+    private static readonly Dictionary<ulong, PlayerTeam> assignedTeams = new Dictionary<ulong, PlayerTeam>();
+
     public static readonly PlayerTeam[] PlayableTeams =
     {
         PlayerTeam.Player1,
@@ -44,24 +46,46 @@ public static class PlayerTeamResolver
         var clients = networkManager.ConnectedClientsList;
         if (clients != null && clients.Count > 0)
         {
-            int otherClientIndex = 0;
-
+            var connectedIds = new HashSet<ulong>();
             for (int i = 0; i < clients.Count; i++)
             {
                 var client = clients[i];
                 if (client == null || client.ClientId == NetworkManager.ServerClientId)
                     continue;
+                connectedIds.Add(client.ClientId);
+            }
 
-                if (client.ClientId == clientId)
+            if (connectedIds.Contains(clientId))
+            {
+                var stale = new List<ulong>();
+                foreach (var assignedId in assignedTeams.Keys)
                 {
-                    int teamIndex = otherClientIndex + 1;
-                    if (teamIndex >= 0 && teamIndex < PlayableTeams.Length)
-                        return PlayableTeams[teamIndex];
+                    if (!connectedIds.Contains(assignedId))
+                        stale.Add(assignedId);
+                }
+                foreach (var staleId in stale)
+                    assignedTeams.Remove(staleId);
 
-                    return PlayerTeam.None;
+                for (int i = 0; i < clients.Count; i++)
+                {
+                    var client = clients[i];
+                    if (client == null || client.ClientId == NetworkManager.ServerClientId || assignedTeams.ContainsKey(client.ClientId))
+                        continue;
+
+                    for (int teamIndex = 1; teamIndex < PlayableTeams.Length; teamIndex++)
+                    {
+                        if (!assignedTeams.ContainsValue(PlayableTeams[teamIndex]))
+                        {
+                            assignedTeams[client.ClientId] = PlayableTeams[teamIndex];
+                            break;
+                        }
+                    }
                 }
 
-                otherClientIndex++;
+                if (assignedTeams.TryGetValue(clientId, out var assignedTeam))
+                    return assignedTeam;
+
+                return PlayerTeam.None;
             }
         }
 
@@ -214,7 +238,8 @@ public class QuickStartLobby : MonoBehaviour, IService
         UnsubscribeFromNetworkEvents(nm);
         SubscribeToNetworkEvents(nm);
 
-        nm.StartHost();
+        if (!nm.StartHost())
+            return;
         networkStarted = true;
         Debug.Log($"[QuickStartLobby] Host started ({transportSelector.ResolvedMode})");
     }
@@ -236,7 +261,8 @@ public class QuickStartLobby : MonoBehaviour, IService
             return;
         }
 
-        nm.StartClient();
+        if (!nm.StartClient())
+            return;
         networkStarted = true;
         Debug.Log($"[QuickStartLobby] Client connecting ({transportSelector.ResolvedMode})");
     }

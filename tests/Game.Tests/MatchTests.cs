@@ -85,6 +85,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AClientJoiningAfterAnotherLeftTakesTheFreeTeam()
+        {
+            MatchFixture.StartMatch(clients: 3);
+            NetworkManager nm = NetworkManager.Singleton;
+            nm.DisconnectClient(1);
+            nm.ConnectClient();
+            Engine.RunFrames(5);
+
+            Assert.Equal(new[] { PlayerTeam.Player1, PlayerTeam.Player3, PlayerTeam.Player2 }, MatchFixture.Heroes().Select(h => h.Team));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void AHeroWithoutAVisualIsRegisteredAfterTenSeconds()
         {
             GameAssets.Current.Faction.SetField("heroVisualPrefab", null);

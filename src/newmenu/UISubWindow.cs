@@ -29,6 +29,11 @@ public class UISubWindow : MonoBehaviour, IPointerClickHandler
         SetFocusedObjectsActive(true);
         if (entries.Count == 0)
             RefreshEntries();
+        else
+        {
+            UnsubscribeAll();
+            SubscribeAll();
+        }
 
         if (entries.Count > 0)
             SelectEntry(Mathf.Clamp(_selectedIndex, 0, entries.Count - 1));

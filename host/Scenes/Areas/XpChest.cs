@@ -106,7 +106,7 @@ namespace GameHost
             demo.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 2f);
             demo.AddComponent<Rigidbody>().isKinematic = true;
             Transform panel = ctx.Place("DemoChestPanel", demo.transform).transform;
-            panel.gameObject.AddComponent<DemoXPInteractionPanel>().SetFields(("boccCount", Ui<TextMeshProUGUI>(panel, "DemoKills")),
+            panel.gameObject.AddComponent<DemoXPInteractionPanel>().SetFields(("bossKillCountText", Ui<TextMeshProUGUI>(panel, "DemoKills")),
                 ("fillImage", Ui<Image>(panel, "DemoKillsFill")), ("taskGO", ctx.Place("DemoTask", panel)), ("completedGO", ctx.Place("DemoCompleted", panel)));
             panel.gameObject.SetActive(false);
             GameObject demoRewards = ctx.Place("DemoRewardsScreen");

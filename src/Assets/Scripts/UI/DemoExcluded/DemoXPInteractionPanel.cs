@@ -1,10 +1,12 @@
 using TMPro;
 using UnityEngine;
+using UnityEngine.Serialization;
 using UnityEngine.UI;
 
 public class DemoXPInteractionPanel : MonoBehaviour
 {
-    [SerializeField] private TextMeshProUGUI boccCount;
+    [FormerlySerializedAs("boccCount")]
+    [SerializeField] private TextMeshProUGUI bossKillCountText;
     [SerializeField] private Image fillImage;
 
     [SerializeField] private GameObject taskGO;
@@ -46,8 +48,8 @@ public class DemoXPInteractionPanel : MonoBehaviour
         
         if (goal < current) current = goal;
 
-        if (boccCount != null)
-            boccCount.text = $"{current}/{goal}";
+        if (bossKillCountText != null)
+            bossKillCountText.text = $"{current}/{goal}";
 
         if (fillImage != null)
             fillImage.fillAmount = goal > 0 ? Mathf.Clamp01((float)current / goal) : 0f;

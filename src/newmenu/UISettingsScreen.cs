@@ -38,7 +38,8 @@ public class UISettingsScreen : MonoBehaviour
     [Header("Visual")]
     [FormerlySerializedAs("ApplyButton")]
     [SerializeField] private Button applyButtonControl;
-    [SerializeField] private TextMeshProUGUI title2Text;
+    [FormerlySerializedAs("title2Text")]
+    [SerializeField] private TextMeshProUGUI selectedTitleText;
     [SerializeField] private TextMeshProUGUI descriptionText;
 
     [Header("Scroll")]
@@ -277,7 +278,7 @@ public class UISettingsScreen : MonoBehaviour
             }
 
             UISettingEntry entry = Instantiate(prefab, contentRoot);
-            entry.Setup(definition, title2Text, descriptionText, binding);
+            entry.Setup(definition, selectedTitleText, descriptionText, binding);
             entry.ValueChanged += OnEntryValueChanged;
             entry.Selected += OnEntrySelected;
             spawnedEntries.Add(entry);

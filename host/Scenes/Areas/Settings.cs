@@ -97,7 +97,7 @@ namespace GameHost
             ((RectTransform)scroll.transform).sizeDelta = new Vector2(800f, 600f);
             GameAssets a = ctx.Assets;
             screen.SetField("contentRoot", content).SetField("contentScrollRect", scroll)
-                .SetField("title2Text", ctx.Place("SelectedTitle", screenRoot.transform).AddComponent<TextMeshProUGUI>())
+                .SetField("selectedTitleText", ctx.Place("SelectedTitle", screenRoot.transform).AddComponent<TextMeshProUGUI>())
                 .SetField("descriptionText", ctx.Place("SelectedDescription", screenRoot.transform).AddComponent<TextMeshProUGUI>())
                 .SetField("tmproDropdownPrefab", a.DropdownRow).SetField("flagPrefab", a.FlagRow).SetField("sliderPrefab", a.SliderRow)
                 .SetField("buttonsSwitcherPrefab", a.SwitcherRow).SetField("keyBindingPrefab", a.KeyBindingRow)

@@ -2,12 +2,14 @@ using System;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.Serialization;
 using UnityEngine.UI;
 
 public abstract class UISettingEntry : MonoBehaviour, IPointerDownHandler, ISelectHandler, IDeselectHandler, IMoveHandler, ISubmitHandler
 {
     [SerializeField] protected TMP_Text titleText;
-    [SerializeField] TMP_Text title2Text;
+    [FormerlySerializedAs("title2Text")]
+    [SerializeField] TMP_Text selectedTitleText;
     [SerializeField] TMP_Text descriptionText;
 
     [Header("Selection Visual")]
@@ -53,11 +55,11 @@ public abstract class UISettingEntry : MonoBehaviour, IPointerDownHandler, ISele
         }
     }
 
-    public void Setup(UISettingDefinition definition, TextMeshProUGUI title2Text, TextMeshProUGUI descriprionText, UISettingBinding binding = null)
+    public void Setup(UISettingDefinition definition, TextMeshProUGUI selectedTitleText, TextMeshProUGUI descriprionText, UISettingBinding binding = null)
     {
         Id = definition.id;
         Binding = binding;
-        this.title2Text = title2Text;
+        this.selectedTitleText = selectedTitleText;
         this.descriptionText = descriprionText;
         _sharedTitle = definition.title;
         _sharedDescription = definition.description;
@@ -93,9 +95,9 @@ public abstract class UISettingEntry : MonoBehaviour, IPointerDownHandler, ISele
     
     private void UpdateSharedTexts()
     {
-        if (title2Text != null)
+        if (selectedTitleText != null)
         {
-            title2Text.text = _sharedTitle;
+            selectedTitleText.text = _sharedTitle;
         }
 
         if (descriptionText != null)

@@ -373,7 +373,7 @@ public class SeekingAuraProjectile : WeaponProjectile
         else
         {
             Vector3 center = transform.TransformPoint(_zoneCenter);
-            Vector3 he = Vector3.Scale(_zoneHalfExtents, (Vector3)transform.lossyScale);
+            Vector3 he = Vector3.Scale(_zoneHalfExtents, transform.lossyScale);
             SpatialGridQuery.GatherEnemiesInBoxNonAlloc(
                 center, he, transform.rotation, _owner.Team, _gathered);
         }
@@ -402,7 +402,7 @@ public class SeekingAuraProjectile : WeaponProjectile
         else
         {
             Vector3 center = transform.TransformPoint(_zoneCenter);
-            Vector3 he = Vector3.Scale(_zoneHalfExtents, (Vector3)transform.lossyScale);
+            Vector3 he = Vector3.Scale(_zoneHalfExtents, transform.lossyScale);
             SpatialGridQuery.GatherEnemiesInBoxNonAlloc(
                 center, he, transform.rotation, _owner.Team, _gathered);
         }

@@ -113,7 +113,7 @@ public class UILobbySteamController : MonoBehaviour, IService
         // Устанавливаем ConnectToSteamID ДО StartHost, чтобы клиент знал куда подключаться.
         var steamTransport = networkManager.gameObject.GetComponent<SteamNetworkingSocketsTransport>();
         if (steamTransport != null)
-            steamTransport.ConnectToSteamID = (ulong)steamLobbyData.Data.Owner.user.SteamId;
+            steamTransport.ConnectToSteamID = steamLobbyData.Data.Owner.user.SteamId;
 
         if (lobby.IsOwner)
         {
@@ -525,7 +525,7 @@ public class UILobbySteamController : MonoBehaviour, IService
                 team     = PlayerTeam.Player1;
                 clientId = NetworkManager.ServerClientId;
             }
-            else if (networkManager != null && SteamClientIdMapper.TryGetClientId((ulong)member.user.SteamId, out clientId))
+            else if (networkManager != null && SteamClientIdMapper.TryGetClientId(member.user.SteamId, out clientId))
             {
                 // Клиент уже подключился — взяли реальный clientId
                 team = PlayerTeamResolver.ResolveTeam(networkManager, clientId);

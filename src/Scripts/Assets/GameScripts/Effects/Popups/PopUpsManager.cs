@@ -174,7 +174,7 @@ public class PopUpsManager : MonoBehaviour, IService
             return;
         }
         Transform transform = PlayerGameDataManager.I.GetLocalPlayerUnit().transform;
-        DamageNumber damageNumber = metaCurrencyNumber.Spawn(transform.position + metaCurrencyNumberOffset, (float)amount);
+        DamageNumber damageNumber = metaCurrencyNumber.Spawn(transform.position + metaCurrencyNumberOffset, amount);
         damageNumber.spamGroup = transform.gameObject.GetEntityId().ToString();
         damageNumber.SetFollowedTarget(transform);
         TrackDespawn(damageNumber, prefabId);

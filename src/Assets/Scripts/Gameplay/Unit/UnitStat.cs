@@ -67,8 +67,7 @@ public class UnitStat
     /// </summary>
     protected virtual int CompareModifierOrder(StatModifier a, StatModifier b)
     {
-        var orderComparison =  a.Order.CompareTo(b.Order);
-        return orderComparison;
+        return a.Order.CompareTo(b.Order);
     }
 
     /// <summary>

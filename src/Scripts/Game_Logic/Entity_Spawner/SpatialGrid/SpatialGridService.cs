@@ -189,8 +189,7 @@ public class SpatialGridService : System.IDisposable
         };
         var prepareHandle = prepareGridJob.Schedule(activeCount, 64, positionHandle);
 
-        var sortHandle = gridItemsView.SortJob(new GridComparer()).Schedule(prepareHandle);
-        return sortHandle;
+        return gridItemsView.SortJob(new GridComparer()).Schedule(prepareHandle);
     }
 
     /// <summary>

@@ -380,8 +380,7 @@ public class UICostPanel : MonoBehaviour
 
     private InputAction ResolveInteractionAction()
     {
-        InputAction action = interactionAction.action;
-        return action;
+        return interactionAction.action;
     }
 
     private static string FindBindingEffectivePath(InputAction action, InputScheme scheme)

@@ -207,7 +207,7 @@ public class PlayerBaseManager : MatchNetworkObject, IService
         if (IsServer)
         {
             builtBuildings.Clear();
-            baseLevel.Value = 1;
+            baseLevel.Value = InitialBaseLevel;
             ResetUpgradeCosts();
             autoTowerBuildCount = 0;
 

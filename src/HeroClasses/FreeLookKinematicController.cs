@@ -522,10 +522,6 @@ public class FreeLookKinematicController : NetworkBehaviour, ICharacterControlle
             currentVelocity = _slideDirection * _slideSpeed;
 
             _timeSinceJumpRequested += deltaTime;
-            if (_jumpRequested)
-            {
-                _canWallJump = false;
-            }
             _canWallJump = false;
 
             Vector3 slideDelta = Motor.Transform.position - _lastPosition;
@@ -646,7 +642,6 @@ public class FreeLookKinematicController : NetworkBehaviour, ICharacterControlle
                 _jumpedThisFrame = true;
                 _slideReleaseGuardEndTime = 0d;
             }
-
         }
 
         _canWallJump = false;

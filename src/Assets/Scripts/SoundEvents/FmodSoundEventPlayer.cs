@@ -56,12 +56,13 @@ namespace TorreTo.Audio
                 TryPlay();
         }
 
-        private void OnDisable()
+        protected override void OnDisable()
         {
             if (trigger == PlaybackTrigger.OnDisable)
                 TryPlay();
             if (trigger == PlaybackTrigger.WhileEnabled)
                 StopManual();
+            base.OnDisable();
         }
 
         private void OnDestroy()

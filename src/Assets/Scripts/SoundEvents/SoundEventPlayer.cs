@@ -80,7 +80,7 @@ namespace TorreTo.Audio
             }
         }
 
-        private void OnDisable()
+        protected virtual void OnDisable()
         {
             if (_managedInstance.isValid())
             {

@@ -10,7 +10,7 @@ public abstract class AbilityDefinition : ScriptableObject
     [TextArea]
     public string description;
 
-    [Tooltip("Если задана, используется как вторичная иконка (например, для переключаемых способностей).")]
+    // Если задана, используется как вторичная иконка (например, для переключаемых способностей).
     public Sprite secondaryIcon => _secondaryIcon ? _secondaryIcon : icon;
 
     public AbilityType abilityType;

@@ -25,7 +25,7 @@ public class WeaponAuraDefinition : WeaponDefinitionBase
     protected override float StickinessMultiplier => 1.05f;
     protected override float PreAcquireMultiplier => 1.1f;
 
-    [Tooltip("Явно заданный родитель для спавна. Если null — будет WeaponAuraDefinition.transform")]
+    // Явно заданный родитель для спавна. Если null — будет WeaponAuraDefinition.transform
     private Transform spawnParentTransform => Owner != null ? Owner.UnitVisual : transform;
 
     public override void Initialize(Unit owner)

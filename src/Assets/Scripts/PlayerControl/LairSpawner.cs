@@ -4,11 +4,13 @@ using Unity.Netcode;
 /// A lair the hero activates by holding its zone. When the hero leaves the zone, PlayerInteract cancels the
 /// hold locally (ILairSpawnProgress) and tells the server with EndHoldRPC, which cancels it there too.
 /// </summary>
-public class LairSpawner : NetworkBehaviour
+public abstract class LairSpawner : NetworkBehaviour, ILairSpawnProgress
 {
+    public abstract void CancelHold();
+
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
     public void EndHoldRPC()
     {
-        (this as ILairSpawnProgress)?.CancelHold();
+        CancelHold();
     }
 }

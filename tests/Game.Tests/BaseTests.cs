@@ -200,6 +200,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AGuestsRequestNamingAnotherTeamChangesNoBuildingOfIt()
+        {
+            var hero = MatchFixture.StartMatch(clients: 2)[0];
+            PlayerBuilding barracks = BuildBarracks(hero);
+            Engine.RunFrames(40);
+            NetworkManager nm = NetworkManager.Singleton;
+            ulong guest = nm.ConnectedClientsIds.Single(id => id != NetworkManager.ServerClientId);
+
+            nm.ReceiveServerRpc(guest, barracks, "RequestPaidBuildingUpgradeServerRpc", PlayerTeam.Player1);
+            Engine.Step();
+            Assert.Equal(2, barracks.LevelModule.Level);
+            Assert.Equal(1, PlayerBaseManager.I.BaseLevel);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void BarracksTrainSoldiersOfItsTeamUpToItsLimitAndSendThemToTheHero()
         {
             var hero = MatchFixture.StartMatch(clients: 2)[0]; // no pause for the hero's level-ups from the house's income

@@ -223,8 +223,13 @@ public partial class PlayerBuilding : MatchNetworkObject, IUnitModule
     /// and cost) and the team gets another buff pick.
     /// </summary>
     [ServerRpc(RequireOwnership = false)]
-    public void RequestPaidBuildingUpgradeServerRpc(PlayerTeam team, bool useBaseValue = false)
+    public void RequestPaidBuildingUpgradeServerRpc(PlayerTeam team, bool useBaseValue = false, ServerRpcParams rpcParams = default)
     {
+        if (ResolveTeamFromClientId(rpcParams.Receive.SenderClientId) != team)
+        {
+            return;
+        }
+
         if (LevelModule == null)
         {
             return;

@@ -200,18 +200,21 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AGuestsRequestNamingAnotherTeamChangesNoBuildingOfIt()
+        public void AGuestsRequestNamingAnotherTeamChangesNoBuildingOrSpotOfIt()
         {
             var hero = MatchFixture.StartMatch(clients: 2)[0];
             PlayerBuilding barracks = BuildBarracks(hero);
             Engine.RunFrames(40);
             NetworkManager nm = NetworkManager.Singleton;
             ulong guest = nm.ConnectedClientsIds.Single(id => id != NetworkManager.ServerClientId);
+            BuildingSpot spot = Spot(PlayerTeam.Player2, BuildingSize.Large_building);
 
             nm.ReceiveServerRpc(guest, barracks, "RequestPaidBuildingUpgradeServerRpc", PlayerTeam.Player1);
+            nm.ReceiveServerRpc(guest, spot, "RequestSetTeamServerRpc", PlayerTeam.Player1);
             Engine.Step();
             Assert.Equal(2, barracks.LevelModule.Level);
             Assert.Equal(1, PlayerBaseManager.I.BaseLevel);
+            Assert.Equal(PlayerTeam.Player2, spot.Team);
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -271,8 +271,11 @@ public partial class BuildingSpot : MatchNetworkObject
     }
 
     [ServerRpc(RequireOwnership = false)]
-    void RequestSetTeamServerRpc(PlayerTeam newTeam)
+    void RequestSetTeamServerRpc(PlayerTeam newTeam, ServerRpcParams rpcParams = default)
     {
+        if (PlayerTeamResolver.ResolveTeam(NetworkManager, rpcParams.Receive.SenderClientId) != newTeam)
+            return;
+
         team.Value = newTeam;
     }
 

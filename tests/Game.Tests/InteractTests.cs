@@ -150,6 +150,26 @@ namespace Game.Tests
             Assert.Empty(Engine.Exceptions);
         }
 
+        [Fact]
+        public void AGuestsInteractRequestSpendsOnlyItsOwnTeamsGoldAndNoneOnceTheShrineIsDisabled()
+        {
+            MatchFixture.StartMatch(2);
+            PlayerInteractable greed = Site("GreedShrine");
+            PlayerCoinCounter.I.AddCoins(PlayerTeam.Player1, 100f);
+            PlayerCoinCounter.I.AddCoins(PlayerTeam.Player2, 100f);
+            float hostCoins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1), guestCoins = PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2);
+
+            NetworkManager.Singleton.ReceiveServerRpc(1, greed, "RequestInteractRpc", PlayerTeam.Player1);
+            Assert.Equal(hostCoins, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1));
+            Assert.Equal(30, greed.cost);
+
+            greed.SetEnabled(false);
+            NetworkManager.Singleton.ReceiveServerRpc(1, greed, "RequestInteractRpc", PlayerTeam.Player2);
+            Assert.Equal(guestCoins, PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2));
+            Assert.Equal(30, greed.cost);
+            Assert.Empty(Engine.Exceptions);
+        }
+
         [Theory]
         [InlineData(false, 10f)]
         [InlineData(true, 3f)]

@@ -355,8 +355,12 @@ public partial class PlayerInteractable : MatchNetworkObject, IInteractable, IPr
 
     // ---- Server: spends the cost of the team and raises onInteractTeam ----
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
-    private void RequestInteractRpc(PlayerTeam interactTeam)
+    private void RequestInteractRpc(PlayerTeam interactTeam, RpcParams rpcParams = default)
     {
+        ulong sender = rpcParams.Receive.SenderClientId;
+        if (!_enabled || sender != NetworkManager.ServerClientId && PlayerTeamResolver.ResolveTeam(NetworkManager, sender) != interactTeam)
+            return;
+
         if (cost > 0 && !TrySpendCurrency(interactTeam, cost))
             return;
 

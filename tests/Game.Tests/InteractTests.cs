@@ -170,6 +170,20 @@ namespace Game.Tests
             Assert.Empty(Engine.Exceptions);
         }
 
+        [Fact]
+        public void AGuestActivatesTheBuffShrineOnlyForItsOwnTeam()
+        {
+            MatchFixture.StartMatch(2);
+            BuffShrine shrine = Object.FindAnyObjectByType<BuffShrine>();
+            NetworkManager.Singleton.ReceiveServerRpc(1, shrine, "RequestActivateRpc", PlayerTeam.Player1);
+            Assert.False(shrine.Field<NetworkVariable<bool>>("_isActivated").Value);
+
+            NetworkManager.Singleton.ReceiveServerRpc(1, shrine, "RequestActivateRpc", PlayerTeam.Player2);
+            Assert.True(shrine.Field<NetworkVariable<bool>>("_isActivated").Value);
+            Assert.Equal(PlayerTeam.Player2, shrine.Field<NetworkVariable<PlayerTeam>>("_activatedTeam").Value);
+            Assert.Empty(Engine.Exceptions);
+        }
+
         [Theory]
         [InlineData(false, 10f)]
         [InlineData(true, 3f)]

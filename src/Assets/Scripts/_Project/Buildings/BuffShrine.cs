@@ -184,9 +184,15 @@ public partial class BuffShrine : MatchNetworkObject, IMiniMapEntry
 
     // Server: the shrine is activated once, by team.
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
-    private void RequestActivateRpc(PlayerTeam team)
+    private void RequestActivateRpc(PlayerTeam team, RpcParams rpcParams = default)
     {
         if (_isActivated.Value)
+        {
+            return;
+        }
+
+        ulong sender = rpcParams.Receive.SenderClientId;
+        if (sender != NetworkManager.ServerClientId && PlayerTeamResolver.ResolveTeam(NetworkManager, sender) != team)
         {
             return;
         }

@@ -80,6 +80,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AGuestsSkinAndFactionRpcsChangeItsOwnChoiceButNotAnotherPlayers()
+        {
+            Load(Scenes.Lobby);
+            NetworkManager nm = NetworkManager.Singleton;
+            ulong guest = nm.ConnectClient(Payload(76561198000000002UL, 1, 1));
+            Engine.Step();
+            LobbyPlayerFactionData Guest() => LobbyFactionManager.I.PlayerFactions.First(p => p.ClientId == guest);
+
+            nm.ReceiveServerRpc(guest, LobbyFactionManager.I, "SetSkinServerRpc", 0UL, 1);
+            nm.ReceiveServerRpc(guest, LobbyFactionManager.I, "SetFactionServerRpc", 0UL, 1);
+            Assert.Equal((0, 0), (Host().FactionIndex, Host().SkinIndex));
+            nm.ReceiveServerRpc(guest, LobbyFactionManager.I, "SetSkinServerRpc", guest, 0);
+            nm.ReceiveServerRpc(guest, LobbyFactionManager.I, "SetFactionServerRpc", guest, 0);
+            Assert.Equal((0, 0), (Guest().FactionIndex, Guest().SkinIndex));
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void LobbyStartHandsTeamFactionSkinAndNameToTheMatchFactionManager()
         {
             OpenHeroGrid()[1].SelectableButton.onClick.Invoke();

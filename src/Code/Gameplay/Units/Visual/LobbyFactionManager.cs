@@ -213,8 +213,10 @@ public partial class LobbyFactionManager : NetworkBehaviour, IService
     #region RPC
 
     [ServerRpc(RequireOwnership = false)]
-    private void SetSkinServerRpc(ulong clientId, int skinIndex)
+    private void SetSkinServerRpc(ulong clientId, int skinIndex, ServerRpcParams rpcParams = default)
     {
+        ulong sender = rpcParams.Receive.SenderClientId;
+        if (sender != NetworkManager.ServerClientId && sender != clientId) return;
         if (IsDemoMode) skinIndex = GetDefaultSkinIndexForFaction(GetFactionIndex(clientId));
 
         for (int i = 0; i < _playerFactions.Count; i++)
@@ -231,8 +233,10 @@ public partial class LobbyFactionManager : NetworkBehaviour, IService
     }
 
     [ServerRpc(RequireOwnership = false)]
-    private void SetFactionServerRpc(ulong clientId, int factionIndex)
+    private void SetFactionServerRpc(ulong clientId, int factionIndex, ServerRpcParams rpcParams = default)
     {
+        ulong sender = rpcParams.Receive.SenderClientId;
+        if (sender != NetworkManager.ServerClientId && sender != clientId) return;
         if (_factionsAsset == null || factionIndex < 0 || factionIndex >= _factionsAsset.factions.Count) return;
 
         for (int i = 0; i < _playerFactions.Count; i++)

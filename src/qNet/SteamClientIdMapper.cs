@@ -177,6 +177,14 @@ public static class SteamClientIdMapper
                 skin = 0;
         }
 
+        if (s_GameStarted && clientId != NetworkManager.ServerClientId)
+        {
+            Debug.LogWarning($"[SteamClientIdMapper] ClientId={clientId} (SteamID={steamId}) отклонён: игра уже стартует.");
+            response.Approved = false;
+            response.CreatePlayerObject = false;
+            return;
+        }
+
         if (steamId != 0)
         {
             Register(clientId, steamId);
@@ -184,14 +192,6 @@ public static class SteamClientIdMapper
         else
         {
             Debug.LogWarning($"[SteamClientIdMapper] ClientId={clientId} connected without SteamID in ConnectionData");
-        }
-
-        if (s_GameStarted && clientId != NetworkManager.ServerClientId)
-        {
-            Debug.LogWarning($"[SteamClientIdMapper] ClientId={clientId} (SteamID={steamId}) отклонён: игра уже стартует.");
-            response.Approved = false;
-            response.CreatePlayerObject = false;
-            return;
         }
 
         s_ClientIdToFaction[clientId] = faction;

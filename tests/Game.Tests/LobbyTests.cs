@@ -164,6 +164,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AConnectionRejectedAfterTheStartLeavesTheSteamIdMappingOfTheConnectedPlayers()
+        {
+            Load(Scenes.Lobby);
+            NetworkManager nm = NetworkManager.Singleton;
+            ulong guest = nm.ConnectClient(Payload(76561198000000002UL, 0, 0));
+            SteamClientIdMapper.SetGameStarting();
+
+            ulong again = nm.ConnectClient(Payload(76561198000000002UL, 0, 0)), late = nm.ConnectClient(Payload(76561198000000003UL, 0, 0));
+            Assert.True(SteamClientIdMapper.TryGetClientId(76561198000000002UL, out ulong mapped) && mapped == guest);
+            Assert.True(SteamClientIdMapper.TryGetSteamId(guest, out _));
+            Assert.False(SteamClientIdMapper.TryGetSteamId(again, out _) || SteamClientIdMapper.TryGetSteamId(late, out _));
+            Assert.Equal(2, nm.ConnectedClientsList.Count);
+        }
+
+        [Fact]
         public void OutsideSteamModeTheSceneStartHostsOverUnityTransportAndEveryClientGetsALobbyPlayer()
         {
             Engine.LoadNow(Scenes.Lobby);

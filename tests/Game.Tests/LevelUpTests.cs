@@ -73,6 +73,26 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AGuestsPresetAndBonusSlotRpcsCountOnlyForItsOwnTeam()
+        {
+            MatchFixture.StartMatch(clients: 2);
+            Unity.Netcode.NetworkManager nm = Unity.Netcode.NetworkManager.Singleton;
+            ulong guest = nm.ConnectedClientsIds.First(id => id != Unity.Netcode.NetworkManager.ServerClientId);
+            List<string> hosts = Ids(PlayerTeam.Player1);
+
+            foreach (PlayerTeam team in new[] { PlayerTeam.Player1, PlayerTeam.Player2 })
+            {
+                nm.ReceiveServerRpc(guest, Presets, "ApplyPresetForTeamServerRpc", team, "Buff_Health", TeamUnitBuffPreset.Rarity.Legendary, "");
+                nm.ReceiveServerRpc(guest, Presets, "RegisterBonusFlagsServerRpc", team, (byte)2, (byte)2);
+            }
+
+            Assert.Equal(hosts, Ids(PlayerTeam.Player1));
+            Assert.Equal(0, Presets.GetWeaponBonusSlotCount(PlayerTeam.Player1));
+            Assert.Contains("Buff_Health", Ids(PlayerTeam.Player2));
+            Assert.Equal(2, Presets.GetWeaponBonusSlotCount(PlayerTeam.Player2));
+        }
+
+        [Fact]
         public void CardsLeaveOutBannedPresetsAndWeaponsTheTeamAlreadyHas()
         {
             MatchFixture.StartMatch(clients: 1);

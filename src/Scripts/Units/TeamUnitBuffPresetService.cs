@@ -450,16 +450,20 @@ public partial class TeamUnitBuffPresetService : MatchNetworkObject, IService
     // ==============================================================
     // Бонусные слоты команды: биты 0-1 — оружие, биты 2-3 — пассивки
     [ServerRpc(RequireOwnership = false)]
-    public void RegisterBonusFlagsServerRpc(PlayerTeam team, byte weaponSlotCount, byte boostSlotCount)
+    public void RegisterBonusFlagsServerRpc(PlayerTeam team, byte weaponSlotCount, byte boostSlotCount, ServerRpcParams rpcParams = default)
     {
+        ulong sender = rpcParams.Receive.SenderClientId;
+        if (sender != NetworkManager.ServerClientId && PlayerTeamResolver.ResolveTeam(NetworkManager, sender) != team) return;
         GetBonusFlags(team).Value = (byte)((weaponSlotCount & 0x3) | ((boostSlotCount & 0x3) << 2));
     }
 
     // Добавляет пресет в списки команды; рарность и модификаторы оружия ложатся под тем же индексом до id,
     // чтобы слушатели списка id читали их уже на месте
     [ServerRpc(RequireOwnership = false)]
-    public void ApplyPresetForTeamServerRpc(PlayerTeam team, string presetId, TeamUnitBuffPreset.Rarity rarity, string encodedWeaponMods)
+    public void ApplyPresetForTeamServerRpc(PlayerTeam team, string presetId, TeamUnitBuffPreset.Rarity rarity, string encodedWeaponMods, ServerRpcParams rpcParams = default)
     {
+        ulong sender = rpcParams.Receive.SenderClientId;
+        if (sender != NetworkManager.ServerClientId && PlayerTeamResolver.ResolveTeam(NetworkManager, sender) != team) return;
         var preset = FindPresetById(presetId);
         if (preset == null) return;
 

@@ -117,6 +117,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ABattleSenseAttackAfterEnoughCastsDealsItsMultipliedDamageAndSpendsTheStacks()
+        {
+            MatchFixture.StartMatch(clients: 1);
+            Engine.RunFrames(3);
+            Unit tower = Object.FindObjectsByType<PlayerBuilding>(FindObjectsSortMode.None).First(b => b.HouseType == HouseType.Tower).Owner;
+            PassiveAbilityRuntime sense = GameAssets.Current.Passives[nameof(BattleSensePassive)].CreateRuntime(tower, null);
+            for (int i = 0; i < 3; i++)
+                sense.OnActiveAbilityCast(null);
+            Unit mob = Mob(tower.transform.position + Vector3.forward * 5f);
+            for (int i = 0; i < 100 && mob.Damageable.CurrentHealth == 100f; i++)
+                Engine.Step();
+            Assert.Equal(0, sense.CurrentStacks);
+            Assert.Equal(80f, mob.Damageable.CurrentHealth); // the tower's 10 damage, doubled
+        }
+
+        [Fact]
         public void TheDroneDamagesEnemiesInsideSlowsThemBuffsAlliesAndLeavesInTime()
         {
             var hero = MatchFixture.StartMatch(clients: 1, drone: true)[0];

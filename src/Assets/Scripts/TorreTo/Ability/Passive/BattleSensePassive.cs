@@ -78,6 +78,8 @@ public class BattleSensePassive : PassiveAbilityDefinition
                 }
             }
 
+            target.TakeDamage(_stats.Damage * _stats.DamageModifier * (Def.empoweredDamageMultiplier - 1f), _attack as IDamageSource);
+
             CurrentStacks = 0;
         }
 

@@ -206,6 +206,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AMushroomPassiveOnTwoHeroesGoesOnHealingWhenTheFirstHolderIsDespawned()
+        {
+            var heroes = MatchFixture.StartMatch(clients: 2);
+            foreach (Unit hero in new[] { heroes[1], heroes[0] }) // the guest's hero gets it first
+                GameAssets.Current.Passives[nameof(AlienMushroomPassive)].CreateRuntime(hero, hero.Abilities);
+            Engine.RunFrames(200); // standing still for 4 s: the regeneration has started
+
+            heroes[1].GetComponent<NetworkObject>().Despawn();
+            heroes[0].Damageable.TakeDamage(heroes[0].Stats.MaxHealth * 0.6f, null);
+            float health = heroes[0].Damageable.CurrentHealth;
+            Engine.RunFrames(100);
+            Assert.InRange(heroes[0].Damageable.CurrentHealth - health, 35f, 45f); // 1200 / 240 per quarter second
+        }
+
+        [Fact]
         public void TheSkullPassiveHitsEnemiesInItsRadiusForAFifthOfTheirHealthEachSecond()
         {
             var hero = MatchFixture.StartMatch(clients: 1)[0];

@@ -17,6 +17,7 @@ public class AlienMushroomPassive : PassiveAbilityDefinition
 
     private static readonly ConditionalWeakTable<Unit, AlienMushroomCounter> AlienMushroomCounters =
         new ConditionalWeakTable<Unit, AlienMushroomCounter>();
+    private static MonoBehaviour _updateHost;
 
     public float Delay = 3f;
     public float BaseHeal = 1200f;
@@ -42,11 +43,12 @@ public class AlienMushroomPassive : PassiveAbilityDefinition
             _baseHeal = def.BaseHeal;
             AlienMushroomCounter counter = AlienMushroomCounters.GetValue(owner, _ => new AlienMushroomCounter());
             counter.Count++;
-            if (counter.Count == 1 && AlienMushroomCounters.Count() == 1)
+            if (counter.Count == 1 && _updateHost != PlayerGameDataManager.I)
             {
                 counter.LastPosition = owner.transform.position;
                 counter.LastMoveTime = Time.time;
-                owner.StartCoroutine(UpdateCoroutine());
+                _updateHost = PlayerGameDataManager.I;
+                _updateHost.StartCoroutine(UpdateCoroutine());
             }
         }
 
@@ -58,6 +60,8 @@ public class AlienMushroomPassive : PassiveAbilityDefinition
                 {
                     Unit unit = item.Key;
                     AlienMushroomCounter counter = item.Value;
+                    if (!unit)
+                        continue;
 
                     if (counter.LastPosition != unit.transform.position) // If the unit has moved, reset the timer
                     {

@@ -206,12 +206,18 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AMushroomPassiveOnTwoHeroesGoesOnHealingWhenTheFirstHolderIsDespawned()
+        public void AMushroomPassiveOnTwoHeroesHealsEachAtItsFullRateAndGoesOnWhenTheFirstHolderIsDespawned()
         {
             var heroes = MatchFixture.StartMatch(clients: 2);
             foreach (Unit hero in new[] { heroes[1], heroes[0] }) // the guest's hero gets it first
                 GameAssets.Current.Passives[nameof(AlienMushroomPassive)].CreateRuntime(hero, hero.Abilities);
             Engine.RunFrames(200); // standing still for 4 s: the regeneration has started
+            foreach (Unit hero in heroes)
+                hero.Damageable.TakeDamage(hero.Stats.MaxHealth * 0.6f, null);
+            float[] healths = heroes.Select(h => h.Damageable.CurrentHealth).ToArray();
+            Engine.RunFrames(100);
+            for (int i = 0; i < heroes.Count; i++)
+                Assert.InRange(heroes[i].Damageable.CurrentHealth - healths[i], 35f, 45f); // 1200 / 240 per quarter second each
 
             heroes[1].GetComponent<NetworkObject>().Despawn();
             heroes[0].Damageable.TakeDamage(heroes[0].Stats.MaxHealth * 0.6f, null);

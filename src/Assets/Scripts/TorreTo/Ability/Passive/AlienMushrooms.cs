@@ -94,8 +94,8 @@ public class AlienMushroomPassive : PassiveAbilityDefinition
                         if(unit.IsOwner)
                             counter.VfxGo = VFXSpawner.I.SpawnVFX(VFXType.AlienMushrooms, unit.transform.position);
                     }
-                    yield return new WaitForSeconds(0.25f);
                 }
+                yield return new WaitForSeconds(0.25f);
             }
         }
     }

@@ -238,6 +238,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ASkullPassiveGoesOnHittingWhenTheHeroThatGotOneFirstIsDespawned()
+        {
+            var heroes = MatchFixture.StartMatch(clients: 2);
+            foreach (Unit hero in new[] { heroes[1], heroes[0] }) // the guest's hero gets it first
+                GameAssets.Current.Passives[nameof(SkullWithCrystalPassive)].CreateRuntime(hero, hero.Abilities);
+            heroes[1].GetComponent<NetworkObject>().Despawn();
+            Unit near = Mob(heroes[0].transform.position + Vector3.back * 3f);
+            Engine.RunFrames(51);
+            Assert.Equal(80f, near.Damageable.CurrentHealth);
+        }
+
+        [Fact]
         public void ArroganceStacksOnKillsAndLosesThemWhenTheHeroIsHit()
         {
             var hero = MatchFixture.StartMatch(clients: 1)[0];

@@ -20,7 +20,8 @@ public class SkullWithCrystalPassive : PassiveAbilityDefinition, IDamageSource
     public float Radius = 5;
     public float Interval = 1;
 
-    private static readonly SkullWithCrystalCounter _skullWithCrystalCounter = new SkullWithCrystalCounter();
+    private static readonly ConditionalWeakTable<Unit, SkullWithCrystalCounter> _skullWithCrystalCounters =
+        new ConditionalWeakTable<Unit, SkullWithCrystalCounter>();
     private string _sourceName;
     private Unit _sourceUnit;
     private PlayerTeam _team;
@@ -60,6 +61,7 @@ public class SkullWithCrystalPassive : PassiveAbilityDefinition, IDamageSource
         private readonly int _maxEnemies = 3;
         private readonly float _radius = 1;
         private readonly float _interval = 1;
+        private readonly SkullWithCrystalCounter _skullWithCrystalCounter;
         public Runtime(Unit owner, AbilityModule module, SkullWithCrystalPassive def)
             : base(owner, module, def)
         {
@@ -70,6 +72,7 @@ public class SkullWithCrystalPassive : PassiveAbilityDefinition, IDamageSource
             _interval = def.Interval;
             _impactVfx = def.ImpactVfx;
             _source = def;
+            _skullWithCrystalCounter = _skullWithCrystalCounters.GetValue(owner, _ => new SkullWithCrystalCounter());
             _skullWithCrystalCounter.Count ++;
             if (_skullWithCrystalCounter.Count == 1)
             {

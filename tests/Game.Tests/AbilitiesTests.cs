@@ -250,6 +250,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AKillBySkullPassivePaysTheTeamOfTheHeroWhoseSkullHit()
+        {
+            var heroes = MatchFixture.StartMatch(clients: 2);
+            foreach (Unit hero in heroes) // the guest's hero gets it last
+                GameAssets.Current.Passives[nameof(SkullWithCrystalPassive)].CreateRuntime(hero, hero.Abilities);
+            Vector3 away = (heroes[0].transform.position - heroes[1].transform.position).normalized;
+            Unit mob = Mob(heroes[0].transform.position + away * 3f); // in reach of the host's hero only
+            mob.Damageable.TakeDamage(90f, null);
+            float[] coins = { PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1), PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2) };
+            Engine.RunFrames(51);
+            Assert.False(mob.Damageable.IsAlive);
+            Assert.True(PlayerCoinCounter.I.GetCoins(PlayerTeam.Player1) > coins[0]);
+            Assert.Equal(coins[1], PlayerCoinCounter.I.GetCoins(PlayerTeam.Player2));
+        }
+
+        [Fact]
         public void ArroganceStacksOnKillsAndLosesThemWhenTheHeroIsHit()
         {
             var hero = MatchFixture.StartMatch(clients: 1)[0];

@@ -71,7 +71,7 @@ public class SkullWithCrystalPassive : PassiveAbilityDefinition, IDamageSource
             _radius = def.Radius;
             _interval = def.Interval;
             _impactVfx = def.ImpactVfx;
-            _source = def;
+            _source = new DamageSourceProxy(def.SourceName, owner, owner.Team);
             _skullWithCrystalCounter = _skullWithCrystalCounters.GetValue(owner, _ => new SkullWithCrystalCounter());
             _skullWithCrystalCounter.Count ++;
             if (_skullWithCrystalCounter.Count == 1)

@@ -358,7 +358,7 @@ public partial class PlayerInteractable : MatchNetworkObject, IInteractable, IPr
     private void RequestInteractRpc(PlayerTeam interactTeam, RpcParams rpcParams = default)
     {
         ulong sender = rpcParams.Receive.SenderClientId;
-        if (!_enabled || sender != NetworkManager.ServerClientId && PlayerTeamResolver.ResolveTeam(NetworkManager, sender) != interactTeam)
+        if (!_enabled || (sender != NetworkManager.ServerClientId && PlayerTeamResolver.ResolveTeam(NetworkManager, sender) != interactTeam))
             return;
 
         if (cost > 0 && !TrySpendCurrency(interactTeam, cost))

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using TorreTo;
 
